@@ -1,0 +1,56 @@
+namespace AppCompleteGeneric.admin
+{
+    using Eco.Persistence;
+    using System;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// Holds the work points for one timing name; the lists are locked and copied on every read.
+    /// </summary>
+    public class WorkInfo
+    {
+        List<WorkPoint> _wplist = new List<WorkPoint>();
+        List<WorkPoint> _wplistOngoing = new List<WorkPoint>();
+
+        public WorkInfo()
+        {
+        }
+
+        /// <summary>
+        /// Returns a snapshot, so callers can enumerate it while new points are being added.
+        /// </summary>
+        public WorkPoint[] List
+        {
+            get
+            {
+                lock (_wplist)
+                {
+                    return _wplist.ToArray();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same snapshot rule as List, for operations that have not finished.
+        /// </summary>
+        public WorkPoint[] ListOngoing
+        {
+            get
+            {
+                lock (_wplistOngoing)
+                {
+                    return _wplistOngoing.ToArray();
+                }
+            }
+        }
+    }
+
+    public class WorkPoint
+    {
+        public DateTime Start { get; set; }
+        public TimeSpan Duration { get; set; }
+        public string OCL { get; set; }
+        public string Name { get; set; }
+        public PersistenceTiming PT { get; set; }
+    }
+}
