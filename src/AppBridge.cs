@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AppCompleteGeneric.admin;
 using AppCompleteGenericCommon;
-using AppCompleteGenericPMP;
 using Eco;
 using Eco.Ocl;
 using MDriven.MDrivenServer;
@@ -31,18 +30,18 @@ namespace AppCompleteGeneric {
 		}
 
 		public string GetInvalidatedCacheModules(bool freshest) {
-			return AppCompleteGenericPMP.AppCompleteGenericPMP.GetInvalidatedCacheModules(freshest);
+			return AppCompleteGenericPMP.GetInvalidatedCacheModules(freshest);
 		}
 
 		public string GetUpdatedCacheModules(bool freshest) {
-			return AppCompleteGenericPMP.AppCompleteGenericPMP.GetUpdatedCacheModules(freshest);
+			return AppCompleteGenericPMP.GetUpdatedCacheModules(freshest);
 		}
 
 		public string GetRecentlyUpdated() {
-			return AppCompleteGenericPMP.AppCompleteGenericPMP.GetRecentlyUpdated();
+			return AppCompleteGenericPMP.GetRecentlyUpdated();
 		}
 		public string GetManifestRowsForCacheModule(int i) {
-			return AppCompleteGenericPMP.AppCompleteGenericPMP.GetManifestRowsForCacheModule(i);
+			return AppCompleteGenericPMP.GetManifestRowsForCacheModule(i);
 		}
 
 		public void DeleteCacheModule(string viewModel, int objectid) {
@@ -99,7 +98,7 @@ namespace AppCompleteGeneric {
 		public void RefreshSSJobs(ACApplication app) {
 			// Does nothing without an application or a current version.
 			if( app != null && app.CurrentVersion != null) {
-				var model = AppCompleteGeneric.Models.EcoSpaceGenericx.RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(app.CurrentVersion.ModlrFile, "", app.ServerMode);
+				var model = EcoSpaceGenericx.RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(app.CurrentVersion.ModlrFile, "", app.ServerMode);
 				var listOfSSJobs = Eco.Modlr.ModelEditor.NoUI.ModlrLogicNoUI.CreateListOfServerSideJobDefinition(model);
 				var result = CommonServer.UpdateServerSideJobsInternal(DatabaseIdentity.Local_1, listOfSSJobs);
 			}

@@ -74,10 +74,10 @@ namespace AppCompleteGeneric {
 
             PersistenceMapperAdo2 pmapp = GetConfiguredSQLPMapper(dbid);
 
-            string headtable = GetTable_MDrivenCache_ManifestHead(pmapp);
-            string rowtable = GetTable_MDrivenCache_ManifestRow(pmapp);
-            string recentlyupdatedtable = GetTable_MDrivenCache_RecentlyUpdated(pmapp);
-            string recentlyupdatedtableWorkPart = GetTable_MDrivenCache_RecentlyUpdatedWorkPart(pmapp);
+            string headtable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestHead(pmapp);
+            string rowtable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestRow(pmapp);
+            string recentlyupdatedtable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_RecentlyUpdated(pmapp);
+            string recentlyupdatedtableWorkPart = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_RecentlyUpdatedWorkPart(pmapp);
 
             ClassDefinition c = e.SystemPersistenceMapper.Mapping.Classes[e.MDrivenCacheCondition.ClassName];
             int classidtouse = c.ClassId;
@@ -640,7 +640,7 @@ namespace AppCompleteGeneric {
         public static string GetInvalidatedCacheModules(bool freshestNotOldest) {
             PersistenceMapperAdo2 pmapp = GetConfiguredSQLPMapper(MDriven.MDrivenServer.DatabaseIdentity.ApplicationDB);
 
-            string headtable = GetTable_MDrivenCache_ManifestHead(pmapp);
+            string headtable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestHead(pmapp);
 
             string sql = "select top 100 * from " + headtable + " where invalidated is not null order by invalidated ";
             if (freshestNotOldest)
@@ -652,7 +652,7 @@ namespace AppCompleteGeneric {
         public static string GetManifestRowsForCacheModule(int id) {
             PersistenceMapperAdo2 pmapp = GetConfiguredSQLPMapper(MDriven.MDrivenServer.DatabaseIdentity.ApplicationDB);
 
-            string rowtable = GetTable_MDrivenCache_ManifestRow(pmapp);
+            string rowtable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestRow(pmapp);
 
             string sql = "select * from " + rowtable + " where headid=" + id + " order by classname,membername";
 
@@ -662,7 +662,7 @@ namespace AppCompleteGeneric {
         public static string GetRecentlyUpdated() {
             PersistenceMapperAdo2 pmapp = GetConfiguredSQLPMapper(MDriven.MDrivenServer.DatabaseIdentity.ApplicationDB);
 
-            string recentlyupdatedtable = GetTable_MDrivenCache_RecentlyUpdated(pmapp);
+            string recentlyupdatedtable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_RecentlyUpdated(pmapp);
 
             string sql = "select top 200 * from " + recentlyupdatedtable + " order by changetime,classname,membername";
 
@@ -675,7 +675,7 @@ namespace AppCompleteGeneric {
         public static string GetUpdatedCacheModules(bool freshestNotOldest) {
             PersistenceMapperAdo2 pmapp = GetConfiguredSQLPMapper(MDriven.MDrivenServer.DatabaseIdentity.ApplicationDB);
 
-            string headtable = GetTable_MDrivenCache_ManifestHead(pmapp);
+            string headtable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestHead(pmapp);
 
             string sql = "select top 100 * from " + headtable + " where invalidated is null order by updated ";
             if (freshestNotOldest)

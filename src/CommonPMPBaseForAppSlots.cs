@@ -423,7 +423,7 @@ namespace AppCompleteGeneric
         }
 
 
-        public static void QuicklyInitConnectionAndMasterInfo(AppCompleteGenericx.AppCompleteAdminEcoSpace ecoSpaceRef, DatabaseIdentity dbid)
+        public static void QuicklyInitConnectionAndMasterInfo(AppCompleteAdminEcoSpace ecoSpaceRef, DatabaseIdentity dbid)
         {
             var acApplication = ACApplication.EnsureApp(ecoSpaceRef, dbid);
 

@@ -5,7 +5,7 @@ using Eco;
 using System.Linq;
 using Microsoft.AspNetCore.Mvc;
 using System.Text;
-using MDriven;
+using MDrivenServer = MDriven.MDrivenServer;
 using System.ServiceModel;
 using ModlrExtendedModelLayer;
 

@@ -53,7 +53,7 @@ namespace AppCompleteGeneric.Controllers
                 foreach (Eco.UmlRt.IClass lsClass in EcoSpace.TypeSystem.AllClasses)
                 {
                     var stat = AppCompleteGenericPMP.LookUpStatValuesForMember(EcoSpace,
-                        lsClass.Name);
+                        lsClass.Name, "");
                     data.Add(stat);
                     var xstat = new XElement("stat");
                     document.Root.Add(xstat);
@@ -115,6 +115,37 @@ namespace AppCompleteGeneric.Controllers
                 AppCompleteAdminEcoSpace.BorrowedReturn(themainobjspace);
             }
             return OclPS(m);
+        }
+
+        /// <summary>
+        /// Evaluates an OCL-PS expression on the slot's data, with the variables and pre-EAL given, and
+        /// shows one page of the answers, each linked to its object and, for a job, to a manual run.
+        /// </summary>
+        public ActionResult OclPS(OclPSVM m)
+        {
+            UpdateInfoAboutConnection();
+            m.Results = new List<List<ResultCell>>();
+            if (!string.IsNullOrEmpty(m.OclPS))
+            {
+                IModifiableVariableList vars = EcoSpace.VariableFactory.CreateVariableList();
+                List<string> incomingVariables = new List<string>();
+                if (m.Variables != null)
+                    foreach (var line in m.Variables.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
+                        Eco.ViewModel.Runtime.ViewModel.InterpretStringAsVariableDeclaration(EcoSpace.TypeSystem, line, incomingVariables, vars);
+                if (!string.IsNullOrEmpty(m.PreEAL))
+                    EcoSpace.ActionLanguage.Evaluate(null, m.PreEAL, vars);
+                var answers = EcoSpace.OclPs.Execute(null, m.OclPS, vars).ToList();
+                var page = Math.Max(1, m.Page);
+                m.Header = answers.Count + " objects, page " + page;
+                foreach (IObject obj in answers.Skip((page - 1) * m.MaxPerPage).Take(m.MaxPerPage))
+                {
+                    var row = new List<ResultCell> { new ResultCell { IsRaw = true, Value = GetValidLinkHtml(obj) }, new ResultCell { Value = obj.UmlClass.Name } };
+                    if (!string.IsNullOrEmpty(m.ServerSideJobInspected))
+                        row.Add(new ResultCell { IsRaw = true, Value = "<a href='Data_A0/ExecuteOneJobManuallyAction/" + obj.ExternalId() + "?view=" + m.ServerSideJobInspected + "'>Run job</a>" });
+                    m.Results.Add(row);
+                }
+            }
+            return View("OclPS", m);
         }
 
         public ActionResult ExecuteOneJobManuallyAction(string id, string view)

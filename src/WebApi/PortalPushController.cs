@@ -12,7 +12,6 @@ using System.ServiceModel;
 using AppCompleteGeneric.admin;
 using AppCompleteGenericCommon;
 
-using AppCompleteGeneric.APP_A1;
 using TurnkeyInterfaces;
 
 using System.Security.Claims;

@@ -2,7 +2,7 @@ using AppCompleteGeneric;
 using AppCompleteGenericCommon;
 using Eco.Persistence;
 using Eco.Persistence.Connection;
-using Eco.Persistence.PersistenceMapperDb;
+using static Eco.Persistence.PersistenceMapperDb;
 using MDriven.MDrivenServer;
 using MDriven.Persistence;
 using MDriven.WebApi.Client;

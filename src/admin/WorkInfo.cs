@@ -17,6 +17,29 @@ namespace AppCompleteGeneric.admin
         }
 
         /// <summary>
+        /// A started timing is kept as ongoing; when it is done it moves to the finished list with its
+        /// duration.
+        /// </summary>
+        public void Add(PersistenceTiming pt, bool isStart)
+        {
+            if (isStart)
+            {
+                lock (_wplistOngoing)
+                    _wplistOngoing.Add(new WorkPoint { Start = pt.Start, Name = pt.Name, PT = pt });
+                return;
+            }
+            WorkPoint wp;
+            lock (_wplistOngoing)
+            {
+                wp = _wplistOngoing.Find(p => p.PT == pt) ?? new WorkPoint { Start = pt.Start, Name = pt.Name, PT = pt };
+                _wplistOngoing.Remove(wp);
+            }
+            wp.Duration = pt.DurationSoFar;
+            lock (_wplist)
+                _wplist.Add(wp);
+        }
+
+        /// <summary>
         /// Returns a snapshot, so callers can enumerate it while new points are being added.
         /// </summary>
         public WorkPoint[] List

@@ -1,0 +1,227 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Eco.ObjectImplementation;
+using Eco.ObjectRepresentation;
+using Eco.Services;
+using EcoSpaceGenericx;
+using MDriven.MDrivenServer;
+
+namespace AppCompleteGeneric
+{
+    /// <summary>A link end that holds many objects; OrderBy takes a comparison as the model's callers write it.</summary>
+    public class ObjectList<T> : List<T>
+    {
+        public IEnumerable<T> OrderBy(Func<T, T, int> comparer)
+        {
+            var res = new List<T>(this);
+            res.Sort((a, b) => comparer(a, b));
+            return res;
+        }
+    }
+
+    public class StateConst : IState
+    {
+        public StateConst(string name) { Name = name; }
+        public string Name { get; }
+    }
+
+    /// <summary>The superclass of every admin model class.</summary>
+    public abstract class CommonSuperclass : EcoObject
+    {
+        protected CommonSuperclass(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+        public Guid Guid { get; set; } = Guid.NewGuid();
+    }
+
+    public class GlobalSettings : CommonSuperclass
+    {
+        public GlobalSettings(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+        public bool? TurnOffRegistration { get; set; }
+        public bool? AdminRequireIdentification { get; set; }
+        public bool? ServicesRequireIdentification { get; set; }
+        public int? ColorOfHeader { get; set; }
+        public string NameOfServer { get; set; }
+        public DateTime? HideServerFromLoadBalancerUntil { get; set; }
+        public bool CheckLoadBalancerBeforeRunningJobs { get; set; }
+        public string LoadBalancedMDrivenServerUrl { get; set; }
+        public string SlackWebHookUrlEvolve { get; set; }
+        public int KeepLogForDays { get; set; }
+        public int SSJobParallellismAsyncTickets { get; set; }
+        public int SSJobParallellismNormal { get; set; }
+        public bool TwoFactorForModelUpload { get; set; }
+        public string TwoFactorCode { get; set; }
+        public DateTime? TwoFactorCodeTime { get; set; }
+
+        public void TwoFactorCodeUpdate() => throw new NotImplementedException("TwoFactorCodeUpdate");
+        public bool TwoFactorCodeCheck(string code) => throw new NotImplementedException("TwoFactorCodeCheck");
+        public string TwoFactorCodeGet() => throw new NotImplementedException("TwoFactorCodeGet");
+        public void TwoFactorCodeForceNewCode() => throw new NotImplementedException("TwoFactorCodeForceNewCode");
+    }
+
+    public class MDrivenServerToPingForKeepAlive : CommonSuperclass
+    {
+        public MDrivenServerToPingForKeepAlive(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+        public string Url { get; set; }
+        public ACApplication ACApplication { get; set; }
+    }
+
+    public class ACApplication : CommonSuperclass
+    {
+        public static class Eco_StateMachineConsts
+        {
+            public static readonly StateConst Started = new StateConst("Started");
+            public static readonly StateConst Paused = new StateConst("Paused");
+        }
+
+        public ACApplication(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+
+        public string DatabaseIdentity { get; set; }
+        public string State { get; set; } = Eco_StateMachineConsts.Started.Name;
+        public string AlternateConnectionString { get; set; }
+        public ConnectionType ConnectionType { get; set; }
+        public ServerMode ServerMode { get; set; }
+        public int? MasterQueueLengthInDays { get; set; }
+        public string MasterWhenSlavePWD { get; set; }
+        public string MasterWhenSlaveURL { get; set; }
+        public string MasterWhenSlaveUser { get; set; }
+        public string MasterWhenSlaveAppSlot { get; set; }
+        public bool VersioningCompatible { get; set; }
+        public int VersioningKeepHistoryWeeks { get; set; }
+        public bool CacheInvalidationEnabled { get; set; }
+        public byte[] ModlrFileToCreateVersionFrom { get; set; }
+        public DateTime? ScheduledClosingTime { get; set; }
+        public string ScheduledClosingMessage { get; set; }
+        public string SharedSecret { get; set; }
+        public string EmailFrom { get; set; }
+        public string EmailFromPresentation { get; set; }
+        public string EmailHost { get; set; }
+        public int? EmailHostPort { get; set; }
+        public string EmailHostPWD { get; set; }
+        public bool? EmailHostSSL { get; set; }
+        public bool? EmailUseDefaultCredentials { get; set; }
+        public string Variables { get; set; }
+        public string PreEAL { get; set; }
+        public ACApplicationVersion CurrentVersion { get; set; }
+        public ObjectList<ACApplicationVersion> ACApplicationVersion { get; } = new ObjectList<ACApplicationVersion>();
+        public ObjectList<ServerSideViewModel> ServerSideViewModel { get; } = new ObjectList<ServerSideViewModel>();
+        public ObjectList<MDrivenServerToPingForKeepAlive> MDrivenServerToPingForKeepAlive { get; } = new ObjectList<MDrivenServerToPingForKeepAlive>();
+
+        public static ACApplication EnsureApp(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid) => throw new NotImplementedException("EnsureApp");
+        public static ACApplication GetFromDatabaseIdentity(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid) => throw new NotImplementedException("GetFromDatabaseIdentity");
+        public static ACApplication GetStartedAndRunningFromDatabaseIdentity(Eco.Handles.DefaultEcoSpace es, DatabaseIdentity dbid) => throw new NotImplementedException("GetStartedAndRunningFromDatabaseIdentity");
+        public static ACApplicationVersion GetFromDatabaseIdentityOneVersionWithDBChangeState(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid) => throw new NotImplementedException("GetFromDatabaseIdentityOneVersionWithDBChangeState");
+
+        public string GetCurrentCheckSumstring() => throw new NotImplementedException("GetCurrentCheckSumstring");
+        public bool PauseApp_CanTrigger() => State == Eco_StateMachineConsts.Started.Name;
+        public void PauseApp() { State = Eco_StateMachineConsts.Paused.Name; }
+        public void RefreshSSJobs() => AppCompleteGenericCommon.Common.AppBridge.RefreshSSJobs(this);
+    }
+
+    public class ACApplicationVersion : CommonSuperclass
+    {
+        public static class Eco_StateMachineConsts
+        {
+            public static readonly StateConst Uploaded = new StateConst("Uploaded");
+            public static readonly StateConst Checked = new StateConst("Checked");
+            public static readonly StateConst ReCreateDatabase = new StateConst("ReCreateDatabase");
+            public static readonly StateConst EvolveDatabase = new StateConst("EvolveDatabase");
+            public static readonly StateConst DatabaseUpdated = new StateConst("DatabaseUpdated");
+            public static readonly StateConst EvolveFailed = new StateConst("EvolveFailed");
+        }
+
+        public ACApplicationVersion(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+
+        public ACApplication ACApplication { get; set; }
+        public byte[] ModlrFile { get; set; }
+        public string ModelId { get; set; }
+        public string UploadedBy { get; set; }
+        public int? VersionNumber { get; set; }
+        public string State { get; set; } = Eco_StateMachineConsts.Uploaded.Name;
+        public DateTime? Changetime { get; set; }
+        public string CodeDressingStatus { get; set; }
+        public string ServerDBCreateAndEvolveLog { get; set; }
+
+        public void CheckModel() { State = Eco_StateMachineConsts.Checked.Name; }
+        public void CheckModelSuccess() { }
+        public void ReCreateDatabase() { State = Eco_StateMachineConsts.ReCreateDatabase.Name; }
+        public void EvolveModel() { State = Eco_StateMachineConsts.EvolveDatabase.Name; }
+        public bool EvolveFailed_CanTrigger() => State != Eco_StateMachineConsts.EvolveFailed.Name;
+        public void EvolveFailed() { State = Eco_StateMachineConsts.EvolveFailed.Name; }
+    }
+
+    public class ServerSideViewModel : CommonSuperclass
+    {
+        public ServerSideViewModel(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+
+        public string Name { get; set; }
+        public int? Interval { get; set; }
+        public int? MaxAnswers { get; set; }
+        public bool Blocking { get; set; }
+        public bool CachedAndAutoUpdated { get; set; }
+        public string OclText { get; set; }
+        public string Ocl { get => OclText; set => OclText = value; }
+        public string OclEffective => OclText;
+        public string Variables { get; set; }
+        public string PreEAL { get; set; }
+        public DateTime? LastExecution { get; set; }
+        public TimeSpan? LastExecutionLength { get; set; }
+        public DateTime? LastExecutionWithThouch { get; set; }
+        public int LastThouchedCount { get; set; }
+        public ACApplication ACApplication { get; set; }
+
+        public void RunASAP() => ClientWantsThisToExecuteASAP(Name);
+        public static void ClientWantsThisToExecuteASAP(string name) => throw new NotImplementedException("ClientWantsThisToExecuteASAP");
+        public static string PeekRunAsapInfo() => "";
+    }
+
+    public class ASP_Role : CommonSuperclass
+    {
+        public ASP_Role(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+        public string Name { get; set; }
+    }
+
+    public class ASP_RoleUser : CommonSuperclass
+    {
+        public ASP_RoleUser(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+        public string ApplicationName { get; set; }
+        public string UserName { get; set; }
+        public ObjectList<ASP_Role> Roles { get; } = new ObjectList<ASP_Role>();
+    }
+
+    public class ASP_User : CommonSuperclass
+    {
+        public ASP_User(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+        public string Name { get; set; }
+        public string Email { get; set; }
+        public string Password { get; set; }
+        public bool IsLockedOut { get; set; }
+        public ASP_RoleUser RoleUser { get; set; }
+        public IEnumerable<ASP_Role> Roles => RoleUser?.Roles ?? new ObjectList<ASP_Role>();
+
+        public static bool ValidateUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string pwd) => throw new NotImplementedException("ValidateUserSharedWithCore");
+        public static bool CreateUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string pwd) => throw new NotImplementedException("CreateUserSharedWithCore");
+        public static ASP_User GetUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string appName) => throw new NotImplementedException("GetUserSharedWithCore");
+        public static bool UnlockUserAndSetNewPWD(Eco.Handles.DefaultEcoSpace es, string user, string newPwd) => throw new NotImplementedException("UnlockUserAndSetNewPWD");
+
+        public bool IsUserInRole(Eco.Handles.DefaultEcoSpace es, string role) => Roles.Any(r => r.Name == role);
+        public void Unlock() { IsLockedOut = false; }
+        public string ChangePwd(string oldPwdOrHash, string newPwd) => throw new NotImplementedException("ChangePwd");
+    }
+
+    public class KPIValue : CommonSuperclass
+    {
+        public KPIValue(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+        public DateTime TimeCollected { get; set; }
+        public double Value { get; set; }
+        public string DatabaseIdentity { get; set; }
+        public string GroupName { get; set; }
+        public string Name { get; set; }
+    }
+
+    public class LogRow : CommonSuperclass
+    {
+        public LogRow(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
+        public DateTime createtime { get; set; }
+        public string Text { get; set; }
+    }
+}

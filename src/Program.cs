@@ -1,0 +1,34 @@
+using System.IO;
+using AppCompleteGeneric;
+using AppCompleteGeneric.Controllers;
+using AppCompleteGeneric.admin;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Services.AddControllersWithViews();
+builder.Services.AddMemoryCache();
+builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+    .AddCookie(options => options.LoginPath = "/Account/Login");
+builder.Services.AddSignalR();
+
+var app = builder.Build();
+
+Eco.MVC.MapPathService.RootPath = app.Environment.ContentRootPath;
+LogUsage.InitLogPath(Path.Combine(AppCompleteGenericCommon.Common.GetFilePathToAppData(), "Logs"));
+CommonServer.SetAppStartTime();
+PeriodicActionSupervisor.Singleton(null);
+
+app.UseStaticFiles();
+app.UseRouting();
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapHub<RealtimeEventPushHub>("/RealtimeEventPushHub");
+app.MapHub<RealtimeStateHub>("/RealtimeStateHub");
+app.MapControllers();
+app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
+app.Run();
+
+public partial class Program { }

@@ -1,0 +1,104 @@
+// Stand-in for the framework's MVC integration (Eco.MVC): a controller base that borrows an object space
+// per request through its provider and renders viewmodels in a generic view, and the path mapping service.
+using System;
+using System.IO;
+using Eco.Handles;
+using Eco.ObjectRepresentation;
+using Eco.ViewModel.Runtime;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.Extensions.Caching.Memory;
+
+namespace Eco.MVC
+{
+    public class EcoSpaceRequestInfo { }
+
+    public interface IEcoSpaceCacheWrapper
+    {
+        DefaultEcoSpace EcoSpace { get; set; }
+    }
+
+    public interface IEcoSpaceCacheProvider
+    {
+        IEcoSpaceCacheWrapper BorrowEcoSpace(EcoSpaceRequestInfo requestInfo);
+        IEcoSpaceCacheWrapper BorrowAgain(IEcoSpaceCacheWrapper wrapper);
+        void ReturnEcoSpace(IEcoSpaceCacheWrapper wrapper);
+    }
+
+    public static class MapPathService
+    {
+        /// <summary>The content root; the start points it at the web host's content root.</summary>
+        public static string RootPath { get; set; } = Directory.GetCurrentDirectory();
+
+        public static string MapPath(string virtualPath)
+        {
+            var rel = (virtualPath ?? "").TrimStart('~').TrimStart('/', '\\').Replace('/', Path.DirectorySeparatorChar);
+            return Path.Combine(RootPath, rel);
+        }
+
+        public static string GetDataDirectory() => MapPath("~/App_Data");
+    }
+
+    public static class RenderSettings
+    {
+        public static bool UseCSSGridByDefault { get; set; }
+    }
+
+    public static class MvcRazorPartialView
+    {
+        public static string ViewModelsHash { get; private set; }
+        public static void AllViewModelsHasChangedUseNewHash(string hash) { ViewModelsHash = hash; }
+    }
+
+    public abstract class ModelDrivenControllerBase<T> : Controller where T : DefaultEcoSpace
+    {
+        private IEcoSpaceCacheWrapper _wrapper;
+
+        protected ModelDrivenControllerBase(IMemoryCache memoryCache) { }
+
+        public IEcoSpaceCacheProvider EcoSpaceProvider { get; set; }
+
+        /// <summary>The space of this request, borrowed from EcoSpaceProvider on first use and returned when the controller is disposed.</summary>
+        public DefaultEcoSpace EcoSpace
+        {
+            get
+            {
+                if (_wrapper == null && EcoSpaceProvider != null)
+                    _wrapper = EcoSpaceProvider.BorrowEcoSpace(new EcoSpaceRequestInfo());
+                return _wrapper?.EcoSpace;
+            }
+        }
+
+        public override void OnActionExecuting(ActionExecutingContext context)
+        {
+            _ = EcoSpace;
+            base.OnActionExecuting(context);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _wrapper != null)
+            {
+                EcoSpaceProvider?.ReturnEcoSpace(_wrapper);
+                _wrapper = null;
+            }
+            base.Dispose(disposing);
+        }
+
+        protected virtual string PlugPointForMVCAutoFormCreation(string targetViewName, IEcoObject ecoObject) => targetViewName;
+
+        protected virtual VMClass GetOnlineVMClass(string viewName, string id)
+        {
+            IEcoObject obj = id == "$null$" ? null : EcoSpace.ExternalIds.ObjectForId(id);
+            return ViewModelHelper.CreateFromViewModel(viewName, EcoSpace, obj);
+        }
+
+        public virtual ActionResult Display(string view, string id)
+        {
+            IEcoObject obj = id == "$null$" || string.IsNullOrEmpty(id) ? null : EcoSpace.ExternalIds.ObjectForId(id);
+            var name = PlugPointForMVCAutoFormCreation(view, obj);
+            var vm = GetOnlineVMClass(name, id);
+            return View("~/Views/Shared/GenericView.cshtml", vm);
+        }
+    }
+}

@@ -1,0 +1,378 @@
+// Stand-in for the framework's persistence layer (Eco.Persistence): persistence mapper providers, the ADO
+// mappers per database engine, sync handler, timing and the persistence-server events.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data.Common;
+using Eco.DataRepresentation;
+using Eco.Persistence.Configuration;
+using Eco.Persistence.Connection;
+using Eco.Persistence.ORMapping;
+using Eco.Services;
+using Eco.UmlRt;
+
+namespace Eco.Persistence
+{
+    public interface IPersistenceMapper
+    {
+        void Update(Datablock datablock, UpdatePrecondition precondition, out IdTranslationList translationList, out int version, out SyncVersion syncVersion, out UpdateResult result);
+    }
+
+    public class UpdatePrecondition { }
+    public class SyncVersion { public int Version { get; set; } }
+    public class UpdateResult { }
+    public class DefaultCleanPsConfig { public DefaultCleanPsConfig(bool clean) { Clean = clean; } public bool Clean { get; } }
+
+    public class PersistenceMapperProvider : System.ComponentModel.Component
+    {
+        private static readonly Dictionary<Type, PersistenceMapperProvider> _instances = new Dictionary<Type, PersistenceMapperProvider>();
+
+        public static T GetInstance<T>() where T : PersistenceMapperProvider => (T)GetInstance(typeof(T));
+
+        public static PersistenceMapperProvider GetInstance(Type t)
+        {
+            lock (_instances)
+            {
+                if (!_instances.TryGetValue(t, out var res))
+                {
+                    res = (PersistenceMapperProvider)Activator.CreateInstance(t);
+                    _instances[t] = res;
+                }
+                return res;
+            }
+        }
+
+        public static void ReleaseInstance<T>() where T : PersistenceMapperProvider
+        {
+            PersistenceMapperProvider res;
+            lock (_instances)
+            {
+                if (!_instances.Remove(typeof(T), out res)) return;
+            }
+            res.Dispose();
+        }
+
+        public IPersistenceMapper PersistenceMapper { get; set; }
+        public Type EcoSpaceType { get; set; }
+        public string EcoSpaceTypeName { get; set; }
+
+        public ITypeSystemService GetTypeSystemService(bool ensureFresh)
+        {
+            var t = EcoSpaceType ?? Eco.Support.TypeSupport.ResolveEcoSpaceType(EcoSpaceTypeName);
+            return Eco.Handles.EcoSpace.GetTypeSystemServiceFor(t);
+        }
+
+        public IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService) => PersistenceMapper;
+        public void ReturnPersistenceMapper(IPersistenceMapper mapper) { }
+
+        public PSServerException[] GetPSServerEncounteredExceptions => new PSServerException[0];
+        public void ClearPSServerEncounteredExceptions() { }
+    }
+
+    public class PSServerException
+    {
+        public DateTime When { get; set; }
+        public string ExceptionTypeAndMessage { get; set; }
+        public string Operation { get; set; }
+        public string IpThatCausedProblem { get; set; }
+        public string ExceptionCallStack { get; set; }
+        public string InnerExceptionTypeAndMessage { get; set; }
+        public string InnerExceptionCallStack { get; set; }
+    }
+
+    public class PersistenceMapperDb : System.ComponentModel.Component, IPersistenceMapper
+    {
+        public SqlDatabaseConfig SqlDatabaseConfig { get; } = new SqlDatabaseConfig();
+        public object RunTimeMappingProvider { get; set; }
+        public object NewMappingProvider { get; set; }
+        public DefaultORMappingBuilder EffectiveRunTimeMappingProvider => RunTimeMappingProvider as DefaultORMappingBuilder;
+        public DefaultORMappingBuilder EffectiveNewMappingProvider => NewMappingProvider as DefaultORMappingBuilder;
+        public DefaultORMappingBuilder EffectiveOldMappingProvider => RunTimeMappingProvider as DefaultORMappingBuilder;
+
+        public virtual void Update(Datablock datablock, UpdatePrecondition precondition, out IdTranslationList translationList, out int version, out SyncVersion syncVersion, out UpdateResult result)
+        {
+            throw new NotImplementedException("PersistenceMapperDb.Update");
+        }
+
+        public void CreateDatabaseSchema(ITypeSystemService typeSystemService, DefaultCleanPsConfig config)
+        {
+            throw new NotImplementedException("PersistenceMapperDb.CreateDatabaseSchema");
+        }
+
+        public class PersistenceMapperAdapter : IPersistenceMapper
+        {
+            public PersistenceMapperAdapter(PersistenceMapperDb persistenceMapperDb) { PersistenceMapperDb = persistenceMapperDb; }
+            public PersistenceMapperDb PersistenceMapperDb { get; }
+            public IDatabase RetrieveDatabaseConnection() => ((PersistenceMapperAdo2)PersistenceMapperDb).GetDatabaseConnection(true);
+            public void ReturnDatabaseConnection(IDatabase db) => ((PersistenceMapperAdo2)PersistenceMapperDb).ReturnDatabaseConnection(db);
+            public void Update(Datablock datablock, UpdatePrecondition precondition, out IdTranslationList translationList, out int version, out SyncVersion syncVersion, out UpdateResult result)
+                => PersistenceMapperDb.Update(datablock, precondition, out translationList, out version, out syncVersion, out result);
+        }
+    }
+
+    public class PersistenceMapperAdo2 : PersistenceMapperDb
+    {
+        public AbstractSyncHandler SyncHandler { get; set; }
+        public DbConnection Connection { get; set; }
+        public int CommandTimeout { get; set; }
+        public int MaxOpenConnections { get; set; }
+        public int MaxPoolConnections { get; set; }
+
+        public IDatabase GetDatabaseConnection(bool open)
+        {
+            var db = new Ado2IDatabaseImpl(Connection) { CommandTimeout = CommandTimeout };
+            if (open) db.Open();
+            return db;
+        }
+
+        public void ReturnDatabaseConnection(IDatabase db) { }
+
+        public IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService) => new PersistenceMapperAdapter(this);
+
+        public void CloseConnections(bool force) { Connection?.Close(); }
+
+        public Evolutor.IDbEvolutor GetEvolutor(ITypeSystemService typeSystemService) => new Evolutor.TBoldDataBaseEvolutor(this, typeSystemService);
+
+        public void SaveMappingInfo(ITypeSystemService typeSystemService)
+        {
+            throw new NotImplementedException("PersistenceMapperAdo2.SaveMappingInfo");
+        }
+
+        public void ColumnFieldConsistencyCheck(List<string> result, ITypeSystemService typeSystemService, bool verbose)
+        {
+            throw new NotImplementedException("PersistenceMapperAdo2.ColumnFieldConsistencyCheck");
+        }
+
+        public void ValidateDataStructure(List<string> result, ITypeSystemService typeSystemService, bool verbose)
+        {
+            throw new NotImplementedException("PersistenceMapperAdo2.ValidateDataStructure");
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) Connection?.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+
+    public class PersistenceMapperSqlServer : PersistenceMapperAdo2
+    {
+        public EcoCompatibilityMode CompatibilityMode { get; set; }
+        public string ConnectionString { get; set; }
+        public bool IsSQLCe { get; set; }
+        public TimeSpan VersionGranularity { get; set; }
+    }
+
+    public class PersistenceMapperMySql : PersistenceMapperAdo2 { }
+    public class PersistenceMapperVistaDB : PersistenceMapperAdo2 { }
+
+    public class PersistenceMapperXml : PersistenceMapperDb
+    {
+        public string FileName { get; set; }
+        public AbstractSyncHandler SyncHandler { get; set; }
+    }
+
+    public class AbstractSyncHandler { }
+
+    public class SyncHandler : AbstractSyncHandler
+    {
+        public int HistoryLength { get; set; }
+        public event EventHandler<OnSubmittedCommitBlockArgs> OnSubmittedCommitBlock;
+        public event EventHandler<OnLoadPersistedCommitBlocksArgs> OnLoadPersistedCommitBlocks;
+    }
+
+    public class OnSubmittedCommitBlockArgs : EventArgs
+    {
+        public object OperationsParams { get; set; }
+        public string ModelCheckSum { get; set; }
+        public CommitBlock CommitBlock { get; set; }
+        public int ReturnedPersistedCommitBlockHighestId { get; set; }
+    }
+
+    public class OnLoadPersistedCommitBlocksArgs : EventArgs
+    {
+        public bool FillHole { get; set; }
+        public int FillHoleStart { get; set; }
+        public int FillHoleStop { get; set; }
+        public int CurrentFromVersion { get; set; }
+        public int CurrentTopVersion { get; set; }
+        public SyncVersion RequestedFromVersion { get; set; }
+        public List<CommitBlockWrapper> OutLoadedCommitBlocksFILLHOLE { get; set; }
+        public List<CommitBlockWrapper> OutListOfLoadedCommitBlocksBEFORE { get; set; }
+        public List<CommitBlockWrapper> OutListOfLoadedCommitBlocksAFTER { get; set; }
+    }
+
+    public class CommitBlock
+    {
+        public CommitBlock(Datablock changes, Datablock oldValues) { Changes = changes; OldValues = oldValues; }
+        public Datablock Changes { get; }
+        public Datablock OldValues { get; }
+    }
+
+    public class CommitBlockWrapper
+    {
+        public int Id { get; set; }
+        public CommitBlock CommitBlock { get; set; }
+    }
+
+    public class TUpdateParameters
+    {
+        public List<IDatabase> Databases { get; } = new List<IDatabase>();
+    }
+
+    public class LocalTransactionManager { }
+
+    public class DatabaseCollection : IEnumerable<IDatabase>
+    {
+        private readonly Dictionary<string, IDatabase> _dbs = new Dictionary<string, IDatabase>();
+        public DatabaseCollection(LocalTransactionManager transactionManager) { }
+        public void Add(IDatabase db, string name) { _dbs[name ?? ""] = db; }
+        public IEnumerator<IDatabase> GetEnumerator() => _dbs.Values.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class SystemPersistenceMapper
+    {
+        public SystemPersistenceMapper(ITypeSystemService typeSystemService, DatabaseDefinition mapping, DatabaseCollection databases)
+        {
+            Mapping = mapping;
+            ObjectPersistenceMappers = new ClassPersistenceMapper[0];
+        }
+        public DatabaseDefinition Mapping { get; }
+        public ClassPersistenceMapper[] ObjectPersistenceMappers { get; }
+    }
+
+    public class ClassPersistenceMapper
+    {
+        public AliasDefinition StartTimeAlias { get; set; }
+        public AliasDefinition StopTimeAlias { get; set; }
+        public AliasDefinition MainAlias { get; set; }
+    }
+
+    public class TimingCallbackArgs : EventArgs
+    {
+        public TimingCallbackArgs(PersistenceTiming timing) { PersistenceTiming = timing; }
+        public PersistenceTiming PersistenceTiming { get; }
+    }
+
+    /// <summary>Times a piece of work; raises TimingCreateCallback when made and TimingCallback when disposed.</summary>
+    public class PersistenceTiming : IDisposable
+    {
+        public static event EventHandler<TimingCallbackArgs> TimingCreateCallback;
+        public static event EventHandler<TimingCallbackArgs> TimingCallback;
+
+        private readonly DateTime _start = DateTime.Now;
+        private DateTime? _end;
+
+        public PersistenceTiming(string name)
+        {
+            Name = name;
+            TimingCreateCallback?.Invoke(this, new TimingCallbackArgs(this));
+        }
+
+        public string Name { get; set; }
+        public int InputSize { get; set; }
+        public int ResultSize { get; set; }
+        public DateTime Start => _start;
+        public TimeSpan DurationSoFar => (_end ?? DateTime.Now) - _start;
+
+        public void Dispose()
+        {
+            if (_end != null) return;
+            _end = DateTime.Now;
+            TimingCallback?.Invoke(this, new TimingCallbackArgs(this));
+        }
+    }
+
+    public class OnFetchViewModel_StartQueryCondition
+    {
+        public string StreamFetchIdGuid { get; set; }
+        public string ViewModel { get; set; }
+        public List<OclCondition.IExternalVariable> ExternalVariables { get; } = new List<OclCondition.IExternalVariable>();
+        public int ExternalVariableCount => ExternalVariables.Count;
+        public OclCondition.IExternalVariable GetExternalVariable(int index) => ExternalVariables[index];
+    }
+
+    public class OnFetchViewModel_StartQueryArgs : EventArgs
+    {
+        public OnFetchViewModel_StartQueryCondition Condition { get; set; }
+        public IEcoTypeSystem TypeSystem { get; set; }
+    }
+
+    public class OnFetchViewModel_StreamFetchCondition
+    {
+        public string StreamFetchIdGuid { get; set; }
+        public int CursorLastSeen { get; set; }
+        public IEnumerable<ObjectId> FetchObjectsForIds { get; set; }
+    }
+
+    public class OnFetchViewModel_StreamFetchArgs : EventArgs
+    {
+        public OnFetchViewModel_StreamFetchCondition Condition { get; set; }
+        public ObjectIdList ResultIds { get; set; } = new ObjectIdList();
+        public Datablock ResultDatablock { get; set; }
+    }
+
+    public class OnRunServerSideViewModelFetchArgs : EventArgs
+    {
+        public string ServerSideViewModelName { get; set; }
+    }
+
+    public class OnHandleMDrivenCacheConditionArgs : EventArgs
+    {
+        public string DbId { get; set; }
+        public SystemPersistenceMapper SystemPersistenceMapper { get; set; }
+        public Eco.Ocl.Impl.MDrivenCacheCondition MDrivenCacheCondition { get; set; }
+        public ObjectIdList ResultList { get; set; } = new ObjectIdList();
+    }
+
+    /// <summary>The persistence server's hooks, raised for the requests a web-API client sends.</summary>
+    public static class TBoldPersistenceControllerDefault
+    {
+        public static event EventHandler<OnFetchViewModel_StartQueryArgs> OnFetchViewModel_StartQuery;
+        public static event EventHandler<OnFetchViewModel_StreamFetchArgs> OnFetchViewModel_StreamFetchObjects;
+        public static event EventHandler<OnFetchViewModel_StreamFetchArgs> OnFetchViewModel_StreamFetchIds;
+        public static event EventHandler<OnRunServerSideViewModelFetchArgs> OnRunServerSideViewModel;
+        public static event EventHandler<OnHandleMDrivenCacheConditionArgs> OnHandleMDrivenCacheCondition;
+    }
+}
+
+namespace Eco.Persistence.OclCondition
+{
+    public interface IExternalVariable
+    {
+        string Name { get; }
+        object Value { get; }
+    }
+}
+
+namespace Eco.Persistence.Evolutor
+{
+    public interface IDbEvolutor
+    {
+        void CalculateScript();
+        string[] GenerateDbScript();
+        string[] GenerateMappingScript();
+        string[] GenerateWarnings();
+        string[] GenerateErrors();
+        void ExecuteScript();
+        string[] GenerateExecutedStatements();
+    }
+
+    public class TBoldDataBaseEvolutor : IDbEvolutor
+    {
+        private readonly PersistenceMapperAdo2 _mapper;
+        private readonly ITypeSystemService _typeSystemService;
+        public TBoldDataBaseEvolutor(PersistenceMapperAdo2 mapper, ITypeSystemService typeSystemService) { _mapper = mapper; _typeSystemService = typeSystemService; }
+        public bool UnSupervisedTryToRepair { get; set; }
+        public void CalculateScript() => throw new NotImplementedException("TBoldDataBaseEvolutor.CalculateScript");
+        public string[] GenerateDbScript() => new string[0];
+        public string[] GenerateMappingScript() => new string[0];
+        public string[] GenerateWarnings() => new string[0];
+        public string[] GenerateErrors() => new string[0];
+        public void ExecuteScript() => throw new NotImplementedException("TBoldDataBaseEvolutor.ExecuteScript");
+        public string[] GenerateExecutedStatements() => new string[0];
+    }
+}
+
+namespace Eco.Persistence.Impl { internal static class NamespaceMarker { } }

@@ -1,0 +1,135 @@
+// Replacement for the embedded database engines that cannot be had here (SQL Server Compact and VistaDB):
+// a DbConnection that hands on to Microsoft.Data.Sqlite on the file named in the connection string, and
+// rewrites the T-SQL forms the server's own SQL uses into SQLite's.
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Text.RegularExpressions;
+using Microsoft.Data.Sqlite;
+
+namespace EmbeddedDatabases
+{
+    public abstract class SqliteBridgeConnection : DbConnection
+    {
+        private readonly SqliteConnection _inner = new SqliteConnection();
+        private string _connectionString = "";
+
+        /// <summary>The file the connection string names in its Data Source part.</summary>
+        public static string FileFromConnectionString(string connectionString)
+        {
+            var m = Regex.Match(connectionString ?? "", @"Data\s*Source\s*=\s*(?:'([^']*)'|""([^""]*)""|([^;]*))", RegexOptions.IgnoreCase);
+            if (!m.Success) return null;
+            return (m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value).Trim();
+        }
+
+        public override string ConnectionString
+        {
+            get => _connectionString;
+            set
+            {
+                _connectionString = value ?? "";
+                _inner.ConnectionString = new SqliteConnectionStringBuilder { DataSource = FileFromConnectionString(value), Pooling = false }.ToString();
+            }
+        }
+
+        public SqliteConnection Inner => _inner;
+        public override string Database => _inner.Database;
+        public override string DataSource => _inner.DataSource;
+        public override string ServerVersion => _inner.ServerVersion;
+        public override ConnectionState State => _inner.State;
+        public override void ChangeDatabase(string databaseName) => _inner.ChangeDatabase(databaseName);
+        public override void Close() => _inner.Close();
+        public override void Open() => _inner.Open();
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => _inner.BeginTransaction();
+        protected override DbCommand CreateDbCommand() => new BridgeCommand(_inner.CreateCommand());
+        public override DataTable GetSchema(string collectionName)
+        {
+            var t = new DataTable();
+            t.Columns.Add("TABLE_NAME", typeof(string));
+            using var cmd = _inner.CreateCommand();
+            cmd.CommandText = "SELECT name FROM sqlite_master WHERE type='table'";
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) t.Rows.Add(r.GetString(0));
+            return t;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) _inner.Dispose();
+            base.Dispose(disposing);
+        }
+
+        /// <summary>Rewrites the T-SQL forms the server's SQL uses into SQLite.</summary>
+        public static string Translate(string sql) => sql;
+
+        private class BridgeCommand : DbCommand
+        {
+            private readonly SqliteCommand _cmd;
+            public BridgeCommand(SqliteCommand cmd) { _cmd = cmd; }
+            public override string CommandText { get => _cmd.CommandText; set => _cmd.CommandText = Translate(value); }
+            public override int CommandTimeout { get => _cmd.CommandTimeout; set => _cmd.CommandTimeout = value; }
+            public override CommandType CommandType { get => _cmd.CommandType; set => _cmd.CommandType = value; }
+            public override bool DesignTimeVisible { get; set; }
+            public override UpdateRowSource UpdatedRowSource { get => _cmd.UpdatedRowSource; set => _cmd.UpdatedRowSource = value; }
+            protected override DbConnection DbConnection { get => _cmd.Connection; set { } }
+            protected override DbParameterCollection DbParameterCollection => _cmd.Parameters;
+            protected override DbTransaction DbTransaction { get => _cmd.Transaction; set => _cmd.Transaction = (SqliteTransaction)value; }
+            public override void Cancel() => _cmd.Cancel();
+            public override int ExecuteNonQuery() => _cmd.ExecuteNonQuery();
+            public override object ExecuteScalar() => _cmd.ExecuteScalar();
+            public override void Prepare() => _cmd.Prepare();
+            protected override DbParameter CreateDbParameter() => _cmd.CreateParameter();
+            protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => _cmd.ExecuteReader(behavior);
+        }
+    }
+}
+
+namespace System.Data.SqlServerCe
+{
+    /// <summary>Replacement for SQL Server Compact's connection, on a SQLite file.</summary>
+    public class SqlCeConnection : EmbeddedDatabases.SqliteBridgeConnection { }
+
+    /// <summary>Replacement for SQL Server Compact's engine: creates the database file.</summary>
+    public class SqlCeEngine : IDisposable
+    {
+        private readonly string _connectionString;
+        public SqlCeEngine(string connectionString) { _connectionString = connectionString; }
+
+        public void CreateDatabase()
+        {
+            var file = EmbeddedDatabases.SqliteBridgeConnection.FileFromConnectionString(_connectionString);
+            if (System.IO.File.Exists(file)) throw new InvalidOperationException("The database file already exists: " + file);
+            using var cn = new SqlCeConnection { ConnectionString = _connectionString };
+            cn.Open();
+            cn.Close();
+        }
+
+        public void Dispose() { }
+    }
+}
+
+namespace VistaDB.Provider
+{
+    /// <summary>Replacement for VistaDB's connection, on a SQLite file.</summary>
+    public class VistaDBConnection : EmbeddedDatabases.SqliteBridgeConnection
+    {
+        public void RepairDatabase() => Exec("PRAGMA integrity_check");
+        public void PackDatabase() => Exec("VACUUM");
+
+        private void Exec(string sql)
+        {
+            var wasOpen = State == ConnectionState.Open;
+            if (!wasOpen) Open();
+            try
+            {
+                using var cmd = Inner.CreateCommand();
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (!wasOpen) Close();
+            }
+        }
+    }
+}

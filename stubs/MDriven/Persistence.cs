@@ -1,0 +1,112 @@
+// Stand-ins for the framework's MDriven persistence parts: the PostgreSQL mapper, the known types of the
+// wire contracts, the persistence web-API controller base, and the realtime and identity helpers.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Security.Claims;
+using Eco.DataRepresentation;
+using Eco.Persistence;
+using Microsoft.AspNetCore.Mvc;
+
+namespace MDriven.Persistence
+{
+    public class PersistenceMapperPostgreSQL : PersistenceMapperAdo2 { }
+
+    public static class KnownTypesHelper
+    {
+        public static IEnumerable<Type> GetKnownTypes(ICustomAttributeProvider provider) => new[]
+        {
+            typeof(DefaultId), typeof(ObjectIdList), typeof(ObjectContents), typeof(ObjectContents.NullValue), typeof(Datablock),
+            typeof(SingleAssociationEnd), typeof(MultiAssociationEnd), typeof(IndirectSingleAssociationEnd), typeof(IndirectMultiAssociationEnd),
+            typeof(ExistenceState), typeof(DateTime), typeof(Guid), typeof(byte[]), typeof(decimal), typeof(TimeSpan)
+        };
+    }
+}
+
+namespace MDriven.Persistence.WebApi
+{
+    /// <summary>The persistence web API of one persistence mapper provider T: login and the fetch/update protocol.</summary>
+    public abstract class MDrivenPersistenceController<T> : ControllerBase
+    {
+        protected virtual string TypeNamePrefix() => "";
+        protected virtual bool VerifyLogin(string user, string password) => false;
+        protected virtual bool CheckUpdateOverride() => false;
+
+        protected virtual void UpdateOverride(IPersistenceMapper originalpmapper, Datablock datablock, UpdatePrecondition precondition, out IdTranslationList translationList, out int version, out SyncVersion syncVersion, out UpdateResult result)
+        {
+            throw new NotImplementedException("UpdateOverride");
+        }
+
+        [HttpPost]
+        public IActionResult Login()
+        {
+            var args = GetArgsFromRequest<MDriven.WebApi.Client.Login_Args>();
+            var ok = VerifyLogin(args.User, args.Password);
+            return ReturnAsStream(new MDriven.WebApi.Client.Login_Result { Result = ok ? "ok" : "fail" });
+        }
+
+        [NonAction]
+        public virtual void VerifyAuthentication()
+        {
+            if (User?.Identity?.IsAuthenticated != true)
+                throw new UnauthorizedAccessException("Not logged in");
+        }
+
+        [NonAction]
+        protected TArgs GetArgsFromRequest<TArgs>()
+        {
+            using var ms = new MemoryStream();
+            Request.Body.CopyToAsync(ms).Wait();
+            ms.Position = 0;
+            return (TArgs)MDriven.WebApi.Client.WebApiSerializer.Deserialize(ms, typeof(TArgs));
+        }
+
+        [NonAction]
+        protected IActionResult ReturnAsStream(object result)
+            => File(MDriven.WebApi.Client.WebApiSerializer.Serialize(result, result.GetType()), "application/xml");
+    }
+}
+
+namespace MDriven.Persistence.SqlServer { internal static class NamespaceMarker { } }
+namespace MDriven.Persistence.NetStandard { internal static class NamespaceMarker { } }
+namespace MDriven.Interfaces { internal static class NamespaceMarker { } }
+namespace MDriven.LinqExtender { internal static class NamespaceMarker { } }
+namespace MDriven.Server.Signalr { internal static class NamespaceMarker { } }
+
+namespace MDriven.Net.Http
+{
+    public class ActuallySendArgs : EventArgs
+    {
+        public double SuggestedMinSecApart { get; set; }
+        public bool ActuallySend { get; set; } = true;
+    }
+
+    public interface IRealtimeStateSubscriberService
+    {
+        void SignalAllIsWellLatestVersionId(int versionId, bool force = false);
+    }
+
+    public class RealtimeStateSubscriberService
+    {
+        public static event EventHandler<ActuallySendArgs> OnActuallySignalAllIsWellLatestEvent;
+    }
+}
+
+namespace MDriven.ASPNETIdentity
+{
+    using System.Net.Http;
+    using Eco.ObjectRepresentation;
+    using Eco.Services;
+    using Eco.UmlRt;
+
+    /// <summary>Stand-in for the framework's identity pattern methods; none is supported here.</summary>
+    public static class PatternBasedMethodsPrio2
+    {
+        public static bool CheckAndHandleSupportedImports(IEcoServiceProvider es, HttpClient client, IClassifier classifier, IObject theobject, string method, IModifiableVariableList variableList, out IElement result)
+        {
+            result = null;
+            return false;
+        }
+    }
+}
