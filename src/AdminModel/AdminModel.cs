@@ -9,17 +9,6 @@ using MDriven.MDrivenServer;
 
 namespace AppCompleteGeneric
 {
-    /// <summary>A link end that holds many objects; OrderBy takes a comparison as the model's callers write it.</summary>
-    public class ObjectList<T> : List<T>
-    {
-        public IEnumerable<T> OrderBy(Func<T, T, int> comparer)
-        {
-            var res = new List<T>(this);
-            res.Sort((a, b) => comparer(a, b));
-            return res;
-        }
-    }
-
     public class StateConst : IState
     {
         public StateConst(string name) { Name = name; }
@@ -102,14 +91,39 @@ namespace AppCompleteGeneric
         public string Variables { get; set; }
         public string PreEAL { get; set; }
         public ACApplicationVersion CurrentVersion { get; set; }
-        public ObjectList<ACApplicationVersion> ACApplicationVersion { get; } = new ObjectList<ACApplicationVersion>();
-        public ObjectList<ServerSideViewModel> ServerSideViewModel { get; } = new ObjectList<ServerSideViewModel>();
-        public ObjectList<MDrivenServerToPingForKeepAlive> MDrivenServerToPingForKeepAlive { get; } = new ObjectList<MDrivenServerToPingForKeepAlive>();
+        public EcoLinkList<ACApplicationVersion> ACApplicationVersion => _aCApplicationVersion ??= new EcoLinkList<ACApplicationVersion>(this);
+        private EcoLinkList<ACApplicationVersion> _aCApplicationVersion;
+        public EcoLinkList<ServerSideViewModel> ServerSideViewModel => _serverSideViewModel ??= new EcoLinkList<ServerSideViewModel>(this);
+        private EcoLinkList<ServerSideViewModel> _serverSideViewModel;
+        public EcoLinkList<MDrivenServerToPingForKeepAlive> MDrivenServerToPingForKeepAlive => _mDrivenServerToPingForKeepAlive ??= new EcoLinkList<MDrivenServerToPingForKeepAlive>(this);
+        private EcoLinkList<MDrivenServerToPingForKeepAlive> _mDrivenServerToPingForKeepAlive;
 
-        public static ACApplication EnsureApp(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid) => throw new NotImplementedException("EnsureApp");
-        public static ACApplication GetFromDatabaseIdentity(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid) => throw new NotImplementedException("GetFromDatabaseIdentity");
-        public static ACApplication GetStartedAndRunningFromDatabaseIdentity(Eco.Handles.DefaultEcoSpace es, DatabaseIdentity dbid) => throw new NotImplementedException("GetStartedAndRunningFromDatabaseIdentity");
-        public static ACApplicationVersion GetFromDatabaseIdentityOneVersionWithDBChangeState(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid) => throw new NotImplementedException("GetFromDatabaseIdentityOneVersionWithDBChangeState");
+        /// <summary>The application of a slot, created when there is none; null for a slot that is not recognised.</summary>
+        public static ACApplication EnsureApp(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid)
+        {
+            if (dbid == default(DatabaseIdentity)) return null;
+            var res = GetFromDatabaseIdentity(es, dbid);
+            if (res == null)
+                res = new ACApplication(es) { DatabaseIdentity = AppCompleteGenericCommon.Common.GetDBIdentityString(dbid) };
+            return res;
+        }
+
+        public static ACApplication GetFromDatabaseIdentity(Eco.Handles.DefaultEcoSpace es, DatabaseIdentity dbid)
+        {
+            var name = AppCompleteGenericCommon.Common.GetDBIdentityString(dbid);
+            return es.Extents.AllInstances<ACApplication>().FirstOrDefault(a => string.Equals(a.DatabaseIdentity, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>The slot's application when it is started and has a current version.</summary>
+        public static ACApplication GetStartedAndRunningFromDatabaseIdentity(Eco.Handles.DefaultEcoSpace es, DatabaseIdentity dbid)
+        {
+            var res = GetFromDatabaseIdentity(es, dbid);
+            return res != null && res.State == Eco_StateMachineConsts.Started.Name && res.CurrentVersion != null ? res : null;
+        }
+
+        /// <summary>A version of the slot's application that waits for its database to be created or evolved.</summary>
+        public static ACApplicationVersion GetFromDatabaseIdentityOneVersionWithDBChangeState(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid)
+            => GetFromDatabaseIdentity(es, dbid)?.ACApplicationVersion.FirstOrDefault(v => v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.ReCreateDatabase.Name || v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.EvolveDatabase.Name);
 
         public string GetCurrentCheckSumstring() => throw new NotImplementedException("GetCurrentCheckSumstring");
         public bool PauseApp_CanTrigger() => State == Eco_StateMachineConsts.Started.Name;
@@ -159,6 +173,7 @@ namespace AppCompleteGeneric
         public bool Blocking { get; set; }
         public bool CachedAndAutoUpdated { get; set; }
         public string OclText { get; set; }
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public string Ocl { get => OclText; set => OclText = value; }
         public string OclEffective => OclText;
         public string Variables { get; set; }
@@ -185,7 +200,8 @@ namespace AppCompleteGeneric
         public ASP_RoleUser(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
         public string ApplicationName { get; set; }
         public string UserName { get; set; }
-        public ObjectList<ASP_Role> Roles { get; } = new ObjectList<ASP_Role>();
+        public EcoLinkList<ASP_Role> Roles => _roles ??= new EcoLinkList<ASP_Role>(this);
+        private EcoLinkList<ASP_Role> _roles;
     }
 
     public class ASP_User : CommonSuperclass
@@ -195,8 +211,8 @@ namespace AppCompleteGeneric
         public string Email { get; set; }
         public string Password { get; set; }
         public bool IsLockedOut { get; set; }
-        public ASP_RoleUser RoleUser { get; set; }
-        public IEnumerable<ASP_Role> Roles => RoleUser?.Roles ?? new ObjectList<ASP_Role>();
+        public ASP_RoleUser RoleUser => ServiceProvider()?.GetEcoService<IExtentService>()?.AllInstances<ASP_RoleUser>().FirstOrDefault(r => r.UserName == Name);
+        public IEnumerable<ASP_Role> Roles => RoleUser?.Roles ?? Enumerable.Empty<ASP_Role>();
 
         public static bool ValidateUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string pwd) => throw new NotImplementedException("ValidateUserSharedWithCore");
         public static bool CreateUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string pwd) => throw new NotImplementedException("CreateUserSharedWithCore");

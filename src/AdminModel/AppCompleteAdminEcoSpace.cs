@@ -1,23 +1,72 @@
 using System;
-using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
 using Eco.Handles;
 using Eco.Services;
 
 namespace AppCompleteGeneric
 {
-    /// <summary>The object space of the admin model, on the embedded admin database; spaces are pooled.</summary>
+    /// <summary>
+    /// The object space of the admin model, on the embedded admin database. Each borrow gets a space of
+    /// its own that loads the admin data when activated; a returned space is dropped with its changes.
+    /// </summary>
     public class AppCompleteAdminEcoSpace : DefaultEcoSpace
     {
         public static readonly object LockThisToFreezeJobs = new object();
+        private static readonly object _ensureGlobalSettingsLock = new object();
+        private static int _busyCount;
+        private bool _ensuringGlobalSettings;
 
-        public static AppCompleteAdminEcoSpace Borrow(bool fromPool) => new AppCompleteAdminEcoSpace();
-        public static void BorrowedReturn(AppCompleteAdminEcoSpace es) { }
-        public static void BorrowedReturnAndDestruct(AppCompleteAdminEcoSpace es) { es?.Dispose(); }
+        public AppCompleteAdminEcoSpace()
+        {
+            PersistenceMapper = AppCompleteGenericPMP.Instance;
+        }
+
+        public static AppCompleteAdminEcoSpace Borrow(bool fromPool)
+        {
+            Interlocked.Increment(ref _busyCount);
+            return new AppCompleteAdminEcoSpace();
+        }
+
+        public static void BorrowedReturn(AppCompleteAdminEcoSpace es)
+        {
+            if (es == null) return;
+            Interlocked.Decrement(ref _busyCount);
+            es.Dispose();
+        }
+
+        public static void BorrowedReturnAndDestruct(AppCompleteAdminEcoSpace es) => BorrowedReturn(es);
+
+        /// <summary>No returned space is kept, so there is nothing free to destruct.</summary>
         public static void DestructAllFree() { }
-        public static void WaitForAllBusyFromOtherThreads(int milliseconds) { }
+
+        /// <summary>Waits until no other thread holds a borrowed space, at most the given time.</summary>
+        public static void WaitForAllBusyFromOtherThreads(int milliseconds)
+        {
+            var until = DateTime.Now.AddMilliseconds(milliseconds);
+            while (Volatile.Read(ref _busyCount) > 1 && DateTime.Now < until)
+                Thread.Sleep(50);
+        }
+
         public static ITypeSystemService GetTypeSystemService() => GetTypeSystemServiceFor(typeof(AppCompleteAdminEcoSpace));
-        public static string BuildDate() => System.IO.File.GetLastWriteTime(typeof(AppCompleteAdminEcoSpace).Assembly.Location).ToString("yyyy-MM-dd HH:mm");
-        public static string GetTheLocalGeneratedPWD() => throw new NotImplementedException("GetTheLocalGeneratedPWD");
+
+        public static string BuildDate() => File.GetLastWriteTime(typeof(AppCompleteAdminEcoSpace).Assembly.Location).ToString("yyyy-MM-dd HH:mm");
+
+        /// <summary>The password of the built-in user "local": made once per install and kept in App_Data.</summary>
+        public static string GetTheLocalGeneratedPWD()
+        {
+            var file = Path.Combine(AppCompleteGenericCommon.Common.GetFilePathToAppData(), "LocalGeneratedPWD.txt");
+            lock (_ensureGlobalSettingsLock)
+            {
+                if (!File.Exists(file))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(file));
+                    File.WriteAllText(file, Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)));
+                }
+                return File.ReadAllText(file).Trim();
+            }
+        }
 
         public void GetTheUsedUrl(out string databaseName, out string mdrUrl)
         {
@@ -25,7 +74,28 @@ namespace AppCompleteGeneric
             mdrUrl = AppCompleteGenericCommon.Common.GetMDrivenServerUrl();
         }
 
-        public void Refresh() { }
+        /// <summary>Loads the admin data again, dropping what is unsaved.</summary>
+        public void Refresh() => Reload();
+
+        /// <summary>The admin database always holds one GlobalSettings; it is made when missing.</summary>
+        protected override void OnActivated()
+        {
+            if (_ensuringGlobalSettings || Extents.AllInstances<GlobalSettings>().Any()) return;
+            lock (_ensureGlobalSettingsLock)
+            {
+                _ensuringGlobalSettings = true;
+                try
+                {
+                    Reload();
+                    if (!Extents.AllInstances<GlobalSettings>().Any())
+                    {
+                        new GlobalSettings(this);
+                        UpdateDatabase();
+                    }
+                }
+                finally { _ensuringGlobalSettings = false; }
+            }
+        }
     }
 
     /// <summary>The persistence mapper provider the admin space uses.</summary>

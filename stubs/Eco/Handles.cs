@@ -1,11 +1,16 @@
-// Stand-in for the framework's object space (Eco.Handles): an EcoSpace holds its objects in memory, hands
-// out its services and writes changes through its persistence mapper.
+// Stand-in for the framework's object space (Eco.Handles): an EcoSpace holds its objects in memory, loads
+// them through its persistence mapper when made Active, and writes new, changed and deleted objects on
+// UpdateDatabase. It hands out the OCL, EAL, variable, extent, external id and persistence services.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using Eco.ObjectImplementation;
 using Eco.ObjectRepresentation;
 using Eco.Persistence;
 using Eco.Services;
 using Eco.UmlRt;
+using Eco.UmlRt.Impl;
 
 namespace Eco.Handles
 {
@@ -20,15 +25,15 @@ namespace Eco.Handles
                 if (!_registeredTypes.Contains(ecoSpaceType)) _registeredTypes.Add(ecoSpaceType);
         }
 
-        /// <summary>The type system of a space type, made once per type from a fresh instance.</summary>
+        /// <summary>The type system of a space type: its model classes, the EcoObject subclasses in the space type's namespace.</summary>
         public static ITypeSystemService GetTypeSystemServiceFor(Type ecoSpaceType)
         {
             lock (_typeSystems)
             {
                 if (!_typeSystems.TryGetValue(ecoSpaceType, out var res))
                 {
-                    using (var es = (EcoSpace)Activator.CreateInstance(ecoSpaceType))
-                        res = es.TypeSystemService;
+                    var types = ecoSpaceType.Assembly.GetTypes().Where(t => t.Namespace == ecoSpaceType.Namespace);
+                    res = new TypeSystemService(EcoTypeSystem.FromTypes(types));
                     _typeSystems[ecoSpaceType] = res;
                 }
                 return res;
@@ -37,13 +42,14 @@ namespace Eco.Handles
 
         protected readonly Dictionary<Type, object> Services = new Dictionary<Type, object>();
 
-        public virtual ITypeSystemService TypeSystemService => GetEcoService<ITypeSystemService>();
+        public virtual ITypeSystemService TypeSystemService => GetTypeSystemServiceFor(GetType());
         public IEcoTypeSystem TypeSystem => TypeSystemService?.TypeSystem;
 
         public T GetEcoService<T>() where T : class => GetEcoService(typeof(T)) as T;
 
         public virtual object GetEcoService(Type serviceType)
         {
+            if (serviceType == typeof(ITypeSystemService)) return TypeSystemService;
             lock (Services)
                 return Services.TryGetValue(serviceType, out var s) ? s : null;
         }
@@ -59,17 +65,17 @@ namespace Eco.Handles
     public class DefaultEcoSpace : EcoSpace
     {
         private bool _active;
-        protected readonly List<Eco.ObjectImplementation.EcoObject> Objects = new List<Eco.ObjectImplementation.EcoObject>();
-        protected readonly List<Eco.ObjectImplementation.EcoObject> Dirty = new List<Eco.ObjectImplementation.EcoObject>();
+        private readonly List<EcoObject> _objects = new List<EcoObject>();
+        private readonly HashSet<EcoObject> _new = new HashSet<EcoObject>();
+        private readonly List<EcoObject> _deleted = new List<EcoObject>();
+        private readonly Dictionary<EcoObject, object[]> _snapshots = new Dictionary<EcoObject, object[]>();
+        internal bool Loading;
 
-        public virtual void AddNewObject(Eco.ObjectImplementation.EcoObject obj)
+        public DefaultEcoSpace()
         {
-            lock (Objects) { Objects.Add(obj); Dirty.Add(obj); }
-        }
-
-        public virtual void DeleteObject(Eco.ObjectImplementation.EcoObject obj)
-        {
-            lock (Objects) { obj.IsDeleted = true; Objects.Remove(obj); if (!Dirty.Contains(obj)) Dirty.Add(obj); }
+            var services = new EcoSpaceServices(this);
+            foreach (var i in typeof(EcoSpaceServices).GetInterfaces())
+                RegisterEcoService(i, services);
         }
 
         public bool Active
@@ -79,10 +85,14 @@ namespace Eco.Handles
             {
                 if (_active == value) return;
                 _active = value;
+                if (value) Load();
+                else Clear();
             }
         }
 
         public bool AllowDeactivateDirty { get; set; }
+
+        /// <summary>A persistence mapper, or a persistence mapper provider whose mapper is used.</summary>
         public object PersistenceMapper { get; set; }
 
         public IOclService Ocl => GetEcoService<IOclService>();
@@ -99,6 +109,125 @@ namespace Eco.Handles
         public IDirtyListService GetDirtyListService() => DirtyList;
 
         public void UpdateDatabase() => Persistence.UpdateDatabaseWithList(DirtyList.AllDirtyObjects());
+
+        internal PersistenceMapperDb EffectiveMapper
+            => PersistenceMapper is PersistenceMapperProvider p ? p.GetPersistenceMapper(TypeSystemService) as PersistenceMapperDb ?? (p.PersistenceMapper as PersistenceMapperDb)
+             : PersistenceMapper as PersistenceMapperDb ?? (PersistenceMapper as PersistenceMapperDb.PersistenceMapperAdapter)?.PersistenceMapperDb;
+
+        internal bool IsNew(EcoObject o) { lock (_objects) return _new.Contains(o); }
+
+        internal void EnsureActive() { if (!_active) Active = true; }
+
+        internal List<EcoObject> AllObjects
+        {
+            get
+            {
+                EnsureActive();
+                lock (_objects) return _objects.ToList();
+            }
+        }
+
+        public virtual void AddNewObject(EcoObject obj)
+        {
+            lock (_objects)
+            {
+                _objects.Add(obj);
+                if (!Loading) _new.Add(obj);
+            }
+        }
+
+        public virtual void DeleteObject(EcoObject obj)
+        {
+            lock (_objects)
+            {
+                obj.IsDeleted = true;
+                _objects.Remove(obj);
+                if (!_new.Remove(obj)) _deleted.Add(obj);
+            }
+        }
+
+        internal EcoObject CreateObject(IClass cls)
+        {
+            EnsureActive();
+            var ec = (EcoClass)cls;
+            if (ec.ObjectType != null && typeof(EcoObject).IsAssignableFrom(ec.ObjectType))
+                return (EcoObject)Activator.CreateInstance(ec.ObjectType, this);
+            return new GenericEcoObject(this, ec);
+        }
+
+        internal object[] ReadPersistentValues(EcoObject o)
+            => o.EcoClass == null ? new object[0] : o.EcoClass.AllFeatures.Where(f => f.Persistent).Select(f => f.GetValue(o) is IList l ? l.Cast<object>().ToArray() : f.GetValue(o)).ToArray();
+
+        internal void TakeSnapshot(EcoObject o) { lock (_objects) _snapshots[o] = ReadPersistentValues(o); }
+
+        internal bool IsDirty(EcoObject o)
+        {
+            lock (_objects)
+            {
+                if (_new.Contains(o) || o.IsDeleted) return true;
+                if (!_snapshots.TryGetValue(o, out var old)) return true;
+                var now = ReadPersistentValues(o);
+                for (int i = 0; i < now.Length; i++)
+                {
+                    if (now[i] is object[] a && old[i] is object[] b ? !a.SequenceEqual(b) : !Equals(now[i], old[i]) && !(now[i] is byte[] x && old[i] is byte[] y && x.SequenceEqual(y)))
+                        return true;
+                }
+                return false;
+            }
+        }
+
+        internal List<EcoObject> DirtyObjects()
+        {
+            lock (_objects) return _objects.Where(IsDirty).Concat(_deleted).ToList();
+        }
+
+        /// <summary>Marks the objects as saved: new objects are no longer new, deleted ones are gone.</summary>
+        internal void MarkSaved(IEnumerable<EcoObject> saved)
+        {
+            lock (_objects)
+                foreach (var o in saved)
+                {
+                    _new.Remove(o);
+                    if (o.IsDeleted) { _deleted.Remove(o); _snapshots.Remove(o); }
+                    else TakeSnapshot(o);
+                }
+        }
+
+        private void Load()
+        {
+            var mapper = EffectiveMapper;
+            if (mapper == null) return;
+            Loading = true;
+            try { mapper.Fetch(this); }
+            finally { Loading = false; }
+            lock (_objects)
+                foreach (var o in _objects) _snapshots[o] = ReadPersistentValues(o);
+            OnActivated();
+        }
+
+        /// <summary>Called when the space has loaded its objects.</summary>
+        protected virtual void OnActivated() { }
+
+        private void Clear()
+        {
+            lock (_objects)
+            {
+                _objects.Clear(); _new.Clear(); _deleted.Clear(); _snapshots.Clear();
+            }
+        }
+
+        /// <summary>Throws away what is in memory and loads again.</summary>
+        public void Reload()
+        {
+            Clear();
+            if (_active) Load();
+        }
+
+        public override void Dispose()
+        {
+            Clear();
+            _active = false;
+        }
     }
 
     public static class DisplayQueue

@@ -99,7 +99,7 @@ namespace Eco.Persistence.ORMapping
 {
     public enum EcoCompatibilityMode { Eco4 }
 
-    public class DefaultORMappingBuilder
+    public partial class DefaultORMappingBuilder
     {
         public bool ChildMapRootClass { get; set; }
         public string DefaultSingleLinkColumnName { get; set; } = "<Name>";
@@ -108,10 +108,7 @@ namespace Eco.Persistence.ORMapping
         public string IdMapperName { get; set; }
         public DatabaseDefinition Mapping { get; set; }
 
-        public void Initialize(Eco.UmlRt.IEcoTypeSystem typeSystem, object oldMapping, Configuration.SqlDatabaseConfig config, bool isNew)
-        {
-            throw new NotImplementedException("DefaultORMappingBuilder.Initialize");
-        }
+        public void Initialize(Eco.UmlRt.IEcoTypeSystem typeSystem, object oldMapping, Configuration.SqlDatabaseConfig config, bool isNew) => Build(typeSystem, config);
 
         public void PostCreateDb(Eco.Persistence.Connection.IDatabase db, Configuration.SqlDatabaseConfig config, DatabaseDefinition mapping) { }
         public void SaveMappingInfo(Eco.Persistence.Connection.IDatabase db, Configuration.SqlDatabaseConfig config, DatabaseDefinition mapping) { }
@@ -120,6 +117,7 @@ namespace Eco.Persistence.ORMapping
     public class DatabaseDefinition
     {
         public ClassDefinitionCollection Classes { get; } = new ClassDefinitionCollection();
+        public List<LinkTableDefinition> LinkTables { get; } = new List<LinkTableDefinition>();
     }
 
     public class ClassDefinitionCollection : List<ClassDefinition>

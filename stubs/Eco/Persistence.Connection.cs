@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace Eco.Persistence.Connection
@@ -64,7 +65,7 @@ namespace Eco.Persistence.Connection
         bool TableExists(string tableName);
     }
 
-    public class Ado2IDatabaseImpl : IDatabase
+    public class Ado2IDatabaseImpl : IDatabase, IDisposable
     {
         private readonly DbConnection _connection;
         private DbTransaction _transaction;
@@ -104,6 +105,24 @@ namespace Eco.Persistence.Connection
             _transaction?.Rollback();
             _transaction = null;
         }
+
+        public void Dispose()
+        {
+            Close();
+            _connection.Dispose();
+        }
+
+        /// <summary>The column names of a table, read from an empty select.</summary>
+        public List<string> ColumnNames(string table)
+        {
+            using var cmd = CreateCommand("SELECT * FROM " + table + " WHERE 1=0", new Dictionary<string, DbParameter>());
+            using var reader = cmd.ExecuteReader();
+            var res = new List<string>();
+            for (int i = 0; i < reader.FieldCount; i++) res.Add(reader.GetName(i));
+            return res;
+        }
+
+        public List<string> LastColumnNames(IQuery q) => ((AdoQuery)q).Names;
 
         public IQuery GetQuery() => new AdoQuery(this);
         public void ReleaseQuery(IQuery q) => (q as AdoQuery)?.Close();
@@ -188,12 +207,22 @@ namespace Eco.Persistence.Connection
 
             public int ExecSql()
             {
-                using var cmd = _db.CreateCommand(_sql, _params);
-                RowsAffected = cmd.ExecuteNonQuery();
-                return RowsAffected;
+                try
+                {
+                    using var cmd = _db.CreateCommand(_sql, _params);
+                    RowsAffected = cmd.ExecuteNonQuery();
+                    return RowsAffected;
+                }
+                catch (DbException e) { throw new Exception("Error executing query: " + e.Message + " SQL: " + _sql, e); }
             }
 
             public void Open()
+            {
+                try { Read(); }
+                catch (DbException e) { throw new Exception("Error executing query: " + e.Message + " SQL: " + _sql, e); }
+            }
+
+            private void Read()
             {
                 using var cmd = _db.CreateCommand(_sql, _params);
                 using var reader = cmd.ExecuteReader();
@@ -214,6 +243,7 @@ namespace Eco.Persistence.Connection
             public bool Eof => _rows == null || _pos >= _rows.Count;
             public void Next() { _pos++; }
             public int FieldCount => _names?.Length ?? 0;
+            public List<string> Names => _names.ToList();
             public IField this[int index] => new AdoField { Value = _rows[_pos][index] };
 
             public IField FieldByName(string name)

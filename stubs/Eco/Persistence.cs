@@ -95,9 +95,17 @@ namespace Eco.Persistence
         }
 
         public void CreateDatabaseSchema(ITypeSystemService typeSystemService, DefaultCleanPsConfig config)
-        {
-            throw new NotImplementedException("PersistenceMapperDb.CreateDatabaseSchema");
-        }
+            => ObjectStore.CreateSchema(AsAdo2, typeSystemService.TypeSystem, config?.Clean ?? false);
+
+        private PersistenceMapperAdo2 AsAdo2 => this as PersistenceMapperAdo2 ?? throw new NotSupportedException(GetType().Name + " has no database");
+
+        /// <summary>Loads every object of the space's persistent classes.</summary>
+        internal void Fetch(Eco.Handles.DefaultEcoSpace space) => ObjectStore.Fetch(AsAdo2, space);
+
+        /// <summary>Writes the new, changed and deleted objects in one transaction.</summary>
+        internal void Save(Eco.Handles.DefaultEcoSpace space, List<Eco.ObjectImplementation.EcoObject> objects) => ObjectStore.Save(AsAdo2, space, objects);
+
+        internal void AssignKey(Eco.Handles.DefaultEcoSpace space, Eco.ObjectImplementation.EcoObject obj) => ObjectStore.AssignKeys(AsAdo2, new[] { obj });
 
         public class PersistenceMapperAdapter : IPersistenceMapper
         {
@@ -118,14 +126,17 @@ namespace Eco.Persistence
         public int MaxOpenConnections { get; set; }
         public int MaxPoolConnections { get; set; }
 
+        /// <summary>A database on a connection of its own, made like Connection.</summary>
         public IDatabase GetDatabaseConnection(bool open)
         {
-            var db = new Ado2IDatabaseImpl(Connection) { CommandTimeout = CommandTimeout };
+            var cn = (DbConnection)Activator.CreateInstance(Connection.GetType());
+            cn.ConnectionString = Connection.ConnectionString;
+            var db = new Ado2IDatabaseImpl(cn) { CommandTimeout = CommandTimeout };
             if (open) db.Open();
             return db;
         }
 
-        public void ReturnDatabaseConnection(IDatabase db) { }
+        public void ReturnDatabaseConnection(IDatabase db) => (db as Ado2IDatabaseImpl)?.Dispose();
 
         public IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService) => new PersistenceMapperAdapter(this);
 
@@ -133,10 +144,8 @@ namespace Eco.Persistence
 
         public Evolutor.IDbEvolutor GetEvolutor(ITypeSystemService typeSystemService) => new Evolutor.TBoldDataBaseEvolutor(this, typeSystemService);
 
-        public void SaveMappingInfo(ITypeSystemService typeSystemService)
-        {
-            throw new NotImplementedException("PersistenceMapperAdo2.SaveMappingInfo");
-        }
+        /// <summary>Records the mapped tables of the type system in the tables table.</summary>
+        public void SaveMappingInfo(ITypeSystemService typeSystemService) => ObjectStore.SaveMappingInfo(this, typeSystemService.TypeSystem);
 
         public void ColumnFieldConsistencyCheck(List<string> result, ITypeSystemService typeSystemService, bool verbose)
         {
@@ -359,19 +368,27 @@ namespace Eco.Persistence.Evolutor
         string[] GenerateExecutedStatements();
     }
 
+    /// <summary>Adds the tables and columns the mapping has and the database lacks.</summary>
     public class TBoldDataBaseEvolutor : IDbEvolutor
     {
         private readonly PersistenceMapperAdo2 _mapper;
         private readonly ITypeSystemService _typeSystemService;
+        private List<string> _script = new List<string>();
+        private readonly List<string> _executed = new List<string>();
+
         public TBoldDataBaseEvolutor(PersistenceMapperAdo2 mapper, ITypeSystemService typeSystemService) { _mapper = mapper; _typeSystemService = typeSystemService; }
         public bool UnSupervisedTryToRepair { get; set; }
-        public void CalculateScript() => throw new NotImplementedException("TBoldDataBaseEvolutor.CalculateScript");
-        public string[] GenerateDbScript() => new string[0];
+        public void CalculateScript() => _script = ObjectStore.EvolveScript(_mapper, _typeSystemService.TypeSystem);
+        public string[] GenerateDbScript() => _script.ToArray();
         public string[] GenerateMappingScript() => new string[0];
         public string[] GenerateWarnings() => new string[0];
         public string[] GenerateErrors() => new string[0];
-        public void ExecuteScript() => throw new NotImplementedException("TBoldDataBaseEvolutor.ExecuteScript");
-        public string[] GenerateExecutedStatements() => new string[0];
+        public void ExecuteScript()
+        {
+            ObjectStore.Execute(_mapper, _script);
+            _executed.AddRange(_script);
+        }
+        public string[] GenerateExecutedStatements() => _executed.ToArray();
     }
 }
 

@@ -28,7 +28,7 @@ namespace EmbeddedDatabases
             set
             {
                 _connectionString = value ?? "";
-                _inner.ConnectionString = new SqliteConnectionStringBuilder { DataSource = FileFromConnectionString(value), Pooling = false }.ToString();
+                _inner.ConnectionString = new SqliteConnectionStringBuilder { DataSource = FileFromConnectionString(value), Pooling = false, DefaultTimeout = 30 }.ToString();
             }
         }
 

@@ -3,20 +3,41 @@ using System.IO;
 using System.Net.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AppCompleteGeneric.Tests
 {
-    /// <summary>The server as Program starts it, on a fresh content root whose App_Data is empty.</summary>
+    /// <summary>
+    /// The server as Program starts it, on a content root of its own whose App_Data starts empty. The
+    /// persistence mapper providers are process-wide, so the ones made for an earlier root are dropped.
+    /// </summary>
     public class ServerFixture : WebApplicationFactory<Program>
     {
-        public string ContentRoot { get; } = Path.Combine(Path.GetTempPath(), "acg-tests-" + Guid.NewGuid().ToString("N"));
+        public ServerFixture() : this(Path.Combine(Path.GetTempPath(), "acg-tests-" + Guid.NewGuid().ToString("N"))) { }
 
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        public ServerFixture(string contentRoot)
         {
+            ContentRoot = contentRoot;
             Directory.CreateDirectory(ContentRoot);
-            builder.UseContentRoot(ContentRoot);
+            Eco.Persistence.PersistenceMapperProvider.ReleaseInstance<AppCompleteGenericPMP>();
         }
 
+        public string ContentRoot { get; }
+        public string AppData => Path.Combine(ContentRoot, "App_Data");
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(ContentRoot);
+
         public HttpClient NewClient() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+        public string Get(HttpClient client, string url, out HttpResponseMessage response)
+        {
+            response = client.GetAsync(url).GetAwaiter().GetResult();
+            return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+        }
+
+        /// <summary>Creates the admin database as the setup page does on first run.</summary>
+        public void CreateAdminDatabase() => Get(NewClient(), "/Setup/Index?op=nodatabase", out _);
     }
 }
