@@ -21,6 +21,11 @@ LogUsage.InitLogPath(Path.Combine(AppCompleteGenericCommon.Common.GetFilePathToA
 CommonServer.SetAppStartTime();
 PeriodicActionSupervisor.Singleton(null);
 
+app.Use((context, next) =>
+{
+    AppCompleteGenericCommon.Common.RememberUrl(context.Request.Scheme + "://" + context.Request.Host + context.Request.PathBase + "/");
+    return next(context);
+});
 app.UseStaticFiles();
 app.UseRouting();
 app.UseAuthentication();

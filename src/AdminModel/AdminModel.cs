@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
 using Eco.ObjectImplementation;
 using Eco.ObjectRepresentation;
 using Eco.Services;
@@ -206,22 +207,88 @@ namespace AppCompleteGeneric
 
     public class ASP_User : CommonSuperclass
     {
+        private const int MaxFailedPasswordAttempts = 5;
+
         public ASP_User(IEcoServiceProvider serviceProvider) : base(serviceProvider) { }
         public string Name { get; set; }
         public string Email { get; set; }
+        /// <summary>The password's salted PBKDF2 hash, as salt:hash in base64.</summary>
         public string Password { get; set; }
         public bool IsLockedOut { get; set; }
+        public int FailedPasswordAttemptCount { get; set; }
         public ASP_RoleUser RoleUser => ServiceProvider()?.GetEcoService<IExtentService>()?.AllInstances<ASP_RoleUser>().FirstOrDefault(r => r.UserName == Name);
         public IEnumerable<ASP_Role> Roles => RoleUser?.Roles ?? Enumerable.Empty<ASP_Role>();
 
-        public static bool ValidateUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string pwd) => throw new NotImplementedException("ValidateUserSharedWithCore");
-        public static bool CreateUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string pwd) => throw new NotImplementedException("CreateUserSharedWithCore");
-        public static ASP_User GetUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string appName) => throw new NotImplementedException("GetUserSharedWithCore");
-        public static bool UnlockUserAndSetNewPWD(Eco.Handles.DefaultEcoSpace es, string user, string newPwd) => throw new NotImplementedException("UnlockUserAndSetNewPWD");
+        public static string HashPassword(string password)
+        {
+            var salt = RandomNumberGenerator.GetBytes(16);
+            var hash = Rfc2898DeriveBytes.Pbkdf2(password ?? "", salt, 100000, HashAlgorithmName.SHA256, 32);
+            return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(hash);
+        }
 
-        public bool IsUserInRole(Eco.Handles.DefaultEcoSpace es, string role) => Roles.Any(r => r.Name == role);
-        public void Unlock() { IsLockedOut = false; }
-        public string ChangePwd(string oldPwdOrHash, string newPwd) => throw new NotImplementedException("ChangePwd");
+        public bool PasswordMatches(string password)
+        {
+            var parts = (Password ?? "").Split(':');
+            if (parts.Length != 2) return false;
+            var hash = Rfc2898DeriveBytes.Pbkdf2(password ?? "", Convert.FromBase64String(parts[0]), 100000, HashAlgorithmName.SHA256, 32);
+            return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[1]));
+        }
+
+        private static ASP_User Find(Eco.Handles.DefaultEcoSpace es, string user)
+            => es.Extents.AllInstances<ASP_User>().FirstOrDefault(u => string.Equals(u.Name, user, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>Checks the password of an account that is not locked out; five failures in a row lock it out.</summary>
+        public static bool ValidateUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string pwd)
+        {
+            var u = Find(es, user);
+            if (u == null || u.IsLockedOut) return false;
+            var ok = u.PasswordMatches(pwd);
+            u.FailedPasswordAttemptCount = ok ? 0 : u.FailedPasswordAttemptCount + 1;
+            if (u.FailedPasswordAttemptCount >= MaxFailedPasswordAttempts) u.IsLockedOut = true;
+            es.UpdateDatabase();
+            return ok;
+        }
+
+        /// <summary>Creates and saves an account whose name and e-mail are the user name; false when the name is taken.</summary>
+        public static bool CreateUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string pwd)
+        {
+            if (string.IsNullOrEmpty(user) || Find(es, user) != null) return false;
+            new ASP_User(es) { Name = user, Email = user, Password = HashPassword(pwd) };
+            es.UpdateDatabase();
+            return true;
+        }
+
+        public static ASP_User GetUserSharedWithCore(Eco.Handles.DefaultEcoSpace es, string user, string appName) => Find(es, user);
+
+        public static bool UnlockUserAndSetNewPWD(Eco.Handles.DefaultEcoSpace es, string user, string newPwd)
+        {
+            var u = Find(es, user);
+            if (u == null) return false;
+            u.IsLockedOut = false;
+            u.FailedPasswordAttemptCount = 0;
+            u.Password = HashPassword(newPwd);
+            es.UpdateDatabase();
+            return true;
+        }
+
+        public bool IsUserInRole(Eco.Handles.DefaultEcoSpace es, string role)
+            => Find(es, Name)?.Roles.Any(r => r.Name == role) == true;
+
+        public void Unlock()
+        {
+            IsLockedOut = false;
+            FailedPasswordAttemptCount = 0;
+            (ServiceProvider() as Eco.Handles.DefaultEcoSpace)?.UpdateDatabase();
+        }
+
+        /// <summary>Sets a new password when the old one, or its stored hash, is given.</summary>
+        public bool ChangePwd(string oldPwdOrHash, string newPwd)
+        {
+            if (oldPwdOrHash != Password && !PasswordMatches(oldPwdOrHash)) return false;
+            Password = HashPassword(newPwd);
+            (ServiceProvider() as Eco.Handles.DefaultEcoSpace)?.UpdateDatabase();
+            return true;
+        }
     }
 
     public class KPIValue : CommonSuperclass

@@ -22,7 +22,7 @@ namespace AppCompleteGenericCommon
     {
         private static IAppBridge _appBridge;
         private static string _tempDirectoryPath;
-        private static DateTime _serverRestartedTime = DateTime.MinValue;
+        private static DateTime _serverRestartedTime = System.Diagnostics.Process.GetCurrentProcess().StartTime;
         private static readonly List<string> _rememberedErrors = new List<string>();
         private static readonly List<string> _urlHistory = new List<string>();
         private static string _loadBalancerStatus = "";
@@ -76,21 +76,29 @@ namespace AppCompleteGenericCommon
 
         public static DatabaseIdentity[] GetDBIdentitiesAsArray() => new[] { DatabaseIdentity.A0, DatabaseIdentity.A1, DatabaseIdentity.A2 };
 
-        /// <summary>The url of this server, ending with '/', from App_Data/HardServerUrl.xml; "" when not set.</summary>
+        private static string _urlFromRequests = "";
+
+        /// <summary>
+        /// The url of this server, ending with '/': the one App_Data/HardServerUrl.xml names, else the
+        /// first one the server was reached at; "" before either is known.
+        /// </summary>
         public static string GetMDrivenServerUrl()
         {
             var file = Path.Combine(GetFilePathToAppData(), "HardServerUrl.xml");
-            if (!File.Exists(file)) return "";
+            if (!File.Exists(file)) return _urlFromRequests;
             var url = System.Xml.Linq.XDocument.Load(file).Root?.Value?.Trim() ?? "";
-            if (url != "" && !url.EndsWith("/")) url += "/";
-            RememberUrl(url);
-            return url;
+            return url != "" && !url.EndsWith("/") ? url + "/" : url;
         }
 
-        private static void RememberUrl(string url)
+        /// <summary>Notes a url the server was reached at; the first becomes the server url.</summary>
+        public static void RememberUrl(string url)
         {
             lock (_urlHistory)
-                if (!_urlHistory.Contains(url)) _urlHistory.Add(url);
+            {
+                if (_urlHistory.Contains(url)) return;
+                _urlHistory.Add(url);
+                if (_urlFromRequests == "") _urlFromRequests = url;
+            }
         }
 
         public static IEnumerable<string> GetUrlHistory() { lock (_urlHistory) return _urlHistory.ToList(); }

@@ -37,7 +37,27 @@ namespace AppCompleteGeneric.Tests
             return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
         }
 
+        public string Post(HttpClient client, string url, string form, out HttpResponseMessage response)
+        {
+            var content = new StringContent(form, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
+            response = client.PostAsync(url, content).GetAwaiter().GetResult();
+            return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+        }
+
         /// <summary>Creates the admin database as the setup page does on first run.</summary>
         public void CreateAdminDatabase() => Get(NewClient(), "/Setup/Index?op=nodatabase", out _);
+
+        /// <summary>Changes the admin database's GlobalSettings and saves them.</summary>
+        public void ChangeGlobalSettings(Action<GlobalSettings> change)
+        {
+            var es = AppCompleteAdminEcoSpace.Borrow(true);
+            try
+            {
+                es.Active = true;
+                change(es.Ocl.Evaluate("GlobalSettings.oclSingleton").GetValue<GlobalSettings>());
+                es.UpdateDatabase();
+            }
+            finally { AppCompleteAdminEcoSpace.BorrowedReturn(es); }
+        }
     }
 }
