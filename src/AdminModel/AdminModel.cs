@@ -185,9 +185,28 @@ namespace AppCompleteGeneric
         public int LastThouchedCount { get; set; }
         public ACApplication ACApplication { get; set; }
 
+        private static readonly List<string> _runAsap = new List<string>();
+
         public void RunASAP() => ClientWantsThisToExecuteASAP(Name);
-        public static void ClientWantsThisToExecuteASAP(string name) => throw new NotImplementedException("ClientWantsThisToExecuteASAP");
-        public static string PeekRunAsapInfo() => "";
+
+        /// <summary>Asks the job runner to run the named job at its next pass.</summary>
+        public static void ClientWantsThisToExecuteASAP(string name)
+        {
+            lock (_runAsap)
+                if (!_runAsap.Contains(name)) _runAsap.Add(name);
+        }
+
+        /// <summary>The name of the oldest job asked to run at once; "" when none is.</summary>
+        public static string PeekRunAsapInfo()
+        {
+            lock (_runAsap) return _runAsap.Count > 0 ? _runAsap[0] : "";
+        }
+
+        /// <summary>Takes the named job off the run-at-once list, once it has run.</summary>
+        public static void RunAsapDone(string name)
+        {
+            lock (_runAsap) _runAsap.Remove(name);
+        }
     }
 
     public class ASP_Role : CommonSuperclass

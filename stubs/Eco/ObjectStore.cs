@@ -236,6 +236,7 @@ namespace Eco.Persistence
 
         public static void Fetch(PersistenceMapperAdo2 mapper, Eco.Handles.DefaultEcoSpace space)
         {
+            using var timing = new PersistenceTiming("Fetch_" + mapper.SqlDatabaseConfig.MultiTenantPrefix.TrimEnd('_'));
             var ts = (EcoTypeSystem)space.TypeSystem;
             var mapping = MappingFor(mapper, ts);
             var byKey = new Dictionary<int, EcoObject>();
@@ -273,6 +274,7 @@ namespace Eco.Persistence
 
         public static void Save(PersistenceMapperAdo2 mapper, Eco.Handles.DefaultEcoSpace space, List<EcoObject> objects)
         {
+            using var timing = new PersistenceTiming("Update_" + mapper.SqlDatabaseConfig.MultiTenantPrefix.TrimEnd('_')) { InputSize = objects.Count };
             var cfg = mapper.SqlDatabaseConfig;
             var mapping = MappingFor(mapper, space.TypeSystem);
             var db = mapper.GetDatabaseConnection(true);
