@@ -42,10 +42,24 @@ namespace AppCompleteGeneric
         public string TwoFactorCode { get; set; }
         public DateTime? TwoFactorCodeTime { get; set; }
 
-        public void TwoFactorCodeUpdate() => throw new NotImplementedException("TwoFactorCodeUpdate");
-        public bool TwoFactorCodeCheck(string code) => throw new NotImplementedException("TwoFactorCodeCheck");
-        public string TwoFactorCodeGet() => throw new NotImplementedException("TwoFactorCodeGet");
-        public void TwoFactorCodeForceNewCode() => throw new NotImplementedException("TwoFactorCodeForceNewCode");
+        /// <summary>With two-factor upload on, a code lives ten minutes before a new one is made.</summary>
+        public void TwoFactorCodeUpdate()
+        {
+            if (TwoFactorForModelUpload && (string.IsNullOrEmpty(TwoFactorCode) || TwoFactorCodeTime == null || DateTime.Now - TwoFactorCodeTime.Value > TimeSpan.FromMinutes(10)))
+                TwoFactorCodeForceNewCode();
+        }
+
+        public bool TwoFactorCodeCheck(string code) => !string.IsNullOrEmpty(TwoFactorCode) && code == TwoFactorCode;
+
+        /// <summary>What an uploader without the right code is told; the code itself is shown to admins only.</summary>
+        public string TwoFactorCodeGet() => "- ask the server's administrator for the current upload code";
+
+        public void TwoFactorCodeForceNewCode()
+        {
+            TwoFactorCode = RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6");
+            TwoFactorCodeTime = DateTime.Now;
+            (ServiceProvider() as Eco.Handles.DefaultEcoSpace)?.UpdateDatabase();
+        }
     }
 
     public class MDrivenServerToPingForKeepAlive : CommonSuperclass
