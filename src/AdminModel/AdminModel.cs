@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Eco.ObjectImplementation;
 using Eco.ObjectRepresentation;
 using Eco.Services;
+using AppCompleteGenericCommon;
 using EcoSpaceGenericx;
 using MDriven.MDrivenServer;
 
@@ -53,6 +54,43 @@ namespace AppCompleteGeneric
 
         /// <summary>What an uploader without the right code is told; the code itself is shown to admins only.</summary>
         public string TwoFactorCodeGet() => "- ask the server's administrator for the current upload code";
+
+        /// <summary>Input for the admin functions below: a slot, a time, an id, a script.</summary>
+        public string DebugArgument1 { get; set; }
+        /// <summary>Second input for the admin functions below: an id or a viewmodel name.</summary>
+        public string DebugArgument2 { get; set; }
+        /// <summary>What the last admin function returned.</summary>
+        public string DebugResult { get; set; }
+
+        private static IAppBridge Bridge => AppCompleteGenericCommon.Common.AppBridge;
+        private string SlotArgument => string.IsNullOrEmpty(DebugArgument1) ? "A0" : DebugArgument1;
+
+        public void EvolveAdminDB() => DebugResult = Bridge.EvolveAdminDB();
+        public void RepairEvolveAdminDB() => DebugResult = Bridge.RepairEvolveAdminDB();
+        public void ReadEvolveScript() => DebugResult = Bridge.ReadEvolveScript();
+        public void WriteEvolveScript() { Bridge.WriteEvolveScript(DebugArgument1); DebugResult = "Evolve script written"; }
+        public void ValidateDB() => DebugResult = Bridge.ValidateDB(SlotArgument);
+        public void ColumnFieldConsistencyCheck() => DebugResult = Bridge.ColumnFieldConsistencyCheck(SlotArgument);
+        public void TruncHistory() { Bridge.TruncHistory(); DebugResult = Bridge.TruncHistoryStatus(); }
+        public void TruncHistoryStatus() => DebugResult = Bridge.TruncHistoryStatus();
+        public void RestartMDrivenServer() => Bridge.RestartMDrivenServer();
+        public void InvalidatedCacheModules() => DebugResult = Bridge.GetInvalidatedCacheModules(true);
+        public void UpdatedCacheModules() => DebugResult = Bridge.GetUpdatedCacheModules(true);
+        public void RecentlyUpdated() => DebugResult = Bridge.GetRecentlyUpdated();
+        public void ManifestRowsForCacheModule() => DebugResult = Bridge.GetManifestRowsForCacheModule(int.Parse(DebugArgument1));
+        public void DeleteCacheModule() { Bridge.DeleteCacheModule(DebugArgument2, int.Parse(DebugArgument1)); DebugResult = "Cache module deleted"; }
+
+        /// <summary>Looks for deletes in the sync blocks from the time in DebugArgument1; the next start time goes back there.</summary>
+        public void FindSyncBlockWithDelete()
+        {
+            DebugResult = Bridge.FindSyncBlockWithDelete(DebugArgument1, out var lasttime, DebugArgument2 ?? "");
+            if (lasttime != DateTime.MinValue) DebugArgument1 = lasttime.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        public void SyncBlock() => DebugResult = Bridge.GetSpecificSyncBlockForDebug(SlotArgument, int.Parse(DebugArgument2));
+        public void ModelFromMaster() { Bridge.GetModelFromMaster(SlotArgument); DebugResult = "Model fetched from master"; }
+        public void UseWindowsAuthentication() { Bridge.UseWindowsAuthentication(); DebugResult = "Windows authentication"; }
+        public void UseFormsAuthentication() { Bridge.UseFormsAuthentication(); DebugResult = "Forms authentication"; }
 
         public void TwoFactorCodeForceNewCode()
         {
@@ -144,6 +182,7 @@ namespace AppCompleteGeneric
         public bool PauseApp_CanTrigger() => State == Eco_StateMachineConsts.Started.Name;
         public void PauseApp() { State = Eco_StateMachineConsts.Paused.Name; }
         public void RefreshSSJobs() => AppCompleteGenericCommon.Common.AppBridge.RefreshSSJobs(this);
+        public void SubmitUploadedModelAsNewVersion() => AppCompleteGenericCommon.Common.AppBridge.SubmitUploadedModelAsNewVersion(this);
     }
 
     public class ACApplicationVersion : CommonSuperclass
@@ -302,6 +341,20 @@ namespace AppCompleteGeneric
             u.Password = HashPassword(newPwd);
             es.UpdateDatabase();
             return true;
+        }
+
+        /// <summary>Gives the user a role, making the user's role holder when there is none.</summary>
+        public void AddRole(string role)
+        {
+            var es = (Eco.Handles.DefaultEcoSpace)ServiceProvider();
+            var r = es.Extents.AllInstances<ASP_Role>().FirstOrDefault(x => x.Name == role) ?? throw new Exception("No role " + role);
+            (RoleUser ?? new ASP_RoleUser(es) { ApplicationName = "/", UserName = Name }).Roles.Add(r);
+        }
+
+        public void RemoveRole(string role)
+        {
+            var r = Roles.FirstOrDefault(x => x.Name == role);
+            if (r != null) RoleUser.Roles.Remove(r);
         }
 
         public bool IsUserInRole(Eco.Handles.DefaultEcoSpace es, string role)

@@ -18,6 +18,14 @@ namespace AppCompleteGeneric
         private static int _busyCount;
         private bool _ensuringGlobalSettings;
 
+        /// <summary>The admin model: the classes of this namespace, with the viewmodels of AdminViewModels.xml.</summary>
+        static AppCompleteAdminEcoSpace()
+        {
+            var ts = Eco.UmlRt.Impl.EcoTypeSystem.FromTypes(typeof(AppCompleteAdminEcoSpace).Assembly.GetTypes().Where(t => t.Namespace == typeof(AppCompleteAdminEcoSpace).Namespace));
+            ts.ViewModels.AddRange(Eco.ViewModel.Runtime.ViewModelDefinition.ReadAll(System.Xml.Linq.XDocument.Load(Path.Combine(AppContext.BaseDirectory, "AdminViewModels.xml")).Root));
+            SetTypeSystemServiceFor(typeof(AppCompleteAdminEcoSpace), new Eco.UmlRt.Impl.TypeSystemService(ts));
+        }
+
         public AppCompleteAdminEcoSpace()
         {
             PersistenceMapper = AppCompleteGenericPMP.Instance;

@@ -25,9 +25,13 @@ namespace Eco.Handles
                 if (!_registeredTypes.Contains(ecoSpaceType)) _registeredTypes.Add(ecoSpaceType);
         }
 
-        /// <summary>The type system of a space type: its model classes, the EcoObject subclasses in the space type's namespace.</summary>
+        /// <summary>
+        /// The type system of a space type: the one set for it, else its model classes, the EcoObject
+        /// subclasses in the space type's namespace.
+        /// </summary>
         public static ITypeSystemService GetTypeSystemServiceFor(Type ecoSpaceType)
         {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(ecoSpaceType.TypeHandle);
             lock (_typeSystems)
             {
                 if (!_typeSystems.TryGetValue(ecoSpaceType, out var res))
@@ -38,6 +42,11 @@ namespace Eco.Handles
                 }
                 return res;
             }
+        }
+
+        public static void SetTypeSystemServiceFor(Type ecoSpaceType, ITypeSystemService typeSystemService)
+        {
+            lock (_typeSystems) _typeSystems[ecoSpaceType] = typeSystemService;
         }
 
         protected readonly Dictionary<Type, object> Services = new Dictionary<Type, object>();

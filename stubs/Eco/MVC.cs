@@ -2,6 +2,7 @@
 // per request through its provider and renders viewmodels in a generic view, and the path mapping service.
 using System;
 using System.IO;
+using System.Linq;
 using Eco.Handles;
 using Eco.ObjectRepresentation;
 using Eco.ViewModel.Runtime;
@@ -99,6 +100,40 @@ namespace Eco.MVC
             var name = PlugPointForMVCAutoFormCreation(view, obj);
             var vm = GetOnlineVMClass(name, id);
             return View("~/Views/Shared/GenericView.cshtml", vm);
+        }
+
+        /// <summary>
+        /// Runs what a generic view posts for one object of a viewmodel: the edited column values are
+        /// assigned, then the named action's EAL runs, and the space is saved.
+        /// </summary>
+        [HttpPost]
+        public virtual ActionResult ViewModelAction(string viewModelName, string path, string objectId, string actionName, string returnUrl)
+        {
+            var rt = ViewModelDefinitionsInApplication.ViewModelFromName(viewModelName, EcoSpace) ?? throw new Exception("No viewmodel named " + viewModelName);
+            ViewModelClassDefinition cls = rt.Definition;
+            foreach (var part in (path ?? "").Split('/').Skip(1))
+                cls = cls.Nested.FirstOrDefault(n => n.Name == part) ?? throw new Exception("No nested list " + part);
+            var self = string.IsNullOrEmpty(objectId) ? null : EcoSpace.ExternalIds.ObjectForId(objectId) ?? throw new Exception("No object " + objectId);
+            foreach (var col in cls.Columns.Where(c => c.Editable))
+            {
+                object value;
+                var file = Request.HasFormContentType ? Request.Form.Files["col:" + col.Name] : null;
+                if (file != null)
+                {
+                    using var ms = new MemoryStream();
+                    file.CopyTo(ms);
+                    value = ms.ToArray();
+                }
+                else if (Request.HasFormContentType && Request.Form.TryGetValue("col:" + col.Name, out var text))
+                    value = text.ToString() == "" ? null : text.ToString();
+                else continue;
+                EcoSpace.ActionLanguage.Evaluate(self, col.Ocl + " := vNewValue", EcoSpace.VariableFactory.CreateVariableList("vNewValue", value));
+            }
+            var action = cls.Actions.FirstOrDefault(a => a.Name == actionName);
+            if (action != null)
+                EcoSpace.ActionLanguage.Evaluate(self, action.Eal, EcoSpace.VariableFactory.CreateVariableList());
+            EcoSpace.UpdateDatabase();
+            return Redirect(string.IsNullOrEmpty(returnUrl) || !returnUrl.StartsWith("/") ? "/" : returnUrl);
         }
     }
 }

@@ -33,15 +33,6 @@ namespace Eco.Runtime.Zip
     }
 }
 
-namespace ModlrExtendedModelLayer
-{
-    /// <summary>A model read from a model file: its classes, viewmodels and server-side job settings.</summary>
-    public class EcoModelLayerSpace_WithDiagrams
-    {
-        public bool Active { get; set; }
-    }
-}
-
 namespace Eco.Modlr.ExtendedModelLayer
 {
     /// <summary>Extracts the code-dressing assets a model zip carries; the plain model format carries none.</summary>

@@ -107,13 +107,16 @@ namespace Eco.ObjectImplementation
         private EcoAssociationEnd End => _end ??= _owner.EcoClass?.AllStructuralFeatures[_name] as EcoAssociationEnd;
         private EcoFeature Opposite => End != null && End.IsComputedFromOpposite ? (EcoFeature)End.OppositeEnd : null;
 
+        private bool PointsHere(T item, EcoFeature opposite)
+            => opposite.GetValue(item as EcoObject) is IList l ? l.Contains(_owner) : opposite.GetValue(item as EcoObject) == _owner;
+
         private List<T> Current
         {
             get
             {
                 var opposite = Opposite;
                 if (opposite == null || _owner.Space == null) return _items;
-                return _owner.Space.AllObjects.OfType<T>().Where(o => opposite.GetValue(o as EcoObject) == _owner).ToList();
+                return _owner.Space.AllObjects.OfType<T>().Where(o => (o as EcoObject).EcoClass.ConformsTo(opposite.Owner) && PointsHere(o, opposite)).ToList();
             }
         }
 
@@ -136,16 +139,18 @@ namespace Eco.ObjectImplementation
         public void Add(T item)
         {
             var opposite = Opposite;
-            if (opposite != null) opposite.SetValue(item as EcoObject, _owner);
-            else if (!_items.Contains(item)) _items.Add(item);
+            if (opposite == null) { if (!_items.Contains(item)) _items.Add(item); }
+            else if (opposite.GetValue(item as EcoObject) is IList l) { if (!l.Contains(_owner)) l.Add(_owner); }
+            else opposite.SetValue(item as EcoObject, _owner);
         }
 
         public bool Remove(T item)
         {
             var opposite = Opposite;
             if (opposite == null) return _items.Remove(item);
-            if (opposite.GetValue(item as EcoObject) != _owner) return false;
-            opposite.SetValue(item as EcoObject, null);
+            if (!PointsHere(item, opposite)) return false;
+            if (opposite.GetValue(item as EcoObject) is IList l) l.Remove(_owner);
+            else opposite.SetValue(item as EcoObject, null);
             return true;
         }
 

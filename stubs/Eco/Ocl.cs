@@ -392,6 +392,7 @@ namespace Eco.Ocl.Impl
                 case "including": return l.Concat(new[] { args[0] }).ToList();
                 case "excluding": return l.Where(x => !ValuesEqual(x, args[0])).ToList();
                 case "at": return l.ElementAtOrDefault(Convert.ToInt32(args[0]) - 1);
+                case "subsequence": return l.Skip(Convert.ToInt32(args[0]) - 1).Take(Convert.ToInt32(args[1]) - Convert.ToInt32(args[0]) + 1).ToList();
                 case "isnull": return source == null;
                 case "notnull": return source != null;
                 default: throw new Exception("Unknown operation " + op);

@@ -78,14 +78,30 @@ namespace Eco.UmlRt.Impl
         public IAssociationEnd AssociationClassEndPointingAway => null;
         public bool IsMulti => !Multiplicity.IsSingle;
 
-        /// <summary>A multi end whose opposite is a single end is computed from the objects that point here.</summary>
-        public bool IsComputedFromOpposite => IsMulti && OppositeEnd is EcoAssociationEnd o && !o.IsMulti;
+        /// <summary>A multi end whose opposite end is stored is computed from the objects that point here.</summary>
+        public bool IsComputedFromOpposite => IsMulti && OppositeEnd is EcoAssociationEnd o && (!o.IsMulti || o.Persistent) && !Persistent;
+
+        /// <summary>A single end whose opposite end is stored is computed from the object that points here.</summary>
+        public bool IsComputedSingle => !IsMulti && !Persistent && OppositeEnd is EcoAssociationEnd o && o.Persistent;
 
         public override object GetValue(EcoObject obj)
         {
             if (Property != null) return Property.GetValue(obj);
             if (IsMulti) return obj.GetDynamicLinkList(this);
+            if (IsComputedSingle)
+            {
+                var opposite = (EcoAssociationEnd)OppositeEnd;
+                return obj.Space?.AllObjects.FirstOrDefault(o => o.EcoClass.ConformsTo(opposite.Owner) && (opposite.IsMulti ? ((IList)opposite.GetValue(o)).Contains(obj) : opposite.GetValue(o) == obj));
+            }
             return obj.GetDynamicValue(Name);
+        }
+
+        public override void SetValue(EcoObject obj, object value)
+        {
+            if (Property != null || !IsComputedSingle) { base.SetValue(obj, value); return; }
+            var opposite = (EcoAssociationEnd)OppositeEnd;
+            if (GetValue(obj) is EcoObject old) { if (opposite.IsMulti) ((IList)opposite.GetValue(old)).Remove(obj); else opposite.SetValue(old, null); }
+            if (value is EcoObject target) { if (opposite.IsMulti) ((IList)opposite.GetValue(target)).Add(obj); else opposite.SetValue(target, obj); }
         }
     }
 
@@ -144,6 +160,7 @@ namespace Eco.UmlRt.Impl
     public partial class EcoTypeSystem : IEcoTypeSystem
     {
         public ClassCollection AllClasses { get; } = new ClassCollection();
+        public List<Eco.ViewModel.Runtime.ViewModelDefinition> ViewModels { get; } = new List<Eco.ViewModel.Runtime.ViewModelDefinition>();
         public Dictionary<string, IClassifier> DataTypes { get; } = new Dictionary<string, IClassifier>(StringComparer.OrdinalIgnoreCase);
 
         public EcoTypeSystem()
@@ -243,6 +260,43 @@ namespace Eco.UmlRt.Impl
                 }
             }
             ts.PairOppositeEnds();
+            return ts;
+        }
+
+        /// <summary>The type system of a model file: its classes, the association ends on them, and its viewmodels.</summary>
+        public static EcoTypeSystem FromModel(ModlrExtendedModelLayer.EcoModelLayerSpace_WithDiagrams model)
+        {
+            var ts = new EcoTypeSystem();
+            var pending = model.Classes.ToList();
+            while (pending.Count > 0)
+            {
+                var next = pending.FirstOrDefault(c => string.IsNullOrEmpty(c.SuperClass) || ts.AllClasses[c.SuperClass] != null)
+                    ?? throw new InvalidOperationException("Unknown superclass of " + pending[0].Name);
+                pending.Remove(next);
+                var c = new EcoClass(next.Name, null) { IsAbstract = next.Abstract, Persistent = next.Persistent, InternalIndex = ts.AllClasses.Count, SuperClass = ts.AllClasses[next.SuperClass ?? ""] };
+                foreach (var tv in next.TaggedValues) c.TaggedValues.Add(new TaggedValue(tv.Key, tv.Value));
+                foreach (var a in next.Attributes)
+                    c.OwnFeatures.Add(new EcoAttribute { Name = a.Name, Owner = c, Persistent = c.Persistent, Type_ = ts.GetClassifierByName(a.Type) ?? ts.DataTypes["String"] });
+                ts.AllClasses.Add(c);
+            }
+            foreach (var a in model.Associations)
+            {
+                var c1 = (EcoClass)ts.AllClasses[a.End1.Class] ?? throw new InvalidOperationException("Unknown class " + a.End1.Class);
+                var c2 = (EcoClass)ts.AllClasses[a.End2.Class] ?? throw new InvalidOperationException("Unknown class " + a.End2.Class);
+                // An end is the property of the class at the other end: End1 (class c1) is navigated from c2.
+                var e1 = new EcoAssociationEnd { Name = a.End1.Name, Owner = c2, Class_ = c1, Multiplicity = new Multiplicity(!a.End1.Multi), Persistent = c2.Persistent };
+                var e2 = new EcoAssociationEnd { Name = a.End2.Name, Owner = c1, Class_ = c2, Multiplicity = new Multiplicity(!a.End2.Multi), Persistent = c1.Persistent };
+                e1.OppositeEnd = e2;
+                e2.OppositeEnd = e1;
+                // One end is stored: the single end of a one-to-many, End1 of a one-to-one, End2 of a
+                // many-to-many (in a link table). The other end is computed from the stored one.
+                var storeE1 = !e1.IsMulti;
+                e1.Persistent &= storeE1;
+                e2.Persistent &= !storeE1;
+                if (!string.IsNullOrEmpty(e1.Name)) c2.OwnFeatures.Add(e1);
+                if (!string.IsNullOrEmpty(e2.Name)) c1.OwnFeatures.Add(e2);
+            }
+            ts.ViewModels.AddRange(model.ViewModels);
             return ts;
         }
 

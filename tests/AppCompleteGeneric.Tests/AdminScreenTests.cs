@@ -1,0 +1,72 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace AppCompleteGeneric.Tests
+{
+    public class AdminScreenTests : IDisposable
+    {
+        private readonly ServerFixture _server = new ServerFixture();
+        private readonly HttpClient _client;
+
+        public AdminScreenTests()
+        {
+            _server.CreateAdminDatabase();
+            _client = _server.NewClient();
+            _server.Post(_client, "/Account/Register", "Email=admin&Password=secret12&ConfirmPassword=secret12", out _);
+        }
+
+        public void Dispose() => _server.Dispose();
+
+        private string Act(string page, string viewModel, string path, string objectId, string form)
+        {
+            var content = new MultipartFormDataContent
+            {
+                { new StringContent(viewModel), "viewModelName" }, { new StringContent(path), "path" },
+                { new StringContent(objectId), "objectId" }, { new StringContent("/Home/" + page), "returnUrl" }
+            };
+            foreach (var pair in form.Split('&'))
+                content.Add(new StringContent(pair.Substring(pair.IndexOf('=') + 1)), pair.Substring(0, pair.IndexOf('=')));
+            var response = _client.PostAsync("/Home/ViewModelAction", content).GetAwaiter().GetResult();
+            Assert.Equal("/Home/" + page, response.Headers.Location.OriginalString);
+            return _server.Get(_client, "/Home/" + page, out _);
+        }
+
+        private static string ObjectId(string html, string path) => Regex.Match(html, "value=\"" + path + "\" />\\s*<input type=\"hidden\" name=\"objectId\" value=\"([^\"]*)\"").Groups[1].Value;
+
+        [Fact]
+        public void AdminScreensShowDataAndTheirActionsReachTheServer()
+        {
+            var es = AppCompleteAdminEcoSpace.Borrow(true);
+            es.Active = true;
+            var app = ACApplication.EnsureApp(es, MDriven.MDrivenServer.DatabaseIdentity.A0);
+            new ServerSideViewModel(es) { Name = "HourlyJob", Interval = 3600, ACApplication = app };
+            es.UpdateDatabase();
+            AppCompleteAdminEcoSpace.BorrowedReturn(es);
+
+            foreach (var page in new[] { "ModelInfo", "PeriodicActions", "MasterSlave", "Cacheinvalidation", "Users", "Admin" })
+            {
+                _server.Get(_client, "/Home/" + page, out var response);
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            }
+            Assert.Contains("A0", _server.Get(_client, "/Home/ModelInfo", out _));
+
+            var jobs = _server.Get(_client, "/Home/PeriodicActions", out _);
+            Assert.Contains("HourlyJob", jobs);
+            Act("PeriodicActions", "AdminViewModelPeriodicActions", "AdminViewModelPeriodicActions/Applications/ServerSideJobs", ObjectId(jobs, "AdminViewModelPeriodicActions/Applications/ServerSideJobs"), "actionName=RunASAP");
+            Assert.Equal("HourlyJob", ServerSideViewModel.PeekRunAsapInfo());
+            ServerSideViewModel.RunAsapDone("HourlyJob");
+
+            var users = _server.Get(_client, "/Home/Users", out _);
+            users = Act("Users", "UserAndRolesAdmin", "UserAndRolesAdmin/Users", ObjectId(users, "UserAndRolesAdmin/Users"), "actionName=AddSuperAdmin");
+            Assert.Matches("<td>Roles</td>\\s*<td>\\s*SuperAdmin", users);
+
+            var admin = _server.Get(_client, "/Home/Admin", out _);
+            admin = Act("Admin", "AdminFunc", "AdminFunc/Settings", ObjectId(admin, "AdminFunc/Settings"), "col:NameOfServer=screen-node&actionName=EvolveAdminDB");
+            Assert.Contains("value=\"screen-node\"", admin);
+            Assert.Contains("Evolve success", admin);
+        }
+    }
+}
