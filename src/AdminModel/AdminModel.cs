@@ -121,7 +121,7 @@ namespace AppCompleteGeneric
         public string State { get; set; } = Eco_StateMachineConsts.Started.Name;
         public string AlternateConnectionString { get; set; }
         public ConnectionType ConnectionType { get; set; }
-        public ServerMode ServerMode { get; set; }
+        public ServerMode ServerMode { get; set; } = ServerMode.SingleServer;
         public int? MasterQueueLengthInDays { get; set; }
         public string MasterWhenSlavePWD { get; set; }
         public string MasterWhenSlaveURL { get; set; }
@@ -178,7 +178,14 @@ namespace AppCompleteGeneric
         public static ACApplicationVersion GetFromDatabaseIdentityOneVersionWithDBChangeState(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid)
             => GetFromDatabaseIdentity(es, dbid)?.ACApplicationVersion.FirstOrDefault(v => v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.ReCreateDatabase.Name || v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.EvolveDatabase.Name);
 
-        public string GetCurrentCheckSumstring() => throw new NotImplementedException("GetCurrentCheckSumstring");
+        /// <summary>Identifies the running model: the current version's model file and the slot's settings; it changes when either does.</summary>
+        public string GetCurrentCheckSumstring()
+        {
+            if (CurrentVersion == null) return "";
+            var text = CurrentVersion.VersionNumber + "|" + ServerMode + "|" + ConnectionType + "|" + AlternateConnectionString + "|" + VersioningCompatible + "|" + CacheInvalidationEnabled + "|"
+                + Convert.ToHexString(SHA256.HashData(CurrentVersion.ModlrFile ?? new byte[0]));
+            return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))).Substring(0, 16);
+        }
         public bool PauseApp_CanTrigger() => State == Eco_StateMachineConsts.Started.Name;
         public void PauseApp() { State = Eco_StateMachineConsts.Paused.Name; }
         public void RefreshSSJobs() => AppCompleteGenericCommon.Common.AppBridge.RefreshSSJobs(this);
@@ -209,10 +216,17 @@ namespace AppCompleteGeneric
         public string CodeDressingStatus { get; set; }
         public string ServerDBCreateAndEvolveLog { get; set; }
 
-        public void CheckModel() { State = Eco_StateMachineConsts.Checked.Name; }
+        /// <summary>Numbers the version after the application's others and marks it checked.</summary>
+        public void CheckModel()
+        {
+            VersionNumber = (ACApplication?.ACApplicationVersion.Where(v => v != this).Max(v => v.VersionNumber) ?? 0) + 1;
+            Changetime = DateTime.Now;
+            State = Eco_StateMachineConsts.Checked.Name;
+        }
         public void CheckModelSuccess() { }
         public void ReCreateDatabase() { State = Eco_StateMachineConsts.ReCreateDatabase.Name; }
         public void EvolveModel() { State = Eco_StateMachineConsts.EvolveDatabase.Name; }
+        public void DatabaseUpdated() { State = Eco_StateMachineConsts.DatabaseUpdated.Name; Changetime = DateTime.Now; }
         public bool EvolveFailed_CanTrigger() => State != Eco_StateMachineConsts.EvolveFailed.Name;
         public void EvolveFailed() { State = Eco_StateMachineConsts.EvolveFailed.Name; }
     }

@@ -28,7 +28,7 @@ namespace AppCompleteGeneric
 
         public AppCompleteAdminEcoSpace()
         {
-            PersistenceMapper = AppCompleteGenericPMP.Instance;
+            PersistenceMapper = typeof(AppCompleteGenericPMP);
         }
 
         public static AppCompleteAdminEcoSpace Borrow(bool fromPool)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 using Eco.DataRepresentation;
 
@@ -94,6 +95,16 @@ namespace Eco.Modlr.ModelEditor.NoUI
     public static class ModlrLogicNoUI
     {
         public static AppCompleteGeneric.ServerSideJobDefinition[] CreateListOfServerSideJobDefinition(ModlrExtendedModelLayer.EcoModelLayerSpace_WithDiagrams model)
-            => throw new NotImplementedException("CreateListOfServerSideJobDefinition");
+            => model.ViewModels.Where(v => v.Job != null).Select(v => new AppCompleteGeneric.ServerSideJobDefinition
+            {
+                ViewModelName = v.Name,
+                SelectOcl = v.Job.Ocl,
+                Interval = v.Job.Interval,
+                MaxItemsPerBatch = v.Job.MaxAnswers,
+                PreEAL = v.Job.PreEal,
+                Variables = v.Job.Variables,
+                Blocking = v.Job.Blocking,
+                CachedAndAutoUpdated = v.Job.CachedAndAutoUpdated,
+            }).ToArray();
     }
 }

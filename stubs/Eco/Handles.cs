@@ -119,9 +119,16 @@ namespace Eco.Handles
 
         public void UpdateDatabase() => Persistence.UpdateDatabaseWithList(DirtyList.AllDirtyObjects());
 
+        /// <summary>The mapper: the one set, or the mapper of the provider set (or of the provider type set).</summary>
         internal PersistenceMapperDb EffectiveMapper
-            => PersistenceMapper is PersistenceMapperProvider p ? p.GetPersistenceMapper(TypeSystemService) as PersistenceMapperDb ?? (p.PersistenceMapper as PersistenceMapperDb)
-             : PersistenceMapper as PersistenceMapperDb ?? (PersistenceMapper as PersistenceMapperDb.PersistenceMapperAdapter)?.PersistenceMapperDb;
+        {
+            get
+            {
+                var m = PersistenceMapper is Type t ? PersistenceMapperProvider.GetInstance(t) : PersistenceMapper;
+                if (m is PersistenceMapperProvider p) m = p.PersistenceMapper;
+                return m as PersistenceMapperDb ?? (m as PersistenceMapperDb.PersistenceMapperAdapter)?.PersistenceMapperDb;
+            }
+        }
 
         internal bool IsNew(EcoObject o) { lock (_objects) return _new.Contains(o); }
 

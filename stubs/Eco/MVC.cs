@@ -57,14 +57,25 @@ namespace Eco.MVC
 
         protected ModelDrivenControllerBase(IMemoryCache memoryCache) { }
 
-        public IEcoSpaceCacheProvider EcoSpaceProvider { get; set; }
+        private IEcoSpaceCacheProvider _provider;
+
+        /// <summary>Where the request's space comes from; by default a new space of type T per request.</summary>
+        public IEcoSpaceCacheProvider EcoSpaceProvider { get => _provider ??= new NewSpaceProvider(); set => _provider = value; }
+
+        private class NewSpaceProvider : IEcoSpaceCacheProvider
+        {
+            private class Wrapper : IEcoSpaceCacheWrapper { public DefaultEcoSpace EcoSpace { get; set; } }
+            public IEcoSpaceCacheWrapper BorrowEcoSpace(EcoSpaceRequestInfo requestInfo) => new Wrapper { EcoSpace = Activator.CreateInstance<T>() };
+            public IEcoSpaceCacheWrapper BorrowAgain(IEcoSpaceCacheWrapper wrapper) => BorrowEcoSpace(null);
+            public void ReturnEcoSpace(IEcoSpaceCacheWrapper wrapper) => wrapper.EcoSpace?.Dispose();
+        }
 
         /// <summary>The space of this request, borrowed from EcoSpaceProvider on first use and returned when the controller is disposed.</summary>
         public DefaultEcoSpace EcoSpace
         {
             get
             {
-                if (_wrapper == null && EcoSpaceProvider != null)
+                if (_wrapper == null)
                     _wrapper = EcoSpaceProvider.BorrowEcoSpace(new EcoSpaceRequestInfo());
                 return _wrapper?.EcoSpace;
             }
@@ -72,6 +83,7 @@ namespace Eco.MVC
 
         public override void OnActionExecuting(ActionExecutingContext context)
         {
+            Eco.Ocl.Support.EcoEnvironment.UserName = User?.Identity?.Name;
             _ = EcoSpace;
             base.OnActionExecuting(context);
         }

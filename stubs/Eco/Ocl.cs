@@ -195,6 +195,11 @@ namespace Eco.Ocl.Impl
                         value = eval ? CallMethod(value, name, args) : null;
                         target = null;
                     }
+                    else if (name.Equals("isNull", StringComparison.OrdinalIgnoreCase) || name.Equals("notNull", StringComparison.OrdinalIgnoreCase))
+                    {
+                        value = eval ? CallMethod(value, name, new List<object>()) : null;
+                        target = null;
+                    }
                     else
                     {
                         var owner = value;

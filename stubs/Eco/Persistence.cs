@@ -62,7 +62,13 @@ namespace Eco.Persistence
             return Eco.Handles.EcoSpace.GetTypeSystemServiceFor(t);
         }
 
-        public IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService) => PersistenceMapper;
+        /// <summary>An adapter on the provider's database mapper, with its runtime mapping made for the type system.</summary>
+        public IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService)
+        {
+            if (!(PersistenceMapper is PersistenceMapperDb db)) return PersistenceMapper;
+            if (typeSystemService?.TypeSystem != null) db.EffectiveRunTimeMappingProvider?.Build(typeSystemService.TypeSystem, db.SqlDatabaseConfig);
+            return new PersistenceMapperDb.PersistenceMapperAdapter(db);
+        }
         public void ReturnPersistenceMapper(IPersistenceMapper mapper) { }
 
         public PSServerException[] GetPSServerEncounteredExceptions => new PSServerException[0];

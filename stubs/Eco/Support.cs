@@ -77,9 +77,11 @@ namespace Eco.Exceptions
 
 namespace Eco.Ocl.Support
 {
+    /// <summary>The environment OCL and the server see: the user of the current request.</summary>
     public static class EcoEnvironment
     {
-        public static object UserName { get; set; }
+        private static readonly System.Threading.AsyncLocal<object> _userName = new System.Threading.AsyncLocal<object>();
+        public static object UserName { get => _userName.Value; set => _userName.Value = value; }
     }
 }
 

@@ -29,7 +29,7 @@ namespace Eco.UmlRt.Impl
     public class Multiplicity : IMultiplicity
     {
         public Multiplicity(bool single) { IsSingle = single; }
-        public int Upper => IsSingle ? 1 : -1;
+        public int Upper => IsSingle ? 1 : int.MaxValue;
         public bool IsSingle { get; }
     }
 

@@ -59,8 +59,30 @@ namespace EmbeddedDatabases
             base.Dispose(disposing);
         }
 
+        private static readonly (Regex from, string to)[] Rewrites =
+        {
+            (new Regex(@"(\[?\w+\]?)\s+\[?(?:int|bigint)\]?\s+(?:NOT\s+NULL\s+)?IDENTITY\s*\(\s*1\s*,\s*1\s*\)(?:\s+NOT\s+NULL)?(?:\s+PRIMARY\s+KEY)?", RegexOptions.IgnoreCase), "$1 INTEGER PRIMARY KEY AUTOINCREMENT"),
+            (new Regex(@"@@IDENTITY", RegexOptions.IgnoreCase), "last_insert_rowid()"),
+            (new Regex(@"^\s*select\s+top\s+(\d+)\s+(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline), "select $2 LIMIT $1"),
+            (new Regex(@"\bNONCLUSTERED\s+", RegexOptions.IgnoreCase), ""),
+            (new Regex(@"\bINCLUDE\s*\([^)]*\)", RegexOptions.IgnoreCase), ""),
+            (new Regex(@"\bdatalength\s*\(", RegexOptions.IgnoreCase), "length("),
+            // T-SQL's avg of a bigint is a bigint; SQLite's avg is always real.
+            (new Regex(@"\bavg\s*\(\s*cast\s*\(([^()]*)\s+as\s+bigint\s*\)\s*\)", RegexOptions.IgnoreCase), "cast(avg(cast($1 as bigint)) as bigint)"),
+            (new Regex(@"^\s*DROP\s+INDEX\s+\[?\w+\]?\.(\[?\w+\]?)\s*$", RegexOptions.IgnoreCase), "DROP INDEX $1"),
+            (new Regex(@"^\s*delete\s+(\w+)\s+from\s+(\S+)\s+\1\s*,(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline), "delete from $2 where rowid in (select $1.rowid from $2 $1,$3)"),
+            // SQLite cannot add a foreign key to an existing table; the server's statements that do so are kept as no-ops.
+            (new Regex(@"^\s*ALTER\s+TABLE\s+\S+\s+(?:WITH\s+CHECK\s+)?(?:ADD|CHECK)\s+CONSTRAINT\s*\[?\w+\]?\s*(?:FOREIGN\s+KEY.*)?$", RegexOptions.IgnoreCase | RegexOptions.Singleline), "SELECT 0"),
+        };
+
         /// <summary>Rewrites the T-SQL forms the server's SQL uses into SQLite.</summary>
-        public static string Translate(string sql) => sql;
+        public static string Translate(string sql)
+        {
+            if (sql == null) return null;
+            foreach (var (from, to) in Rewrites)
+                sql = from.Replace(sql, to);
+            return sql;
+        }
 
         private class BridgeCommand : DbCommand
         {

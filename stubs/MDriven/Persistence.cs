@@ -27,8 +27,14 @@ namespace MDriven.Persistence
 namespace MDriven.Persistence.WebApi
 {
     /// <summary>The persistence web API of one persistence mapper provider T: login and the fetch/update protocol.</summary>
-    public abstract class MDrivenPersistenceController<T> : ControllerBase
+    public abstract class MDrivenPersistenceController<T> : ControllerBase, Microsoft.AspNetCore.Mvc.Filters.IActionFilter
     {
+        [NonAction]
+        public virtual void OnActionExecuting(Microsoft.AspNetCore.Mvc.Filters.ActionExecutingContext context) => Eco.Ocl.Support.EcoEnvironment.UserName = User?.Identity?.Name;
+
+        [NonAction]
+        public virtual void OnActionExecuted(Microsoft.AspNetCore.Mvc.Filters.ActionExecutedContext context) { }
+
         protected virtual string TypeNamePrefix() => "";
         protected virtual bool VerifyLogin(string user, string password) => false;
         protected virtual bool CheckUpdateOverride() => false;
@@ -53,12 +59,15 @@ namespace MDriven.Persistence.WebApi
                 throw new UnauthorizedAccessException("Not logged in");
         }
 
+        /// <summary>The request body as TArgs: JSON when the request says so, else the DataContract XML the client sends.</summary>
         [NonAction]
         protected TArgs GetArgsFromRequest<TArgs>()
         {
             using var ms = new MemoryStream();
             Request.Body.CopyToAsync(ms).Wait();
             ms.Position = 0;
+            if (Request.ContentType?.Contains("json") == true)
+                return System.Text.Json.JsonSerializer.Deserialize<TArgs>(ms.ToArray(), new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             return (TArgs)MDriven.WebApi.Client.WebApiSerializer.Deserialize(ms, typeof(TArgs));
         }
 

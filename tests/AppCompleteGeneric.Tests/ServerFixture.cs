@@ -22,6 +22,7 @@ namespace AppCompleteGeneric.Tests
             ContentRoot = contentRoot;
             Directory.CreateDirectory(ContentRoot);
             Eco.Persistence.PersistenceMapperProvider.ReleaseInstance<AppCompleteGenericPMP>();
+            Eco.Persistence.PersistenceMapperProvider.ReleaseInstance<A0_PMP>();
         }
 
         public string ContentRoot { get; }
