@@ -48,6 +48,39 @@ namespace AppCompleteGeneric.Tests
         /// <summary>Creates the admin database as the setup page does on first run.</summary>
         public void CreateAdminDatabase() => Get(NewClient(), "/Setup/Index?op=nodatabase", out _);
 
+        public static byte[] SampleModel => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "SampleModel.xml"));
+
+        /// <summary>Posts JSON to the web API and gives the answer's text.</summary>
+        public string Api(HttpClient client, string action, string json, out HttpResponseMessage response)
+        {
+            response = client.PostAsync("/api/" + action, new StringContent(json, System.Text.Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
+            return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+        }
+
+        /// <summary>A signed-in admin page client and a logged-in web API client, with the sample model uploaded and running.</summary>
+        public HttpClient StartWithSampleModel(out HttpClient api)
+        {
+            CreateAdminDatabase();
+            var client = NewClient();
+            Post(client, "/Account/Register", "Email=modeler&Password=secret12&ConfirmPassword=secret12", out _);
+            var apiClient = api = NewClient();
+            Api(api, "ServiceAdmin_WebApi/Login", "{\"User\":\"modeler\",\"Password\":\"secret12\"}", out _);
+            Api(api, "ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + Convert.ToBase64String(SampleModel) + "\"}", out _);
+            WaitFor(() => Get(apiClient, "/api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0", out _).Contains("DatabaseUpdated") && Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.HasViewModel("PersonView", typeof(EcoSpaceGenericx.RunningModelEcoSpace_A0)));
+            return client;
+        }
+
+        /// <summary>Waits for the background work, at most 30 seconds.</summary>
+        public static void WaitFor(Func<bool> done)
+        {
+            var until = DateTime.Now.AddSeconds(30);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < until, "The background work did not finish in time");
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+
         /// <summary>Changes the admin database's GlobalSettings and saves them.</summary>
         public void ChangeGlobalSettings(Action<GlobalSettings> change)
         {
