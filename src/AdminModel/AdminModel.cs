@@ -36,9 +36,9 @@ namespace AppCompleteGeneric
         public bool CheckLoadBalancerBeforeRunningJobs { get; set; }
         public string LoadBalancedMDrivenServerUrl { get; set; }
         public string SlackWebHookUrlEvolve { get; set; }
-        public int KeepLogForDays { get; set; }
-        public int SSJobParallellismAsyncTickets { get; set; }
-        public int SSJobParallellismNormal { get; set; }
+        public int KeepLogForDays { get; set; } = 30;
+        public int SSJobParallellismAsyncTickets { get; set; } = 4;
+        public int SSJobParallellismNormal { get; set; } = 4;
         public bool TwoFactorForModelUpload { get; set; }
         public string TwoFactorCode { get; set; }
         public DateTime? TwoFactorCodeTime { get; set; }
@@ -243,7 +243,8 @@ namespace AppCompleteGeneric
         public string OclText { get; set; }
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public string Ocl { get => OclText; set => OclText = value; }
-        public string OclEffective => OclText;
+        /// <summary>The OCL that runs: the text without the %AVOIDRUNNING% mark, as running tickets are skipped by the runner.</summary>
+        public string OclEffective => OclText?.Replace("%AVOIDRUNNING%", "");
         public string Variables { get; set; }
         public string PreEAL { get; set; }
         public DateTime? LastExecution { get; set; }

@@ -53,7 +53,7 @@ namespace AppCompleteGeneric
         public static void WaitForAllBusyFromOtherThreads(int milliseconds)
         {
             var until = DateTime.Now.AddMilliseconds(milliseconds);
-            while (Volatile.Read(ref _busyCount) > 1 && DateTime.Now < until)
+            while (Volatile.Read(ref _busyCount) > 0 && DateTime.Now < until)
                 Thread.Sleep(50);
         }
 

@@ -90,6 +90,15 @@ namespace AppCompleteGenericCommon
             return url != "" && !url.EndsWith("/") ? url + "/" : url;
         }
 
+        /// <summary>The portal the server reports its usage figures to, ending with '/': App_Data/PortalUrl.xml names it; this machine when it is not set.</summary>
+        public static string GetPortalUrl()
+        {
+            var file = Path.Combine(GetFilePathToAppData(), "PortalUrl.xml");
+            var url = File.Exists(file) ? System.Xml.Linq.XDocument.Load(file).Root?.Value?.Trim() ?? "" : "";
+            if (url == "") url = "http://127.0.0.1/";
+            return url.EndsWith("/") ? url : url + "/";
+        }
+
         /// <summary>Notes a url the server was reached at; the first becomes the server url.</summary>
         public static void RememberUrl(string url)
         {

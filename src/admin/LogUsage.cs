@@ -357,7 +357,7 @@ namespace AppCompleteGeneric.admin
                     });
                 // The datetime and starttime attributes are added only to the URL, not to
                 // transinfo, so the unchanged-payload check ignores them.
-                var s = "https://portal.vendor.example/api/CheckTransactions?xml=<root " + transinfo + GetAttrib("datetime", DateTime.UtcNow.ToString("yyMMddHHmmss")) + GetAttrib("starttime", _starttime.ToString("yyMMddHHmmss")) + "/>";
+                var s = Common.GetPortalUrl() + "api/CheckTransactions?xml=<root " + transinfo + GetAttrib("datetime", DateTime.UtcNow.ToString("yyMMddHHmmss")) + GetAttrib("starttime", _starttime.ToString("yyMMddHHmmss")) + "/>";
 
                 if (transinfo != _lastsenttransinfo)
                 {

@@ -51,8 +51,8 @@ namespace Eco.ViewModel.Runtime
         public int? MaxAnswers { get; set; }
         public string Variables { get; set; }
         public string PreEal { get; set; }
-        public bool CachedAndAutoUpdated { get; set; }
-        public bool Blocking { get; set; }
+        public bool? CachedAndAutoUpdated { get; set; }
+        public bool? Blocking { get; set; }
     }
 
     /// <summary>A viewmodel definition: a name, a root class, its columns, nested lists and actions, and maybe server-side job settings.</summary>
@@ -77,8 +77,8 @@ namespace Eco.ViewModel.Runtime
                     MaxAnswers = (int?)job.Attribute("maxanswers"),
                     Variables = (string)job.Attribute("variables"),
                     PreEal = (string)job.Attribute("preeal"),
-                    CachedAndAutoUpdated = (bool?)job.Attribute("cachedandautoupdated") ?? false,
-                    Blocking = (bool?)job.Attribute("blocking") ?? false,
+                    CachedAndAutoUpdated = (bool?)job.Attribute("cachedandautoupdated"),
+                    Blocking = (bool?)job.Attribute("blocking"),
                 };
             return res;
         }
