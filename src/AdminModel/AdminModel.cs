@@ -182,7 +182,7 @@ namespace AppCompleteGeneric
         public string GetCurrentCheckSumstring()
         {
             if (CurrentVersion == null) return "";
-            var text = CurrentVersion.VersionNumber + "|" + ServerMode + "|" + ConnectionType + "|" + AlternateConnectionString + "|" + VersioningCompatible + "|" + CacheInvalidationEnabled + "|"
+            var text = CurrentVersion.Guid + "|" + CurrentVersion.VersionNumber + "|" + ServerMode + "|" + ConnectionType + "|" + AlternateConnectionString + "|" + VersioningCompatible + "|" + CacheInvalidationEnabled + "|"
                 + Convert.ToHexString(SHA256.HashData(CurrentVersion.ModlrFile ?? new byte[0]));
             return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))).Substring(0, 16);
         }

@@ -80,11 +80,77 @@ namespace Eco.Handles
         private readonly Dictionary<EcoObject, object[]> _snapshots = new Dictionary<EcoObject, object[]>();
         internal bool Loading;
 
+        private static readonly List<WeakReference<DefaultEcoSpace>> _spaces = new List<WeakReference<DefaultEcoSpace>>();
+
         public DefaultEcoSpace()
         {
             var services = new EcoSpaceServices(this);
             foreach (var i in typeof(EcoSpaceServices).GetInterfaces())
                 RegisterEcoService(i, services);
+            lock (_spaces)
+            {
+                _spaces.RemoveAll(w => !w.TryGetTarget(out _));
+                _spaces.Add(new WeakReference<DefaultEcoSpace>(this));
+            }
+        }
+
+        private string StoreKey => EffectiveMapper is PersistenceMapperAdo2 m ? m.Connection?.ConnectionString + "|" + m.SqlDatabaseConfig.MultiTenantPrefix : null;
+
+        /// <summary>
+        /// Hands what this space saved to the other active spaces on the same database and model, as the
+        /// framework's sync does: new and changed objects are brought in, deleted ones taken out, except
+        /// objects a space has changed itself and not saved.
+        /// </summary>
+        internal void SyncToOtherSpaces(List<EcoObject> saved)
+        {
+            var key = StoreKey;
+            if (key == null) return;
+            List<DefaultEcoSpace> others;
+            lock (_spaces)
+                others = _spaces.Select(w => w.TryGetTarget(out var s) ? s : null).Where(s => s != null && s != this && s._active).ToList();
+            foreach (var other in others)
+                if (other.StoreKey == key && other.TypeSystem?.CheckSum == TypeSystem?.CheckSum)
+                    other.ApplyChangesFrom(saved);
+        }
+
+        private void ApplyChangesFrom(List<EcoObject> saved)
+        {
+            var ts = (EcoTypeSystem)TypeSystem;
+            lock (_objects)
+            {
+                var byKey = _objects.Where(o => o.EcoKey != null).GroupBy(o => o.EcoKey.Value).ToDictionary(g => g.Key, g => g.First());
+                EcoObject Mine(EcoObject theirs) => theirs?.EcoKey != null && byKey.TryGetValue(theirs.EcoKey.Value, out var m) ? m : null;
+                foreach (var o in saved.Where(o => !o.IsDeleted && Mine(o) == null))
+                {
+                    Loading = true;
+                    try { byKey[o.EcoKey.Value] = CreateObject(ts.AllClasses[o.EcoClass.Name]); }
+                    finally { Loading = false; }
+                    byKey[o.EcoKey.Value].EcoKey = o.EcoKey;
+                }
+                foreach (var o in saved)
+                {
+                    var mine = Mine(o);
+                    if (mine == null || (_snapshots.ContainsKey(mine) && IsDirty(mine))) continue;
+                    if (o.IsDeleted)
+                    {
+                        mine.IsDeleted = true;
+                        _objects.Remove(mine);
+                        _snapshots.Remove(mine);
+                        continue;
+                    }
+                    foreach (var f in mine.EcoClass.AllFeatures.Where(f => f.Persistent && !f.ReadOnly))
+                    {
+                        var theirs = (o.EcoClass.AllStructuralFeatures[f.Name] as EcoFeature)?.GetValue(o);
+                        if (f is EcoAssociationEnd && theirs is IList list && f.GetValue(mine) is IList own)
+                        {
+                            own.Clear();
+                            foreach (EcoObject t in list) if (Mine(t) is EcoObject m) own.Add(m);
+                        }
+                        else f.SetValue(mine, theirs is EcoObject eo ? Mine(eo) : theirs);
+                    }
+                    _snapshots[mine] = ReadPersistentValues(mine);
+                }
+            }
         }
 
         public bool Active

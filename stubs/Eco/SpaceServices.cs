@@ -135,6 +135,7 @@ namespace Eco.Handles
             var mapper = _space.EffectiveMapper;
             mapper?.Save(_space, objects);
             _space.MarkSaved(objects);
+            _space.SyncToOtherSpaces(objects);
         }
 
         public IObject CreateNewObject(IClass cls) => _space.CreateObject(cls);

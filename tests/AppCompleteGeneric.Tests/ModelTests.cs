@@ -17,30 +17,6 @@ namespace AppCompleteGeneric.Tests
         public ModelTests() { _client = _server.StartWithSampleModel(out _api); }
         public void Dispose() => _server.Dispose();
 
-        private Eco.Handles.DefaultEcoSpace AddPeople()
-        {
-            var es = RunningModelEcoSpaceBase.Borrow(CurrentChecksum(), () => ServerFixture.SampleModel, "", "");
-            es.Active = true;
-            var person = es.TypeSystem.GetClassifierByName("Person") as Eco.UmlRt.IClass;
-            var car = es.TypeSystem.GetClassifierByName("Car") as Eco.UmlRt.IClass;
-            var ann = es.ObjectFactory.CreateNewObject(person);
-            ann.Properties["Name"].SetValue("Ann");
-            ann.Properties["Age"].SetValue(30);
-            es.ObjectFactory.CreateNewObject(person).Properties["Name"].SetValue("Bo");
-            es.ObjectFactory.CreateNewObject(car).Properties["Owner"].SetValue(ann);
-            es.UpdateDatabase();
-            return es;
-        }
-
-        private static string CurrentChecksum()
-        {
-            var es = AppCompleteAdminEcoSpace.Borrow(true);
-            es.Active = true;
-            var res = ACApplication.GetFromDatabaseIdentity(es, MDriven.MDrivenServer.DatabaseIdentity.A0).GetCurrentCheckSumstring();
-            AppCompleteAdminEcoSpace.BorrowedReturn(es);
-            return res;
-        }
-
         [Fact]
         public void UploadedModelRunsAndEvolves()
         {
@@ -54,7 +30,7 @@ namespace AppCompleteGeneric.Tests
             _server.Api(_api, "ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes(evolved)) + "\"}", out _);
             ServerFixture.WaitFor(() => _server.Get(_api, "/api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0", out _).Contains("Current Version 2 DatabaseUpdated"));
             ServerFixture.WaitFor(() => ((Eco.UmlRt.IClass)Eco.Handles.EcoSpace.GetTypeSystemServiceFor(typeof(RunningModelEcoSpace_A0)).TypeSystem.GetClassifierByName("Person")).Properties["Email"] != null);
-            var es = RunningModelEcoSpaceBase.Borrow(CurrentChecksum(), () => Encoding.UTF8.GetBytes(evolved), "", "");
+            var es = RunningModelEcoSpaceBase.Borrow(ServerFixture.CurrentChecksum(), () => Encoding.UTF8.GetBytes(evolved), "", "");
             es.Active = true;
             var p = es.ObjectFactory.CreateNewObject(es.TypeSystem.GetClassifierByName("Person") as Eco.UmlRt.IClass);
             p.Properties["Email"].SetValue("x@y.se");
@@ -87,7 +63,7 @@ namespace AppCompleteGeneric.Tests
         [Fact]
         public void ClassListsSeekersDisplayAndStatistics()
         {
-            RunningModelEcoSpaceBase.ReturnEcoSpace(AddPeople());
+            RunningModelEcoSpaceBase.ReturnEcoSpace(ServerFixture.AddPeople(out _));
             var data = _server.Get(_client, "/Home/Data", out _);
             Assert.Contains("/Data_A0/Seeker/Car", data);
             Assert.Contains("/Data_A0/Seeker/Person", data);

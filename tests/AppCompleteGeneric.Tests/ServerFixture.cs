@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Eco.ObjectRepresentation;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -66,14 +67,40 @@ namespace AppCompleteGeneric.Tests
             var apiClient = api = NewClient();
             Api(api, "ServiceAdmin_WebApi/Login", "{\"User\":\"modeler\",\"Password\":\"secret12\"}", out _);
             Api(api, "ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + Convert.ToBase64String(SampleModel) + "\"}", out _);
-            WaitFor(() => Get(apiClient, "/api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0", out _).Contains("DatabaseUpdated") && Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.HasViewModel("PersonView", typeof(EcoSpaceGenericx.RunningModelEcoSpace_A0)));
+            WaitFor(() => Get(apiClient, "/api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0", out _).Contains("DatabaseUpdated") && Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.HasViewModel("PersonView", typeof(EcoSpaceGenericx.RunningModelEcoSpace_A0))
+                && EcoSpaceGenericx.AppSlotSettings.GetAppSlotSettings(MDriven.MDrivenServer.DatabaseIdentity.A0).IsInitiated);
             return client;
         }
 
-        /// <summary>Waits for the background work, at most 30 seconds.</summary>
-        public static void WaitFor(Func<bool> done)
+        public static string CurrentChecksum()
         {
-            var until = DateTime.Now.AddSeconds(30);
+            var es = AppCompleteAdminEcoSpace.Borrow(true);
+            es.Active = true;
+            var res = ACApplication.GetFromDatabaseIdentity(es, MDriven.MDrivenServer.DatabaseIdentity.A0).GetCurrentCheckSumstring();
+            AppCompleteAdminEcoSpace.BorrowedReturn(es);
+            return res;
+        }
+
+        /// <summary>Ann (30) with a car and Bo (no age) in slot A0; the space they were made in is handed back to the caller.</summary>
+        public static Eco.Handles.DefaultEcoSpace AddPeople(out string annId)
+        {
+            var es = EcoSpaceGenericx.RunningModelEcoSpaceBase.Borrow(CurrentChecksum(), () => SampleModel, "", "");
+            es.Active = true;
+            var person = es.TypeSystem.GetClassifierByName("Person") as Eco.UmlRt.IClass;
+            var ann = es.ObjectFactory.CreateNewObject(person);
+            ann.Properties["Name"].SetValue("Ann");
+            ann.Properties["Age"].SetValue(30);
+            es.ObjectFactory.CreateNewObject(person).Properties["Name"].SetValue("Bo");
+            es.ObjectFactory.CreateNewObject(es.TypeSystem.GetClassifierByName("Car") as Eco.UmlRt.IClass).Properties["Owner"].SetValue(ann);
+            es.UpdateDatabase();
+            annId = ann.ExternalId();
+            return es;
+        }
+
+        /// <summary>Waits for the background work, at most the given seconds.</summary>
+        public static void WaitFor(Func<bool> done, int seconds = 30)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
             while (!done())
             {
                 Assert.True(DateTime.Now < until, "The background work did not finish in time");

@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using EcoSpaceGenericx;
+using Xunit;
+
+namespace AppCompleteGeneric.Tests
+{
+    public class JobTests : IDisposable
+    {
+        private readonly ServerFixture _server = new ServerFixture();
+        private readonly HttpClient _client;
+        private readonly string _annId;
+
+        public JobTests()
+        {
+            _client = _server.StartWithSampleModel(out _);
+            RunningModelEcoSpaceBase.ReturnEcoSpace(ServerFixture.AddPeople(out _annId));
+        }
+
+        public void Dispose() => _server.Dispose();
+
+        private static object PersonValue(string name, string member)
+        {
+            var es = RunningModelEcoSpaceBase.Borrow(ServerFixture.CurrentChecksum(), () => ServerFixture.SampleModel, "", "");
+            try
+            {
+                es.Active = true;
+                return es.Ocl.Evaluate("Person.allInstances->select(p|p.Name='" + name + "')->first." + member).GetValue();
+            }
+            finally { RunningModelEcoSpaceBase.ReturnEcoSpace(es); }
+        }
+
+        [Fact]
+        public void OclPsWindowEvaluatesWithVariablesAndPreEal()
+        {
+            var jobs = _server.Get(_client, "/Home/PeriodicActions", out _);
+            var jobId = Regex.Match(jobs, "ServerSideJobs\" />\\s*<input type=\"hidden\" name=\"objectId\" value=\"([^\"]*)\"").Groups[1].Value;
+            Assert.Contains("Person.allInstances-&gt;select(p|p.Age.isNull)", _server.Get(_client, "/Data_A0/OclPsFromSS/" + jobId, out _));
+
+            var html = _server.Post(_client, "/Data_A0/OclPS", "ServerSideJobInspected=AgeFixer&OclPS=Person.allInstances-%3Eselect(p%7Cp.Name%3DvName)&Variables=vName%3AString&PreEAL=vName%20%3A%3D%20%27Ann%27&MaxPerPage=10&Page=1", out _);
+            Assert.Contains("1 objects, page 1", html);
+            Assert.Contains("Data_A0/Display/" + _annId + "?view=MDrAF_Person", html);
+            Assert.Contains("Data_A0/ExecuteOneJobManuallyAction/" + _annId + "?view=AgeFixer", html);
+        }
+
+        [Fact]
+        public void OneJobRunsByHandOnOneObject()
+        {
+            var html = _server.Get(_client, "/Data_A0/ExecuteOneJobManuallyAction/" + _annId + "?view=AgeFixer", out _);
+            Assert.Contains("ExecuteManually Done, count dirty:1", html);
+            Assert.Equal(0, Convert.ToInt32(PersonValue("Ann", "Age")));
+        }
+
+        [Fact]
+        public void TheTimerRunsTheJobsOfTheRunningModel()
+        {
+            ServerFixture.WaitFor(() => PersonValue("Bo", "Age") != null, 120);
+            Assert.Equal(0, Convert.ToInt32(PersonValue("Bo", "Age")));
+            var es = AppCompleteAdminEcoSpace.Borrow(true);
+            es.Active = true;
+            var kpi = es.Extents.AllInstances<KPIValue>().Single();
+            Assert.Equal("AgesFixed", kpi.Name);
+            Assert.Equal(1, kpi.Value);
+            Assert.NotNull(es.Extents.AllInstances<ServerSideViewModel>().Single(j => j.Name == "AgeFixer").LastExecution);
+            AppCompleteAdminEcoSpace.BorrowedReturn(es);
+        }
+    }
+}
