@@ -98,7 +98,7 @@ namespace AppCompleteGeneric.admin
                         var realAppSlot = slotsettings.MasterWhenSlaveAppSlot;
                         if (string.IsNullOrEmpty(realAppSlot))
                             realAppSlot = "A0";
-                        persistenceMapperWEBAPIClient.Uri = slotsettings.MasterWhenSlaveURL + "/API/ " + realAppSlot + "_WebApi";
+                        persistenceMapperWEBAPIClient.Uri = slotsettings.MasterWhenSlaveURL + "/API/" + realAppSlot + "_WebApi";
                         persistenceMapperWEBAPIClient.ServerUserName = slotsettings.MasterWhenSlaveUser;
                         persistenceMapperWEBAPIClient.ServerPassword = slotsettings.MasterWhenSlavePWD;
                     }

@@ -8,7 +8,8 @@ using System.Runtime.Serialization;
 
 namespace Eco.DataRepresentation
 {
-    public enum ExistenceState { NotLoaded, Existing, Deleted, Destroyed }
+    /// <summary>An object's state in a datablock: NotLoaded marks a new object, Destroyed (also named Deleted) a deleted one.</summary>
+    public enum ExistenceState { NotLoaded = 0, Existing = 1, Destroyed = 2, Deleted = Destroyed }
 
     [DataContract]
     [KnownType(typeof(DefaultId))]

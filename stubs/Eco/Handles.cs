@@ -197,6 +197,10 @@ namespace Eco.Handles
         }
 
         internal bool IsNew(EcoObject o) { lock (_objects) return _new.Contains(o); }
+        internal object[] SnapshotOf(EcoObject o) { lock (_objects) return _snapshots.TryGetValue(o, out var s) ? s : null; }
+
+        /// <summary>The version the last commit got in the commit history, when the server keeps one.</summary>
+        public int LastCommitVersion { get; internal set; }
 
         internal void EnsureActive() { if (!_active) Active = true; }
 

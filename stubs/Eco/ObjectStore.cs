@@ -278,6 +278,7 @@ namespace Eco.Persistence
             var cfg = mapper.SqlDatabaseConfig;
             var mapping = MappingFor(mapper, space.TypeSystem);
             var db = mapper.GetDatabaseConnection(true);
+            var keyless = objects.Where(o => o.EcoKey == null).ToList();
             try
             {
                 db.StartTransaction();
@@ -311,11 +312,28 @@ namespace Eco.Persistence
                             Exec(db, "INSERT INTO " + lt.Table.SqlName + " (" + lt.Table.Columns[0].SqlName + ", " + lt.Table.Columns[1].SqlName + ") VALUES (@a, @b)",
                                 ("a", key, DbType.Int32), ("b", target.EcoKey, DbType.Int32));
                 }
+                if (mapper.SyncHandler is SyncHandler sh)
+                {
+                    var changes = new Eco.DataRepresentation.Datablock();
+                    var old = new Eco.DataRepresentation.Datablock();
+                    foreach (var o in objects)
+                    {
+                        var state = o.IsDeleted ? Eco.DataRepresentation.ExistenceState.Destroyed : space.IsNew(o) ? Eco.DataRepresentation.ExistenceState.NotLoaded : Eco.DataRepresentation.ExistenceState.Existing;
+                        changes.List.Add(o.IsDeleted ? new Eco.DataRepresentation.ObjectContents(Datablocks.IdOf(o)) { ExistenceState = state } : Datablocks.Contents(o, state));
+                        if (space.SnapshotOf(o) is object[] snapshot) old.List.Add(Datablocks.Contents(o, Eco.DataRepresentation.ExistenceState.Existing, snapshot));
+                    }
+                    var args = new OnSubmittedCommitBlockArgs { CommitBlock = new CommitBlock(changes, old), ModelCheckSum = space.TypeSystem.CheckSum.ToString() };
+                    ((TUpdateParameters)(args.OperationsParams = new TUpdateParameters())).Databases.Add(db);
+                    sh.RaiseSubmitted(args);
+                    space.LastCommitVersion = args.ReturnedPersistedCommitBlockHighestId;
+                }
                 db.Commit();
             }
             catch
             {
                 db.RollBack();
+                // The keys taken in the rolled back transaction may be handed out again.
+                foreach (var o in keyless) o.EcoKey = null;
                 throw;
             }
             finally { mapper.ReturnDatabaseConnection(db); }

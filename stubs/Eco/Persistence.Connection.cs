@@ -233,10 +233,21 @@ namespace Eco.Persistence.Connection
                 {
                     var row = new object[reader.FieldCount];
                     reader.GetValues(row);
-                    for (int i = 0; i < row.Length; i++) if (row[i] is DBNull) row[i] = null;
+                    for (int i = 0; i < row.Length; i++) row[i] = AsDeclared(row[i], reader.GetDataTypeName(i));
                     _rows.Add(row);
                 }
                 _pos = 0;
+            }
+
+            /// <summary>A value as its column's declared type gives it, for providers that store dates, bits and guids as text or integers.</summary>
+            private static object AsDeclared(object value, string declared)
+            {
+                if (value is DBNull) return null;
+                declared = (declared ?? "").ToLowerInvariant();
+                if (value is string s && (declared.Contains("date") || declared.Contains("time")) && DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)) return d;
+                if (value is long l && declared == "bit") return l != 0;
+                if (value is string g && declared == "uniqueidentifier" && Guid.TryParse(g, out var guid)) return guid;
+                return value;
             }
 
             public void Close() { _rows = null; }

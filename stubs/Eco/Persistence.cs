@@ -63,7 +63,7 @@ namespace Eco.Persistence
         }
 
         /// <summary>An adapter on the provider's database mapper, with its runtime mapping made for the type system.</summary>
-        public IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService)
+        public virtual IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService)
         {
             if (!(PersistenceMapper is PersistenceMapperDb db)) return PersistenceMapper;
             if (typeSystemService?.TypeSystem != null) db.EffectiveRunTimeMappingProvider?.Build(typeSystemService.TypeSystem, db.SqlDatabaseConfig);
@@ -189,11 +189,15 @@ namespace Eco.Persistence
 
     public class AbstractSyncHandler { }
 
+    /// <summary>Tells the server of each commit, and asks it for the commits a syncing client has not seen.</summary>
     public class SyncHandler : AbstractSyncHandler
     {
         public int HistoryLength { get; set; }
         public event EventHandler<OnSubmittedCommitBlockArgs> OnSubmittedCommitBlock;
         public event EventHandler<OnLoadPersistedCommitBlocksArgs> OnLoadPersistedCommitBlocks;
+
+        internal void RaiseSubmitted(OnSubmittedCommitBlockArgs args) => OnSubmittedCommitBlock?.Invoke(this, args);
+        internal void RaiseLoadPersisted(OnLoadPersistedCommitBlocksArgs args) => OnLoadPersistedCommitBlocks?.Invoke(this, args);
     }
 
     public class OnSubmittedCommitBlockArgs : EventArgs
@@ -349,6 +353,12 @@ namespace Eco.Persistence
         public static event EventHandler<OnFetchViewModel_StreamFetchArgs> OnFetchViewModel_StreamFetchIds;
         public static event EventHandler<OnRunServerSideViewModelFetchArgs> OnRunServerSideViewModel;
         public static event EventHandler<OnHandleMDrivenCacheConditionArgs> OnHandleMDrivenCacheCondition;
+
+        internal static void RaiseStartQuery(OnFetchViewModel_StartQueryArgs e) => OnFetchViewModel_StartQuery?.Invoke(null, e);
+        internal static void RaiseStreamFetchIds(OnFetchViewModel_StreamFetchArgs e) => OnFetchViewModel_StreamFetchIds?.Invoke(null, e);
+        internal static void RaiseStreamFetchObjects(OnFetchViewModel_StreamFetchArgs e) => OnFetchViewModel_StreamFetchObjects?.Invoke(null, e);
+        internal static void RaiseRunServerSideViewModel(OnRunServerSideViewModelFetchArgs e) => OnRunServerSideViewModel?.Invoke(null, e);
+        internal static void RaiseHandleMDrivenCacheCondition(OnHandleMDrivenCacheConditionArgs e) => OnHandleMDrivenCacheCondition?.Invoke(null, e);
     }
 }
 

@@ -27,7 +27,7 @@ namespace MDriven.Persistence
 namespace MDriven.Persistence.WebApi
 {
     /// <summary>The persistence web API of one persistence mapper provider T: login and the fetch/update protocol.</summary>
-    public abstract class MDrivenPersistenceController<T> : ControllerBase, Microsoft.AspNetCore.Mvc.Filters.IActionFilter
+    public abstract partial class MDrivenPersistenceController<T> : ControllerBase, Microsoft.AspNetCore.Mvc.Filters.IActionFilter
     {
         [NonAction]
         public virtual void OnActionExecuting(Microsoft.AspNetCore.Mvc.Filters.ActionExecutingContext context) => Eco.Ocl.Support.EcoEnvironment.UserName = User?.Identity?.Name;

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Runtime.Serialization;
 using Eco.Persistence;
@@ -57,9 +58,38 @@ namespace MDriven.WebApi.Client
     /// <summary>A persistence mapper provider whose mapper talks to another server's persistence web API.</summary>
     public class PersistenceMapperWEBAPIClient : PersistenceMapperProvider
     {
+        private HttpClient _client;
+
         public string Uri { get; set; }
         public string ServerUserName { get; set; }
         public string ServerPassword { get; set; }
-        public SyncVersion CurrentSyncVersion { get; set; } = new SyncVersion();
+
+        /// <summary>A client on the server's persistence web API, logged in when a user is set.</summary>
+        internal HttpClient Client
+        {
+            get
+            {
+                if (_client != null) return _client;
+                var client = new HttpClient { BaseAddress = new System.Uri(Uri.TrimEnd('/') + "/") };
+                if (!string.IsNullOrEmpty(ServerUserName))
+                {
+                    var login = (Login_Result)WEBAPIProxy.GenericSend(client, "Login", new Login_Args { User = ServerUserName, Password = ServerPassword }, typeof(Login_Result));
+                    if (login.Result != "ok") throw new Exception("Login failed at " + Uri);
+                }
+                return _client = client;
+            }
+        }
+
+        public override IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService) => new WebApiClientMapper(this);
+
+        /// <summary>The server's newest commit version; reading it connects to the server.</summary>
+        public SyncVersion CurrentSyncVersion
+        {
+            get
+            {
+                var answer = (SyncAnswer)WEBAPIProxy.GenericSend(Client, "GetChangesSince", new SyncArgs(), typeof(SyncAnswer));
+                return new SyncVersion { Version = answer.Blocks.Select(b => b.Id).DefaultIfEmpty(0).Max() };
+            }
+        }
     }
 }

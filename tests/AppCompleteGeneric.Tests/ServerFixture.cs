@@ -97,6 +97,27 @@ namespace AppCompleteGeneric.Tests
             return es;
         }
 
+        /// <summary>A client on one persistence web API (api/A0_WebApi, ...), logged in as the sample's modeler.</summary>
+        public HttpClient PersistenceClient(string controller)
+        {
+            var client = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, BaseAddress = new Uri("http://localhost/api/" + controller + "/") });
+            var login = (MDriven.WebApi.Client.Login_Result)MDriven.WebApi.Client.WEBAPIProxy.GenericSend(client, "Login", new MDriven.WebApi.Client.Login_Args { User = "modeler", Password = "secret12" }, typeof(MDriven.WebApi.Client.Login_Result));
+            Assert.Equal("ok", login.Result);
+            return client;
+        }
+
+        /// <summary>Changes the A0 application in the admin database and waits until the watcher has handed the settings to the slot.</summary>
+        public static void ChangeA0(Action<ACApplication> change, Func<EcoSpaceGenericx.AppSlotSettings, bool> applied)
+        {
+            var es = AppCompleteAdminEcoSpace.Borrow(true);
+            es.Active = true;
+            change(ACApplication.GetFromDatabaseIdentity(es, MDriven.MDrivenServer.DatabaseIdentity.A0));
+            es.UpdateDatabase();
+            AppCompleteAdminEcoSpace.BorrowedReturn(es);
+            AppCompleteGenericCommon.Common.MajorEventOccuredTime = DateTime.Now;
+            WaitFor(() => applied(EcoSpaceGenericx.AppSlotSettings.GetAppSlotSettings(MDriven.MDrivenServer.DatabaseIdentity.A0)));
+        }
+
         /// <summary>Waits for the background work, at most the given seconds.</summary>
         public static void WaitFor(Func<bool> done, int seconds = 30)
         {
