@@ -21,6 +21,7 @@ var app = builder.Build();
 Eco.MVC.MapPathService.RootPath = app.Environment.ContentRootPath;
 LogUsage.InitLogPath(Path.Combine(AppCompleteGenericCommon.Common.GetFilePathToAppData(), "Logs"));
 CommonServer.SetAppStartTime();
+app.Lifetime.ApplicationStopping.Register(CommonServer.SetAppEndTime);
 PeriodicActionSupervisor.Singleton(null);
 
 app.Use((context, next) =>
