@@ -158,23 +158,35 @@ namespace MDriven.MDrivenServer
                 OnRealtimeTrigger?.Invoke(this, new RealtimeTriggerArgs { EventGuid = Col("RealtimeTriggerEventGuid"), EventData = Col("RealtimeTriggerData"), EventRemoveAfterSend = string.Equals(Col("RealtimeTriggerRemoveAfterSend"), "true", StringComparison.OrdinalIgnoreCase) });
         }
 
-        /// <summary>The objects and members the viewmodel shows: one row per object and column of a plain self.Member navigation.</summary>
+        /// <summary>An object's key, as the commit history and cache tables name objects.</summary>
+        private static string KeyOf(IObject o) => o.ExternalId().Split('!')[1];
+
+        /// <summary>
+        /// What the viewmodel shows, as the cache invalidation subscribes to it: each object shown
+        /// (**deleted), each column that is a plain self.Member navigation, each nested list of
+        /// self.Member, and the class of each nested list of allInstances (**allinstances).
+        /// </summary>
         public List<ManifestRow> HandleMDrivenCache_UpdateOrCreateManifest(DefaultEcoSpace es, VMClass vmc)
         {
             var rows = new List<ManifestRow>();
             void Add(VMClass c)
             {
+                if (c.Content is IObject shown)
+                    rows.Add(new ManifestRow { id = KeyOf(shown), classname = shown.UmlClass.Name, membername = "**deleted" });
                 if (c.Content is IObject o)
                     foreach (var col in c.Columns)
                     {
                         var member = col.Ocl?.StartsWith("self.") == true ? col.Ocl.Substring(5) : null;
                         if (member != null && member.All(ch => char.IsLetterOrDigit(ch) || ch == '_'))
-                            rows.Add(new ManifestRow { id = o.ExternalId(), classname = o.UmlClass.Name, membername = member });
+                            rows.Add(new ManifestRow { id = KeyOf(o), classname = o.UmlClass.Name, membername = member });
                     }
                 foreach (var n in c.NestedLists)
                 {
+                    var extent = System.Text.RegularExpressions.Regex.Match(n.Definition.Ocl ?? "", @"^(\w+)\.allInstances", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    if (extent.Success)
+                        rows.Add(new ManifestRow { id = "", classname = extent.Groups[1].Value, membername = "**allinstances" });
                     if (c.Content is IObject owner && n.Definition.Ocl?.StartsWith("self.") == true)
-                        rows.Add(new ManifestRow { id = owner.ExternalId(), classname = owner.UmlClass.Name, membername = n.Definition.Ocl.Substring(5) });
+                        rows.Add(new ManifestRow { id = KeyOf(owner), classname = owner.UmlClass.Name, membername = n.Definition.Ocl.Substring(5) });
                     foreach (var r in n.Rows) Add(r);
                 }
             }

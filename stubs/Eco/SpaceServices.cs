@@ -112,18 +112,34 @@ namespace Eco.Handles
             return o.EcoClass.InternalIndex + "!" + o.EcoKey;
         }
 
+        /// <summary>The object with the id; an object that is gone comes back as a deleted object of its class.</summary>
         public IObject ObjectForId(string externalId)
         {
             var parts = (externalId ?? "").Split('!');
             if (parts.Length != 2 || !int.TryParse(parts[0], out var classId) || !int.TryParse(parts[1], out var key)) return null;
-            return _space.AllObjects.FirstOrDefault(o => o.EcoKey == key && o.EcoClass.InternalIndex == classId);
+            return (IObject)_space.AllObjects.FirstOrDefault(o => o.EcoKey == key && o.EcoClass.InternalIndex == classId) ?? Gone(classId, key);
+        }
+
+        private IObject Gone(int classId, int key)
+        {
+            var cls = classId >= 0 && classId < _space.TypeSystem.AllClasses.Count ? _space.TypeSystem.AllClasses[classId] as EcoClass : null;
+            return cls == null ? null : new GenericEcoObject(null, cls) { EcoKey = key, IsDeleted = true };
         }
 
         public ExtentList<T> AllInstances<T>() => new ExtentList<T>(_space.AllObjects.OfType<T>());
 
         public IObjectList AllDirtyObjects() => new ObjectListElement(_space.DirtyObjects());
 
-        public IObjectList GetAllWithCondition(object condition) => throw new NotImplementedException("GetAllWithCondition");
+        /// <summary>The objects a cache condition gives: the persistence server's handler fills in the root ids to recompute.</summary>
+        public IObjectList GetAllWithCondition(object condition)
+        {
+            var cond = condition as MDrivenCacheCondition ?? throw new NotSupportedException("Condition " + condition?.GetType().Name);
+            var mapper = (Eco.Persistence.PersistenceMapperAdo2)_space.EffectiveMapper;
+            var mapping = Eco.Persistence.ObjectStore.MappingFor(mapper, _space.TypeSystem);
+            var e = new Eco.Persistence.OnHandleMDrivenCacheConditionArgs { DbId = cond.DbId, MDrivenCacheCondition = cond, SystemPersistenceMapper = new Eco.Persistence.SystemPersistenceMapper(_space.TypeSystemService, mapping, null) };
+            Eco.Persistence.TBoldPersistenceControllerDefault.RaiseHandleMDrivenCacheCondition(e);
+            return new ObjectListElement(e.ResultList.Select(id => (object)ObjectForId(id.ClassId + "!" + id.Key)).Where(o => o != null));
+        }
 
         public void UpdateDatabase(IObject obj) => UpdateDatabaseWithList(new ObjectListElement(new object[] { obj }));
 

@@ -63,7 +63,6 @@ namespace EmbeddedDatabases
         {
             (new Regex(@"(\[?\w+\]?)\s+\[?(?:int|bigint)\]?\s+(?:NOT\s+NULL\s+)?IDENTITY\s*\(\s*1\s*,\s*1\s*\)(?:\s+NOT\s+NULL)?(?:\s+PRIMARY\s+KEY)?", RegexOptions.IgnoreCase), "$1 INTEGER PRIMARY KEY AUTOINCREMENT"),
             (new Regex(@"@@IDENTITY", RegexOptions.IgnoreCase), "last_insert_rowid()"),
-            (new Regex(@"^\s*select\s+top\s+(\d+)\s+(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline), "select $2 LIMIT $1"),
             (new Regex(@"\bNONCLUSTERED\s+", RegexOptions.IgnoreCase), ""),
             (new Regex(@"\bINCLUDE\s*\([^)]*\)", RegexOptions.IgnoreCase), ""),
             (new Regex(@"\bdatalength\s*\(", RegexOptions.IgnoreCase), "length("),
@@ -81,6 +80,25 @@ namespace EmbeddedDatabases
             if (sql == null) return null;
             foreach (var (from, to) in Rewrites)
                 sql = from.Replace(sql, to);
+            return TranslateTop(sql);
+        }
+
+        private static readonly Regex Top = new Regex(@"\bselect\s+top\s+(\d+)\s+", RegexOptions.IgnoreCase);
+
+        /// <summary>T-SQL's "select top n ..." becomes "select ... LIMIT n", the limit closing the select's own parentheses or the statement.</summary>
+        private static string TranslateTop(string sql)
+        {
+            Match m;
+            while ((m = Top.Match(sql)).Success)
+            {
+                int depth = 0, end = sql.Length;
+                for (int i = m.Index + m.Length; i < sql.Length; i++)
+                {
+                    if (sql[i] == '(') depth++;
+                    else if (sql[i] == ')' && depth-- == 0) { end = i; break; }
+                }
+                sql = sql.Substring(0, m.Index) + "select " + sql.Substring(m.Index + m.Length, end - m.Index - m.Length) + " LIMIT " + m.Groups[1].Value + sql.Substring(end);
+            }
             return sql;
         }
 
