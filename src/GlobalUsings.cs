@@ -1,1 +1,2 @@
 global using ServerMode = EcoSpaceGenericx.ServerMode;
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AppCompleteGeneric.Tests")]

@@ -837,11 +837,31 @@ namespace AppCompleteGeneric
             // The job borrows its own admin and running spaces and finds the view model again by
             // external id, because the objects of the caller's spaces must not be used on another
             // thread.
+            // A job that ends, run or not, leaves the queues and frees its name for the next lap.
+            Action forgetJob = () =>
+            {
+                lock (_PSQueryTractorJobQueue)
+                {
+                    _PSQueryTractorJobQueue.Remove(info);
+                }
+                lock (_PSQueryTimeCriticalJobQueue)
+                {
+                    _PSQueryTimeCriticalJobQueue.Remove(info);
+                }
+
+                lock (theSystem.EnlistedNames)
+                {
+                    theSystem.EnlistedNames.Remove(ssmname);
+                }
+            };
             info.TheJobAction = () =>
             {
                 DefaultEcoSpace _runningModelEs = TryGetNewRunningSystem(dbid, theSystem);
                 if (_runningModelEs == null)
+                {
+                    forgetJob();
                     return;
+                }
                 AppCompleteAdminEcoSpace _theAdminEcoSpace = AppCompleteAdminEcoSpace.Borrow(true);
                 _theAdminEcoSpace.Active = true;
                 string logPreText = PeriodicActionPre(ssmname) + "-NONBLOCK-";
@@ -853,10 +873,13 @@ namespace AppCompleteGeneric
                         _ssvm = x;
                         break;
                     }
-                // If the view model is gone, the job ends before the try, so its info is not
-                // removed from the queues and its name stays in EnlistedNames.
                 if (_ssvm == null)
+                {
+                    RunningModelEcoSpaceBase.ReturnEcoSpace(_runningModelEs);
+                    AppCompleteAdminEcoSpace.BorrowedReturnAndDestruct(_theAdminEcoSpace);
+                    forgetJob();
                     return;
+                }
                 var _ssvmname = _ssvm.Name;
 
                 // The ticket checker frees its name as soon as it starts, so the next lap can
@@ -884,21 +907,7 @@ namespace AppCompleteGeneric
                     info.JobFinished = DateTime.Now;
                     RunningModelEcoSpaceBase.ReturnEcoSpace(_runningModelEs);
                     AppCompleteAdminEcoSpace.BorrowedReturnAndDestruct(_theAdminEcoSpace);
-
-                    lock (_PSQueryTractorJobQueue)
-                    {
-                        _PSQueryTractorJobQueue.Remove(info);
-                    }
-                    lock (_PSQueryTimeCriticalJobQueue)
-                    {
-                        _PSQueryTimeCriticalJobQueue.Remove(info);
-                    }
-
-                    lock (theSystem.EnlistedNames)
-                    {
-                        theSystem.EnlistedNames.Remove(_ssvmname);
-                    }
-
+                    forgetJob();
                 }
 
             };

@@ -109,7 +109,7 @@ namespace Eco.Handles
             lock (_spaces)
                 others = _spaces.Select(w => w.TryGetTarget(out var s) ? s : null).Where(s => s != null && s != this && s._active).ToList();
             foreach (var other in others)
-                if (other.StoreKey == key && other.TypeSystem?.CheckSum == TypeSystem?.CheckSum)
+                if (other.StoreKey == key && !other.IsStale && other.TypeSystem?.CheckSum == TypeSystem?.CheckSum)
                     other.ApplyChangesFrom(saved);
         }
 
@@ -204,11 +204,17 @@ namespace Eco.Handles
 
         internal void EnsureActive() { if (!_active) Active = true; }
 
+        private string _loadedFrom;
+
+        /// <summary>True when the space's objects were loaded from another database than its mapper now names.</summary>
+        internal bool IsStale => _active && _loadedFrom != null && StoreKey != _loadedFrom;
+
         internal List<EcoObject> AllObjects
         {
             get
             {
                 EnsureActive();
+                if (IsStale) Reload();
                 lock (_objects) return _objects.ToList();
             }
         }
@@ -283,6 +289,7 @@ namespace Eco.Handles
         {
             var mapper = EffectiveMapper;
             if (mapper == null) return;
+            _loadedFrom = StoreKey;
             Loading = true;
             try { mapper.Fetch(this); }
             finally { Loading = false; }

@@ -148,6 +148,7 @@ namespace Eco.Handles
             var objects = list.Cast<object>().OfType<EcoObject>().ToList();
             if (list is ObjectListElement ole) objects = OclInterpreter.AsList(ole.AsObject).OfType<EcoObject>().ToList();
             if (objects.Count == 0) return;
+            if (_space.IsStale) throw new InvalidOperationException("The space was loaded from another database than its mapper now names");
             var mapper = _space.EffectiveMapper;
             mapper?.Save(_space, objects);
             _space.MarkSaved(objects);

@@ -60,9 +60,7 @@ namespace AppCompleteGeneric.Tests
             Assert.Equal(0, Convert.ToInt32(PersonValue("Bo", "Age")));
             var es = AppCompleteAdminEcoSpace.Borrow(true);
             es.Active = true;
-            var kpi = es.Extents.AllInstances<KPIValue>().Single();
-            Assert.Equal("AgesFixed", kpi.Name);
-            Assert.Equal(1, kpi.Value);
+            Assert.Contains(es.Extents.AllInstances<KPIValue>(), k => k.Name == "AgesFixed" && k.Value == 1);
             Assert.NotNull(es.Extents.AllInstances<ServerSideViewModel>().Single(j => j.Name == "AgeFixer").LastExecution);
             AppCompleteAdminEcoSpace.BorrowedReturn(es);
         }

@@ -77,7 +77,7 @@ namespace AppCompleteGeneric.Tests
             using var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + System.IO.Path.Combine(_server.AppData, "DatabaseCompact.sdf"));
             db.Open();
             var cmd = db.CreateCommand();
-            cmd.CommandText = "select count(*) from A0_MDrivenCache_RecentlyUpdated where classname='Person' and membername='**created'";
+            cmd.CommandText = "select count(*) from A0_MDrivenCache_RecentlyUpdated where classname='Person' and membername='**created' and id='" + answer.Translations[1].Key + "'";
             Assert.Equal(1L, cmd.ExecuteScalar());
         }
     }

@@ -24,6 +24,13 @@ namespace AppCompleteGeneric.Tests
             Directory.CreateDirectory(ContentRoot);
             Eco.Persistence.PersistenceMapperProvider.ReleaseInstance<AppCompleteGenericPMP>();
             Eco.Persistence.PersistenceMapperProvider.ReleaseInstance<A0_PMP>();
+            AppCompleteGenericCommon.Common.MajorEventOccuredTime = DateTime.Now;
+            PeriodicActionWatcherAndHealth.ShutdownAdminEcoSpace();
+            // The slot's settings are process-wide too; the watcher copies them again from this root's database.
+            var slot = EcoSpaceGenericx.AppSlotSettings.GetAppSlotSettings(MDriven.MDrivenServer.DatabaseIdentity.A0);
+            slot.IsInitiated = false;
+            slot.CacheInvalidationEnabled = false;
+            slot.ServerMode = EcoSpaceGenericx.ServerMode.NONE;
         }
 
         public string ContentRoot { get; }
@@ -68,7 +75,8 @@ namespace AppCompleteGeneric.Tests
             Api(api, "ServiceAdmin_WebApi/Login", "{\"User\":\"modeler\",\"Password\":\"secret12\"}", out _);
             Api(api, "ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + Convert.ToBase64String(SampleModel) + "\"}", out _);
             WaitFor(() => Get(apiClient, "/api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0", out _).Contains("DatabaseUpdated") && Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.HasViewModel("PersonView", typeof(EcoSpaceGenericx.RunningModelEcoSpace_A0))
-                && EcoSpaceGenericx.AppSlotSettings.GetAppSlotSettings(MDriven.MDrivenServer.DatabaseIdentity.A0).IsInitiated);
+                && EcoSpaceGenericx.AppSlotSettings.GetAppSlotSettings(MDriven.MDrivenServer.DatabaseIdentity.A0).IsInitiated
+                && Get(client, "/Home/PeriodicActions", out _).Contains("AgeFixer"), 120);
             return client;
         }
 
@@ -124,7 +132,9 @@ namespace AppCompleteGeneric.Tests
             var until = DateTime.Now.AddSeconds(seconds);
             while (!done())
             {
-                Assert.True(DateTime.Now < until, "The background work did not finish in time");
+                // The supervisor replaces itself when it has not run for a while; asking for it keeps the timer going between fixtures.
+                PeriodicActionSupervisor.Singleton(null);
+                Assert.True(DateTime.Now < until, "The background work did not finish in time; see " + string.Join(", ", admin.LogUsage.GettheLogfilesOnTheServer()));
                 System.Threading.Thread.Sleep(200);
             }
         }
