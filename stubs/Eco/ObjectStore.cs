@@ -71,18 +71,23 @@ namespace Eco.Persistence
 
         // ------------------------------------------------------------------ running SQL
 
+        private static void Prepare(IQueryBase q, string sql, (string name, object value, DbType type)[] pars)
+        {
+            q.AssignSqlText(sql);
+            foreach (var p in pars)
+            {
+                var dp = q.ParamByName(p.name);
+                dp.DbType = p.type;
+                dp.Value = p.value;
+            }
+        }
+
         private static void Exec(IDatabase db, string sql, params (string name, object value, DbType type)[] pars)
         {
             var q = db.GetExecQuery();
             try
             {
-                q.AssignSqlText(sql);
-                foreach (var p in pars)
-                {
-                    var dp = q.ParamByName(p.name);
-                    dp.DbType = p.type;
-                    dp.Value = p.value;
-                }
+                Prepare(q, sql, pars);
                 q.ExecSql();
             }
             finally { db.ReleaseExecQuery(q); }
@@ -94,13 +99,7 @@ namespace Eco.Persistence
             var res = new List<Dictionary<string, object>>();
             try
             {
-                q.AssignSqlText(sql);
-                foreach (var p in pars)
-                {
-                    var dp = q.ParamByName(p.name);
-                    dp.DbType = p.type;
-                    dp.Value = p.value;
-                }
+                Prepare(q, sql, pars);
                 q.Open();
                 var names = ((Ado2IDatabaseImpl)db).LastColumnNames(q);
                 while (!q.Eof)
