@@ -68,17 +68,29 @@ namespace AppCompleteGeneric
         public void EvolveAdminDB() => DebugResult = Bridge.EvolveAdminDB();
         public void RepairEvolveAdminDB() => DebugResult = Bridge.RepairEvolveAdminDB();
         public void ReadEvolveScript() => DebugResult = Bridge.ReadEvolveScript();
-        public void WriteEvolveScript() { Bridge.WriteEvolveScript(DebugArgument1); DebugResult = "Evolve script written"; }
+        public void WriteEvolveScript()
+        {
+            Bridge.WriteEvolveScript(DebugArgument1);
+            DebugResult = "Evolve script written";
+        }
         public void ValidateDB() => DebugResult = Bridge.ValidateDB(SlotArgument);
         public void ColumnFieldConsistencyCheck() => DebugResult = Bridge.ColumnFieldConsistencyCheck(SlotArgument);
-        public void TruncHistory() { Bridge.TruncHistory(); DebugResult = Bridge.TruncHistoryStatus(); }
+        public void TruncHistory()
+        {
+            Bridge.TruncHistory();
+            DebugResult = Bridge.TruncHistoryStatus();
+        }
         public void TruncHistoryStatus() => DebugResult = Bridge.TruncHistoryStatus();
         public void RestartMDrivenServer() => Bridge.RestartMDrivenServer();
         public void InvalidatedCacheModules() => DebugResult = Bridge.GetInvalidatedCacheModules(true);
         public void UpdatedCacheModules() => DebugResult = Bridge.GetUpdatedCacheModules(true);
         public void RecentlyUpdated() => DebugResult = Bridge.GetRecentlyUpdated();
         public void ManifestRowsForCacheModule() => DebugResult = Bridge.GetManifestRowsForCacheModule(int.Parse(DebugArgument1));
-        public void DeleteCacheModule() { Bridge.DeleteCacheModule(DebugArgument2, int.Parse(DebugArgument1)); DebugResult = "Cache module deleted"; }
+        public void DeleteCacheModule()
+        {
+            Bridge.DeleteCacheModule(DebugArgument2, int.Parse(DebugArgument1));
+            DebugResult = "Cache module deleted";
+        }
 
         /// <summary>Looks for deletes in the sync blocks from the time in DebugArgument1; the next start time goes back there.</summary>
         public void FindSyncBlockWithDelete()
@@ -88,9 +100,21 @@ namespace AppCompleteGeneric
         }
 
         public void SyncBlock() => DebugResult = Bridge.GetSpecificSyncBlockForDebug(SlotArgument, int.Parse(DebugArgument2));
-        public void ModelFromMaster() { Bridge.GetModelFromMaster(SlotArgument); DebugResult = "Model fetched from master"; }
-        public void UseWindowsAuthentication() { Bridge.UseWindowsAuthentication(); DebugResult = "Windows authentication"; }
-        public void UseFormsAuthentication() { Bridge.UseFormsAuthentication(); DebugResult = "Forms authentication"; }
+        public void ModelFromMaster()
+        {
+            Bridge.GetModelFromMaster(SlotArgument);
+            DebugResult = "Model fetched from master";
+        }
+        public void UseWindowsAuthentication()
+        {
+            Bridge.UseWindowsAuthentication();
+            DebugResult = "Windows authentication";
+        }
+        public void UseFormsAuthentication()
+        {
+            Bridge.UseFormsAuthentication();
+            DebugResult = "Forms authentication";
+        }
 
         public void TwoFactorCodeForceNewCode()
         {
@@ -176,13 +200,16 @@ namespace AppCompleteGeneric
 
         /// <summary>A version of the slot's application that waits for its database to be created or evolved.</summary>
         public static ACApplicationVersion GetFromDatabaseIdentityOneVersionWithDBChangeState(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid)
-            => GetFromDatabaseIdentity(es, dbid)?.ACApplicationVersion.FirstOrDefault(v => v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.ReCreateDatabase.Name || v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.EvolveDatabase.Name);
+            => GetFromDatabaseIdentity(es, dbid)?.ACApplicationVersion.FirstOrDefault(v =>
+                v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.ReCreateDatabase.Name
+                || v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.EvolveDatabase.Name);
 
         /// <summary>Identifies the running model: the current version's model file and the slot's settings; it changes when either does.</summary>
         public string GetCurrentCheckSumstring()
         {
             if (CurrentVersion == null) return "";
-            var text = CurrentVersion.Guid + "|" + CurrentVersion.VersionNumber + "|" + ServerMode + "|" + ConnectionType + "|" + AlternateConnectionString + "|" + VersioningCompatible + "|" + CacheInvalidationEnabled + "|"
+            var text = CurrentVersion.Guid + "|" + CurrentVersion.VersionNumber + "|" + ServerMode + "|" + ConnectionType + "|"
+                + AlternateConnectionString + "|" + VersioningCompatible + "|" + CacheInvalidationEnabled + "|"
                 + Convert.ToHexString(SHA256.HashData(CurrentVersion.ModlrFile ?? new byte[0]));
             return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))).Substring(0, 16);
         }
@@ -226,7 +253,11 @@ namespace AppCompleteGeneric
         public void CheckModelSuccess() { }
         public void ReCreateDatabase() { State = Eco_StateMachineConsts.ReCreateDatabase.Name; }
         public void EvolveModel() { State = Eco_StateMachineConsts.EvolveDatabase.Name; }
-        public void DatabaseUpdated() { State = Eco_StateMachineConsts.DatabaseUpdated.Name; Changetime = DateTime.Now; }
+        public void DatabaseUpdated()
+        {
+            State = Eco_StateMachineConsts.DatabaseUpdated.Name;
+            Changetime = DateTime.Now;
+        }
         public bool EvolveFailed_CanTrigger() => State != Eco_StateMachineConsts.EvolveFailed.Name;
         public void EvolveFailed() { State = Eco_StateMachineConsts.EvolveFailed.Name; }
     }

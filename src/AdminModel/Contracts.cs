@@ -55,10 +55,34 @@ namespace AppCompleteGeneric
         [DataMember] public bool? CachedAndAutoUpdated { get; set; }
     }
 
-    public class StatsMultilink { public string Name { get; set; } public string TargetClass { get; set; } public int Max { get; set; } public int Min { get; set; } public int Avg { get; set; } }
-    public class StatsSinglelink { public string Name { get; set; } public string TargetClass { get; set; } public int Assigned { get; set; } public int Unassigned { get; set; } }
-    public class AttributeExampleValue { public object Value { get; set; } public int Count { get; set; } }
-    public class AttributeExampleDataLength { public int Value { get; set; } public int Count { get; set; } }
+    public class StatsMultilink
+    {
+        public string Name { get; set; }
+        public string TargetClass { get; set; }
+        public int Max { get; set; }
+        public int Min { get; set; }
+        public int Avg { get; set; }
+    }
+
+    public class StatsSinglelink
+    {
+        public string Name { get; set; }
+        public string TargetClass { get; set; }
+        public int Assigned { get; set; }
+        public int Unassigned { get; set; }
+    }
+
+    public class AttributeExampleValue
+    {
+        public object Value { get; set; }
+        public int Count { get; set; }
+    }
+
+    public class AttributeExampleDataLength
+    {
+        public int Value { get; set; }
+        public int Count { get; set; }
+    }
 
     public class StatsAttribute
     {

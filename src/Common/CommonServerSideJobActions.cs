@@ -147,15 +147,51 @@ namespace MDriven.MDrivenServer
         private void RaiseWhatTheViewModelAsksFor(VMClass vmc, DatabaseIdentity dbid)
         {
             vmc.EnsureMembersAreUpToDate(out _);
-            string Col(string name) => vmc.AsDictionary.TryGetValue(name, out var v) ? Convert.ToString((v as VMNativeTypeAttribute)?.Value, System.Globalization.CultureInfo.InvariantCulture) : null;
+            string Col(string name) => vmc.AsDictionary.TryGetValue(name, out var v)
+                ? Convert.ToString((v as VMNativeTypeAttribute)?.Value, System.Globalization.CultureInfo.InvariantCulture)
+                : null;
             if (!string.IsNullOrEmpty(Col("EmailTo")))
-                OnSendEmail?.Invoke(this, new EmailArgs { EmailSettings = new EmailSettings { To = Col("EmailTo"), Cc = Col("EmailCc"), Bcc = Col("EmailBcc"), Subject = Col("EmailSubject"), Body = Col("EmailBody"), From = Col("EmailFrom") } });
+            {
+                var settings = new EmailSettings
+                {
+                    To = Col("EmailTo"),
+                    Cc = Col("EmailCc"),
+                    Bcc = Col("EmailBcc"),
+                    Subject = Col("EmailSubject"),
+                    Body = Col("EmailBody"),
+                    From = Col("EmailFrom")
+                };
+                OnSendEmail?.Invoke(this, new EmailArgs { EmailSettings = settings });
+            }
             if (!string.IsNullOrEmpty(Col("KPIName")))
-                OnKPICreate?.Invoke(this, new KPICreateArgs { Time = DateTime.Now, Name = Col("KPIName"), GroupName = Col("KPIGroup"), Value = Convert.ToDouble(Col("KPIValue") ?? "0", System.Globalization.CultureInfo.InvariantCulture), DatabaseIdentity = AppCompleteGenericCommon.Common.GetDBIdentityString(dbid) });
+            {
+                OnKPICreate?.Invoke(this, new KPICreateArgs
+                {
+                    Time = DateTime.Now,
+                    Name = Col("KPIName"),
+                    GroupName = Col("KPIGroup"),
+                    Value = Convert.ToDouble(Col("KPIValue") ?? "0", System.Globalization.CultureInfo.InvariantCulture),
+                    DatabaseIdentity = AppCompleteGenericCommon.Common.GetDBIdentityString(dbid)
+                });
+            }
             if (!string.IsNullOrEmpty(Col("RealtimeSubscribeEventGuid")))
-                OnRealtimeSubscribe?.Invoke(this, new RealtimeSubscribeArgs { RealtimeHub = Col("RealtimeSubscribeHub"), EventGuid = Col("RealtimeSubscribeEventGuid"), EventCookie = Col("RealtimeSubscribeCookie") });
+            {
+                OnRealtimeSubscribe?.Invoke(this, new RealtimeSubscribeArgs
+                {
+                    RealtimeHub = Col("RealtimeSubscribeHub"),
+                    EventGuid = Col("RealtimeSubscribeEventGuid"),
+                    EventCookie = Col("RealtimeSubscribeCookie")
+                });
+            }
             if (!string.IsNullOrEmpty(Col("RealtimeTriggerEventGuid")))
-                OnRealtimeTrigger?.Invoke(this, new RealtimeTriggerArgs { EventGuid = Col("RealtimeTriggerEventGuid"), EventData = Col("RealtimeTriggerData"), EventRemoveAfterSend = string.Equals(Col("RealtimeTriggerRemoveAfterSend"), "true", StringComparison.OrdinalIgnoreCase) });
+            {
+                OnRealtimeTrigger?.Invoke(this, new RealtimeTriggerArgs
+                {
+                    EventGuid = Col("RealtimeTriggerEventGuid"),
+                    EventData = Col("RealtimeTriggerData"),
+                    EventRemoveAfterSend = string.Equals(Col("RealtimeTriggerRemoveAfterSend"), "true", StringComparison.OrdinalIgnoreCase)
+                });
+            }
         }
 
         /// <summary>An object's key, as the commit history and cache tables name objects.</summary>
@@ -195,7 +231,8 @@ namespace MDriven.MDrivenServer
         }
 
         /// <summary>Runs the job on the objects its OCL gives, at most maxAnswers of them, and saves; the count of objects run is returned.</summary>
-        public int CommonServerSideJob_Run(ref int touchCount, IModifiableVariableList vars, DefaultEcoSpace es, string ocl, int maxAnswers, string vmName, DatabaseIdentity dbid, List<string> runningAsyncTickets, List<string> runningNormals)
+        public int CommonServerSideJob_Run(ref int touchCount, IModifiableVariableList vars, DefaultEcoSpace es, string ocl, int maxAnswers, string vmName,
+            DatabaseIdentity dbid, List<string> runningAsyncTickets, List<string> runningNormals)
         {
             var objects = es.OclPs.Execute(null, ocl, vars).Take(maxAnswers).ToList();
             foreach (var obj in objects)

@@ -62,7 +62,8 @@ namespace EcoSpaceGenericx
         /// A new space of the slot's type on the model, persisted through the slot's provider. A model
         /// that gives no type system is reported in errLog with the flag set, and null is returned.
         /// </summary>
-        public static RunningModelEcoSpaceBase PrototypeRunGetNewRunningModelEcoSpace_Typed(string checksum, EcoModelLayerSpace_WithDiagrams model, string tempDir, StringBuilder errLog, ref bool flag, string dbIdString)
+        public static RunningModelEcoSpaceBase PrototypeRunGetNewRunningModelEcoSpace_Typed(string checksum, EcoModelLayerSpace_WithDiagrams model, string tempDir,
+            StringBuilder errLog, ref bool flag, string dbIdString)
         {
             try
             {
