@@ -144,7 +144,11 @@ namespace Eco.Persistence
             tt.Columns.Add(new ColumnDefinition { Name = "TABLENAME", SqlName = "TABLENAME", SqlType = "VARCHAR(255)", Table = tt });
             tt.PrimaryKeyIndex = new IndexDefinition { Name = "TABLENAME_pk", IsPrimary = true };
             tt.PrimaryKeyIndex.Columns.Add(tt.Columns[0]);
-            return new[] { idt, tt };
+            // The evolve script that the server keeps (CommonServer.WriteEvolveScript and ReadEvolveScript).
+            var mt = new TableDefinition { SqlName = Name(cfg, "<Prefix>_ORMAPPING") };
+            mt.Columns.Add(new ColumnDefinition { Name = "ID", SqlName = "ID", SqlType = "INTEGER", Table = mt });
+            mt.Columns.Add(new ColumnDefinition { Name = "ECO_ORMAPPING", SqlName = "ECO_ORMAPPING", SqlType = SqlType(typeof(string), cfg.Engine), Table = mt });
+            return new[] { idt, tt, mt };
         }
 
         private static IEnumerable<TableDefinition> AllTables(DatabaseDefinition mapping, SqlDatabaseConfig cfg)
@@ -175,6 +179,31 @@ namespace Eco.Persistence
             }
             finally { mapper.ReturnDatabaseConnection(db); }
             return res;
+        }
+
+        /// <summary>What the database lacks of the mapping: missing tables and columns; with extraColumns, also the
+        /// columns of a mapped table that no field of the mapping names.</summary>
+        public static void Differences(PersistenceMapperAdo2 mapper, IEcoTypeSystem typeSystem, List<string> result, bool extraColumns)
+        {
+            var db = (Ado2IDatabaseImpl)mapper.GetDatabaseConnection(true);
+            try
+            {
+                foreach (var t in AllTables(MappingFor(mapper, typeSystem), mapper.SqlDatabaseConfig))
+                {
+                    if (!db.TableExists(t.SqlName))
+                    {
+                        result.Add("Table " + t.SqlName + " is missing");
+                        continue;
+                    }
+                    var existing = db.ColumnNames(t.SqlName);
+                    foreach (var c in t.Columns.Where(c => !existing.Contains(c.SqlName, StringComparer.OrdinalIgnoreCase)))
+                        result.Add("Column " + t.SqlName + "." + c.SqlName + " is missing");
+                    if (extraColumns)
+                        foreach (var c in existing.Where(c => !t.Columns.Any(m => string.Equals(m.SqlName, c, StringComparison.OrdinalIgnoreCase))))
+                            result.Add("Column " + t.SqlName + "." + c + " has no field in the model");
+                }
+            }
+            finally { mapper.ReturnDatabaseConnection(db); }
         }
 
         public static void CreateSchema(PersistenceMapperAdo2 mapper, IEcoTypeSystem typeSystem, bool clean)

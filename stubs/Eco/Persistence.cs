@@ -153,15 +153,13 @@ namespace Eco.Persistence
         /// <summary>Records the mapped tables of the type system in the tables table.</summary>
         public void SaveMappingInfo(ITypeSystemService typeSystemService) => ObjectStore.SaveMappingInfo(this, typeSystemService.TypeSystem);
 
+        /// <summary>Lists the columns that differ between the mapped fields and the database, either way.</summary>
         public void ColumnFieldConsistencyCheck(List<string> result, ITypeSystemService typeSystemService, bool verbose)
-        {
-            throw new NotImplementedException("PersistenceMapperAdo2.ColumnFieldConsistencyCheck");
-        }
+            => ObjectStore.Differences(this, typeSystemService.TypeSystem, result, true);
 
+        /// <summary>Lists the tables and columns of the mapping that the database lacks.</summary>
         public void ValidateDataStructure(List<string> result, ITypeSystemService typeSystemService, bool verbose)
-        {
-            throw new NotImplementedException("PersistenceMapperAdo2.ValidateDataStructure");
-        }
+            => ObjectStore.Differences(this, typeSystemService.TypeSystem, result, false);
 
         protected override void Dispose(bool disposing)
         {

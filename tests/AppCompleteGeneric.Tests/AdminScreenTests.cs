@@ -67,6 +67,30 @@ namespace AppCompleteGeneric.Tests
             admin = Act("Admin", "AdminFunc", "AdminFunc/Settings", ObjectId(admin, "AdminFunc/Settings"), "col:NameOfServer=screen-node&actionName=EvolveAdminDB");
             Assert.Contains("value=\"screen-node\"", admin);
             Assert.Contains("Evolve success", admin);
+
+            using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + System.IO.Path.Combine(_server.AppData, "DatabaseCompact.sdf")))
+            {
+                db.Open();
+                using var cmd = db.CreateCommand();
+                cmd.CommandText = "ALTER TABLE admin_KPIValue DROP COLUMN GroupName";
+                cmd.ExecuteNonQuery();
+            }
+            var settings = ObjectId(admin, "AdminFunc/Settings");
+            admin = Act("Admin", "AdminFunc", "AdminFunc/Settings", settings, "col:SlotOrScript=Admin&actionName=ValidateDB");
+            Assert.Contains("Column admin_KPIValue.GroupName is missing", admin);
+            Assert.DoesNotContain("has no field", admin);
+            admin = Act("Admin", "AdminFunc", "AdminFunc/Settings", settings, "col:SlotOrScript=Admin&actionName=ColumnFieldConsistencyCheck");
+            Assert.Contains("Column admin_KPIValue.GroupName is missing", admin);
+
+            Act("Admin", "AdminFunc", "AdminFunc/Settings", settings, "col:SlotOrScript=ALTER TABLE t ADD c INTEGER&actionName=WriteEvolveScript");
+            admin = Act("Admin", "AdminFunc", "AdminFunc/Settings", settings, "col:SlotOrScript=&actionName=ReadEvolveScript");
+            Assert.Matches("<td>Result</td>\\s*<td>\\s*ALTER TABLE t ADD c INTEGER", admin);
+
+            // A true/false column that is true posts back as a value its form reads again.
+            var model = Act("ModelInfo", "AdminViewModel", "AdminViewModel/Applications", ObjectId(_server.Get(_client, "/Home/ModelInfo", out _), "AdminViewModel/Applications"), "col:CacheInvalidationEnabled=True");
+            var value = Regex.Match(model, "name=\"col:CacheInvalidationEnabled\" value=\"([^\"]*)\"").Groups[1].Value;
+            Assert.Equal("True", value);
+            Act("ModelInfo", "AdminViewModel", "AdminViewModel/Applications", ObjectId(model, "AdminViewModel/Applications"), "col:CacheInvalidationEnabled=" + value + "&actionName=RefreshServerSideJobs");
         }
     }
 }
