@@ -82,7 +82,7 @@ namespace AppCompleteGeneric
             mdrUrl = AppCompleteGenericCommon.Common.GetMDrivenServerUrl();
         }
 
-        /// <summary>Loads the admin data again, dropping what is unsaved.</summary>
+        /// <summary>Reads the admin data again into the objects in memory.</summary>
         public void Refresh() => Reload();
 
         /// <summary>The admin database always holds one GlobalSettings; it is made when missing.</summary>

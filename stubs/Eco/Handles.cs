@@ -309,11 +309,41 @@ namespace Eco.Handles
             }
         }
 
-        /// <summary>Throws away what is in memory and loads again.</summary>
+        /// <summary>
+        /// Reads the database again into the objects in memory, as a refresh does: objects keep their
+        /// identity, what others saved is brought in, objects gone from the database are marked deleted,
+        /// and objects changed here and not saved keep their changes. A space loaded from another
+        /// database than its mapper now names is emptied and loaded anew.
+        /// </summary>
         public void Reload()
         {
-            Clear();
-            if (_active) Load();
+            if (!_active || _loadedFrom == null || IsStale)
+            {
+                Clear();
+                if (_active) Load();
+                return;
+            }
+            var fresh = new ScratchSpace(this);
+            fresh.Active = true;
+            var loaded = fresh.AllObjects;
+            var keys = new HashSet<int>(loaded.Select(o => o.EcoKey.Value));
+            lock (_objects)
+                foreach (var gone in _objects.Where(o => o.EcoKey != null && !_new.Contains(o) && !keys.Contains(o.EcoKey.Value)).ToList())
+                {
+                    gone.IsDeleted = true;
+                    _objects.Remove(gone);
+                    _snapshots.Remove(gone);
+                }
+            ApplyChangesFrom(loaded);
+            fresh.Dispose();
+        }
+
+        /// <summary>A space that only loads what the database holds now, with the type system and mapper of another.</summary>
+        private class ScratchSpace : DefaultEcoSpace
+        {
+            private readonly DefaultEcoSpace _of;
+            public ScratchSpace(DefaultEcoSpace of) { _of = of; PersistenceMapper = of.PersistenceMapper; }
+            public override ITypeSystemService TypeSystemService => _of.TypeSystemService;
         }
 
         public override void Dispose()

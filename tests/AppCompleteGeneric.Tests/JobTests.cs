@@ -63,6 +63,27 @@ namespace AppCompleteGeneric.Tests
             Assert.Contains(es.Extents.AllInstances<KPIValue>(), k => k.Name == "AgesFixed" && k.Value == 1);
             Assert.NotNull(es.Extents.AllInstances<ServerSideViewModel>().Single(j => j.Name == "AgeFixer").LastExecution);
             AppCompleteAdminEcoSpace.BorrowedReturn(es);
+
+            // After the watcher has read the admin data again, the jobs are refreshed from the model screen; they go on running.
+            var fixedAt = DateTime.Now;
+            ServerFixture.WaitFor(() => WatchStartedSince(fixedAt), 120);
+            var model = _server.Get(_client, "/Home/ModelInfo", out _);
+            var app = Regex.Match(model, "AdminViewModel/Applications\" />\\s*<input type=\"hidden\" name=\"objectId\" value=\"([^\"]*)\"").Groups[1].Value;
+            var form = "viewModelName=AdminViewModel&path=AdminViewModel%2FApplications&objectId=" + app + "&returnUrl=%2FHome%2FModelInfo&actionName=RefreshServerSideJobs";
+            _server.Post(_client, "/Home/ViewModelAction", form, out var response);
+            Assert.Equal("/Home/ModelInfo", response.Headers.Location.OriginalString);
+            var space = RunningModelEcoSpaceBase.Borrow(ServerFixture.CurrentChecksum(), () => ServerFixture.SampleModel, "", "");
+            space.Active = true;
+            space.ObjectFactory.CreateNewObject(space.TypeSystem.GetClassifierByName("Person") as Eco.UmlRt.IClass).Properties["Name"].SetValue("Cy");
+            space.UpdateDatabase();
+            RunningModelEcoSpaceBase.ReturnEcoSpace(space);
+            ServerFixture.WaitFor(() => PersonValue("Cy", "Age") != null, 120);
+        }
+
+        private static bool WatchStartedSince(DateTime time)
+        {
+            lock (admin.LogUsage.Timings)
+                return admin.LogUsage.Timings.TryGetValue("Watch_A0", out var watch) && watch.List.Any(w => w.Start > time);
         }
     }
 }
