@@ -926,6 +926,7 @@ namespace AppCompleteGeneric {
                     vmfetch = new VMFetchInProgress();
                     vmfetch.StartArgs = e;
                     vmfetch.ESForFetch = IESForFetch;
+                    vmfetch.HashSetOfLocatorsAccessedInCache = (cacheservice.Cache as Eco.Framework.Impl.CacheImpl).LocatorsAccessed;
                     _VMFetchInProgressList.Add(streamFetchIdGuid, vmfetch);
                 }
                 else {

@@ -288,9 +288,21 @@ namespace AppCompleteGeneric
 
         public void RunASAP() => ClientWantsThisToExecuteASAP(Name);
 
-        /// <summary>Asks the job runner to run the named job at its next pass.</summary>
+        /// <summary>Asks the job runner to run the named job at its next pass. A name that is no job of the
+        /// admin database is not queued: while it waited first in the queue, no other job would run.</summary>
         public static void ClientWantsThisToExecuteASAP(string name)
         {
+            var es = AppCompleteAdminEcoSpace.Borrow(true);
+            try
+            {
+                es.Active = true;
+                if (!es.Extents.AllInstances<ServerSideViewModel>().Any(j => j.Name == name))
+                    return;
+            }
+            finally
+            {
+                AppCompleteAdminEcoSpace.BorrowedReturn(es);
+            }
             lock (_runAsap)
                 if (!_runAsap.Contains(name)) _runAsap.Add(name);
         }

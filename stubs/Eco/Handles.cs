@@ -79,6 +79,15 @@ namespace Eco.Handles
         private readonly List<EcoObject> _deleted = new List<EcoObject>();
         private readonly Dictionary<EcoObject, object[]> _snapshots = new Dictionary<EcoObject, object[]>();
         internal bool Loading;
+        private readonly Eco.Framework.Impl.SpaceCache _cache;
+
+        /// <summary>Tells the space's cache that a viewmodel read the object, or each object of a list.</summary>
+        internal void Touch(object value)
+        {
+            if (value is EcoObject o) _cache.Touch(o);
+            else if (value is IEnumerable list && !(value is string))
+                foreach (var item in list.OfType<EcoObject>()) _cache.Touch(item);
+        }
 
         private static readonly List<WeakReference<DefaultEcoSpace>> _spaces = new List<WeakReference<DefaultEcoSpace>>();
 
@@ -87,6 +96,7 @@ namespace Eco.Handles
             var services = new EcoSpaceServices(this);
             foreach (var i in typeof(EcoSpaceServices).GetInterfaces())
                 RegisterEcoService(i, services);
+            RegisterEcoService(typeof(Eco.Framework.ICacheContentService), _cache = new Eco.Framework.Impl.SpaceCache(this));
             lock (_spaces)
             {
                 _spaces.RemoveAll(w => !w.TryGetTarget(out _));
@@ -307,6 +317,7 @@ namespace Eco.Handles
             {
                 _objects.Clear(); _new.Clear(); _deleted.Clear(); _snapshots.Clear();
             }
+            _cache?.Clear();
         }
 
         /// <summary>

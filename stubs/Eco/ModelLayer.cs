@@ -59,12 +59,14 @@ namespace Eco.ViewModel.Runtime
     public class ViewModelDefinition : ViewModelClassDefinition
     {
         public string RootClass { get; set; }
+        /// <summary>The viewmodel's variables, "name:Type" parts separated by ';'.</summary>
+        public string Variables { get; set; }
         public ServerSideJobSettings Job { get; set; }
 
         public static ViewModelDefinition ReadDefinition(XElement e)
         {
             var cls = Read(e);
-            var res = new ViewModelDefinition { Name = cls.Name, Ocl = cls.Ocl, RootClass = (string)e.Attribute("root") };
+            var res = new ViewModelDefinition { Name = cls.Name, Ocl = cls.Ocl, RootClass = (string)e.Attribute("root"), Variables = (string)e.Attribute("variables") };
             res.Columns.AddRange(cls.Columns);
             res.Nested.AddRange(cls.Nested);
             res.Actions.AddRange(cls.Actions);

@@ -33,8 +33,11 @@ namespace Eco.ViewModel.Runtime
         public string Name => Definition.Name;
         public string QueryPlanFeedback { get; set; }
 
+        /// <summary>Sets a variable; a cache locator stands for its object.</summary>
         public void SetOclVariableValueFromName(string name, object value)
         {
+            if (value is Eco.Framework.Impl.CacheLocator locator)
+                value = locator.Object;
             if (_variables[name] is IVariable v) v.Element.AsObject = value;
             else _variables.Add(name, new Element(value));
         }
@@ -42,10 +45,31 @@ namespace Eco.ViewModel.Runtime
         public IExternalVariableList GetIExternalVariableList() => _variables;
         internal VariableList Variables => _variables;
 
-        public void EnsureSpanFetch() { }
+        /// <summary>The class the viewmodel was created with, and the errors its columns gave when evaluated.</summary>
+        internal VMClass Root { get; set; }
+        internal List<string> EvaluationErrors { get; } = new List<string>();
 
-        /// <summary>The viewmodel's constraints; the plain viewmodels here declare none.</summary>
-        public void UpdateErrorsFromConstraints(List<string> errors, List<string> infos, List<string> warnings, object context) { }
+        /// <summary>Evaluates the whole viewmodel, its columns and nested lists at every depth, so that the
+        /// objects it shows are read at once.</summary>
+        public void EnsureSpanFetch()
+        {
+            void Span(VMClass c)
+            {
+                c.EnsureMembersAreUpToDate(out _);
+                foreach (var nested in c.NestedLists)
+                    foreach (var row in nested.Rows)
+                        Span(row);
+            }
+            if (Root != null)
+                Span(Root);
+        }
+
+        /// <summary>The viewmodels here declare no constraints: the errors are those of columns that could not be evaluated.</summary>
+        public void UpdateErrorsFromConstraints(List<string> errors, List<string> infos, List<string> warnings, object context)
+        {
+            lock (EvaluationErrors)
+                errors.AddRange(EvaluationErrors.Distinct());
+        }
 
         /// <summary>Adds the variable a "name:Type" line declares.</summary>
         public static void InterpretStringAsVariableDeclaration(IEcoTypeSystem typeSystem, string line, List<string> incomingNames, IModifiableVariableList variables)
@@ -81,7 +105,12 @@ namespace Eco.ViewModel.Runtime
         private readonly IElement _element;
         public VMVariableElement(IElement element) { _element = element; }
         public object Element => _element.AsObject is IEnumerable e && !(e is string) ? Eco.Handles.Element.For(e) : _element.AsObject;
-        public object AsObject { get => _element.AsObject; set => _element.AsObject = value; }
+        /// <summary>A value sent as text is converted to the variable's type.</summary>
+        public object AsObject
+        {
+            get => _element.AsObject;
+            set => _element.AsObject = value is string && _element.UmlType?.ObjectType is Type t ? EcoTypeSystem.ConvertTo(value, t) : value;
+        }
     }
 
     public class VMVariable
@@ -131,6 +160,7 @@ namespace Eco.ViewModel.Runtime
         {
             if (_values != null) return _values;
             _values = new Dictionary<string, object>();
+            _space.Touch(Content);
             foreach (var c in _definition.Columns)
             {
                 object v;
@@ -138,8 +168,11 @@ namespace Eco.ViewModel.Runtime
                 catch (Exception e)
                 {
                     ViewModel.RaiseExecuteException("Column " + c.Name + " of " + ViewModelClass.Name, e);
+                    lock (ViewModelClass.ViewModel.EvaluationErrors)
+                        ViewModelClass.ViewModel.EvaluationErrors.Add(c.Name + ": " + e.Message);
                     v = "(" + e.Message + ")";
                 }
+                _space.Touch(v);
                 _values[c.Name] = new VMNativeTypeAttribute { Name = c.Name, Ocl = c.Ocl, Editable = c.Editable, Value = v };
             }
             return _values;
@@ -219,7 +252,10 @@ namespace Eco.ViewModel.Runtime
             if (activate) es.Active = true;
             var rt = ViewModelDefinitionsInApplication.ViewModelFromName(viewModelName, es);
             if (rt == null) return null;
-            return new VMClass(es, rt.Definition, new ViewModel(rt.Definition), root?.AsIObject(), rt.Definition.Name);
+            var vm = new ViewModel(rt.Definition);
+            foreach (var line in (rt.Definition.Variables ?? "").Split(new[] { ';', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                ViewModel.InterpretStringAsVariableDeclaration(es.TypeSystem, line, null, vm.Variables);
+            return vm.Root = new VMClass(es, rt.Definition, vm, root?.AsIObject(), rt.Definition.Name);
         }
     }
 }

@@ -80,5 +80,43 @@ namespace AppCompleteGeneric.Tests
             cmd.CommandText = "select count(*) from A0_MDrivenCache_RecentlyUpdated where classname='Person' and membername='**created' and id='" + answer.Translations[1].Key + "'";
             Assert.Equal(1L, cmd.ExecuteScalar());
         }
+
+        private static DateTime? LastExecution(string job)
+        {
+            var es = AppCompleteAdminEcoSpace.Borrow(true);
+            es.Active = true;
+            var res = es.Extents.AllInstances<ServerSideViewModel>().Single(j => j.Name == job).LastExecution;
+            AppCompleteAdminEcoSpace.BorrowedReturn(es);
+            return res;
+        }
+
+        private ViewModelFetchAnswer Stream(string action, ViewModelFetchArgs args) => (ViewModelFetchAnswer)WEBAPIProxy.GenericSend(_a0, action, args, typeof(ViewModelFetchAnswer));
+
+        [Fact]
+        public void ViewModelFetchIsStreamedAndClientsAskJobsToRunAtOnce()
+        {
+            var start = new ViewModelFetchArgs { ViewModel = "PeopleNamed" };
+            start.Variables.Add(new ViewModelVariable { Name = "vName", Value = "Ann" });
+            var guid = Stream("FetchViewModelStart", start).Guid;
+            var ids = new ObjectIdList();
+            ServerFixture.WaitFor(() => (ids = Stream("FetchViewModelIds", new ViewModelFetchArgs { Guid = guid, CursorLastSeen = -1 }).Ids).Count == 2);
+            Assert.Equal(new[] { ids[1] }, Stream("FetchViewModelIds", new ViewModelFetchArgs { Guid = guid, CursorLastSeen = 0 }).Ids.ToArray());
+
+            var objects = Stream("FetchViewModelObjects", new ViewModelFetchArgs { Guid = guid, Ids = ids }).Datablock;
+            var ann = objects.GetObjectContents(ids[0]);
+            Assert.Equal(new object[] { "Ann", 30 }, new[] { ann.GetMember(0), ann.GetMember(1) });
+            var car = objects.GetObjectContents(ids[1]);
+            Assert.Equal(ids[0], ((SingleAssociationEnd)car.GetMember(1)).Id);
+            Assert.Equal(2, objects.List.Count);
+
+            // A name that is no job is not queued; the job that is named runs, and so do the others.
+            Stream("RunServerSideViewModel", new ViewModelFetchArgs { ViewModel = "NoSuchJob" });
+            Assert.Equal("", ServerSideViewModel.PeekRunAsapInfo());
+            var asked = DateTime.Now;
+            Stream("RunServerSideViewModel", new ViewModelFetchArgs { ViewModel = "PersonCard" });
+            Assert.True(ServerSideViewModel.PeekRunAsapInfo() == "PersonCard" || LastExecution("PersonCard") > asked);
+            ServerFixture.WaitFor(() => ServerSideViewModel.PeekRunAsapInfo() == "" && LastExecution("PersonCard") > asked, 120);
+            ServerFixture.WaitFor(() => LastExecution("AgeFixer") > asked, 120);
+        }
     }
 }
