@@ -79,6 +79,7 @@ namespace Eco.Handles
         private readonly List<EcoObject> _deleted = new List<EcoObject>();
         private readonly Dictionary<EcoObject, object[]> _snapshots = new Dictionary<EcoObject, object[]>();
         internal bool Loading;
+        private readonly object _loadLock = new object();
         private readonly Eco.Framework.Impl.SpaceCache _cache;
 
         /// <summary>Tells the space's cache that a viewmodel read the object, or each object of a list.</summary>
@@ -126,6 +127,8 @@ namespace Eco.Handles
         private void ApplyChangesFrom(List<EcoObject> saved)
         {
             var ts = (EcoTypeSystem)TypeSystem;
+            // A space that is loading takes the changes once it has loaded, so that no object is made twice.
+            lock (_loadLock)
             lock (_objects)
             {
                 var byKey = _objects.Where(o => o.EcoKey != null).GroupBy(o => o.EcoKey.Value).ToDictionary(g => g.Key, g => g.First());
@@ -299,12 +302,15 @@ namespace Eco.Handles
         {
             var mapper = EffectiveMapper;
             if (mapper == null) return;
-            _loadedFrom = StoreKey;
-            Loading = true;
-            try { mapper.Fetch(this); }
-            finally { Loading = false; }
-            lock (_objects)
-                foreach (var o in _objects) _snapshots[o] = ReadPersistentValues(o);
+            lock (_loadLock)
+            {
+                _loadedFrom = StoreKey;
+                Loading = true;
+                try { mapper.Fetch(this); }
+                finally { Loading = false; }
+                lock (_objects)
+                    foreach (var o in _objects) _snapshots[o] = ReadPersistentValues(o);
+            }
             OnActivated();
         }
 
