@@ -73,6 +73,8 @@ namespace EcoSpaceGenericx
                 var es = (RunningModelEcoSpaceBase)Activator.CreateInstance(type);
                 es._typeSystemService = new TypeSystemService(ts);
                 es._checksum = checksum;
+                es.RegisterEcoService(typeof(MDriven.Net.Http.IRealtimeStateSubscriberService),
+                    new MDriven.Net.Http.RealtimeStateSubscriberService(() => AppCompleteGenericCommon.Common.GetMDrivenServerUrl() + "RealtimeStateHub", es));
                 return es;
             }
             catch (Exception e)

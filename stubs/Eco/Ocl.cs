@@ -465,6 +465,7 @@ namespace Eco.Ocl.Impl
                 case "asstring": return owner == null ? "" : Convert.ToString(owner, CultureInfo.InvariantCulture);
                 case "isnull": return owner == null;
                 case "notnull": return owner != null;
+                case "externalid": return (owner as IEcoObject)?.ExternalId();
                 case "contains": return owner?.ToString().Contains(args[0]?.ToString() ?? "") == true;
                 case "adddays": return owner == null ? null : (object)((DateTime)owner).AddDays(Convert.ToDouble(args[0]));
                 case "addhours": return owner == null ? null : (object)((DateTime)owner).AddHours(Convert.ToDouble(args[0]));

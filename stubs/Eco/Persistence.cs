@@ -194,7 +194,14 @@ namespace Eco.Persistence
         public event EventHandler<OnSubmittedCommitBlockArgs> OnSubmittedCommitBlock;
         public event EventHandler<OnLoadPersistedCommitBlocksArgs> OnLoadPersistedCommitBlocks;
 
-        internal void RaiseSubmitted(OnSubmittedCommitBlockArgs args) => OnSubmittedCommitBlock?.Invoke(this, args);
+        /// <summary>The highest commit version handed back for a commit since the server started.</summary>
+        internal int LatestVersion { get; private set; }
+
+        internal void RaiseSubmitted(OnSubmittedCommitBlockArgs args)
+        {
+            OnSubmittedCommitBlock?.Invoke(this, args);
+            LatestVersion = Math.Max(LatestVersion, args.ReturnedPersistedCommitBlockHighestId);
+        }
         internal void RaiseLoadPersisted(OnLoadPersistedCommitBlocksArgs args) => OnLoadPersistedCommitBlocks?.Invoke(this, args);
     }
 

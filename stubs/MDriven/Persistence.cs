@@ -85,6 +85,8 @@ namespace MDriven.Server.Signalr { internal static class NamespaceMarker { } }
 
 namespace MDriven.Net.Http
 {
+    using Microsoft.AspNetCore.SignalR.Client;
+
     public class ActuallySendArgs : EventArgs
     {
         public double SuggestedMinSecApart { get; set; }
@@ -96,9 +98,43 @@ namespace MDriven.Net.Http
         void SignalAllIsWellLatestVersionId(int versionId, bool force = false);
     }
 
-    public class RealtimeStateSubscriberService
+    /// <summary>
+    /// Tells the clients of a server's RealtimeStateHub that all is well and which commit version is the
+    /// latest: each signal asks OnActuallySignalAllIsWellLatestEvent first, and goes out when its handler
+    /// says so, or when forced.
+    /// </summary>
+    public class RealtimeStateSubscriberService : IRealtimeStateSubscriberService
     {
         public static event EventHandler<ActuallySendArgs> OnActuallySignalAllIsWellLatestEvent;
+
+        private static readonly Dictionary<string, HubConnection> _connections = new Dictionary<string, HubConnection>();
+        private static readonly string _serverGuid = Guid.NewGuid().ToString();
+        private readonly Func<string> _hubUrl;
+        private readonly Eco.Handles.DefaultEcoSpace _space;
+
+        public RealtimeStateSubscriberService(Func<string> hubUrl, Eco.Handles.DefaultEcoSpace space)
+        {
+            _hubUrl = hubUrl;
+            _space = space;
+        }
+
+        /// <param name="suggestedMinSecApart">How many seconds should at least pass between two signals.</param>
+        public void SignalAllIsWellLatestVersionId(int suggestedMinSecApart, bool force = false)
+        {
+            var args = new ActuallySendArgs { SuggestedMinSecApart = suggestedMinSecApart };
+            OnActuallySignalAllIsWellLatestEvent?.Invoke(this, args);
+            if (!args.ActuallySend && !force)
+                return;
+            var url = _hubUrl();
+            HubConnection connection;
+            lock (_connections)
+                if (!_connections.TryGetValue(url, out connection))
+                    _connections[url] = connection = new HubConnectionBuilder().WithUrl(url).Build();
+            if (connection.State == HubConnectionState.Disconnected)
+                connection.StartAsync().Wait();
+            var version = ((_space.EffectiveMapper as Eco.Persistence.PersistenceMapperAdo2)?.SyncHandler as Eco.Persistence.SyncHandler)?.LatestVersion ?? 0;
+            connection.InvokeAsync("AllIsWellLatestVersionId", _serverGuid, version).Wait();
+        }
     }
 }
 
