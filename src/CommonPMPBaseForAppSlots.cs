@@ -34,7 +34,7 @@ namespace AppCompleteGeneric
             // The sync handler must be on the mapper before it becomes the PersistenceMapper.
             dEcoPersistenceMapperAdo2.SyncHandler = GetConfiguredSyncHandler();
             PersistenceMapper = dEcoPersistenceMapperAdo2; //settings and create done after this call 
-            _appsettingsAtCreateTime = GetSlotSettings();
+            _appsettingsAtCreateTime = GetSlotSettings().Copy();
         }
 
         private DatabaseIdentity _dbid;

@@ -1340,7 +1340,7 @@ namespace AppCompleteGeneric
                 if (gs != null && !string.IsNullOrEmpty(gs.SlackWebHookUrlEvolve))
                 {
                     WebClient svc = new WebClient();
-                    svc.Headers["ContentType"] = "application/json";
+                    svc.Headers["Content-Type"] = "application/json";
                     svc.Headers["Accept"] = "application/json";
                     // JsonConvert.ToString quotes and escapes the text, so the payload stays valid
                     // JSON whatever the message holds.

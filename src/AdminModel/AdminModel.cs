@@ -204,12 +204,12 @@ namespace AppCompleteGeneric
                 v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.ReCreateDatabase.Name
                 || v.State == AppCompleteGeneric.ACApplicationVersion.Eco_StateMachineConsts.EvolveDatabase.Name);
 
-        /// <summary>Identifies the running model: the current version's model file and the slot's settings; it changes when either does.</summary>
+        /// <summary>Identifies the running model: the current version's model file and whether the cache is kept. A change
+        /// of the slot's connection, server mode or versioning is found by the slot's settings check instead.</summary>
         public string GetCurrentCheckSumstring()
         {
             if (CurrentVersion == null) return "";
-            var text = CurrentVersion.Guid + "|" + CurrentVersion.VersionNumber + "|" + ServerMode + "|" + ConnectionType + "|"
-                + AlternateConnectionString + "|" + VersioningCompatible + "|" + CacheInvalidationEnabled + "|"
+            var text = CurrentVersion.Guid + "|" + CurrentVersion.VersionNumber + "|" + CacheInvalidationEnabled + "|"
                 + Convert.ToHexString(SHA256.HashData(CurrentVersion.ModlrFile ?? new byte[0]));
             return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))).Substring(0, 16);
         }

@@ -44,6 +44,9 @@ namespace EcoSpaceGenericx
 
         private AppSlotSettings(DatabaseIdentity dbid) { DBId = dbid; }
 
+        /// <summary>The values as they are now, for comparing with the shared settings later.</summary>
+        public AppSlotSettings Copy() => (AppSlotSettings)MemberwiseClone();
+
         public DatabaseIdentity DBId { get; }
         public bool IsInitiated { get; set; }
         public string Connstr { get; set; }

@@ -255,10 +255,12 @@ namespace AppCompleteGeneric.admin
                 }
                 val.Add(e.PersistenceTiming, isStart);
 
-                lock (_unconsolidatedTransactions)
-                {
-                    _unconsolidatedTransactions.Add(e.PersistenceTiming);
-                }
+                // A transaction is counted once, when it ends and its sizes are known.
+                if (!isStart)
+                    lock (_unconsolidatedTransactions)
+                    {
+                        _unconsolidatedTransactions.Add(e.PersistenceTiming);
+                    }
             }
         }
 

@@ -36,8 +36,7 @@ namespace AppCompleteGeneric.admin
     {
         static public void GetMasterCommitBlocksForThisSlave(MDriven.MDrivenServer.DatabaseIdentity dbid, AppSlotSettings appslotSettings, out bool thereAreMoreBlocks)
         {
-            // This out value is set to false here and never changed in this method, so callers
-            // cannot rely on it to find out whether more blocks are pending.
+            // Stays false unless the master answers that it holds more blocks than it sent.
             thereAreMoreBlocks = false;
             if (string.IsNullOrEmpty(appslotSettings.MasterWhenSlaveURL))
             {
@@ -99,6 +98,7 @@ namespace AppCompleteGeneric.admin
                         args.Appslot = appslotSettings.MasterWhenSlaveAppSlot;
                         args.CursorVersionId = maxVersionId;
                         var result = MDriven.WebApi.Client.WEBAPIProxy.GenericSend(client, "GetSyncBlocksFromCursorTime", args, typeof(MDrivenSyncBlockResult)) as MDrivenSyncBlockResult;
+                        thereAreMoreBlocks = result.ThereAreMoreBlocks;
                         // Blocks are stored here but not applied; CheckAndPerformMergeInThisSlave
                         // applies them later. Their VersionId values move the cursor forward on
                         // the next call.

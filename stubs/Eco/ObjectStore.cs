@@ -262,9 +262,61 @@ namespace Eco.Persistence
             for (int i = 0; i < need.Count; i++) need[i].EcoKey = first + i;
         }
 
+        /// <summary>
+        /// Writes a block of changes made in another database with its keys kept: new objects are inserted
+        /// with their key, deleted ones removed with their links, and the assigned members of the others updated.
+        /// </summary>
+        public static void ApplyBlock(PersistenceMapperAdo2 mapper, IDatabase db, Eco.DataRepresentation.Datablock block)
+        {
+            var builder = mapper.EffectiveRunTimeMappingProvider;
+            var mapping = builder.Mapping;
+            foreach (var oc in block.List)
+            {
+                var cls = (EcoClass)builder.TypeSystem.AllClasses[oc.ObjectId.ClassId];
+                var cd = mapping.Classes[cls.Name];
+                if (cd == null) continue;
+                var table = cd.MainAlias.Table.SqlName;
+                var idCol = cd.MainAlias.Table.PrimaryKeyIndex.Columns[0].SqlName;
+                var idPar = ("id", (object)Convert.ToInt32(oc.ObjectId.Key), DbType.Int32);
+                var links = mapping.LinkTables.Where(l => cls.ConformsTo(l.Owner)).ToList();
+                var columns = new List<string>();
+                var pars = new List<(string name, object value, DbType type)>();
+                var linked = new List<(LinkTableDefinition table, Eco.DataRepresentation.ObjectIdList ids)>();
+                for (int i = 0; i < oc.MemberCount && i < cls.AllStructuralFeatures.Count; i++)
+                {
+                    var f = (EcoFeature)cls.AllStructuralFeatures[i];
+                    var fd = cd.Features.FirstOrDefault(d => d.Name == f.Name);
+                    var m = oc.GetMember(i);
+                    if (!oc.IsMemberAssigned(i)) continue;
+                    if (m is Eco.DataRepresentation.MultiAssociationEnd me && links.FirstOrDefault(l => l.EndName == f.Name) is LinkTableDefinition lt)
+                        linked.Add((lt, me.Ids));
+                    if (fd == null) continue;
+                    columns.Add(fd.Columns[0].SqlName);
+                    if (m is Eco.DataRepresentation.SingleAssociationEnd se)
+                        pars.Add(("p" + pars.Count, se.Id == null ? DBNull.Value : Convert.ToInt32(se.Id.Key), DbType.Int32));
+                    else
+                        pars.Add(("p" + pars.Count, m is Eco.DataRepresentation.ObjectContents.NullValue ? DBNull.Value : ToDbValue(m),
+                            fd is SingleLinkDefinition ? DbType.Int32 : DbTypeFor(((EcoAttribute)f).ClrType)));
+                }
+                foreach (var lt in links.Where(l => oc.ExistenceState == Eco.DataRepresentation.ExistenceState.Destroyed || linked.Any(x => x.table == l)))
+                    Exec(db, "DELETE FROM " + lt.Table.SqlName + " WHERE " + lt.Table.Columns[0].SqlName + " = @id", idPar);
+                if (oc.ExistenceState == Eco.DataRepresentation.ExistenceState.Destroyed)
+                    Exec(db, "DELETE FROM " + table + " WHERE " + idCol + " = @id", idPar);
+                else if (oc.ExistenceState == Eco.DataRepresentation.ExistenceState.NotLoaded)
+                    Exec(db, "INSERT INTO " + table + " (" + string.Join(", ", columns.Prepend(idCol)) + ") VALUES ("
+                        + string.Join(", ", pars.Select(p => "@" + p.name).Prepend("@id")) + ")", pars.Append(idPar).ToArray());
+                else if (columns.Count > 0)
+                    Exec(db, "UPDATE " + table + " SET " + string.Join(", ", columns.Select((c, i) => c + " = @p" + i)) + " WHERE " + idCol + " = @id", pars.Append(idPar).ToArray());
+                foreach (var (lt, ids) in linked)
+                    foreach (var target in ids)
+                        Exec(db, "INSERT INTO " + lt.Table.SqlName + " (" + lt.Table.Columns[0].SqlName + ", " + lt.Table.Columns[1].SqlName + ") VALUES (@id, @b)",
+                            idPar, ("b", Convert.ToInt32(target.Key), DbType.Int32));
+            }
+        }
+
         public static void Fetch(PersistenceMapperAdo2 mapper, Eco.Handles.DefaultEcoSpace space)
         {
-            using var timing = new PersistenceTiming("Fetch_" + mapper.SqlDatabaseConfig.MultiTenantPrefix.TrimEnd('_'));
+            using var timing = new PersistenceTiming(mapper.SqlDatabaseConfig.MultiTenantPrefix.TrimEnd('_') + "_Fetch");
             var ts = (EcoTypeSystem)space.TypeSystem;
             var mapping = MappingFor(mapper, ts);
             var byKey = new Dictionary<int, EcoObject>();
@@ -298,11 +350,12 @@ namespace Eco.Persistence
                             ((IList)((EcoFeature)owner.EcoClass.AllStructuralFeatures[lt.EndName]).GetValue(owner)).Add(target);
             }
             finally { mapper.ReturnDatabaseConnection(db); }
+            timing.ResultSize = byKey.Count;
         }
 
         public static void Save(PersistenceMapperAdo2 mapper, Eco.Handles.DefaultEcoSpace space, List<EcoObject> objects)
         {
-            using var timing = new PersistenceTiming("Update_" + mapper.SqlDatabaseConfig.MultiTenantPrefix.TrimEnd('_')) { InputSize = objects.Count };
+            using var timing = new PersistenceTiming(mapper.SqlDatabaseConfig.MultiTenantPrefix.TrimEnd('_') + "_Update") { InputSize = objects.Count };
             var cfg = mapper.SqlDatabaseConfig;
             var mapping = MappingFor(mapper, space.TypeSystem);
             var db = mapper.GetDatabaseConnection(true);
@@ -380,6 +433,9 @@ namespace Eco.Persistence.ORMapping
 
     public partial class DefaultORMappingBuilder
     {
+        /// <summary>The type system the mapping was last built for.</summary>
+        internal IEcoTypeSystem TypeSystem { get; private set; }
+
         /// <summary>The mapping of a type system: a table per concrete persistent class and a link table per many-to-many end.</summary>
         public DatabaseDefinition Build(IEcoTypeSystem typeSystem, SqlDatabaseConfig cfg)
         {
@@ -432,6 +488,7 @@ namespace Eco.Persistence.ORMapping
                 }
             }
             Mapping = res;
+            TypeSystem = typeSystem;
             return res;
         }
     }

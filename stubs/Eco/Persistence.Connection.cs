@@ -239,12 +239,16 @@ namespace Eco.Persistence.Connection
                 _pos = 0;
             }
 
-            /// <summary>A value as its column's declared type gives it, for providers that store dates, bits and guids as text or integers.</summary>
+            /// <summary>A value as its column's declared type gives it, for providers that store dates, bits and guids as text or integers.
+            /// An INTEGER value is an Int32 as far as it fits, and a computed text value (count(*), max(...)) that holds a time is a DateTime,
+            /// as a server's INT and DATETIME columns give them.</summary>
             private static object AsDeclared(object value, string declared)
             {
                 if (value is DBNull) return null;
                 declared = (declared ?? "").ToLowerInvariant();
-                if (value is string s && (declared.Contains("date") || declared.Contains("time")) && DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)) return d;
+                if (value is string s && (declared.Contains("date") || declared.Contains("time") || declared == "text" && Regex.IsMatch(s, @"^\d{4}-\d\d-\d\d[ T]\d\d:\d\d"))
+                    && DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)) return d;
+                if (value is long i && (declared == "integer" || declared.Trim('[', ']') == "int") && i >= int.MinValue && i <= int.MaxValue) return (int)i;
                 if (value is long l && declared == "bit") return l != 0;
                 if (value is string g && declared == "uniqueidentifier" && Guid.TryParse(g, out var guid)) return guid;
                 return value;

@@ -71,8 +71,33 @@ namespace Eco.Persistence
         }
         public void ReturnPersistenceMapper(IPersistenceMapper mapper) { }
 
-        public PSServerException[] GetPSServerEncounteredExceptions => new PSServerException[0];
-        public void ClearPSServerEncounteredExceptions() { }
+        private readonly List<PSServerException> _psServerExceptions = new List<PSServerException>();
+
+        /// <summary>The exceptions that requests to the provider's persistence server ran into, since they were last cleared.</summary>
+        public PSServerException[] GetPSServerEncounteredExceptions
+        {
+            get { lock (_psServerExceptions) return _psServerExceptions.ToArray(); }
+        }
+
+        public void ClearPSServerEncounteredExceptions()
+        {
+            lock (_psServerExceptions) _psServerExceptions.Clear();
+        }
+
+        internal void AddPSServerException(string operation, string ip, Exception e)
+        {
+            var ex = new PSServerException
+            {
+                When = DateTime.Now,
+                Operation = operation,
+                IpThatCausedProblem = ip,
+                ExceptionTypeAndMessage = e.GetType().Name + ": " + e.Message,
+                ExceptionCallStack = e.StackTrace,
+                InnerExceptionTypeAndMessage = e.InnerException == null ? null : e.InnerException.GetType().Name + ": " + e.InnerException.Message,
+                InnerExceptionCallStack = e.InnerException?.StackTrace
+            };
+            lock (_psServerExceptions) _psServerExceptions.Add(ex);
+        }
     }
 
     public class PSServerException
@@ -95,9 +120,31 @@ namespace Eco.Persistence
         public DefaultORMappingBuilder EffectiveNewMappingProvider => NewMappingProvider as DefaultORMappingBuilder;
         public DefaultORMappingBuilder EffectiveOldMappingProvider => RunTimeMappingProvider as DefaultORMappingBuilder;
 
+        /// <summary>Writes a block of changes with the keys it names, in a transaction of its own.</summary>
         public virtual void Update(Datablock datablock, UpdatePrecondition precondition, out IdTranslationList translationList, out int version, out SyncVersion syncVersion, out UpdateResult result)
         {
-            throw new NotImplementedException("PersistenceMapperDb.Update");
+            var db = AsAdo2.GetDatabaseConnection(true);
+            try
+            {
+                db.StartTransaction();
+                Update(db, datablock, out translationList, out version, out syncVersion, out result);
+                db.Commit();
+            }
+            catch
+            {
+                db.RollBack();
+                throw;
+            }
+            finally { AsAdo2.ReturnDatabaseConnection(db); }
+        }
+
+        private void Update(IDatabase db, Datablock datablock, out IdTranslationList translationList, out int version, out SyncVersion syncVersion, out UpdateResult result)
+        {
+            ObjectStore.ApplyBlock(AsAdo2, db, datablock);
+            translationList = new IdTranslationList();
+            version = 0;
+            syncVersion = new SyncVersion();
+            result = new UpdateResult();
         }
 
         public void CreateDatabaseSchema(ITypeSystemService typeSystemService, DefaultCleanPsConfig config)
@@ -113,14 +160,28 @@ namespace Eco.Persistence
 
         internal void AssignKey(Eco.Handles.DefaultEcoSpace space, Eco.ObjectImplementation.EcoObject obj) => ObjectStore.AssignKeys(AsAdo2, new[] { obj });
 
+        /// <summary>The mapper as its provider hands it out. An update made while a connection of it is out
+        /// runs on that connection, in the transaction that the connection may have started.</summary>
         public class PersistenceMapperAdapter : IPersistenceMapper
         {
+            private IDatabase _retrieved;
             public PersistenceMapperAdapter(PersistenceMapperDb persistenceMapperDb) { PersistenceMapperDb = persistenceMapperDb; }
             public PersistenceMapperDb PersistenceMapperDb { get; }
-            public IDatabase RetrieveDatabaseConnection() => ((PersistenceMapperAdo2)PersistenceMapperDb).GetDatabaseConnection(true);
-            public void ReturnDatabaseConnection(IDatabase db) => ((PersistenceMapperAdo2)PersistenceMapperDb).ReturnDatabaseConnection(db);
+            public IDatabase RetrieveDatabaseConnection() => _retrieved = ((PersistenceMapperAdo2)PersistenceMapperDb).GetDatabaseConnection(true);
+
+            public void ReturnDatabaseConnection(IDatabase db)
+            {
+                if (db == _retrieved) _retrieved = null;
+                ((PersistenceMapperAdo2)PersistenceMapperDb).ReturnDatabaseConnection(db);
+            }
+
             public void Update(Datablock datablock, UpdatePrecondition precondition, out IdTranslationList translationList, out int version, out SyncVersion syncVersion, out UpdateResult result)
-                => PersistenceMapperDb.Update(datablock, precondition, out translationList, out version, out syncVersion, out result);
+            {
+                if (_retrieved != null)
+                    PersistenceMapperDb.Update(_retrieved, datablock, out translationList, out version, out syncVersion, out result);
+                else
+                    PersistenceMapperDb.Update(datablock, precondition, out translationList, out version, out syncVersion, out result);
+            }
         }
     }
 

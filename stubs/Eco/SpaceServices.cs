@@ -137,7 +137,11 @@ namespace Eco.Handles
             var mapper = (Eco.Persistence.PersistenceMapperAdo2)_space.EffectiveMapper;
             var mapping = Eco.Persistence.ObjectStore.MappingFor(mapper, _space.TypeSystem);
             var e = new Eco.Persistence.OnHandleMDrivenCacheConditionArgs { DbId = cond.DbId, MDrivenCacheCondition = cond, SystemPersistenceMapper = new Eco.Persistence.SystemPersistenceMapper(_space.TypeSystemService, mapping, null) };
-            Eco.Persistence.TBoldPersistenceControllerDefault.RaiseHandleMDrivenCacheCondition(e);
+            using (var timing = new Eco.Persistence.PersistenceTiming(mapper.SqlDatabaseConfig.MultiTenantPrefix.TrimEnd('_') + "_FetchIDListWithCondition"))
+            {
+                Eco.Persistence.TBoldPersistenceControllerDefault.RaiseHandleMDrivenCacheCondition(e);
+                timing.ResultSize = e.ResultList.Count;
+            }
             return new ObjectListElement(e.ResultList.Select(id => (object)ObjectForId(id.ClassId + "!" + id.Key)).Where(o => o != null));
         }
 

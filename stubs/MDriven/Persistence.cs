@@ -32,8 +32,14 @@ namespace MDriven.Persistence.WebApi
         [NonAction]
         public virtual void OnActionExecuting(Microsoft.AspNetCore.Mvc.Filters.ActionExecutingContext context) => Eco.Ocl.Support.EcoEnvironment.UserName = User?.Identity?.Name;
 
+        /// <summary>An exception a request ran into is kept on the provider, for the server's health check.</summary>
         [NonAction]
-        public virtual void OnActionExecuted(Microsoft.AspNetCore.Mvc.Filters.ActionExecutedContext context) { }
+        public virtual void OnActionExecuted(Microsoft.AspNetCore.Mvc.Filters.ActionExecutedContext context)
+        {
+            if (context.Exception != null)
+                PersistenceMapperProvider.GetInstance(typeof(T)).AddPSServerException(context.ActionDescriptor.RouteValues["action"],
+                    context.HttpContext.Connection.RemoteIpAddress?.ToString(), context.Exception);
+        }
 
         protected virtual string TypeNamePrefix() => "";
         protected virtual bool VerifyLogin(string user, string password) => false;

@@ -64,13 +64,21 @@ namespace MDriven.Persistence.WebApi
             return es;
         }
 
+        /// <summary>Times a persistence operation under the slot's prefix, as the usage figures count them.</summary>
+        private PersistenceTiming Timing(string operation)
+            => new PersistenceTiming(((Provider.PersistenceMapper as PersistenceMapperDb)?.SqlDatabaseConfig.MultiTenantPrefix ?? "").TrimEnd('_') + "_" + operation);
+
+        /// <summary>The objects with the given ids, or those of a class: a fetch with a condition.</summary>
         [HttpPost]
         public IActionResult Fetch()
         {
             VerifyAuthentication();
             var args = GetArgsFromRequest<FetchArgs>();
+            using var timing = args.Ids == null ? Timing("FetchDatablockWithCondition") : null;
             using var es = NewSpace();
-            var objects = es.AllObjects.Where(o => args.Ids != null ? args.Ids.Any(id => id.ClassId == o.EcoClass.InternalIndex && Equals(Convert.ToInt32(id.Key), o.EcoKey)) : o.EcoClass.ConformsTo(es.TypeSystem.GetClassifierByName(args.ClassName) as Eco.UmlRt.IClass));
+            var objects = es.AllObjects.Where(o => args.Ids != null ? args.Ids.Any(id => id.ClassId == o.EcoClass.InternalIndex && Equals(Convert.ToInt32(id.Key), o.EcoKey)) : o.EcoClass.ConformsTo(es.TypeSystem.GetClassifierByName(args.ClassName) as Eco.UmlRt.IClass)).ToList();
+            if (timing != null)
+                timing.ResultSize = objects.Count;
             return ReturnAsStream(new FetchResult { Datablock = Datablocks.For(objects) });
         }
 
@@ -99,11 +107,13 @@ namespace MDriven.Persistence.WebApi
         {
             VerifyAuthentication();
             var args = GetArgsFromRequest<SyncArgs>();
+            using var timing = Timing("GetChangesSince");
             var e = new OnLoadPersistedCommitBlocksArgs { RequestedFromVersion = new SyncVersion { Version = args.FromVersion }, CurrentFromVersion = args.CurrentFromVersion, CurrentTopVersion = args.CurrentTopVersion };
             ((Provider.PersistenceMapper as PersistenceMapperAdo2)?.SyncHandler as SyncHandler)?.RaiseLoadPersisted(e);
             var answer = new SyncAnswer();
             foreach (var w in new[] { e.OutLoadedCommitBlocksFILLHOLE, e.OutListOfLoadedCommitBlocksBEFORE, e.OutListOfLoadedCommitBlocksAFTER }.Where(l => l != null).SelectMany(l => l))
                 answer.Blocks.Add(new SyncBlock { Id = w.Id, Changes = w.CommitBlock?.Changes, OldValues = w.CommitBlock?.OldValues });
+            timing.ResultSize = answer.Blocks.Count;
             return ReturnAsStream(answer);
         }
 

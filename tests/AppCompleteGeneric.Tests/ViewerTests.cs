@@ -54,9 +54,9 @@ namespace AppCompleteGeneric.Tests
             using (new Eco.Persistence.PersistenceTiming("ReportJob")) { }
             var html = _server.Get(_client, "/Home/WorkInfo?Filter=report;Fetch", out _);
             Assert.Contains("/Work/GetWorkImg/ReportJob", html);
-            Assert.Contains("/Work/GetWorkImg/Fetch_admin", html);
-            Assert.DoesNotContain("/Work/GetWorkImg/Update_admin", html);
-            Assert.Contains("/Work/GetWorkImg/Update_admin", _server.Get(_client, "/Home/WorkInfoLink?item=Update", out _));
+            Assert.Contains("/Work/GetWorkImg/admin_Fetch", html);
+            Assert.DoesNotContain("/Work/GetWorkImg/admin_Update", html);
+            Assert.Contains("/Work/GetWorkImg/admin_Update", _server.Get(_client, "/Home/WorkInfoLink?item=Update", out _));
 
             var image = _client.GetAsync("/Work/GetWorkImg/ReportJob").GetAwaiter().GetResult();
             Assert.Equal("image/jpeg", image.Content.Headers.ContentType.MediaType);
