@@ -65,12 +65,18 @@ namespace AppCompleteGeneric.Tests
             return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
         }
 
-        /// <summary>A signed-in admin page client and a logged-in web API client, with the sample model uploaded and running.</summary>
-        public HttpClient StartWithSampleModel(out HttpClient api)
+        /// <summary>A signed-in admin page client and a logged-in web API client, with the sample model uploaded and running;
+        /// the slot's application is set up first when a change of it is given.</summary>
+        public HttpClient StartWithSampleModel(out HttpClient api, Action<ACApplication> slot = null)
         {
             CreateAdminDatabase();
             var client = NewClient();
             Post(client, "/Account/Register", "Email=modeler&Password=secret12&ConfirmPassword=secret12", out _);
+            if (slot != null)
+            {
+                WaitFor(() => Get(client, "/Home/ModelInfo", out _).Contains("AdminViewModel/Applications"));
+                ChangeA0(slot, s => true);
+            }
             var apiClient = api = NewClient();
             Api(api, "ServiceAdmin_WebApi/Login", "{\"User\":\"modeler\",\"Password\":\"secret12\"}", out _);
             Api(api, "ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + Convert.ToBase64String(SampleModel) + "\"}", out _);
