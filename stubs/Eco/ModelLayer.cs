@@ -93,7 +93,7 @@ namespace Eco.ViewModel.Runtime
 namespace ModlrExtendedModelLayer
 {
     public class ModelAttribute { public string Name; public string Type; }
-    public class ModelClass { public string Name; public string SuperClass; public bool Abstract; public bool Persistent = true; public List<ModelAttribute> Attributes = new List<ModelAttribute>(); public Dictionary<string, string> TaggedValues = new Dictionary<string, string>(); }
+    public class ModelClass { public string Name; public string SuperClass; public bool Abstract; public bool Persistent = true; public bool Versioned; public List<ModelAttribute> Attributes = new List<ModelAttribute>(); public Dictionary<string, string> TaggedValues = new Dictionary<string, string>(); }
     public class ModelAssociationEnd { public string Name; public string Class; public bool Multi; }
     public class ModelAssociation { public string Name; public ModelAssociationEnd End1; public ModelAssociationEnd End2; }
 
@@ -115,6 +115,7 @@ namespace ModlrExtendedModelLayer
                     SuperClass = (string)c.Attribute("superclass"),
                     Abstract = (bool?)c.Attribute("abstract") ?? false,
                     Persistent = (bool?)c.Attribute("persistent") ?? true,
+                    Versioned = (bool?)c.Attribute("versioned") ?? false,
                 };
                 foreach (var a in c.Elements("Attribute")) mc.Attributes.Add(new ModelAttribute { Name = (string)a.Attribute("name"), Type = (string)a.Attribute("type") ?? "String" });
                 foreach (var t in c.Elements("TaggedValue")) mc.TaggedValues[(string)t.Attribute("tag")] = (string)t.Attribute("value");

@@ -18,6 +18,34 @@ namespace Eco.Persistence
 {
     internal static class ObjectStore
     {
+        /// <summary>The columns of a versioned class's table that hold when each row's version started and stopped;
+        /// the current version stops at int.MaxValue.</summary>
+        internal const string StartTime = "ECO_STARTTIME", StopTime = "ECO_STOPTIME";
+        private const int Current = int.MaxValue;
+
+        /// <summary>The timestamp of a new commit, from the timestamp table; with the clock log on, the clock time of
+        /// each timestamp is logged.</summary>
+        private static int NextTimestamp(IDatabase db, SqlDatabaseConfig cfg)
+        {
+            var table = Name(cfg, "ECO_TIMESTAMP");
+            Exec(db, "UPDATE " + table + " SET ECO_TIMESTAMP = ECO_TIMESTAMP + 1");
+            var ts = Convert.ToInt32(Select(db, "SELECT ECO_TIMESTAMP FROM " + table)[0]["ECO_TIMESTAMP"]);
+            if (cfg.UseClockLog)
+            {
+                var last = Name(cfg, "ECO_LASTCLOCK");
+                var now = ("now", (object)DateTime.Now, DbType.DateTime);
+                var tsPar = ("ts", (object)ts, DbType.Int32);
+                var previous = Select(db, "SELECT LASTCLOCKTIME, LASTTIMESTAMP FROM " + last);
+                Exec(db, "INSERT INTO " + Name(cfg, "ECO_CLOCKLOG") + " (LASTCLOCKTIME, LASTTIMESTAMP, THISCLOCKTIME, THISTIMESTAMP) VALUES (@lastclock, @lastts, @now, @ts)",
+                    ("lastclock", previous.Count > 0 ? previous[0]["LASTCLOCKTIME"] : now.Item2, DbType.DateTime), ("lastts", previous.Count > 0 ? previous[0]["LASTTIMESTAMP"] : ts, DbType.Int32), now, tsPar);
+                Exec(db, previous.Count > 0 ? "UPDATE " + last + " SET LASTCLOCKTIME = @now, LASTTIMESTAMP = @ts" : "INSERT INTO " + last + " (LASTCLOCKTIME, LASTTIMESTAMP) VALUES (@now, @ts)", now, tsPar);
+            }
+            return ts;
+        }
+
+        /// <summary>The condition on the current version of a versioned class's rows; empty for another class.</summary>
+        private static string CurrentOnly(ClassDefinition cd) => cd.MainAlias.StopTimeColumn == null ? "" : " AND " + StopTime + " = " + Current;
+
         // ------------------------------------------------------------------ mapping
 
         public static DatabaseDefinition MappingFor(PersistenceMapperAdo2 mapper, IEcoTypeSystem typeSystem)
@@ -170,8 +198,9 @@ namespace Eco.Persistence
                         res.Add(CreateTableSql(t, cfg));
                         continue;
                     }
+                    // The time columns of a table that becomes versioned are added by the server, with the new primary key.
                     var existing = db.ColumnNames(t.SqlName);
-                    foreach (var c in t.Columns.Where(c => !existing.Contains(c.SqlName, StringComparer.OrdinalIgnoreCase)))
+                    foreach (var c in t.Columns.Where(c => !existing.Contains(c.SqlName, StringComparer.OrdinalIgnoreCase) && c.SqlName != StartTime && c.SqlName != StopTime))
                         res.Add("ALTER TABLE " + t.SqlName + " ADD " + c.SqlName + " " + c.SqlType);
                 }
                 if (!db.TableExists(IdTable(cfg)) || Select(db, "SELECT BOLD_ID FROM " + IdTable(cfg)).Count == 0)
@@ -328,7 +357,7 @@ namespace Eco.Persistence
                 {
                     var cls = (EcoClass)ts.AllClasses[cd.Name];
                     var idCol = cd.MainAlias.Table.PrimaryKeyIndex.Columns[0].SqlName;
-                    foreach (var row in Select(db, "SELECT * FROM " + cd.MainAlias.Table.SqlName + " ORDER BY " + idCol))
+                    foreach (var row in Select(db, "SELECT * FROM " + cd.MainAlias.Table.SqlName + " WHERE 1 = 1" + CurrentOnly(cd) + " ORDER BY " + idCol))
                     {
                         var obj = space.CreateObject(cls);
                         obj.EcoKey = Convert.ToInt32(row[idCol]);
@@ -366,6 +395,7 @@ namespace Eco.Persistence
                 var referenced = objects.Where(o => !o.IsDeleted).SelectMany(o => o.EcoClass.AllFeatures.Where(f => f.Persistent && f is EcoAssociationEnd)
                     .SelectMany(f => f.GetValue(o) is IList l ? l.Cast<EcoObject>() : new[] { f.GetValue(o) as EcoObject })).Where(r => r != null);
                 AssignKeys(db, cfg, objects.Concat(referenced).Where(o => !o.IsDeleted).Distinct());
+                var ts = cfg.UseTimestampTable ? NextTimestamp(db, cfg) : 0;
                 foreach (var obj in objects)
                 {
                     var cd = mapping.Classes[obj.EcoClass.Name];
@@ -375,16 +405,23 @@ namespace Eco.Persistence
                     var key = obj.EcoKey;
                     foreach (var lt in mapping.LinkTables.Where(l => obj.EcoClass.ConformsTo(l.Owner)))
                         Exec(db, "DELETE FROM " + lt.Table.SqlName + " WHERE " + lt.Table.Columns[0].SqlName + " = @id", ("id", key, DbType.Int32));
+                    var versioned = cd.MainAlias.StopTimeColumn != null;
+                    // A versioned object's current row is stopped, and a changed one gets a new current row.
+                    if (versioned && key != null && !space.IsNew(obj))
+                        Exec(db, "UPDATE " + table + " SET " + StopTime + " = @stop WHERE " + idCol + " = @id" + CurrentOnly(cd), ("stop", ts - 1, DbType.Int32), ("id", key, DbType.Int32));
                     if (obj.IsDeleted)
                     {
-                        if (key != null) Exec(db, "DELETE FROM " + table + " WHERE " + idCol + " = @id", ("id", key, DbType.Int32));
+                        if (key != null && !versioned) Exec(db, "DELETE FROM " + table + " WHERE " + idCol + " = @id", ("id", key, DbType.Int32));
                         continue;
                     }
                     var pars = cd.Features.Select((fd, i) => ("p" + i, ToDbValue(((EcoFeature)obj.EcoClass.AllStructuralFeatures[fd.Name]).GetValue(obj)),
                         fd is SingleLinkDefinition ? DbType.Int32 : DbTypeFor(((EcoAttribute)obj.EcoClass.AllStructuralFeatures[fd.Name]).ClrType))).ToList();
                     var idPar = ("id", (object)key, DbType.Int32);
-                    if (space.IsNew(obj))
-                        Exec(db, "INSERT INTO " + table + " (" + string.Join(", ", new[] { idCol }.Concat(cd.Features.Select(f => f.Columns[0].SqlName))) + ") VALUES ("
+                    var times = versioned ? new[] { StartTime, StopTime } : new string[0];
+                    if (versioned)
+                        pars.AddRange(new[] { ("start", (object)ts, DbType.Int32), ("current", (object)Current, DbType.Int32) });
+                    if (space.IsNew(obj) || versioned)
+                        Exec(db, "INSERT INTO " + table + " (" + string.Join(", ", new[] { idCol }.Concat(cd.Features.Select(f => f.Columns[0].SqlName)).Concat(times)) + ") VALUES ("
                             + string.Join(", ", new[] { "@id" }.Concat(pars.Select(p => "@" + p.Item1))) + ")", pars.Append(idPar).ToArray());
                     else if (pars.Count > 0)
                         Exec(db, "UPDATE " + table + " SET " + string.Join(", ", cd.Features.Select((f, i) => f.Columns[0].SqlName + " = @p" + i)) + " WHERE " + idCol + " = @id", pars.Append(idPar).ToArray());
@@ -452,6 +489,17 @@ namespace Eco.Persistence.ORMapping
                 table.PrimaryKeyIndex.Columns.Add(id);
                 var alias = new AliasDefinition { Table = table };
                 alias.IdKey.KeyColumns.Add(new ColumnReference { Column = id });
+                if (cfg.UseTimestampTable && c.Versioned)
+                {
+                    // Each version is a row, current from its start timestamp to its stop timestamp.
+                    var start = new ColumnDefinition { Name = ObjectStore.StartTime, SqlName = ObjectStore.StartTime, SqlType = "INTEGER", Table = table };
+                    var stop = new ColumnDefinition { Name = ObjectStore.StopTime, SqlName = ObjectStore.StopTime, SqlType = "INTEGER", Table = table };
+                    table.Columns.Add(start);
+                    table.Columns.Add(stop);
+                    table.PrimaryKeyIndex.Columns.Add(start);
+                    alias.StartTimeColumn = new ColumnReference { Column = start };
+                    alias.StopTimeColumn = new ColumnReference { Column = stop };
+                }
                 var cd = new ClassDefinition { Name = c.Name, ClassId = c.InternalIndex, MainAlias = alias };
                 cd.AllAliases.Add(alias);
                 classDefs[c] = cd;

@@ -201,8 +201,9 @@ namespace Eco.Persistence.ORMapping
 
     public static class DbMetaSupport
     {
+        /// <summary>The primary key as a table constraint, for a CREATE TABLE or an ALTER TABLE … ADD.</summary>
         public static string SqlForPrimaryKey(IndexDefinition index, Configuration.SqlDatabaseConfig config)
-            => "ALTER TABLE " + index.Columns[0].Table.SqlName + " ADD CONSTRAINT " + index.Name + " PRIMARY KEY (" + string.Join(", ", index.Columns.Select(c => c.SqlName)) + ")";
+            => "CONSTRAINT " + index.Name + " PRIMARY KEY (" + string.Join(", ", index.Columns.Select(c => c.SqlName)) + ")";
 
         public static string SqlForSecondaryIndex(IndexDefinition index, Configuration.SqlDatabaseConfig config)
             => "CREATE " + (index.IsUnique ? "UNIQUE " : "") + "INDEX " + index.Name + " ON " + index.Columns[0].Table.SqlName + " (" + string.Join(", ", index.Columns.Select(c => c.SqlName)) + ")";

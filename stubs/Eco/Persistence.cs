@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Linq;
 using Eco.DataRepresentation;
 using Eco.Persistence.Configuration;
 using Eco.Persistence.Connection;
@@ -205,7 +206,12 @@ namespace Eco.Persistence
 
         public void ReturnDatabaseConnection(IDatabase db) => (db as Ado2IDatabaseImpl)?.Dispose();
 
-        public IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService) => new PersistenceMapperAdapter(this);
+        /// <summary>An adapter on this mapper, with its runtime mapping made for the type system.</summary>
+        public IPersistenceMapper GetPersistenceMapper(ITypeSystemService typeSystemService)
+        {
+            if (typeSystemService?.TypeSystem != null) EffectiveRunTimeMappingProvider?.Build(typeSystemService.TypeSystem, SqlDatabaseConfig);
+            return new PersistenceMapperAdapter(this);
+        }
 
         public void CloseConnections(bool force) { Connection?.Close(); }
 
@@ -318,10 +324,12 @@ namespace Eco.Persistence
 
     public class SystemPersistenceMapper
     {
+        /// <summary>A class mapper for each class whose table keeps versions, with the columns of its start and stop times.</summary>
         public SystemPersistenceMapper(ITypeSystemService typeSystemService, DatabaseDefinition mapping, DatabaseCollection databases)
         {
             Mapping = mapping;
-            ObjectPersistenceMappers = new ClassPersistenceMapper[0];
+            ObjectPersistenceMappers = mapping.Classes.Where(c => c.MainAlias.StartTimeColumn != null)
+                .Select(c => new ClassPersistenceMapper { MainAlias = c.MainAlias, StartTimeAlias = c.MainAlias, StopTimeAlias = c.MainAlias }).ToArray();
         }
         public DatabaseDefinition Mapping { get; }
         public ClassPersistenceMapper[] ObjectPersistenceMappers { get; }

@@ -273,7 +273,7 @@ namespace Eco.UmlRt.Impl
                 var next = pending.FirstOrDefault(c => string.IsNullOrEmpty(c.SuperClass) || ts.AllClasses[c.SuperClass] != null)
                     ?? throw new InvalidOperationException("Unknown superclass of " + pending[0].Name);
                 pending.Remove(next);
-                var c = new EcoClass(next.Name, null) { IsAbstract = next.Abstract, Persistent = next.Persistent, InternalIndex = ts.AllClasses.Count, SuperClass = ts.AllClasses[next.SuperClass ?? ""] };
+                var c = new EcoClass(next.Name, null) { IsAbstract = next.Abstract, Persistent = next.Persistent, Versioned = next.Versioned, InternalIndex = ts.AllClasses.Count, SuperClass = ts.AllClasses[next.SuperClass ?? ""] };
                 foreach (var tv in next.TaggedValues) c.TaggedValues.Add(new TaggedValue(tv.Key, tv.Value));
                 foreach (var a in next.Attributes)
                     c.OwnFeatures.Add(new EcoAttribute { Name = a.Name, Owner = c, Persistent = c.Persistent, Type_ = ts.GetClassifierByName(a.Type) ?? ts.DataTypes["String"] });

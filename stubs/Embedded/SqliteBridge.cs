@@ -115,7 +115,37 @@ namespace EmbeddedDatabases
             protected override DbParameterCollection DbParameterCollection => _cmd.Parameters;
             protected override DbTransaction DbTransaction { get => _cmd.Transaction; set => _cmd.Transaction = (SqliteTransaction)value; }
             public override void Cancel() => _cmd.Cancel();
-            public override int ExecuteNonQuery() => _cmd.ExecuteNonQuery();
+            private static readonly Regex DropConstraint = new Regex(@"^\s*ALTER\s+TABLE\s+\[?\w+\]?\s+DROP\s+CONSTRAINT\s+\[?\w+\]?\s*$", RegexOptions.IgnoreCase);
+            private static readonly Regex AddPrimaryKey = new Regex(@"^\s*ALTER\s+TABLE\s+\[?(\w+)\]?\s+ADD\s+(CONSTRAINT\s+\[?\w+\]?\s+PRIMARY\s+KEY\s*\([^)]*\))\s*$", RegexOptions.IgnoreCase);
+
+            /// <summary>SQLite cannot change a table's primary key: dropping it is left to the ADD that follows,
+            /// which makes the table anew with the new key and its rows.</summary>
+            public override int ExecuteNonQuery()
+            {
+                if (DropConstraint.IsMatch(_cmd.CommandText)) return 0;
+                var key = AddPrimaryKey.Match(_cmd.CommandText);
+                if (!key.Success) return _cmd.ExecuteNonQuery();
+                var table = key.Groups[1].Value;
+                SqliteCommand Command(string sql)
+                {
+                    var c = (SqliteCommand)_cmd.Connection.CreateCommand();
+                    c.Transaction = _cmd.Transaction;
+                    c.CommandText = sql;
+                    return c;
+                }
+                string create;
+                using (var read = Command("SELECT sql FROM sqlite_master WHERE type = 'table' AND name = $name"))
+                {
+                    read.Parameters.AddWithValue("$name", table);
+                    create = (string)read.ExecuteScalar();
+                }
+                create = Regex.Replace(create, @",\s*CONSTRAINT\s+\[?\w+\]?\s+PRIMARY\s+KEY\s*\([^)]*\)", "", RegexOptions.IgnoreCase);
+                create = "CREATE TABLE " + table + "_rekeyed" + create.Substring(create.IndexOf('('), create.LastIndexOf(')') - create.IndexOf('(')) + ", " + key.Groups[2].Value + ")";
+                foreach (var sql in new[] { create, "INSERT INTO " + table + "_rekeyed SELECT * FROM " + table, "DROP TABLE " + table, "ALTER TABLE " + table + "_rekeyed RENAME TO " + table })
+                    using (var c = Command(sql))
+                        c.ExecuteNonQuery();
+                return 0;
+            }
             public override object ExecuteScalar() => _cmd.ExecuteScalar();
             public override void Prepare() => _cmd.Prepare();
             protected override DbParameter CreateDbParameter() => _cmd.CreateParameter();
