@@ -5,40 +5,22 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace AppCompleteGeneric.Tests
 {
     public class RealtimeTests
     {
-        private static object Scalar(string database, string sql)
-        {
-            using var db = new SqliteConnection("Data Source=" + database);
-            db.Open();
-            using var cmd = db.CreateCommand();
-            cmd.CommandText = sql;
-            return cmd.ExecuteScalar();
-        }
-
-        private static string Post(HttpClient client, string url, string content, string type)
-            => client.PostAsync(url, new StringContent(content, Encoding.UTF8, type)).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
-
         [Fact]
         public void JobsSubscribeAndTriggerThroughTheHubsAndEventsMakeTickets()
         {
             var root = Path.Combine(Path.GetTempPath(), "acg-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
-            var database = Path.Combine(root, "App_Data", "DatabaseCompact.sdf");
-            using var server = new ServerProcess(root);
-            server.Client.GetAsync("Setup/Index?op=nodatabase").GetAwaiter().GetResult();
-            Post(server.Client, "Account/Register", "Email=a&Password=secret12&ConfirmPassword=secret12", "application/x-www-form-urlencoded");
-            Post(server.Client, "api/ServiceAdmin_WebApi/Login", "{\"User\":\"a\",\"Password\":\"secret12\"}", "application/json");
+            using var server = ServerProcess.Start(root);
             var model = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "RealtimeModel.xml")));
-            Post(server.Client, "api/ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + model + "\"}", "application/json");
+            ServerProcess.Post(server.Client, "api/ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + model + "\"}", "application/json");
             ServerFixture.WaitFor(() => server.Client.GetStringAsync("api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0").GetAwaiter().GetResult().Contains("DatabaseUpdated"), 60);
             // A waits for its event; nobody subscribes to C's, since C is seen already.
-            Scalar(database, "insert into A0_Sensor (SensorID, Name, Seen) values (1, 'A', null), (2, 'C', 1); update A0_ECO_ID set BOLD_ID = 2");
+            ServerProcess.Sql(root, "insert into A0_Sensor (SensorID, Name, Seen) values (1, 'A', null), (2, 'C', 1); update A0_ECO_ID set BOLD_ID = 2");
 
             var events = new List<string>();
             var push = new HubConnectionBuilder().WithUrl(server.Url + "RealtimeEventPushHub").Build();
@@ -50,13 +32,13 @@ namespace AppCompleteGeneric.Tests
             state.On<string, int>("AllIsWellLatestVersionId", (guid, version) => { lock (signals) signals.Add(DateTime.Now); });
             state.StartAsync().Wait();
 
-            ServerFixture.WaitFor(() => Scalar(database, "select LastExecution from admin_ServerSideViewModel where Name = 'Subscriber'") is string, 120);
-            Scalar(database, "update A0_Sensor set Reading = 5");
+            ServerFixture.WaitFor(() => ServerProcess.Sql(root, "select LastExecution from admin_ServerSideViewModel where Name = 'Subscriber'") is string, 120);
+            ServerProcess.Sql(root, "update A0_Sensor set Reading = 5");
             ServerFixture.WaitFor(() => { lock (events) return events.Contains("sensor-A|mine|A triggered"); });
-            ServerFixture.WaitFor(() => Convert.ToInt64(Scalar(database, "select count(*) from A0_Sensor where Name = 'A' and Seen = 1")) == 1);
-            Assert.Equal("CountSeen", Scalar(database, "select ViewModel from A0_SysAsyncTicket where RootId like '%!1' and Done is not null"));
-            ServerFixture.WaitFor(() => Scalar(database, "select count(*) from A0_Sensor where Reading is not null").Equals(0L));
-            Assert.Equal(0L, Scalar(database, "select count(*) from A0_SysAsyncTicket where RootId like '%!2'"));
+            ServerFixture.WaitFor(() => Convert.ToInt64(ServerProcess.Sql(root, "select count(*) from A0_Sensor where Name = 'A' and Seen = 1")) == 1);
+            Assert.Equal("CountSeen", ServerProcess.Sql(root, "select ViewModel from A0_SysAsyncTicket where RootId like '%!1' and Done is not null"));
+            ServerFixture.WaitFor(() => ServerProcess.Sql(root, "select count(*) from A0_Sensor where Reading is not null").Equals(0L));
+            Assert.Equal(0L, ServerProcess.Sql(root, "select count(*) from A0_SysAsyncTicket where RootId like '%!2'"));
             lock (events) Assert.DoesNotContain(events, e => e.StartsWith("sensor-C"));
 
             ServerFixture.WaitFor(() => { lock (signals) return signals.Count >= 3; }, 60);

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using EcoSpaceGenericx;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace AppCompleteGeneric.Tests
@@ -14,15 +13,6 @@ namespace AppCompleteGeneric.Tests
         private static readonly byte[] Model = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(ServerFixture.SampleModel).Replace("<Class name=\"Person\">", "<Class name=\"Person\" versioned=\"true\">"));
 
         public void Dispose() => _server.Dispose();
-
-        private object Sql(string sql)
-        {
-            using var db = new SqliteConnection("Data Source=" + System.IO.Path.Combine(_server.AppData, "DatabaseCompact.sdf"));
-            db.Open();
-            using var cmd = db.CreateCommand();
-            cmd.CommandText = sql;
-            return cmd.ExecuteScalar();
-        }
 
         /// <summary>One commit in slot A0: a person's age set, or a new person.</summary>
         private static void Commit(string name, int age)
@@ -53,25 +43,25 @@ namespace AppCompleteGeneric.Tests
             ServerFixture.WaitFor(() => Eco.Persistence.PersistenceMapperProvider.GetInstance<A0_PMP>().PersistenceMapper is Eco.Persistence.PersistenceMapperDb db && db.SqlDatabaseConfig.UseTimestampTable, 60);
             _server.Api(api, "ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + Convert.ToBase64String(Model) + "\"}", out _);
             ServerFixture.WaitFor(() => _server.Get(api, "/api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0", out _).Contains("Current Version 2 DatabaseUpdated"), 60);
-            Assert.Equal(0L, Sql("select count(*) from A0_ECO_CLOCKLOG"));
+            Assert.Equal(0L, ServerProcess.Sql(_server.ContentRoot, "select count(*) from A0_ECO_CLOCKLOG"));
 
             Commit("Ann", 30);
             Commit("Ann", 31);
             // The two first commits are a month old; Bo's is the first one of the kept week.
-            Sql("update A0_ECO_CLOCKLOG set THISCLOCKTIME = '" + DateTime.Today.AddDays(-30).ToString("yyyy-MM-dd HH:mm:ss") + "'");
+            ServerProcess.Sql(_server.ContentRoot, "update A0_ECO_CLOCKLOG set THISCLOCKTIME = '" + DateTime.Today.AddDays(-30).ToString("yyyy-MM-dd HH:mm:ss") + "'");
             Commit("Bo", 1);
             Commit("Ann", 32);
             Commit("Ann", 33);
-            Assert.Equal(4L, Sql("select count(*) from A0_Person where Name = 'Ann'"));
-            Assert.Equal(33L, Sql("select Age from A0_Person where Name = 'Ann' and ECO_STOPTIME = 2147483647"));
+            Assert.Equal(4L, ServerProcess.Sql(_server.ContentRoot, "select count(*) from A0_Person where Name = 'Ann'"));
+            Assert.Equal(33L, ServerProcess.Sql(_server.ContentRoot, "select Age from A0_Person where Name = 'Ann' and ECO_STOPTIME = 2147483647"));
 
             // Only a standalone slot has its history truncated.
             Assert.Equal("pre started", TruncHistory(client));
-            Assert.Equal(4L, Sql("select count(*) from A0_Person where Name = 'Ann'"));
+            Assert.Equal(4L, ServerProcess.Sql(_server.ContentRoot, "select count(*) from A0_Person where Name = 'Ann'"));
             ServerFixture.ChangeA0(app => app.ServerMode = ServerMode.Standalone, s => s.ServerMode == ServerMode.Standalone);
             TruncHistory(client);
-            Assert.Equal(2L, Sql("select count(*) from A0_Person where Name = 'Ann'"));
-            Assert.Equal(32L, Sql("select min(Age) from A0_Person where Name = 'Ann'"));
+            Assert.Equal(2L, ServerProcess.Sql(_server.ContentRoot, "select count(*) from A0_Person where Name = 'Ann'"));
+            Assert.Equal(32L, ServerProcess.Sql(_server.ContentRoot, "select min(Age) from A0_Person where Name = 'Ann'"));
         }
     }
 }
