@@ -18,7 +18,8 @@ namespace AppCompleteGeneric.Tests
             using var server = ServerProcess.Start(root);
             var model = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "RealtimeModel.xml")));
             ServerProcess.Post(server.Client, "api/ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + model + "\"}", "application/json");
-            ServerFixture.WaitFor(() => server.Client.GetStringAsync("api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0").GetAwaiter().GetResult().Contains("DatabaseUpdated"), 60);
+            ServerFixture.WaitFor(() => server.Client.GetStringAsync("api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0").GetAwaiter().GetResult().Contains("DatabaseUpdated")
+                && ServerProcess.Sql(root, "select count(*) from sqlite_master where name = 'A0_Sensor'").Equals(1L), 60);
             // A waits for its event; nobody subscribes to C's, since C is seen already.
             ServerProcess.Sql(root, "insert into A0_Sensor (SensorID, Name, Seen) values (1, 'A', null), (2, 'C', 1); update A0_ECO_ID set BOLD_ID = 2");
 
