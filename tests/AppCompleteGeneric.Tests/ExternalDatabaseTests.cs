@@ -51,7 +51,9 @@ namespace AppCompleteGeneric.Tests
             Assert.Equal(0, Convert.ToInt32(Scalar(db, ageOfBo)));
 
             // With a wrong password the client's request fails, the error is logged, and the server goes on.
+            var mapper = Eco.Persistence.PersistenceMapperProvider.GetInstance<A0_PMP>();
             ServerFixture.ChangeA0(app => app.AlternateConnectionString = connectionString.Replace("acgsecret", "wrong"), s => s.Connstr.EndsWith("wrong"));
+            ServerFixture.WaitFor(() => !ReferenceEquals(mapper, Eco.Persistence.PersistenceMapperProvider.GetInstance<A0_PMP>()));
             Assert.ThrowsAny<HttpRequestException>(() => WEBAPIProxy.GenericSend(a0, "Fetch", new FetchArgs { ClassName = "Person" }, typeof(FetchResult)));
             ServerFixture.WaitFor(() => File.ReadAllText(Path.Combine(_server.AppData, "Logs", "AppCompleteGeneric.log")).Contains("PMP Error operation:Fetch"), 60);
             _server.Get(_server.NewClient(), "/Home/ReturnNodeNameIfOk", out var response);

@@ -36,8 +36,9 @@ namespace AppCompleteGeneric.Tests
             ServerFixture.WaitFor(() => ServerProcess.Sql(root, "select LastExecution from admin_ServerSideViewModel where Name = 'Subscriber'") is string, 120);
             ServerProcess.Sql(root, "update A0_Sensor set Reading = 5");
             ServerFixture.WaitFor(() => { lock (events) return events.Contains("sensor-A|mine|A triggered"); });
-            ServerFixture.WaitFor(() => Convert.ToInt64(ServerProcess.Sql(root, "select count(*) from A0_Sensor where Name = 'A' and Seen = 1")) == 1);
-            Assert.Equal("CountSeen", ServerProcess.Sql(root, "select ViewModel from A0_SysAsyncTicket where RootId like '%!1' and Done is not null"));
+            // The ticket's viewmodel runs on A, then the ticket is done.
+            ServerFixture.WaitFor(() => "CountSeen".Equals(ServerProcess.Sql(root, "select ViewModel from A0_SysAsyncTicket where RootId like '%!1' and Done is not null")));
+            Assert.Equal(1L, ServerProcess.Sql(root, "select Seen from A0_Sensor where Name = 'A'"));
             ServerFixture.WaitFor(() => ServerProcess.Sql(root, "select count(*) from A0_Sensor where Reading is not null").Equals(0L));
             Assert.Equal(0L, ServerProcess.Sql(root, "select count(*) from A0_SysAsyncTicket where RootId like '%!2'"));
             lock (events) Assert.DoesNotContain(events, e => e.StartsWith("sensor-C"));
