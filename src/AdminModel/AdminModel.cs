@@ -191,11 +191,11 @@ namespace AppCompleteGeneric
             return es.Extents.AllInstances<ACApplication>().FirstOrDefault(a => string.Equals(a.DatabaseIdentity, name, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>The slot's application when it is started and has a current version.</summary>
+        /// <summary>The slot's application when it is started; before the first upload it runs no model.</summary>
         public static ACApplication GetStartedAndRunningFromDatabaseIdentity(Eco.Handles.DefaultEcoSpace es, DatabaseIdentity dbid)
         {
             var res = GetFromDatabaseIdentity(es, dbid);
-            return res != null && res.State == Eco_StateMachineConsts.Started.Name && res.CurrentVersion != null ? res : null;
+            return res != null && res.State == Eco_StateMachineConsts.Started.Name ? res : null;
         }
 
         /// <summary>A version of the slot's application that waits for its database to be created or evolved.</summary>

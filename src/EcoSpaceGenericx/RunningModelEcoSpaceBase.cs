@@ -85,7 +85,8 @@ namespace EcoSpaceGenericx
             }
         }
 
-        /// <summary>A free space of the model with this checksum, or a new one made from the model file.</summary>
+        /// <summary>A free space of the model with this checksum, or a new one made from the model file; the checksum of an
+        /// application with no version yet is empty, and its space has a model with no classes.</summary>
         public static RunningModelEcoSpaceBase Borrow(string checksum, Func<byte[]> getModlrFile, string unused, string dataDirectory)
         {
             RunningModelEcoSpaceBase es = null;
@@ -97,7 +98,7 @@ namespace EcoSpaceGenericx
                 }
             if (es == null)
             {
-                var modlr = getModlrFile();
+                var modlr = string.IsNullOrEmpty(checksum) ? Encoding.UTF8.GetBytes("<Model />") : getModlrFile();
                 var err = new StringBuilder();
                 var failed = false;
                 es = PrototypeRunGetNewRunningModelEcoSpace_Typed(checksum, GetModelLayerForACApplicationVersion(modlr, "", ServerMode.NONE), "", err, ref failed, "A0");

@@ -52,6 +52,8 @@ namespace AppCompleteGeneric.Tests
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             }
             Assert.Contains("A0", _server.Get(_client, "/Home/ModelInfo", out _));
+            // Before the first upload the slot runs no model: its class list is empty.
+            Assert.Contains("Classes in A0", _server.Get(_client, "/Home/Data", out _));
 
             var jobs = _server.Get(_client, "/Home/PeriodicActions", out _);
             Assert.Contains("HourlyJob", jobs);
