@@ -340,7 +340,7 @@ namespace Eco.Handles
                 if (_active) Load();
                 return;
             }
-            var fresh = new ScratchSpace(this);
+            using var fresh = new ScratchSpace(this);
             fresh.Active = true;
             var loaded = fresh.AllObjects;
             var keys = new HashSet<int>(loaded.Select(o => o.EcoKey.Value));
@@ -352,7 +352,6 @@ namespace Eco.Handles
                     _snapshots.Remove(gone);
                 }
             ApplyChangesFrom(loaded);
-            fresh.Dispose();
         }
 
         /// <summary>A space that only loads what the database holds now, with the type system and mapper of another.</summary>
