@@ -175,14 +175,23 @@ namespace AppCompleteGeneric
         public EcoLinkList<MDrivenServerToPingForKeepAlive> MDrivenServerToPingForKeepAlive => _mDrivenServerToPingForKeepAlive ??= new EcoLinkList<MDrivenServerToPingForKeepAlive>(this);
         private EcoLinkList<MDrivenServerToPingForKeepAlive> _mDrivenServerToPingForKeepAlive;
 
-        /// <summary>The application of a slot, created when there is none; null for a slot that is not recognised.</summary>
+        private static readonly object _ensureAppLock = new object();
+
+        /// <summary>The application of a slot, created and saved at once when there is none, so that spaces asking at the
+        /// same time get the same one; null for a slot that is not recognised.</summary>
         public static ACApplication EnsureApp(AppCompleteAdminEcoSpace es, DatabaseIdentity dbid)
         {
             if (dbid == default(DatabaseIdentity)) return null;
-            var res = GetFromDatabaseIdentity(es, dbid);
-            if (res == null)
-                res = new ACApplication(es) { DatabaseIdentity = AppCompleteGenericCommon.Common.GetDBIdentityString(dbid) };
-            return res;
+            lock (_ensureAppLock)
+            {
+                var res = GetFromDatabaseIdentity(es, dbid);
+                if (res == null)
+                {
+                    res = new ACApplication(es) { DatabaseIdentity = AppCompleteGenericCommon.Common.GetDBIdentityString(dbid) };
+                    es.Persistence.UpdateDatabase(res);
+                }
+                return res;
+            }
         }
 
         public static ACApplication GetFromDatabaseIdentity(Eco.Handles.DefaultEcoSpace es, DatabaseIdentity dbid)

@@ -17,6 +17,18 @@ namespace AppCompleteGeneric.Controllers
                 case "nodatabase":
                     ViewBag.Info = AppCompleteGeneric.admin.CommonServer.CreateAdminDB_OnlyIfNoneExists()
                         + "\r\n" + AppCompleteGeneric.admin.CommonServer.EvolveAdminDB();
+                    // The main slot's application is made with the admin database, so that its pages and uploads
+                    // need not wait for the watcher's first lap.
+                    var ecoSpace = AppCompleteAdminEcoSpace.Borrow(true);
+                    try
+                    {
+                        ecoSpace.Active = true;
+                        ACApplication.EnsureApp(ecoSpace, MDriven.MDrivenServer.DatabaseIdentity.MainDatabase);
+                    }
+                    finally
+                    {
+                        AppCompleteAdminEcoSpace.BorrowedReturn(ecoSpace);
+                    }
                     break;
                 case "exception":
                     ViewBag.Info = message;

@@ -33,11 +33,11 @@ namespace Eco.Persistence
             if (cfg.UseClockLog)
             {
                 var last = Name(cfg, "ECO_LASTCLOCK");
-                var now = ("now", (object)DateTime.Now, DbType.DateTime);
+                var now = ("now", (object)DateTime.Now, DbTypeFor(typeof(DateTime), cfg.Engine));
                 var tsPar = ("ts", (object)ts, DbType.Int32);
                 var previous = Select(db, "SELECT LASTCLOCKTIME, LASTTIMESTAMP FROM " + last);
                 Exec(db, "INSERT INTO " + Name(cfg, "ECO_CLOCKLOG") + " (LASTCLOCKTIME, LASTTIMESTAMP, THISCLOCKTIME, THISTIMESTAMP) VALUES (@lastclock, @lastts, @now, @ts)",
-                    ("lastclock", previous.Count > 0 ? previous[0]["LASTCLOCKTIME"] : now.Item2, DbType.DateTime), ("lastts", previous.Count > 0 ? previous[0]["LASTTIMESTAMP"] : ts, DbType.Int32), now, tsPar);
+                    ("lastclock", previous.Count > 0 ? previous[0]["LASTCLOCKTIME"] : now.Item2, now.Item3), ("lastts", previous.Count > 0 ? previous[0]["LASTTIMESTAMP"] : ts, DbType.Int32), now, tsPar);
                 Exec(db, previous.Count > 0 ? "UPDATE " + last + " SET LASTCLOCKTIME = @now, LASTTIMESTAMP = @ts" : "INSERT INTO " + last + " (LASTCLOCKTIME, LASTTIMESTAMP) VALUES (@now, @ts)", now, tsPar);
             }
             return ts;
@@ -74,12 +74,13 @@ namespace Eco.Persistence
             return "INTEGER";
         }
 
-        private static DbType DbTypeFor(Type t)
+        private static DbType DbTypeFor(Type t, DataBaseEngine engine)
         {
             var u = Nullable.GetUnderlyingType(t) ?? t;
             if (u == typeof(string)) return DbType.String;
             if (u == typeof(bool)) return DbType.Boolean;
-            if (u == typeof(DateTime)) return DbType.DateTime;
+            // PostgreSQL's TIMESTAMP column, a date without a zone, takes no other.
+            if (u == typeof(DateTime)) return engine == DataBaseEngine.PostgreSQL ? DbType.DateTime2 : DbType.DateTime;
             if (u == typeof(double) || u == typeof(float)) return DbType.Double;
             if (u == typeof(decimal)) return DbType.Decimal;
             if (u == typeof(Guid)) return DbType.Guid;
@@ -93,6 +94,8 @@ namespace Eco.Persistence
             if (v == null) return DBNull.Value;
             if (v is Enum) return Convert.ToInt32(v);
             if (v is TimeSpan ts) return ts.Ticks;
+            // A date is stored as the clock reads, whatever its kind, as in the embedded database.
+            if (v is DateTime dt) return DateTime.SpecifyKind(dt, DateTimeKind.Unspecified);
             if (v is EcoObject o) return (object)o.EcoKey ?? DBNull.Value;
             return v;
         }
@@ -325,7 +328,7 @@ namespace Eco.Persistence
                         pars.Add(("p" + pars.Count, se.Id == null ? DBNull.Value : Convert.ToInt32(se.Id.Key), DbType.Int32));
                     else
                         pars.Add(("p" + pars.Count, m is Eco.DataRepresentation.ObjectContents.NullValue ? DBNull.Value : ToDbValue(m),
-                            fd is SingleLinkDefinition ? DbType.Int32 : DbTypeFor(((EcoAttribute)f).ClrType)));
+                            fd is SingleLinkDefinition ? DbType.Int32 : DbTypeFor(((EcoAttribute)f).ClrType, mapper.SqlDatabaseConfig.Engine)));
                 }
                 foreach (var lt in links.Where(l => oc.ExistenceState == Eco.DataRepresentation.ExistenceState.Destroyed || linked.Any(x => x.table == l)))
                     Exec(db, "DELETE FROM " + lt.Table.SqlName + " WHERE " + lt.Table.Columns[0].SqlName + " = @id", idPar);
@@ -415,7 +418,7 @@ namespace Eco.Persistence
                         continue;
                     }
                     var pars = cd.Features.Select((fd, i) => ("p" + i, ToDbValue(((EcoFeature)obj.EcoClass.AllStructuralFeatures[fd.Name]).GetValue(obj)),
-                        fd is SingleLinkDefinition ? DbType.Int32 : DbTypeFor(((EcoAttribute)obj.EcoClass.AllStructuralFeatures[fd.Name]).ClrType))).ToList();
+                        fd is SingleLinkDefinition ? DbType.Int32 : DbTypeFor(((EcoAttribute)obj.EcoClass.AllStructuralFeatures[fd.Name]).ClrType, mapper.SqlDatabaseConfig.Engine))).ToList();
                     var idPar = ("id", (object)key, DbType.Int32);
                     var times = versioned ? new[] { StartTime, StopTime } : new string[0];
                     if (versioned)

@@ -35,6 +35,7 @@ namespace AppCompleteGeneric.Tests
             ServerFixture.WaitFor(() => Eco.Persistence.PersistenceMapperProvider.GetInstance<A0_PMP>().PersistenceMapper is TMapper, 60);
 
             var a0 = _server.PersistenceClient("A0_WebApi");
+            var fixedAt = new DateTime(2026, 12, 14, 10, 30, 0, DateTimeKind.Utc);
             foreach (var (name, age) in new[] { ("Ann", (int?)30), ("Bo", null) })
             {
                 var block = new Datablock();
@@ -42,13 +43,16 @@ namespace AppCompleteGeneric.Tests
                 person.ExistenceState = ExistenceState.NotLoaded;
                 person.SetMember(0, name);
                 person.SetMember(1, age);
+                person.SetMember(2, age == null ? null : fixedAt);
                 WEBAPIProxy.GenericSend(a0, "Update", new UpdateArgs { Datablock = block }, typeof(UpdateAnswer));
             }
-            var people = ((FetchResult)WEBAPIProxy.GenericSend(a0, "Fetch", new FetchArgs { ClassName = "Person" }, typeof(FetchResult))).Datablock;
-            Assert.Contains(people.List, o => Equals(o.GetMember(0), "Ann") && Equals(Convert.ToInt32(o.GetMember(1)), 30));
-            // The server-side job fixes Bo's age in the external database.
+            ObjectContents Person(string name) => ((FetchResult)WEBAPIProxy.GenericSend(a0, "Fetch", new FetchArgs { ClassName = "Person" }, typeof(FetchResult))).Datablock.List.Find(o => Equals(o.GetMember(0), name));
+            Assert.Equal(30, Convert.ToInt32(Person("Ann").GetMember(1)));
+            Assert.Equal(fixedAt.Ticks, Convert.ToDateTime(Person("Ann").GetMember(2)).Ticks);
+            // The server-side job fixes Bo's age, and the time it did so, in the external database.
             ServerFixture.WaitFor(() => Scalar(db, ageOfBo) is object age && !(age is DBNull), 120);
             Assert.Equal(0, Convert.ToInt32(Scalar(db, ageOfBo)));
+            Assert.IsType<DateTime>(Person("Bo").GetMember(2));
 
             // With a wrong password the client's request fails, the error is logged, and the server goes on.
             var mapper = Eco.Persistence.PersistenceMapperProvider.GetInstance<A0_PMP>();
