@@ -270,6 +270,7 @@ namespace MDriven.MDrivenServer
             {
                 var root = es.ExternalIds.ObjectForId(rootId);
                 if (root == null) Log("Async ticket for missing object " + rootId);
+                else if (ViewModelDefinitionsInApplication.ViewModelFromName(vmName, es) == null) Log("Async ticket for missing viewmodel " + vmName);
                 else RunOneViewObjectCombination(ref touchCount, vars, es, vmName, dbid, root);
                 ticket.Properties["Done"].SetValue(DateTime.Now);
                 es.UpdateDatabase();

@@ -20,8 +20,9 @@ namespace AppCompleteGeneric.Tests
             ServerProcess.Post(server.Client, "api/ServiceAdmin_WebApi/SubmitNewModel", "{\"AppSlot\":\"A0\",\"Modlrcontent\":\"" + model + "\"}", "application/json");
             ServerFixture.WaitFor(() => server.Client.GetStringAsync("api/ServiceAdmin_WebApi/CurrentStatus?appSlot=A0").GetAwaiter().GetResult().Contains("DatabaseUpdated")
                 && ServerProcess.Sql(root, "select count(*) from sqlite_master where name = 'A0_Sensor'").Equals(1L), 60);
-            // A waits for its event; nobody subscribes to C's, since C is seen already.
-            ServerProcess.Sql(root, "insert into A0_Sensor (SensorID, Name, Seen) values (1, 'A', null), (2, 'C', 1); update A0_ECO_ID set BOLD_ID = 2");
+            // A waits for its event; nobody subscribes to C's, since C is seen already. A ticket naming no viewmodel holds up no other.
+            ServerProcess.Sql(root, "insert into A0_Sensor (SensorID, Name, Seen) values (1, 'A', null), (2, 'C', 1); "
+                + "insert into A0_SysAsyncTicket (SysAsyncTicketID, ViewModel, RootId) values (3, 'NoSuchVm', '0!9'); update A0_ECO_ID set BOLD_ID = 3");
 
             var events = new List<string>();
             var push = new HubConnectionBuilder().WithUrl(server.Url + "RealtimeEventPushHub").Build();

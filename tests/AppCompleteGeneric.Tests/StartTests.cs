@@ -52,6 +52,8 @@ namespace AppCompleteGeneric.Tests
                 es.Active = true;
                 Assert.Equal("node-one", es.Ocl.Evaluate("GlobalSettings.oclSingleton.NameOfServer").GetValue<string>());
                 Assert.Single(es.Extents.AllInstances<GlobalSettings>());
+                // The main slot's application came with the admin database, once.
+                Assert.Single(es.Extents.AllInstances<ACApplication>());
                 AppCompleteAdminEcoSpace.BorrowedReturn(es);
             }
         }
