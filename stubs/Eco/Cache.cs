@@ -123,9 +123,8 @@ namespace Eco.Framework.Impl
             var index = persistent.FindIndex(f => f.Name == member.Name);
             var old = _space.SnapshotOf(o);
             if (index < 0 || old == null) return Eco.Cache.PersistenceState.Persistent;
-            var now = _space.ReadPersistentValues(o)[index];
-            bool same = now is object[] a && old[index] is object[] b ? a.SequenceEqual(b) : Equals(now, old[index]);
-            return same ? Eco.Cache.PersistenceState.Persistent : Eco.Cache.PersistenceState.Modified;
+            return Eco.Handles.DefaultEcoSpace.SameValue(_space.ReadPersistentValues(o)[index], old[index])
+                ? Eco.Cache.PersistenceState.Persistent : Eco.Cache.PersistenceState.Modified;
         }
 
         public override object GetCurrentValue(Eco.Cache.Locator locator, IStructuralFeature member)

@@ -274,12 +274,16 @@ namespace Eco.Handles
                 var now = ReadPersistentValues(o);
                 for (int i = 0; i < now.Length; i++)
                 {
-                    if (now[i] is object[] a && old[i] is object[] b ? !a.SequenceEqual(b) : !Equals(now[i], old[i]) && !(now[i] is byte[] x && old[i] is byte[] y && x.SequenceEqual(y)))
+                    if (!SameValue(now[i], old[i]))
                         return true;
                 }
                 return false;
             }
         }
+
+        /// <summary>Whether a persistent value is the one in the snapshot: links by their objects, blobs by their bytes.</summary>
+        internal static bool SameValue(object now, object old)
+            => now is object[] a && old is object[] b ? a.SequenceEqual(b) : Equals(now, old) || now is byte[] x && old is byte[] y && x.SequenceEqual(y);
 
         internal List<EcoObject> DirtyObjects()
         {
