@@ -34,7 +34,11 @@ namespace AppCompleteGeneric.Tests
             state.On<string, int>("AllIsWellLatestVersionId", (guid, version) => { lock (signals) signals.Add(DateTime.Now); });
             state.StartAsync().Wait();
 
-            ServerFixture.WaitFor(() => ServerProcess.Sql(root, "select LastExecution from admin_ServerSideViewModel where Name = 'Subscriber'") is string, 120);
+            string subscribed() => ServerProcess.Sql(root, "select LastExecution from admin_ServerSideViewModel where Name = 'Subscriber'") as string;
+            ServerFixture.WaitFor(() => subscribed() != null, 120);
+            // The job's subscription reaches the hub after its run is recorded; the next run comes when it has.
+            var first = subscribed();
+            ServerFixture.WaitFor(() => subscribed() != first);
             ServerProcess.Sql(root, "update A0_Sensor set Reading = 5");
             ServerFixture.WaitFor(() => { lock (events) return events.Contains("sensor-A|mine|A triggered"); });
             // The ticket's viewmodel runs on A, then the ticket is done.
