@@ -72,7 +72,7 @@ namespace AppCompleteGeneric.Controllers
             }
             catch (Exception e)
             {
-                document = XDocument.Parse("<root>(Evolve DB? Only verified with SQLServer): " + e.Message + "</root>");
+                document = new XDocument(new XElement("root", "(Evolve DB? Only verified with SQLServer): " + e.Message));
             }
             string fileName = "MDrivenServerDataStats.xml";
             string mimeType = "text/xml";
@@ -85,7 +85,7 @@ namespace AppCompleteGeneric.Controllers
             var themainobjspace= AppCompleteAdminEcoSpace.Borrow(true);
             try
             { 
-            var ss = (ServerSideViewModel)themainobjspace.ExternalIds.ObjectForId(id).GetValue();
+            var ss = (ServerSideViewModel)themainobjspace.ExternalIds.ObjectForId(id)?.GetValue();
             if (ss != null)
             {
                 m.OclPS = ss.OclEffective;

@@ -142,10 +142,10 @@ namespace AppCompleteGeneric.Controllers
                         var userName = User.Identity.GetUserName();
                         if (!String.IsNullOrEmpty(userName))
                         {
-                            // Only the first user whose name matches, compared case-insensitively
-                            // with SQL LIKE, is checked. Any SuperAdmin or ServiceUser role on
+                            // Only the first user whose name equals this one, compared
+                            // case-insensitively, is checked. Any SuperAdmin or ServiceUser role on
                             // that user grants access.
-                            var userWithRoles = base.EcoSpace.Ocl.Evaluate("ASP_User.allinstances->select(u|u.Name.SqlLikeCaseInsensitive(vUser))->first.Roles->select(r|(r.Name='SuperAdmin') or (r.Name='ServiceUser') )", base.EcoSpace.VariableFactory.CreateVariableList("vUser", userName));
+                            var userWithRoles = base.EcoSpace.Ocl.Evaluate("ASP_User.allinstances->select(u|u.Name.toLower()=vUser.toLower())->first.Roles->select(r|(r.Name='SuperAdmin') or (r.Name='ServiceUser') )", base.EcoSpace.VariableFactory.CreateVariableList("vUser", userName));
                             // A result that isn't a list, or an unknown user, leaves result false.
                             if (userWithRoles is IObjectList)
                             {

@@ -41,7 +41,11 @@ namespace AppCompleteGeneric.Controllers {
             lock(Connected) {
                 Connected.Remove(Context.ConnectionId);
             }
-            Stopped.Add(Context.ConnectionId);
+            lock(Stopped) {
+                // A connection id is never used again, so only the latest stopped ids are kept.
+                if(Stopped.Count >= 1000) Stopped.Clear();
+                Stopped.Add(Context.ConnectionId);
+            }
             lock(GroupsDict) {
                 foreach(var groupsDicttmp1 in GroupsDict.Values) {
                     groupsDicttmp1.Remove(Context.ConnectionId);

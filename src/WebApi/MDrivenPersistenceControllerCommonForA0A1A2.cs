@@ -23,7 +23,7 @@ namespace AppCompleteGeneric.WebApi
                 var cmessage = appX.ScheduledClosingMessage;
                 if (ct == null)
                     return "";
-                return "<r><time>" + ct.Value.ToString("yyyy-MM-dd HH:mm") + "</time><message>" + cmessage + "</message></r>";
+                return "<r><time>" + ct.Value.ToString("yyyy-MM-dd HH:mm") + "</time><message>" + System.Security.SecurityElement.Escape(cmessage) + "</message></r>";
             }
             catch (System.Exception e)
             {

@@ -57,6 +57,11 @@ namespace AppCompleteGeneric.Tests
             AppCompleteAdminEcoSpace.BorrowedReturn(es);
             _server.Get(client, "/Home/Index", out var passed);
             Assert.Equal(HttpStatusCode.OK, passed.StatusCode);
+            // A name that would match carl's as a LIKE pattern gets none of carl's roles.
+            var other = _server.NewClient();
+            Register(other, "c%25", "secret12", "secret12");
+            _server.Get(other, "/Home/Index", out var patterned);
+            Assert.Equal("/Account/LoginMissingRole", patterned.Headers.Location.OriginalString);
 
             _server.Get(client, "/Account/LogOff", out _);
             _server.Get(client, "/Home/Index", out var signedOut);
