@@ -138,7 +138,7 @@ namespace AppCompleteGeneric {
 							if (item.ExistenceState == ExistenceState.Deleted) {
 								// Matches only deleted objects; the same key in an insert or
 								// update does not set foundpkid.
-								if (aLookForId == item.ObjectId.Key.ToString()) foundpkid = true;
+								if (aLookForId == item.ObjectId.Key?.ToString()) foundpkid = true;
 								var line = item.ObjectId.ClassId.ToString() + "!" + item.ObjectId.Key?.ToString() + " " + block.Time.ToString("yyyy-MM-dd HH:mm:ss.fff");
 								sb.AppendLine(line +"</br>");
 								deletes++;
@@ -190,8 +190,7 @@ namespace AppCompleteGeneric {
 		public string GetSpecificSyncBlockForDebug(string appslot, int id) {
 			MDrivenSyncBlock block;
 			CommonPMPBaseForAppSlots.GetSpecificSyncBlockForDebug(appslot, id, out block);
-			// Unlike FindSyncBlockWithDelete, CommitBlock itself is not checked for null here.
-			if (block != null && block.CommitBlock.Changes != null) {
+			if (block != null && block.CommitBlock?.Changes != null) {
 				string res = "Block:" + id.ToString();
 				foreach (var item in block.CommitBlock.Changes.List) {
 					res += GetTextRepOfChangeBlock(block, item);
@@ -224,7 +223,7 @@ namespace AppCompleteGeneric {
 					// Long values are cut to 100 characters plus "..." to keep the debug page
 					// readable.
 					if (s.Length > 100) s = s.Substring(0, 100) + "...";
-					res += "<br/> MemberId:" + i.ToString() + " Value:" + s;
+					res += "<br/> MemberId:" + i.ToString() + " Value:" + System.Net.WebUtility.HtmlEncode(s);
 				}
 				i++;
 			}

@@ -21,8 +21,8 @@ namespace AppCompleteGeneric {
     public class AppCompleteGenericPMP : CommonPMPBase {
         private List<string> _LockForCacheInvalidationTransaction;
         /// <summary>
-        /// Shared by every instance and never pruned here. All access is done while locking the
-        /// dictionary itself.
+        /// Shared by every instance; a new registration prunes the fetches done more than an hour
+        /// ago. All access is done while locking the dictionary itself.
         /// </summary>
         private static Dictionary<string, VMFetchInProgress> _VMFetchInProgressList = new Dictionary<string, VMFetchInProgress>();
         private SyncHandler syncHandler1;
@@ -863,9 +863,9 @@ namespace AppCompleteGeneric {
                                     if (list != null) {
                                         IList res = new List<ObjectId>();
                                         foreach (Eco.Framework.Impl.CacheLocator cl in list) {
-                                            object t = cache.Cache.GetCurrentValue(cl, end.AssociationClassEndPointingAway) as object;
+                                            Eco.Cache.Locator t = cache.Cache.GetCurrentValue(cl, end.AssociationClassEndPointingAway) as Eco.Cache.Locator;
 
-                                            ObjectId Refid = (t as SingleAssociationEnd).Id;
+                                            ObjectId Refid = t == null ? null : cache.Cache.GetIdByLocator(t);
                                             oids.Add(cl.Id);
                                             LinkIds.Add(Refid);
 
@@ -921,6 +921,12 @@ namespace AppCompleteGeneric {
             // EcoSpace instead of creating a second one.
             lock (_VMFetchInProgressList) {
                 if (!_VMFetchInProgressList.TryGetValue(streamFetchIdGuid, out vmfetch)) {
+                    // A fetch done an hour ago has been streamed: it is forgotten and its space goes back to the pool.
+                    foreach (var old in new List<KeyValuePair<string, VMFetchInProgress>>(_VMFetchInProgressList))
+                        if (old.Value.Done != default(DateTime) && DateTime.Now.Subtract(old.Value.Done).TotalHours > 1) {
+                            _VMFetchInProgressList.Remove(old.Key);
+                            EcoSpaceGenericx.RunningModelEcoSpaceBase.ReturnEcoSpace(old.Value.ESForFetch);
+                        }
                     IESForFetch = ServicesLogic.GetEcoSpaceX(dbid);
                     cacheservice = IESForFetch.GetEcoService<ICacheContentService>();
                     vmfetch = new VMFetchInProgress();

@@ -110,8 +110,8 @@ namespace AppCompleteGeneric
             //No database settings a VistaDB
             if (aAppSlotSettings.IsVistaDBNotCompact)
             {
-                // Locking on the slot settings object serialises creation of the VistaDB mapper
-                // and the repair and pack run-once flag.
+                // Locking on the slot settings object serialises creation of the slot's VistaDB
+                // mapper.
                 lock (aAppSlotSettings)
                 {
                     CheckIfVistaDBIsLockedIfSoDieFast();
@@ -127,6 +127,8 @@ namespace AppCompleteGeneric
                     pm.Connection.ConnectionString = AppCompleteGenericCommon.Common.GetConnectionStringToEmbeddedDB();
                     // Repair runs only on Windows and pack runs everywhere; failures are
                     // swallowed, and the flag is set either way so this happens once per process.
+                    // All slots share the file, so this takes the admin slot's lock, as the periodic pack does.
+                    lock (EcoSpaceGenericx.AppSlotSettings.GetAppSlotSettings(MDriven.MDrivenServer.DatabaseIdentity.Admin))
                     if (_haveTriedRepairOnVistaThisRunAlready==false) //do not run for every request
                     {
                         if (Environment.OSVersion.Platform==PlatformID.Win32NT)
@@ -190,7 +192,7 @@ namespace AppCompleteGeneric
                 var fn = AppCompleteGenericCommon.Common.GetFilePathToAppData() + System.IO.Path.DirectorySeparatorChar + "DatabaseVistaDB.vdb6";
                 if (System.IO.File.Exists(fn))
                 {
-                    VistaDB.Provider.VistaDBConnection cn = new VistaDB.Provider.VistaDBConnection();
+                    using VistaDB.Provider.VistaDBConnection cn = new VistaDB.Provider.VistaDBConnection();
                     cn.ConnectionString = AppCompleteGenericCommon.Common.GetConnectionStringToEmbeddedDB();
                     try
                     {

@@ -1384,13 +1384,13 @@ namespace AppCompleteGeneric
 
 
                                         IQuery q = database.GetQuery();
+                                        q.AssignSqlText(offsetTimeStampQuery);
                                         var pe = (IDataParameter)q.ParamByName("killtime");
                                         pe.DbType = appSlotSettings.CESafeDateTimeDBType;
                                         pe.Value = killtime;
 
                                         try
                                         {
-                                            q.AssignSqlText(offsetTimeStampQuery);
                                             q.Open();
                                             if (!q.Eof)
                                             {
@@ -1543,6 +1543,12 @@ namespace AppCompleteGeneric
                             pmapp.CloseConnections(true);
                             pmapp.Dispose();
                         }
+                    }
+                    else
+                    {
+                        a0.ReturnPersistenceMapper(persistenceMapper);
+                        pmapp.CloseConnections(true);
+                        pmapp.Dispose();
                     }
                 }
             }

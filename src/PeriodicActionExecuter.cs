@@ -463,11 +463,11 @@ namespace AppCompleteGeneric
                         // model variables get values computed by the application PreEAL.
                         CommonServerSideJobActions.MergeVariablesBasedOnNameFromFirstToSecond(varlistserv, varlistapp);
 
-                        // Runs only when the first lookup found nothing, and repeats the same
-                        // assignment.
+                        // Runs only when the application declares no such variable, for one the
+                        // view model declares.
                         if (vServerRestartedTime == null)
                         {
-                            vServerRestartedTime = varlistserv["vServerRestartedTime"];
+                            vServerRestartedTime = varlistapp["vServerRestartedTime"];
                             if (vServerRestartedTime != null)
                                 if (vServerRestartedTime.StaticUmlType != null)
                                     if (vServerRestartedTime.StaticUmlType.ObjectType == typeof(System.DateTime))

@@ -54,8 +54,8 @@ namespace AppCompleteGeneric
             Common.CentralLogging("********************************");
             Common.CentralLogging("********************************");
             
-            // This subscribes again each time a new instance starts, so after restarts the handler
-            // can run more than once per resolution.
+            // The handler is static, so each new instance replaces the subscription instead of adding one.
+            Eco.Support.TypeSupport.EcoSpaceRuntimeTypeResolution -= TypeSupport_EcoSpaceRuntimeTypeResolution;
             Eco.Support.TypeSupport.EcoSpaceRuntimeTypeResolution += TypeSupport_EcoSpaceRuntimeTypeResolution;
 
             // Any previous timer on this instance is stopped and unsubscribed before a new one is
@@ -257,6 +257,8 @@ namespace AppCompleteGeneric
                 }
                 x = null;
                 _PeriodicActionSupervisor = null;
+                // The new instance has not run yet, so it is not judged by the old one's last run.
+                _lastRun = DateTime.MinValue;
                 Common.CentralLogging("PeriodicActionSupervisor - nulled out and should (re)start");
             }
 

@@ -360,10 +360,9 @@ namespace AppCompleteGeneric
                             }
                             finally
                             {
-                                // The finally always saves the admin space, signals all-is-well
-                                // and returns the borrowed running EcoSpace, even when the loop
+                                // The finally always signals all-is-well, returns the borrowed
+                                // running EcoSpace and saves the admin space, even when the loop
                                 // returns early.
-                                _ecoSpace.UpdateDatabase();
                                 try
                                 {
                                     var realtimesvc = runningModelEs.GetEcoService<IRealtimeStateSubscriberService>();
@@ -375,6 +374,7 @@ namespace AppCompleteGeneric
                                     AppCompleteGenericCommon.Common.CentralLogging(e);
                                 }
                                 RunningModelEcoSpaceBase.ReturnEcoSpace(runningModelEs);
+                                _ecoSpace.UpdateDatabase();
                             }
                         }
                     }
@@ -532,14 +532,17 @@ namespace AppCompleteGeneric
                 // SysAsyncTicket for the ticket checker to run later, not executed here.
                 if (!string.IsNullOrEmpty(rootid) && !string.IsNullOrEmpty(viewmodel))
                 {
-                    if(_systems.TryGetValue(DatabaseIdentity.MainDatabase, out var theSystem))
+                    OneSystem theSystem;
+                    lock (_systems)
+                        _systems.TryGetValue(DatabaseIdentity.MainDatabase, out theSystem);
+                    if(theSystem != null)
                     {
                         if (!theSystem.ShutDown)
                         {
                             DefaultEcoSpace runningModelEs = TryGetNewRunningSystem(DatabaseIdentity.MainDatabase, theSystem);
                             try
                             {
-                                var sysasyncc = runningModelEs.GetTheSysAsyncTicketClassIfItExists();
+                                var sysasyncc = runningModelEs?.GetTheSysAsyncTicketClassIfItExists();
                                 if(sysasyncc!=null)
                                 {
                                     var obj = runningModelEs.ObjectFactory.CreateNewObject(sysasyncc);

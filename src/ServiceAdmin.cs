@@ -222,7 +222,7 @@ namespace AppCompleteGeneric
                         errString.AppendLine("No DB changes detected - but checksum differs (" + modelChecksum + "<>" + modelIdInUse + ") and this indicated changes to methods, non stored associationends or derivations");
                     }
 
-
+                    AnEcoSpace.Dispose();
                     return errString.ToString();
                 }
             }

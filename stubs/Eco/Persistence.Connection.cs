@@ -191,7 +191,7 @@ namespace Eco.Persistence.Connection
 
             public AdoQuery(Ado2IDatabaseImpl db) { _db = db; }
 
-            public void AssignSqlText(string sql) { _sql = sql; }
+            public void AssignSqlText(string sql) { _sql = sql; _params.Clear(); }
 
             public IDataParameter ParamByName(string name)
             {

@@ -54,8 +54,13 @@ namespace AppCompleteGeneric.Tests
             ServerProcess.Sql(masterRoot, "insert into MDrivenServerSynk (Time, CommitBlock, ModelId) values ('2000-01-01 00:00:00', x'', 'old')");
             var a0 = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(master.Url + "api/A0_WebApi/") };
             WEBAPIProxy.GenericSend(a0, "Login", new Login_Args { User = "a", Password = "secret12" }, typeof(Login_Result));
-            Commit(a0, Person(-1, ExistenceState.NotLoaded, "Ann", 30));
+            Commit(a0, Person(-1, ExistenceState.NotLoaded, "<Ann>", 30));
             Commit(a0, Person(-1, ExistenceState.NotLoaded, "Bo", 40));
+            // The debug page shows a stored name of the first commit as text.
+            var settings = Regex.Match(master.Client.GetStringAsync("Home/MasterSlave").GetAwaiter().GetResult(), "AdminViewModelMasterAndSlave/SyncBlocks\" />\\s*<input type=\"hidden\" name=\"objectId\" value=\"([^\"]*)\"").Groups[1].Value;
+            master.Client.PostAsync("Home/ViewModelAction", new MultipartFormDataContent { { new StringContent("AdminViewModelMasterAndSlave"), "viewModelName" }, { new StringContent("AdminViewModelMasterAndSlave/SyncBlocks"), "path" },
+                { new StringContent(settings), "objectId" }, { new StringContent("A0"), "col:SlotOrTime" }, { new StringContent("2"), "col:Id" }, { new StringContent("SyncBlock"), "actionName" } }).GetAwaiter().GetResult();
+            Assert.Contains("Value:&lt;Ann&gt;", (string)ServerProcess.Sql(masterRoot, "select DebugResult from admin_GlobalSettings"));
 
             var slaveRoot = Path.Combine(Path.GetTempPath(), "acg-tests-" + Guid.NewGuid().ToString("N"));
             using var slave = ServerProcess.Start(slaveRoot);
@@ -65,9 +70,9 @@ namespace AppCompleteGeneric.Tests
                 && Convert.ToInt64(ServerProcess.Sql(slaveRoot, "select count(*) from A0_Person")) == 2, 180);
             Assert.Equal(40, Convert.ToInt32(ServerProcess.Sql(slaveRoot, "select Age from A0_Person where Name = 'Bo'")));
 
-            var ann = ServerProcess.Sql(slaveRoot, "select PersonID from A0_Person where Name = 'Ann'");
+            var ann = ServerProcess.Sql(slaveRoot, "select PersonID from A0_Person where Name = '<Ann>'");
             var bo = ServerProcess.Sql(slaveRoot, "select PersonID from A0_Person where Name = 'Bo'");
-            Commit(a0, Person(ann, ExistenceState.Existing, "Ann", 31));
+            Commit(a0, Person(ann, ExistenceState.Existing, "<Ann>", 31));
             Commit(a0, Person(bo, ExistenceState.Destroyed, null, null));
             ServerFixture.WaitFor(() => Convert.ToInt64(ServerProcess.Sql(slaveRoot, "select count(*) from A0_Person")) == 1 && ServerProcess.Sql(slaveRoot, "select Age from A0_Person").Equals(31L), 120);
 
