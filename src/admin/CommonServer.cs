@@ -1291,7 +1291,7 @@ namespace AppCompleteGeneric.admin
                                     ms.GetBuffer();
                                     Common.CentralLogging("Download of SampleDB trying InjectAdminDB with bytelength " + ms.Length.ToString());
                                     SampleExtractProgress("extacted");
-                                    var res = InjectAdminDB(ms.GetBuffer());
+                                    var res = InjectAdminDB(ms.ToArray());
                                     SampleExtractProgress("restartinitiated");
                                     Common.CentralLogging("Download of SampleDB InjectAdminDB: " + res);
                                     _HoldOfRestartWaitForSample = DateTime.MinValue;

@@ -52,7 +52,7 @@ namespace AppCompleteGeneric.admin
                 return;
             }
             //master ~ client
-            var client = GetMasterMDrivenServerHttpClient(appslotSettings);
+            using var client = GetMasterMDrivenServerHttpClient(appslotSettings);
 
             var thePMDB = CommonServer.GetPMDBForAppSlot(dbid);
             try
@@ -91,9 +91,9 @@ namespace AppCompleteGeneric.admin
                         thePMDB.ReturnDatabaseConnection(db);
                     }
 
-                    EnsureLoggedInAtMaster(client, appslotSettings.MasterWhenSlaveUser, appslotSettings.MasterWhenSlavePWD);
                     try
                     {
+                        EnsureLoggedInAtMaster(client, appslotSettings.MasterWhenSlaveUser, appslotSettings.MasterWhenSlavePWD);
                         var args = new MDrivenSyncBlockArgs();
                         args.Appslot = appslotSettings.MasterWhenSlaveAppSlot;
                         args.CursorVersionId = maxVersionId;
@@ -303,13 +303,13 @@ namespace AppCompleteGeneric.admin
                                                 var dataItem = dataContent.Changes.List[0];
                                                 slicedDataBlock.List.Add(dataItem);
                                                 dataContent.Changes.List.RemoveAt(0);
-                                                // A slice is flushed as soon as it exceeds
+                                                // A slice is flushed as soon as it reaches
                                                 // updateLimit or the source list runs empty. Flushed
-                                                // slices therefore hold updateLimit+1 objects, and
+                                                // slices therefore hold updateLimit objects, and
                                                 // the last one holds the remainder. For example,
-                                                // 60001 objects give two slices of 25001 and a final
-                                                // slice of 9999.
-                                                if (slicedDataBlock.List.Count > updateLimit || dataContent.Changes.List.Count == 0)
+                                                // 60001 objects give two slices of 25000 and a final
+                                                // slice of 10001.
+                                                if (slicedDataBlock.List.Count >= updateLimit || dataContent.Changes.List.Count == 0)
                                                 {
                                                     (thePMDB as IPersistenceMapper).Update(slicedDataBlock, null, out var section, out var transn, out var syncv, out var result);
                                                     slicedDataBlock.List.Clear();
@@ -518,7 +518,7 @@ namespace AppCompleteGeneric.admin
         static public void InitiateSlaveModelUpdate(AppSlotSettings appslotSettings, string modelidForNeededModel)
         {
             //master ~ client
-            var client = GetMasterMDrivenServerHttpClient(appslotSettings);
+            using var client = GetMasterMDrivenServerHttpClient(appslotSettings);
 
             EnsureLoggedInAtMaster(client, appslotSettings.MasterWhenSlaveUser, appslotSettings.MasterWhenSlavePWD);
 
