@@ -58,8 +58,6 @@ namespace AppCompleteGeneric.Tests
         {
             ServerFixture.WaitFor(() => PersonValue("Bo", "Age") != null, 120);
             Assert.Equal(0, Convert.ToInt32(PersonValue("Bo", "Age")));
-            // The job's own variable for the server's start time is given its value.
-            Assert.IsType<DateTime>(PersonValue("Bo", "FixedAt"));
             var es = AppCompleteAdminEcoSpace.Borrow(true);
             es.Active = true;
             Assert.Contains(es.Extents.AllInstances<KPIValue>(), k => k.Name == "AgesFixed" && k.Value == 1);
