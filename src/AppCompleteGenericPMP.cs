@@ -565,11 +565,11 @@ namespace AppCompleteGeneric {
                             if (limitrowid > -1) {
 
                                 // delete them
-                                LocalDoParam(q, "highestrowid", DbType.Int64, limitrowid);
                                 // The delete uses the work part's maximum rowid, not the count
                                 // just inserted. Any rows left in the work part from an earlier
                                 // run are therefore covered by the same limit.
                                 q.AssignSqlText(@"delete from " + recentlyupdatedtable + @" where rowid<= @highestrowid");
+                                LocalDoParam(q, "highestrowid", DbType.Int64, limitrowid);
                                 q.ExecSql();
 
                                 stillwork = true;
