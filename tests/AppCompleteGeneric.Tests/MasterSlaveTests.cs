@@ -13,11 +13,14 @@ namespace AppCompleteGeneric.Tests
     public class MasterSlaveTests
     {
         /// <summary>Saves the columns of slot A0 on the master and slave page, as a user does.</summary>
-        private static void SetSlot(ServerProcess server, params (string column, string value)[] columns)
+        private static void SetSlot(ServerProcess server, params (string column, string value)[] columns) => Post(server, "Applications", "", columns);
+
+        /// <summary>Saves the columns of the first row of a list on the master and slave page and runs the action named.</summary>
+        private static void Post(ServerProcess server, string list, string action, params (string column, string value)[] columns)
         {
             var page = server.Client.GetStringAsync("Home/MasterSlave").GetAwaiter().GetResult();
-            var id = Regex.Match(page, "AdminViewModelMasterAndSlave/Applications\" />\\s*<input type=\"hidden\" name=\"objectId\" value=\"([^\"]*)\"").Groups[1].Value;
-            var form = new MultipartFormDataContent { { new StringContent("AdminViewModelMasterAndSlave"), "viewModelName" }, { new StringContent("AdminViewModelMasterAndSlave/Applications"), "path" }, { new StringContent(id), "objectId" } };
+            var id = Regex.Match(page, "AdminViewModelMasterAndSlave/" + list + "\" />\\s*<input type=\"hidden\" name=\"objectId\" value=\"([^\"]*)\"").Groups[1].Value;
+            var form = new MultipartFormDataContent { { new StringContent("AdminViewModelMasterAndSlave"), "viewModelName" }, { new StringContent("AdminViewModelMasterAndSlave/" + list), "path" }, { new StringContent(id), "objectId" }, { new StringContent(action), "actionName" } };
             foreach (var (column, value) in columns)
                 form.Add(new StringContent(value), "col:" + column);
             Assert.Equal(HttpStatusCode.Redirect, server.Client.PostAsync("Home/ViewModelAction", form).GetAwaiter().GetResult().StatusCode);
@@ -57,9 +60,7 @@ namespace AppCompleteGeneric.Tests
             Commit(a0, Person(-1, ExistenceState.NotLoaded, "<Ann>", 30));
             Commit(a0, Person(-1, ExistenceState.NotLoaded, "Bo", 40));
             // The debug page shows a stored name of the first commit as text.
-            var settings = Regex.Match(master.Client.GetStringAsync("Home/MasterSlave").GetAwaiter().GetResult(), "AdminViewModelMasterAndSlave/SyncBlocks\" />\\s*<input type=\"hidden\" name=\"objectId\" value=\"([^\"]*)\"").Groups[1].Value;
-            master.Client.PostAsync("Home/ViewModelAction", new MultipartFormDataContent { { new StringContent("AdminViewModelMasterAndSlave"), "viewModelName" }, { new StringContent("AdminViewModelMasterAndSlave/SyncBlocks"), "path" },
-                { new StringContent(settings), "objectId" }, { new StringContent("A0"), "col:SlotOrTime" }, { new StringContent("2"), "col:Id" }, { new StringContent("SyncBlock"), "actionName" } }).GetAwaiter().GetResult();
+            Post(master, "SyncBlocks", "SyncBlock", ("SlotOrTime", "A0"), ("Id", "2"));
             Assert.Contains("Value:&lt;Ann&gt;", (string)ServerProcess.Sql(masterRoot, "select DebugResult from admin_GlobalSettings"));
 
             var slaveRoot = Path.Combine(Path.GetTempPath(), "acg-tests-" + Guid.NewGuid().ToString("N"));
