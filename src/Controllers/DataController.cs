@@ -47,8 +47,8 @@ namespace AppCompleteGeneric.Controllers
                     var startIndex = "MDrAF_".Length;
                     var endIndex = "_Seeker".Length;
                     var className = targetViewName.Substring(startIndex, targetViewName.Length - startIndex - endIndex);
-                    var x = Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.ViewModelFromName(targetViewName,EcoSpace);
-                    if (x == null)
+                    var seekerViewModel = Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.ViewModelFromName(targetViewName,EcoSpace);
+                    if (seekerViewModel == null)
                     {
                         //create it
                         var seeker = new ViewModelXmlSeekerBasedOnType
@@ -66,7 +66,7 @@ namespace AppCompleteGeneric.Controllers
                             tooManyColumnsLimit = 30;
                         // The returned name is not used; targetViewName is returned either way,
                         // since the seeker is registered under the name it was asked for.
-                        var result = seeker.GetAutoFormSeekerForTypeReturnName(EcoSpace, e, targetViewName,
+                        seeker.GetAutoFormSeekerForTypeReturnName(EcoSpace, e, targetViewName,
                             tooManyColumnsLimit);
                     }
                 }
@@ -103,9 +103,9 @@ namespace AppCompleteGeneric.Controllers
                 if (targetViewName.StartsWith("StateButtons_StateAndTriggers_"))
                 {
                     viewName = targetViewName;
-                    var xxx = Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.ViewModelFromName(targetViewName,
+                    var stateButtonsViewModel = Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.ViewModelFromName(targetViewName,
                         EcoSpace);
-                    if (xxx == null)
+                    if (stateButtonsViewModel == null)
                     {
                         var viewmodel = new ViewModelXmlSimplifiedBasedOnType();
                         viewName = viewmodel.CreateAndReturnNameForStates(ecoObject.AsIObject().UmlClass, EcoSpace,
@@ -115,9 +115,9 @@ namespace AppCompleteGeneric.Controllers
                 }
                 else
                 {
-                    var x = Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.ViewModelFromName(viewName,
+                    var existingViewModel = Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.ViewModelFromName(viewName,
                         EcoSpace);
-                    if (x == null)
+                    if (existingViewModel == null)
                     {
                         //create it
                         var viewmodel = new ViewModelXmlSimplifiedBasedOnType();
@@ -171,8 +171,8 @@ namespace AppCompleteGeneric.Controllers
             var a = Math.Round(100f / 255f, 2).ToString().Replace(',', '.');
             var b = Math.Round(40f / 255f, 2).ToString().Replace(',', '.');
             
-            ViewBag.BackColor = $"rgba({230},{21},{0},{a})";
-            ViewBag.LightBackColor = $"rgba({230},{21},{0},{b})";
+            ViewBag.BackColor = $"rgba(230,21,0,{a})";
+            ViewBag.LightBackColor = $"rgba(230,21,0,{b})";
             if (vm != null && vm.ViewModelClass != null && vm.ViewModelClass.IClass!=null)
             {
                 ViewBag.WidthStyle = "overflow:auto;";

@@ -243,8 +243,7 @@ namespace AppCompleteGeneric.Controllers
                 {
                 }
             }
-            var viewresult = View("ExecuteOneJobManually", executemodel);
-            return viewresult;
+            return View("ExecuteOneJobManually", executemodel);
         }
 
     }

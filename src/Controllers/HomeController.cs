@@ -80,13 +80,13 @@ namespace AppCompleteGeneric.Controllers
 
             // The merge figures come from the App0 slot settings and are passed into the viewmodel
             // as OCL variables. When there are no settings, those variables keep their defaults.
-            var xxx = AppSlotSettings.GetAppSlotSettings(DatabaseIdentity.App0);
-            if (xxx != null)
+            var slotSettings = AppSlotSettings.GetAppSlotSettings(DatabaseIdentity.App0);
+            if (slotSettings != null)
             {
-                vmMasterSlave.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestCountUnmergedInSlave", xxx.LatestCountUnmergedInSlave);
-                vmMasterSlave.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestTimeMergeInSlave", xxx.LatestTimeMergeInSlave);
-                vmMasterSlave.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestTimeSeenInSlave", xxx.LatestTimeSeenInSlave);
-                vmMasterSlave.ViewModelClass.ViewModel.SetOclVariableValueFromName("vSlaveMergedToTime", xxx.SlaveMergedToTime);
+                vmMasterSlave.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestCountUnmergedInSlave", slotSettings.LatestCountUnmergedInSlave);
+                vmMasterSlave.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestTimeMergeInSlave", slotSettings.LatestTimeMergeInSlave);
+                vmMasterSlave.ViewModelClass.ViewModel.SetOclVariableValueFromName("vLatestTimeSeenInSlave", slotSettings.LatestTimeSeenInSlave);
+                vmMasterSlave.ViewModelClass.ViewModel.SetOclVariableValueFromName("vSlaveMergedToTime", slotSettings.SlaveMergedToTime);
 
             }
 
@@ -187,13 +187,13 @@ namespace AppCompleteGeneric.Controllers
             // Picks the last file in the returned list whose name matches the mode: ERRORS files
             // for exceptions, others otherwise. If none match, LogName stays as it was and no text
             // is shown.
-            var s = LogUsage.GettheLogfilesOnTheServer();
-            foreach (var x in s)
+            var logFiles = LogUsage.GettheLogfilesOnTheServer();
+            foreach (var logFile in logFiles)
             {
-                if(x.Contains("ERRORS") && vm.Exceptions)
-                    vm.LogName = x;
-                if (!x.Contains("ERRORS") && !vm.Exceptions)
-                    vm.LogName = x;
+                if(logFile.Contains("ERRORS") && vm.Exceptions)
+                    vm.LogName = logFile;
+                if (!logFile.Contains("ERRORS") && !vm.Exceptions)
+                    vm.LogName = logFile;
             }
             if (System.IO.File.Exists(vm.LogName))
             {
@@ -232,8 +232,8 @@ namespace AppCompleteGeneric.Controllers
                                 if (splitLine[4] == vm.FilterOnSSVM ||  splitLine[4] == "MARK")
                                 {
                                     var st = splitLine[0] + ":" + splitLine[1];
-                                    DateTime x;
-                                    if (DateTime.TryParse(st,out x))
+                                    DateTime lineTime;
+                                    if (DateTime.TryParse(st,out lineTime))
                                     {
 
                                         // A heading is written only when the age band changes.
@@ -241,7 +241,7 @@ namespace AppCompleteGeneric.Controllers
                                         // growing age. Any span between 60 minutes and 2 days
                                         // counts as "Yesterday".
                                         string agemark = "";
-                                        var timespan = DateTime.Now - x;
+                                        var timespan = DateTime.Now - lineTime;
                                         if ((timespan.TotalMinutes) < 5)
                                             agemark = "Less than 5 minutes ago";
                                         else if ((timespan.TotalMinutes) < 10)
@@ -375,18 +375,18 @@ namespace AppCompleteGeneric.Controllers
 
         public ActionResult Data()
         {
-            var z = ACApplication.GetStartedAndRunningFromDatabaseIdentity(EcoSpace, DatabaseIdentity.App0);
+            var app = ACApplication.GetStartedAndRunningFromDatabaseIdentity(EcoSpace, DatabaseIdentity.App0);
 
             // Borrows a pooled ecospace for the running model. The finally block must return it,
             // even when rendering throws.
-            DefaultEcoSpace space = RunningModelEcoSpaceBase.Borrow(z.GetCurrentCheckSumstring(),
-                                            () => z.CurrentVersion.ModlrFile, "", Eco.MVC.MapPathService.GetDataDirectory());
+            DefaultEcoSpace space = RunningModelEcoSpaceBase.Borrow(app.GetCurrentCheckSumstring(),
+                                            () => app.CurrentVersion.ModlrFile, "", Eco.MVC.MapPathService.GetDataDirectory());
             
             lock (_classenames)
             {
-                if (z.GetCurrentCheckSumstring() != _checksumstring)
+                if (app.GetCurrentCheckSumstring() != _checksumstring)
                 {
-                    _checksumstring = z.GetCurrentCheckSumstring();
+                    _checksumstring = app.GetCurrentCheckSumstring();
                     _classenames.Clear();
                     _classesThatWillBeLimited.Clear();
                     foreach (Eco.UmlRt.IClass c in space.TypeSystem.AllClasses)
@@ -431,24 +431,24 @@ namespace AppCompleteGeneric.Controllers
         /// </summary>
         public ActionResult DataAdmin()
         {
-            var _classenames = new List<string>();
-            var _classesThatWillBeLimited = new HashSet<string>();
+            var classNames = new List<string>();
+            var classesThatWillBeLimited = new HashSet<string>();
 
                 foreach (Eco.UmlRt.IClass c in EcoSpace.TypeSystem.AllClasses)
                 {
                     if (!c.IsAbstract && !c.IsImplicit)
                     {
-                        _classenames.Add(c.Name);
+                        classNames.Add(c.Name);
                         if (c.AllStructuralFeatures.Count > 30)
-                            _classesThatWillBeLimited.Add(c.Name);
+                            classesThatWillBeLimited.Add(c.Name);
                     }
                 }
 
-            _classenames.Sort();
+            classNames.Sort();
 
             var vm = new VMClassesInA0OrAdmin
             {
-                Classenames = _classenames,
+                Classenames = classNames,
                 ClassesThatWillBeLimited = new HashSet<string>(),
                 Header = "Classes in Admin",
                 DB = "Admin"
@@ -457,7 +457,7 @@ namespace AppCompleteGeneric.Controllers
             return View("DataView", vm);
         }
 
-        private void RefreshAuformCacheIfNeeded(ACApplication z)
+        private void RefreshAuformCacheIfNeeded(ACApplication app)
         {
 
         }

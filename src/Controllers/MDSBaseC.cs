@@ -130,7 +130,7 @@ namespace AppCompleteGeneric.Controllers
                     ViewBag.ServerName += " " + embeddedDBType + Common.GetServerRestartedTimeAsString();
 
                     //look up portalId and setup in ViewBag
-                    ViewBag.PortalId = " Portal Id:" + ((CommonSuperclass)appWide).Guid;
+                    ViewBag.PortalId = " Portal Id:" + appWide.Guid;
 
                     // ServicesLogic settings are pushed on every access, so a change to
                     // GlobalSettings takes effect on the next page load.
@@ -238,7 +238,7 @@ namespace AppCompleteGeneric.Controllers
 
             ViewBag.InfoAboutConnection += " Version " + AppCompleteAdminEcoSpace.BuildDate();
 
-            var pureRead = false;
+            var destructSpace = false;
             AppCompleteAdminEcoSpace space = null;
             try
             {
@@ -294,7 +294,7 @@ namespace AppCompleteGeneric.Controllers
                             // After an evolve the borrowed space is destroyed instead of being
                             // returned, so the pool never hands out a space that activated against
                             // the old schema.
-                            pureRead = true;
+                            destructSpace = true;
                         }
                     }
 
@@ -312,7 +312,7 @@ namespace AppCompleteGeneric.Controllers
                 // succeeded; only a null space is skipped.
                 if (space != null)
                 {
-                    if (pureRead)
+                    if (destructSpace)
                         AppCompleteAdminEcoSpace.BorrowedReturnAndDestruct(space);
                     else
                         AppCompleteAdminEcoSpace.BorrowedReturn(space);

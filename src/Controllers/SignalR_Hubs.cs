@@ -47,8 +47,8 @@ namespace AppCompleteGeneric.Controllers {
                 Stopped.Add(Context.ConnectionId);
             }
             lock(GroupsDict) {
-                foreach(var groupsDicttmp1 in GroupsDict.Values) {
-                    groupsDicttmp1.Remove(Context.ConnectionId);
+                foreach(var subscribers in GroupsDict.Values) {
+                    subscribers.Remove(Context.ConnectionId);
                 }
             }
             return base.OnDisconnectedAsync(exception);
@@ -74,7 +74,6 @@ namespace AppCompleteGeneric.Controllers {
             lock(GroupsDict) {
                 Dictionary<string, ClientAndCookie> dic;
                 if(GroupsDict.TryGetValue(eventguid, out dic)) {
-                    string guid = Context.ConnectionId;
                     foreach(ClientAndCookie client in dic.Values) {
                         Clients.Client(client.ClientId).SendAsync("ReceiveEvent",
                             eventguid,

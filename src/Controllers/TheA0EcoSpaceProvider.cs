@@ -29,9 +29,9 @@ namespace AppCompleteGeneric.Controllers
     {
         public string Info { get; internal set; }
 
-        static string _cs;
+        static string _checksum;
         /// <summary>
-        /// Creating a wrapped borra and loading the correct model. 
+        /// Creating a wrapped borrowed space and loading the correct model. 
         /// </summary>
         /// <param name="requestInfo"></param>
         /// <returns></returns>
@@ -40,28 +40,28 @@ namespace AppCompleteGeneric.Controllers
             var container = new ESWrapper();
 
 
-            var probjspace = AppCompleteAdminEcoSpace.Borrow(true);
+            var adminSpace = AppCompleteAdminEcoSpace.Borrow(true);
             try
             {
-                ACApplication myapp = ACApplication.GetStartedAndRunningFromDatabaseIdentity(probjspace, DatabaseIdentity.MDrivenSolutionModel);
+                ACApplication myapp = ACApplication.GetStartedAndRunningFromDatabaseIdentity(adminSpace, DatabaseIdentity.MDrivenSolutionModel);
 
 
-                var BorrowedEcoSpace = RunningModelEcoSpaceBase.Borrow(myapp.GetCurrentCheckSumstring(), () => {
+                var borrowedEcoSpace = RunningModelEcoSpaceBase.Borrow(myapp.GetCurrentCheckSumstring(), () => {
                     return myapp.CurrentVersion.ModlrFile;
                 }, "", MapPathService.GetDataDirectory());
 
                 Info = myapp.DatabaseIdentity.ToString() + " v:" + myapp.CurrentVersion.VersionNumber + " Uploader:" + myapp.CurrentVersion.UploadedBy + " cs:" + myapp.GetCurrentCheckSumstring();
-                container.EcoSpace = BorrowedEcoSpace;
+                container.EcoSpace = borrowedEcoSpace;
 
-                if(_cs!=myapp.GetCurrentCheckSumstring())
+                if(_checksum!=myapp.GetCurrentCheckSumstring())
                 {
-                    _cs = myapp.GetCurrentCheckSumstring();
-                    MvcRazorPartialView.AllViewModelsHasChangedUseNewHash(_cs);
+                    _checksum = myapp.GetCurrentCheckSumstring();
+                    MvcRazorPartialView.AllViewModelsHasChangedUseNewHash(_checksum);
                 }
             }
             finally
             {
-                AppCompleteAdminEcoSpace.BorrowedReturn(probjspace);
+                AppCompleteAdminEcoSpace.BorrowedReturn(adminSpace);
             }
 
          

@@ -40,24 +40,24 @@ namespace AppCompleteGeneric.WebApi
             try
             {
                 var dbid = Common.GetDatabaseIdFromString(TypeNamePrefix());
-                var ecoSpaceD = ServicesLogic.GetEcoSpaceX(dbid);
-                if (ecoSpaceD == null)
+                var ecoSpace = ServicesLogic.GetEcoSpaceX(dbid);
+                if (ecoSpace == null)
                     return "";
                 try
                 {
-                    if (ecoSpaceD.TypeSystem.CheckSum == checksum)
+                    if (ecoSpace.TypeSystem.CheckSum == checksum)
                         return "";
                     else
                     {
-                        if (ecoSpaceD.TypeSystem is Eco.UmlRt.Impl.EcoTypeSystem)
-                            return (ecoSpaceD.TypeSystem as Eco.UmlRt.Impl.EcoTypeSystem ).GetCheckSumData();
+                        if (ecoSpace.TypeSystem is Eco.UmlRt.Impl.EcoTypeSystem)
+                            return (ecoSpace.TypeSystem as Eco.UmlRt.Impl.EcoTypeSystem ).GetCheckSumData();
                         else
                             return "Checksum differs but detailed info return only possible for Eco.UmlRt.Impl.EcoTypeSystem";
                     }
                 }
                 finally
                 {
-                    ServicesLogic.ReturnEcoSpace(ecoSpaceD);
+                    ServicesLogic.ReturnEcoSpace(ecoSpace);
                 }
             }
             catch (System.Exception e)

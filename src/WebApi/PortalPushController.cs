@@ -71,13 +71,13 @@ namespace AppCompleteGeneric.WebApi
                         if (doc.Root.Element("resetbacktodemo") != null)
                         {
                             place = "00InResetBack";
-                            var idd = doc.Root.Element("resetbacktodemo").Value;
+                            var sampleId = doc.Root.Element("resetbacktodemo").Value;
                             // The text "default" restores the default model; any other value is
                             // passed on as a sample id.
-                            if (idd == "default")
+                            if (sampleId == "default")
                                 return "Reverting back to default model " + CommonServer.RevertBackToDefaultModel();
                             else
-                                return "Appplying sample " + idd + CommonServer.ApplySampleModel(idd);
+                                return "Appplying sample " + sampleId + CommonServer.ApplySampleModel(sampleId);
                         }
                         if (doc.Root.Element("setgsguid") != null)
                         {
@@ -99,7 +99,7 @@ namespace AppCompleteGeneric.WebApi
                         if (doc.Root.Element("valid") != null)
                             valid = doc.Root.Element("valid").Value;
 
-                        string SharedSecret = "";
+                        string sharedSecret = "";
                         string emailFrom = "";
                         string emailHost = "";
                         string emailHostPort = "";
@@ -107,7 +107,7 @@ namespace AppCompleteGeneric.WebApi
                         string emailHostSSL = "";
                         place = "00PriorReadingValues";
                         if (doc.Root.Element("SharedSecret") != null)
-                            SharedSecret = doc.Root.Element("SharedSecret").Value;
+                            sharedSecret = doc.Root.Element("SharedSecret").Value;
                         if (doc.Root.Element("EmailFrom") != null)
                             emailFrom = doc.Root.Element("EmailFrom").Value;
                         if (doc.Root.Element("EmailHost") != null)
@@ -138,7 +138,7 @@ namespace AppCompleteGeneric.WebApi
                                 CommonServer.EvolveAdminDB();
                                 // Runs before the user step; its outcome is reported only through
                                 // info2 and never stops the user update.
-                                info2 = this.DoOtherSettings(SharedSecret, emailFrom, emailHost, emailHostPort, emailHostPWD, emailHostSSL);
+                                info2 = this.DoOtherSettings(sharedSecret, emailFrom, emailHost, emailHostPort, emailHostPWD, emailHostSSL);
                                 place = "20";
                                 var evs = AppCompleteAdminEcoSpace.Borrow(true);
                                 try
@@ -236,15 +236,15 @@ namespace AppCompleteGeneric.WebApi
                         {
                             q[0].EmailFrom = emailFrom;
                             q[0].EmailHost = emailHost;
-                            int ii;
+                            int port;
                             // A port that does not parse as an integer leaves the stored port
                             // unchanged.
-                            if (Int32.TryParse(emailHostPort, out ii))
-                                q[0].EmailHostPort = ii;
+                            if (Int32.TryParse(emailHostPort, out port))
+                                q[0].EmailHostPort = port;
                             q[0].EmailHostPWD = emailHostPWD;
                             // Only "true", in any case, turns SSL on; any other value, empty
                             // included, turns it off.
-                            q[0].EmailHostSSL = (emailHostSSL).ToLower() == "true";
+                            q[0].EmailHostSSL = emailHostSSL.ToLower() == "true";
                             q[0].EmailUseDefaultCredentials = false;
                             info = "Email settings UPDATED!";
                         }
@@ -296,9 +296,9 @@ namespace AppCompleteGeneric.WebApi
                                 ensuresettingsinfo += "User missing RoleUser - creating\r\n";
                                 // Creating the RoleUser here is what lets RoleUser be used below;
                                 // the name link is assumed to tie it to admuser.
-                                var aaa = new ASP_RoleUser(evs);
-                                aaa.ApplicationName = "/";
-                                aaa.UserName = admuser.Name;
+                                var roleUser = new ASP_RoleUser(evs);
+                                roleUser.ApplicationName = "/";
+                                roleUser.UserName = admuser.Name;
                             }
                             // Creates any missing standard roles so the SuperAdmin lookup can
                             // succeed.

@@ -14,25 +14,25 @@ namespace AppCompleteGeneric.WebApi
     [ApiController]
     public class ServiceAdmin_WebApiController : MDrivenPersistenceController_ForAdminAndA0A1A2<AppCompleteGenericPMP>
     {
-        ServiceAdmin _ServiceAdmin;
+        ServiceAdmin _serviceAdmin;
 
         public ServiceAdmin_WebApiController()
         {
-            _ServiceAdmin = new ServiceAdmin();
-            _ServiceAdmin.AuthenticatedOutside = true;
+            _serviceAdmin = new ServiceAdmin();
+            _serviceAdmin.AuthenticatedOutside = true;
         }
 
         public string CurrentStatus(string appSlot)
         {
             VerifyAuthentication();   
-            return _ServiceAdmin.CurrentStatus(appSlot);
+            return _serviceAdmin.CurrentStatus(appSlot);
 
         }
         [HttpPost]
         public byte[] DownloadCurrentModel(string appSlot)
         {
             VerifyAuthentication();
-            return _ServiceAdmin.DownloadCurrentModel(appSlot);
+            return _serviceAdmin.DownloadCurrentModel(appSlot);
 
         }
 
@@ -40,7 +40,7 @@ namespace AppCompleteGeneric.WebApi
         public byte[] DownloadModelWithModelId(string appSlot, string modelid)
         {
             VerifyAuthentication();
-            return _ServiceAdmin.DownloadModelWithModelId(appSlot, modelid);
+            return _serviceAdmin.DownloadModelWithModelId(appSlot, modelid);
         }
 
         [HttpPost]
@@ -51,7 +51,7 @@ namespace AppCompleteGeneric.WebApi
             MDrivenSyncBlock[] blocks;
             bool thereAreMoreBlocks;
 
-            _ServiceAdmin.GetSyncBlocksFromCursorTime(args.Appslot, args.CursorVersionId, out blocks, 
+            _serviceAdmin.GetSyncBlocksFromCursorTime(args.Appslot, args.CursorVersionId, out blocks, 
                 out thereAreMoreBlocks);
 
             var syncBlockResult = new MDrivenSyncBlockResult();
@@ -66,7 +66,7 @@ namespace AppCompleteGeneric.WebApi
             VerifyAuthentication();
             var args = GetArgsFromRequest<MDriven.WebApi.Client.ExtractAdminDBCopyArgs>();
             string info = "";
-            var result = _ServiceAdmin.ExtractAdminDBCopy(out info);
+            var result = _serviceAdmin.ExtractAdminDBCopy(out info);
             return ReturnAsStream(new MDriven.WebApi.Client.ExtractAdminDBCopyResult
             {
                 DownloadedDB = result,
@@ -82,7 +82,7 @@ namespace AppCompleteGeneric.WebApi
 
             return ReturnAsStream(new MDriven.WebApi.Client.InjectAdminDBResult
             {
-                Result = _ServiceAdmin.InjectAdminDB(args.Newdb)
+                Result = _serviceAdmin.InjectAdminDB(args.Newdb)
             });
         }
 
@@ -90,7 +90,7 @@ namespace AppCompleteGeneric.WebApi
         public string SnapshotAdminDB()
         {
             VerifyAuthentication();
-            return _ServiceAdmin.SnapshotAdminDB();
+            return _serviceAdmin.SnapshotAdminDB();
         }
 
         [HttpPost]
@@ -98,7 +98,7 @@ namespace AppCompleteGeneric.WebApi
         {
             VerifyAuthentication();
             var args = GetArgsFromRequest<MDriven.WebApi.Client.SubmitNewModelArgs>();
-            var result=_ServiceAdmin.SubmitNewModel(args.Modlrcontent, args.AppSlot, args.AutomatedDeploy,false, args.TwoFactorUploadCode);
+            var result=_serviceAdmin.SubmitNewModel(args.Modlrcontent, args.AppSlot, args.AutomatedDeploy,false, args.TwoFactorUploadCode);
             return ReturnAsStream(new MDriven.WebApi.Client.SubmitNewModelResult()
             {
                 Result = result
@@ -111,7 +111,7 @@ namespace AppCompleteGeneric.WebApi
         {
             VerifyAuthentication();
             var args = GetArgsFromRequest<MDriven.WebApi.Client.SubmitNewModelArgs>();
-            var result = _ServiceAdmin.SubmitNewModel(args.Modlrcontent, args.AppSlot, args.AutomatedDeploy, true, "");
+            var result = _serviceAdmin.SubmitNewModel(args.Modlrcontent, args.AppSlot, args.AutomatedDeploy, true, "");
             if (String.IsNullOrEmpty(result))
                 result = "No db changes detected, you may have changes to actions and ViewModels still";
             else
@@ -130,7 +130,7 @@ namespace AppCompleteGeneric.WebApi
         {
             VerifyAuthentication();
             var args = GetArgsFromRequest<MDriven.WebApi.Client.UpdateServerSideJobsArgs>();
-            var result = _ServiceAdmin.UpdateServerSideJobs(args.AppSlot, args.Jobs);
+            var result = _serviceAdmin.UpdateServerSideJobs(args.AppSlot, args.Jobs);
             return ReturnAsStream(new MDriven.WebApi.Client.UpdateServerSideJobsResult()
             {
                 Result = result
