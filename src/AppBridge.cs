@@ -100,7 +100,7 @@ namespace AppCompleteGeneric {
 			if( app != null && app.CurrentVersion != null) {
 				var model = EcoSpaceGenericx.RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(app.CurrentVersion.ModlrFile, "", app.ServerMode);
 				var listOfSSJobs = Eco.Modlr.ModelEditor.NoUI.ModlrLogicNoUI.CreateListOfServerSideJobDefinition(model);
-				var result = CommonServer.UpdateServerSideJobsInternal(DatabaseIdentity.Local_1, listOfSSJobs);
+				CommonServer.UpdateServerSideJobsInternal(DatabaseIdentity.Local_1, listOfSSJobs);
 			}
 		}
 		public void SubmitUploadedModelAsNewVersion(ACApplication aCApplication) {
@@ -213,9 +213,9 @@ namespace AppCompleteGeneric {
 				if (member != null && !(member is ObjectContents.NullValue)) {
 					string s = "";
 					if (member is SingleAssociationEnd) {
-						var memberx = member as SingleAssociationEnd;
-						if (memberx.Id != null) {
-							s = "Association " + memberx.Id.ClassId.ToString() + "-" + memberx.Id.Key?.ToString();
+						var associationEnd = member as SingleAssociationEnd;
+						if (associationEnd.Id != null) {
+							s = "Association " + associationEnd.Id.ClassId.ToString() + "-" + associationEnd.Id.Key?.ToString();
 						}
 						else s = "Association null";
 					}

@@ -173,13 +173,13 @@ namespace AppCompleteGeneric {
 
                     try {
 
-                        bool RunIt = true;
+                        bool runIt = true;
                         howmanyeffected = 0;
-                        // Repeat while the last batch filled its top 1000 limit; RunIt forces the
+                        // Repeat while the last batch filled its top 1000 limit; runIt forces the
                         // first pass. For example, 2500 roots without heads give batches of 1000,
                         // 1000 and 500, and the loop stops after the 500.
-                        while (howmanyeffected >= 1000 || RunIt) {
-                            RunIt = false;
+                        while (howmanyeffected >= 1000 || runIt) {
+                            runIt = false;
 
                             db.StartTransaction();
                             try {
@@ -307,10 +307,10 @@ namespace AppCompleteGeneric {
                 bool sqlce = pmpins.GetSlotSettings().IsSqlCE;
                 bool vistadb = pmpins.GetSlotSettings().IsVistaDBNotCompact;
 
-                IPersistenceMapper t = pmpins.GetPersistenceMapper(EcoServiceHelper.GetTypeSystemService(sp));
-                var db = ((t as PersistenceMapperDb.PersistenceMapperAdapter).RetrieveDatabaseConnection());
+                IPersistenceMapper persistenceMapper = pmpins.GetPersistenceMapper(EcoServiceHelper.GetTypeSystemService(sp));
+                var db = (persistenceMapper as PersistenceMapperDb.PersistenceMapperAdapter).RetrieveDatabaseConnection();
                 try {
-                    var box = (t as PersistenceMapperDb.PersistenceMapperAdapter).PersistenceMapperDb.EffectiveRunTimeMappingProvider;
+                    var box = (persistenceMapper as PersistenceMapperDb.PersistenceMapperAdapter).PersistenceMapperDb.EffectiveRunTimeMappingProvider;
                     IQuery q = db.GetQuery();
                     try {
                         ClassDefinition clsdef = box.Mapping.Classes[cls.Name];
@@ -370,19 +370,19 @@ namespace AppCompleteGeneric {
                                     q.AssignSqlText(sql);
                                     q.Open();
                                     while (!q.Eof) {
-                                        object t1 = q.FieldByName("maxcount").Value;
-                                        object t2 = q.FieldByName("mincount").Value;
-                                        object t3 = q.FieldByName("avgcount").Value;
+                                        object maxCount = q.FieldByName("maxcount").Value;
+                                        object minCount = q.FieldByName("mincount").Value;
+                                        object avgCount = q.FieldByName("avgcount").Value;
 
                                         // The bigint casts make the values come back as long.
                                         // Nulls, or a table with no linked rows, leave the value
                                         // at 0.
-                                        if (t1 is int || t1 is long)
-                                            themax = Convert.ToInt32(t1);
-                                        if (t2 is int || t2 is long)
-                                            themin = Convert.ToInt32(t2);
-                                        if (t3 is int || t3 is long)
-                                            theavg = Convert.ToInt32(t3);
+                                        if (maxCount is int || maxCount is long)
+                                            themax = Convert.ToInt32(maxCount);
+                                        if (minCount is int || minCount is long)
+                                            themin = Convert.ToInt32(minCount);
+                                        if (avgCount is int || avgCount is long)
+                                            theavg = Convert.ToInt32(avgCount);
 
                                         break;
                                     }
@@ -502,13 +502,10 @@ namespace AppCompleteGeneric {
                         db.ReleaseQuery(q);
                     }
                 }
-                catch (Exception) {
-                    throw;
-                }
                 finally {
-                    (t as PersistenceMapperDb.PersistenceMapperAdapter).ReturnDatabaseConnection(db);
+                    (persistenceMapper as PersistenceMapperDb.PersistenceMapperAdapter).ReturnDatabaseConnection(db);
                     // The adapter's connection is returned before the mapper itself is given back.
-                    pmpins.ReturnPersistenceMapper(t);
+                    pmpins.ReturnPersistenceMapper(persistenceMapper);
                 }
 
             }
@@ -701,16 +698,16 @@ namespace AppCompleteGeneric {
                         q.Open();
 
                         while (!q.Eof) {
-                            string lijne = "";
+                            string line = "";
                             for (int i = 0; i < q.FieldCount; i++) {
-                                var t = q[i].Value;
-                                if (t == null || t == DBNull.Value) {
-                                    lijne += "null\t";
+                                var value = q[i].Value;
+                                if (value == null || value == DBNull.Value) {
+                                    line += "null\t";
                                 }
                                 else
-                                    lijne += q[i].Value.ToString() + "\t";
+                                    line += value.ToString() + "\t";
                             }
-                            res += lijne + "<br/>";
+                            res += line + "<br/>";
 
                             q.Next();
                         }
@@ -745,8 +742,8 @@ namespace AppCompleteGeneric {
 
                 int frompos = e.Condition.CursorLastSeen + 1;
 
-                var IESForFetch = vm.ESForFetch;
-                var cacheservice = IESForFetch.GetEcoService<ICacheContentService>();
+                var esForFetch = vm.ESForFetch;
+                var cacheservice = esForFetch.GetEcoService<ICacheContentService>();
                 var objrepprov = cacheservice.GetObjectRepresentationProvider();
                 // Newly accessed locators must be drained into the cursor list before reading it,
                 // or the client would miss them.
@@ -768,8 +765,8 @@ namespace AppCompleteGeneric {
                 vm.UpdateListOfFetched();
 
                 lock (vm.ListOfFetched) {
-                    var IESForFetch = vm.ESForFetch;
-                    var cacheservice = IESForFetch.GetEcoService<ICacheContentService>();
+                    var esForFetch = vm.ESForFetch;
+                    var cacheservice = esForFetch.GetEcoService<ICacheContentService>();
                     var objrepprov = cacheservice.GetObjectRepresentationProvider();
                     var myresultDatablock = e.ResultDatablock;
                     if (myresultDatablock != null) {
@@ -858,23 +855,22 @@ namespace AppCompleteGeneric {
                                 }
                                 else {
                                     ObjectIdList oids = new ObjectIdList();
-                                    ObjectIdList LinkIds = new ObjectIdList();
+                                    ObjectIdList linkIds = new ObjectIdList();
                                     IList list = cache.Cache.GetCurrentValue(cacheLocator, end.AssociationClassEndPointingHere) as IList;
                                     if (list != null) {
-                                        IList res = new List<ObjectId>();
                                         foreach (Eco.Framework.Impl.CacheLocator cl in list) {
-                                            Eco.Cache.Locator t = cache.Cache.GetCurrentValue(cl, end.AssociationClassEndPointingAway) as Eco.Cache.Locator;
+                                            Eco.Cache.Locator farLocator = cache.Cache.GetCurrentValue(cl, end.AssociationClassEndPointingAway) as Eco.Cache.Locator;
 
-                                            ObjectId Refid = t == null ? null : cache.Cache.GetIdByLocator(t);
+                                            ObjectId refId = farLocator == null ? null : cache.Cache.GetIdByLocator(farLocator);
                                             oids.Add(cl.Id);
-                                            LinkIds.Add(Refid);
+                                            linkIds.Add(refId);
 
                                             if (!orgs.Contains(cl.Id))
                                                 objectsNotInOrgListButReferedTo.Add(cl.Id);
-                                            if (!orgs.Contains(Refid))
-                                                objectsNotInOrgListButReferedTo.Add(Refid);
+                                            if (!orgs.Contains(refId))
+                                                objectsNotInOrgListButReferedTo.Add(refId);
                                         }
-                                        oc.SetMember(i, new IndirectMultiAssociationEnd(oids, LinkIds));
+                                        oc.SetMember(i, new IndirectMultiAssociationEnd(oids, linkIds));
                                     }
                                 }
                             }
@@ -914,7 +910,7 @@ namespace AppCompleteGeneric {
         private static void OnFetchViewModelConditionExecute_MainLoop(MDriven.MDrivenServer.DatabaseIdentity dbid, OnFetchViewModel_StartQueryArgs e) {
             string streamFetchIdGuid = e.Condition.StreamFetchIdGuid;
 
-            Eco.Handles.DefaultEcoSpace IESForFetch;
+            Eco.Handles.DefaultEcoSpace esForFetch;
             ICacheContentService cacheservice;
             VMFetchInProgress vmfetch;
             // Registration happens under the dictionary lock. A guid already present reuses its
@@ -927,17 +923,17 @@ namespace AppCompleteGeneric {
                             _VMFetchInProgressList.Remove(old.Key);
                             EcoSpaceGenericx.RunningModelEcoSpaceBase.ReturnEcoSpace(old.Value.ESForFetch);
                         }
-                    IESForFetch = ServicesLogic.GetEcoSpaceX(dbid);
-                    cacheservice = IESForFetch.GetEcoService<ICacheContentService>();
+                    esForFetch = ServicesLogic.GetEcoSpaceX(dbid);
+                    cacheservice = esForFetch.GetEcoService<ICacheContentService>();
                     vmfetch = new VMFetchInProgress();
                     vmfetch.StartArgs = e;
-                    vmfetch.ESForFetch = IESForFetch;
+                    vmfetch.ESForFetch = esForFetch;
                     vmfetch.HashSetOfLocatorsAccessedInCache = (cacheservice.Cache as Eco.Framework.Impl.CacheImpl).LocatorsAccessed;
                     _VMFetchInProgressList.Add(streamFetchIdGuid, vmfetch);
                 }
                 else {
-                    IESForFetch = vmfetch.ESForFetch;
-                    cacheservice = IESForFetch.GetEcoService<ICacheContentService>();
+                    esForFetch = vmfetch.ESForFetch;
+                    cacheservice = esForFetch.GetEcoService<ICacheContentService>();
                 }
             }
             try {
@@ -959,7 +955,7 @@ namespace AppCompleteGeneric {
                     }
                 }
 
-                Eco.ViewModel.Runtime.VMClass vClassInstance = Eco.ViewModel.Runtime.ViewModelHelper.CreateFromViewModel(e.Condition.ViewModel, IESForFetch, theVariableCurrentObject, false);
+                Eco.ViewModel.Runtime.VMClass vClassInstance = Eco.ViewModel.Runtime.ViewModelHelper.CreateFromViewModel(e.Condition.ViewModel, esForFetch, theVariableCurrentObject, false);
                 foreach (var ev in vClassInstance.Variables) {
                     Eco.Persistence.OclCondition.IExternalVariable argev;
                     if (theExternalVariablesToHandle.TryGetValue(ev.Name, out argev)) {
@@ -970,7 +966,6 @@ namespace AppCompleteGeneric {
                             }
                         }
                         else if (argev.Value is ObjectIdList) {
-                            List<Eco.Cache.Locator> atocatch = new List<Eco.Cache.Locator>();
                             var list = ev.Element.Element as Eco.ObjectRepresentation.IObjectList;
                             foreach (ObjectId id in (argev.Value as ObjectIdList)) {
                                 Eco.Cache.Locator newloc = cacheservice.Cache.GetEnsuredLocatorById(id);
@@ -1020,12 +1015,12 @@ namespace AppCompleteGeneric {
 
             // The view model runs on its own thread so the start event returns at once. Later
             // stream events find the run through its guid in _VMFetchInProgressList.
-            Thread t1 = new Thread(delegate () {
+            Thread fetchThread = new Thread(delegate () {
                 OnFetchViewModelConditionExecute_MainLoop(dbid, e);
             });
-            t1.Priority = ThreadPriority.Highest;
-            t1.Name = "OnFetchViewModelConditionExecute";
-            t1.Start();
+            fetchThread.Priority = ThreadPriority.Highest;
+            fetchThread.Name = "OnFetchViewModelConditionExecute";
+            fetchThread.Start();
 
         }
 

@@ -30,10 +30,10 @@ namespace AppCompleteGeneric
             // later settings against this snapshot taken at create time.
             _dbid = dbid;
             EcoSpaceType = ecospacetype;
-            var dEcoPersistenceMapperAdo2 = GetConfiguredSQLPMapper(dbid);
+            var configuredMapper = GetConfiguredSQLPMapper(dbid);
             // The sync handler must be on the mapper before it becomes the PersistenceMapper.
-            dEcoPersistenceMapperAdo2.SyncHandler = GetConfiguredSyncHandler();
-            PersistenceMapper = dEcoPersistenceMapperAdo2; //settings and create done after this call 
+            configuredMapper.SyncHandler = GetConfiguredSyncHandler();
+            PersistenceMapper = configuredMapper; //settings and create done after this call 
             _appsettingsAtCreateTime = GetSlotSettings().Copy();
         }
 
@@ -49,25 +49,25 @@ namespace AppCompleteGeneric
 
         public bool HasAppSettingsChanged()
         {
-            var settnow = GetSlotSettings();
-            if (settnow != null && _appsettingsAtCreateTime != null)
+            var settingsNow = GetSlotSettings();
+            if (settingsNow != null && _appsettingsAtCreateTime != null)
             {
                 // A null current connection string never counts as a change. Conntype, ServerMode
                 // and VersioningCompatible are compared whenever both snapshots exist. If either
                 // snapshot is null the answer is false.
-                if (settnow.Connstr != null && settnow.Connstr.CompareTo(_appsettingsAtCreateTime.Connstr) != 0)
+                if (settingsNow.Connstr != null && settingsNow.Connstr.CompareTo(_appsettingsAtCreateTime.Connstr) != 0)
                 {
                     return true;
                 }
-                if (settnow.Conntype.CompareTo(_appsettingsAtCreateTime.Conntype) != 0)
+                if (settingsNow.Conntype.CompareTo(_appsettingsAtCreateTime.Conntype) != 0)
                 {
                     return true;
                 }
-                if (settnow.ServerMode.CompareTo(_appsettingsAtCreateTime.ServerMode) != 0)
+                if (settingsNow.ServerMode.CompareTo(_appsettingsAtCreateTime.ServerMode) != 0)
                 {
                     return true;
                 }
-                if (settnow.VersioningCompatible.CompareTo(_appsettingsAtCreateTime.VersioningCompatible) != 0)
+                if (settingsNow.VersioningCompatible.CompareTo(_appsettingsAtCreateTime.VersioningCompatible) != 0)
                 {
                     return true;
                 }
@@ -101,32 +101,32 @@ namespace AppCompleteGeneric
                             ieq.AssignSqlText("insert into MDrivenServerSynk " +
                                               " (Time,CommitBlock,modelid,slaveMergeTime) " +
                                               "values (:inserttime,:CommitBlock,:modelid,:slaveMergeTime)  ");
-                            var aa = (IDataParameter) ieq.ParamByName("inserttime");
+                            var insertTimeParam = ieq.ParamByName("inserttime");
                             // CESafeDateTimeDBType is used so the same insert works against both
                             // SQL CE and full SQL Server.
-                            aa.DbType = appSlotSettings.CESafeDateTimeDBType;
-                            aa.Value = DateTime.UtcNow;
+                            insertTimeParam.DbType = appSlotSettings.CESafeDateTimeDBType;
+                            insertTimeParam.Value = DateTime.UtcNow;
 
-                            var ab = (IDataParameter) ieq.ParamByName("slaveMergeTime");
-                            ab.DbType = appSlotSettings.CESafeDateTimeDBType;
+                            var slaveMergeTimeParam = ieq.ParamByName("slaveMergeTime");
+                            slaveMergeTimeParam.DbType = appSlotSettings.CESafeDateTimeDBType;
                             // On the master, the merge time is the same instant as the insert
                             // time.
-                            ab.Value = aa.Value;
+                            slaveMergeTimeParam.Value = insertTimeParam.Value;
 
 
-                            var bb = (IDataParameter) ieq.ParamByName("CommitBlock");
-                            bb.DbType = DbType.Binary;
+                            var commitBlockParam = ieq.ParamByName("CommitBlock");
+                            commitBlockParam.DbType = DbType.Binary;
 
-                            var CommitBlockSerielizable = new CommitBlockSerielizable();
-                            CommitBlockSerielizable.Changes = (e.CommitBlock.Changes);
-                            CommitBlockSerielizable.OldValues = (e.CommitBlock.OldValues);
+                            var serializableBlock = new CommitBlockSerielizable();
+                            serializableBlock.Changes = e.CommitBlock.Changes;
+                            serializableBlock.OldValues = e.CommitBlock.OldValues;
                             // Only the changes and old values are stored. A reader must
                             // deserialize CommitBlockSerielizable with the same serializer.
-                            bb.Value = BinarySerializer.Serialize(CommitBlockSerielizable);
+                            commitBlockParam.Value = BinarySerializer.Serialize(serializableBlock);
 
-                            var cb = (IDataParameter) ieq.ParamByName("modelid");
-                            cb.DbType = DbType.String;
-                            cb.Value = modelid;
+                            var modelIdParam = ieq.ParamByName("modelid");
+                            modelIdParam.DbType = DbType.String;
+                            modelIdParam.Value = modelid;
 
                             ieq.ExecSql();
 
@@ -188,8 +188,8 @@ namespace AppCompleteGeneric
                         int rowid = 0;
                         foreach (var objectContents in e.CommitBlock.Changes.List)
                         {
-                            var cc = typeSystem.AllClasses[objectContents.ObjectId.ClassId];
-                            var classname = cc.Name;
+                            var umlClass = typeSystem.AllClasses[objectContents.ObjectId.ClassId];
+                            var classname = umlClass.Name;
                             // A destroyed object gets a "**deleted" marker row in addition to its
                             // member rows.
                             if (objectContents.ExistenceState == ExistenceState.Destroyed)
@@ -203,7 +203,7 @@ namespace AppCompleteGeneric
                                 AddCacheInvalidationRecentlyChangedRow(objectContents.ObjectId.Key.ToString(), classname,
                                     "**created", changetime, ieq);
                             }
-                            SignalPerSingleLinkChanged(changetime, ieq, objectContents, cc, classname, true);
+                            SignalPerSingleLinkChanged(changetime, ieq, objectContents, umlClass, classname, true);
 
                             // Old values are only looked up while rowid is below the count of old
                             // value rows. Changes past that point get only the new-value pass.
@@ -213,7 +213,7 @@ namespace AppCompleteGeneric
                                 // In the old-values pass no member rows are added. Only the
                                 // previously linked object's opposite end is marked, so both the
                                 // old and the new partner get invalidated.
-                                SignalPerSingleLinkChanged(changetime, ieq, oldobjectContents, cc, classname, false);
+                                SignalPerSingleLinkChanged(changetime, ieq, oldobjectContents, umlClass, classname, false);
                             }
                             rowid++;
                         }
@@ -250,11 +250,11 @@ namespace AppCompleteGeneric
                             // A single link also touches the object it points to, recorded under
                             // the opposite end's owner class and end name. A null target id adds
                             // nothing.
-                            var ientoppositeEnd = ((c.AllStructuralFeatures[idx] as Eco.UmlRt.IAssociationEnd)).OppositeEnd;
+                            var oppositeEnd = (c.AllStructuralFeatures[idx] as Eco.UmlRt.IAssociationEnd).OppositeEnd;
                             //now mark the other end as touched too
                             AddCacheInvalidationRecentlyChangedRow((member as SingleAssociationEnd).Id.Key.ToString(),
-                                ientoppositeEnd.Owner.Name,
-                                ientoppositeEnd.Name,
+                                oppositeEnd.Owner.Name,
+                                oppositeEnd.Name,
                                 changetime, query);
                         }
                     }
@@ -266,16 +266,16 @@ namespace AppCompleteGeneric
         {
             // All four parameters are reassigned before each execution because the same query
             // object is reused for every row of the commit.
-            var par = (IDataParameter) query.ParamByName("changetime");
+            var par = query.ParamByName("changetime");
             par.DbType = DbType.DateTime;
             par.Value = changetime;
-            par = (IDataParameter) query.ParamByName("id");
+            par = query.ParamByName("id");
             par.DbType = DbType.String;
             par.Value = id;
-            par = (IDataParameter)query.ParamByName("classname");
+            par = query.ParamByName("classname");
             par.DbType = DbType.String;
             par.Value = classname;
-            par = (IDataParameter)query.ParamByName("membername");
+            par = query.ParamByName("membername");
             par.DbType = DbType.String;
             par.Value = membername;
             query.ExecSql();
@@ -363,7 +363,7 @@ namespace AppCompleteGeneric
                     IDatabase database = pmapp.RetrieveDatabaseConnection();
                     try
                     {
-                        var y = DateTime.Now;
+                        var startTime = DateTime.Now;
                         IQuery query = database.GetQuery();
                         // openest counts open readers so the finally only closes a query that is
                         // still open after an exception.
@@ -377,10 +377,10 @@ namespace AppCompleteGeneric
                             else
                                 query.AssignSqlText(
                                     "select VersionId,CommitBlock from MDrivenServerSynk where VersionId>=:fromVersionId and VersionId<=:toVersionId order by VersionId");
-                            var parfrom = (IDataParameter) query.ParamByName("fromVersionId");
+                            var parfrom = query.ParamByName("fromVersionId");
                             parfrom.DbType = DbType.Int32;
                             parfrom.Value = vFromValue;
-                            var parto = (IDataParameter) query.ParamByName("toVersionId");
+                            var parto = query.ParamByName("toVersionId");
                             parto.DbType = DbType.Int32;
                             parto.Value = vToValue;
                             query.Open();
@@ -390,10 +390,10 @@ namespace AppCompleteGeneric
                                 var commitBlockWrapper = new CommitBlockWrapper();
                                 commitBlockWrapper.Id = query.FieldByName("VersionId").AsInt32;
                                 // Rows that deserialize to null are skipped and not returned.
-                                var ds = BinarySerializer.Deserialize<CommitBlockSerielizable>(query.FieldByName("CommitBlock").Value as byte[]);
-                                if (ds != null)
+                                var serializedBlock = BinarySerializer.Deserialize<CommitBlockSerielizable>(query.FieldByName("CommitBlock").Value as byte[]);
+                                if (serializedBlock != null)
                                 {
-                                    commitBlockWrapper.CommitBlock = new CommitBlock(ds.Changes,ds.OldValues);
+                                    commitBlockWrapper.CommitBlock = new CommitBlock(serializedBlock.Changes,serializedBlock.OldValues);
                                     result.Add(commitBlockWrapper);
                                 }
                                 query.Next();
@@ -407,7 +407,7 @@ namespace AppCompleteGeneric
                             if (openest > 0)
                                 query.Close();
                             database.ReleaseQuery(query);
-                            AppCompleteGenericCommon.Common.CentralLogging("GetPersistedCommitBlocks Done Secs:" + (DateTime.Now - y).TotalSeconds.ToString() + " " + logstr);
+                            AppCompleteGenericCommon.Common.CentralLogging("GetPersistedCommitBlocks Done Secs:" + (DateTime.Now - startTime).TotalSeconds.ToString() + " " + logstr);
                         }
                     }
                     finally
@@ -477,7 +477,7 @@ namespace AppCompleteGeneric
                             // This returns at most 50 blocks with time at or after dt, oldest
                             // first. It is meant for debugging.
                             q.AssignSqlText("select top 50 id,time,CommitBlock,modelid,VersionId from MDrivenServerSynk where time>=:time order by time");
-                            var pt = (IDataParameter) q.ParamByName("time");
+                            var pt = q.ParamByName("time");
                             pt.DbType = DbType.DateTime;
                             pt.Value = dt;
 
@@ -540,7 +540,7 @@ namespace AppCompleteGeneric
                             // Id is unique, so the loop keeps at most one block. It stays null
                             // when the id is absent.
                             q.AssignSqlText("select id,time,CommitBlock,modelid,VersionId from MDrivenServerSynk where id=:id");
-                            var pid = (IDataParameter) q.ParamByName("id");
+                            var pid = q.ParamByName("id");
                             pid.DbType = DbType.Int32;
                             pid.Value = id;
 
@@ -620,7 +620,7 @@ namespace AppCompleteGeneric
                                 // read. Each commit block is then loaded by id with a second
                                 // query.
                                 query.AssignSqlText("select top 50 id,time from MDrivenServerSynk where VersionId>:CursorVersionId order by VersionId");
-                                var p1 = (IDataParameter) query.ParamByName("CursorVersionId");
+                                var p1 = query.ParamByName("CursorVersionId");
                                 p1.DbType = DbType.Int32;
                                 p1.Value = aCursorVersionId;
 
@@ -636,16 +636,16 @@ namespace AppCompleteGeneric
                                 query.Close();
                                 queryOpen--;
 
-                                // cc is only used to show in debuginfo which block was being
+                                // lap is only used to show in debuginfo which block was being
                                 // fetched when something failed.
-                                int cc = 0;
+                                int lap = 0;
                                 foreach (var id in ids)
                                 {
                                     fetchQuery.AssignSqlText("select id,time,CommitBlock,modelid,VersionId from MDrivenServerSynk where id=:theid ");
-                                    var p2 = (IDataParameter)fetchQuery.ParamByName("theid");
+                                    var p2 = fetchQuery.ParamByName("theid");
                                     p2.DbType = DbType.Int32;
                                     p2.Value = id;
-                                    debuginfo = "pre open q lap:" + cc.ToString();
+                                    debuginfo = "pre open q lap:" + lap.ToString();
                                     fetchQueryOpen++;
                                     fetchQuery.Open();
                                     MDrivenSyncBlock mDrivenSyncBlock = new MDrivenSyncBlock();
@@ -653,12 +653,12 @@ namespace AppCompleteGeneric
                                     mDrivenSyncBlock.ModelId = fetchQuery.FieldByName("modelid").Value as string;
                                     if (fetchQuery.FieldByName("VersionId").Value != null)
                                         mDrivenSyncBlock.VersionId = fetchQuery.FieldByName("VersionId").AsInt32;
-                                    debuginfo = "pre deserilize lap:" + cc.ToString();
+                                    debuginfo = "pre deserilize lap:" + lap.ToString();
                                     mDrivenSyncBlock.CommitBlock = BinarySerializer.Deserialize<CommitBlockSerielizable>(fetchQuery.FieldByName("CommitBlock").Value as byte[]);
                                     blocks.Add(mDrivenSyncBlock);
                                     fetchQuery.Close();
                                     fetchQueryOpen--;
-                                    cc++;
+                                    lap++;
                                 }
                                 debuginfo += ", made it all the way";
                                 // Exactly 50 blocks is taken to mean more exist. If exactly 50
@@ -764,30 +764,30 @@ namespace AppCompleteGeneric
                             try
                             {
 
-                                var c1 = GetTable_MDrivenCache_RecentlyUpdated(pmapp);
-                                var c2 = GetTable_MDrivenCache_ManifestHead(pmapp);
-                                var c3 = GetTable_MDrivenCache_ManifestRow(pmapp);
+                                var recentlyUpdatedTable = GetTable_MDrivenCache_RecentlyUpdated(pmapp);
+                                var headTable = GetTable_MDrivenCache_ManifestHead(pmapp);
+                                var rowTable = GetTable_MDrivenCache_ManifestRow(pmapp);
                                 string sql1CREATE_MDrivenCache_RecentlyUpdated = "CREATE TABLE " +
-                                                                                 c1 +
+                                                                                 recentlyUpdatedTable +
                                                                                  "(RowID BIGINT NOT NULL IDENTITY(1,1) PRIMARY KEY,[id] nvarchar(30) NOT NULL,[classname] nvarchar(100) NOT NULL ,[membername] nvarchar(100) NOT NULL ,[changetime] [datetime] NOT NULL) ";
                                 // Manifest rows point at manifest heads through HeadID, so the
                                 // head table has to exist before the foreign key is added.
                                 string sql2CREATE_MDrivenCache_Table2 =
-                                    "CREATE TABLE " + c2 + "(RowID INT NOT NULL IDENTITY(1,1) PRIMARY KEY,"+
+                                    "CREATE TABLE " + headTable + "(RowID INT NOT NULL IDENTITY(1,1) PRIMARY KEY,"+
                                     "[rootid] nvarchar(30) NOT NULL,[classname] nvarchar(100) NOT NULL,[viewmodel] nvarchar(100) NOT NULL,[viewmodelmetachecksum] nvarchar(100) NULL,[priority] [int] NOT NULL,[updated] [datetime] NOT NULL,[invalidated] [datetime] NULL)";
-                                string sql3CREATE_MDrivenCache_Table3 = "CREATE TABLE " + c3 +
+                                string sql3CREATE_MDrivenCache_Table3 = "CREATE TABLE " + rowTable +
                                                                         "(RowID BIGINT NOT NULL IDENTITY(1,1) PRIMARY KEY," +
                                                                         "HeadID INT NOT NULL,"+
                                                                         "[id] nvarchar(30) NOT NULL,[classname] nvarchar(100) NOT NULL,[membername] nvarchar(100) NULL)";
-                                string sql4ADDFOREIGNKEYTable3 = "ALTER TABLE " + c3 +
+                                string sql4ADDFOREIGNKEYTable3 = "ALTER TABLE " + rowTable +
                                                                  " WITH CHECK ADD CONSTRAINT" +
                                                                  "[FK_MDrivenCache_ManifestRow_MDrivenCache_ManifestHead] FOREIGN KEY([HeadID])"+
                                                                  "REFERENCES " +
-                                                                 c2+" ([RowID])";
-                                string sql5ADDFOREIGNKEYTable3TrustCheck = "ALTER TABLE " + c3 + " CHECK CONSTRAINT"+
+                                                                 headTable+" ([RowID])";
+                                string sql5ADDFOREIGNKEYTable3TrustCheck = "ALTER TABLE " + rowTable + " CHECK CONSTRAINT"+
                                                                            "[FK_MDrivenCache_ManifestRow_MDrivenCache_ManifestHead]";
-                                string sql5CREATE_IX1Index = "CREATE NONCLUSTERED INDEX [IX_MDrivenCache_RecentlyUpdated] ON " + c1 + " ([RowID] ASC,[id] ASC)";
-                                string sql6CREATE_IX1Index = "CREATE NONCLUSTERED INDEX MDrivenCache_ManifestRow_IX1 ON [" + c3 +
+                                string sql5CREATE_IX1Index = "CREATE NONCLUSTERED INDEX [IX_MDrivenCache_RecentlyUpdated] ON " + recentlyUpdatedTable + " ([RowID] ASC,[id] ASC)";
+                                string sql6CREATE_IX1Index = "CREATE NONCLUSTERED INDEX MDrivenCache_ManifestRow_IX1 ON [" + rowTable +
                                     "]([id],[membername]) INCLUDE([HeadID])";
 
                                 // SQL CE accepts neither WITH CHECK nor INCLUDE columns, so they
@@ -1043,7 +1043,7 @@ namespace AppCompleteGeneric
             var pmapp = CommonPMPBaseForAppSlots.GetConfiguredSQLPMapper(dbid);
             // The names are expanded before the null check on pmapp, so a null mapper would fail
             // here.
-            var ECO_TIMETAMP = Eco.Persistence.Configuration.Common.ExpandName("ECO_TIMESTAMP", "", pmapp.SqlDatabaseConfig.MaxDbIdentifierLength,
+            var ECO_TIMESTAMP = Eco.Persistence.Configuration.Common.ExpandName("ECO_TIMESTAMP", "", pmapp.SqlDatabaseConfig.MaxDbIdentifierLength,
                         pmapp.SqlDatabaseConfig, "", true);
             var ECO_LASTCLOCK = Eco.Persistence.Configuration.Common.ExpandName("ECO_LASTCLOCK", "", pmapp.SqlDatabaseConfig.MaxDbIdentifierLength,
                         pmapp.SqlDatabaseConfig, "", true);
@@ -1060,7 +1060,7 @@ namespace AppCompleteGeneric
                         database.StartTransaction();
                         try
                         {
-                            string sqlcreateECO_TIMESTAMP = "CREATE TABLE ["+ ECO_TIMETAMP+"]([ECO_TIMESTAMP][int] NOT NULL) ";
+                            string sqlcreateECO_TIMESTAMP = "CREATE TABLE ["+ ECO_TIMESTAMP+"]([ECO_TIMESTAMP][int] NOT NULL) ";
                             string sqlcreateECO_LASTCLOCK = "CREATE TABLE [" + ECO_LASTCLOCK + "]([LASTCLOCKTIME][datetime] NOT NULL,[LASTTIMESTAMP] [int] NOT NULL) ";
                             string sqlcreateCLOCKLOG = "CREATE TABLE [" + ECO_CLOCKLOG + "]([LASTCLOCKTIME][datetime] NOT NULL,[LASTTIMESTAMP] [int] NOT NULL,[THISCLOCKTIME] [datetime]NOT NULL,[THISTIMESTAMP] [int] NOT NULL)";
 
@@ -1076,7 +1076,7 @@ namespace AppCompleteGeneric
                                 // The timestamp table is seeded with 1 in the same transaction
                                 // that creates it. An existing table leaves the current value
                                 // untouched.
-                                q.AssignSqlText("insert into [" + ECO_TIMETAMP + "] (ECO_TIMESTAMP) values (1)");
+                                q.AssignSqlText("insert into [" + ECO_TIMESTAMP + "] (ECO_TIMESTAMP) values (1)");
                                 q.ExecSql();
                             }
                             finally
@@ -1264,10 +1264,10 @@ namespace AppCompleteGeneric
                                 if (iClass.Persistent && iClass.Versioned)
                                 {
                                     _lastknownTruncHistoryStatus = "Analyzing " + iClass.Name;
-                                    var tValu = iClass.TaggedValues.GetItemByTag("HistoryKeepWeeks");
+                                    var keepWeeksTag = iClass.TaggedValues.GetItemByTag("HistoryKeepWeeks");
                                     var keepWeeksOfHistory = 0;
-                                    if (tValu != null && !string.IsNullOrEmpty(tValu.Value) &&
-                                        int.TryParse(tValu.Value, out keepWeeksOfHistory))
+                                    if (keepWeeksTag != null && !string.IsNullOrEmpty(keepWeeksTag.Value) &&
+                                        int.TryParse(keepWeeksTag.Value, out keepWeeksOfHistory))
                                     {
                                         // A HistoryKeepWeeks tag of zero or less is raised to 1
                                         // week. A missing or unparsable tag falls back to the slot
@@ -1385,7 +1385,7 @@ namespace AppCompleteGeneric
 
                                         IQuery q = database.GetQuery();
                                         q.AssignSqlText(offsetTimeStampQuery);
-                                        var pe = (IDataParameter)q.ParamByName("killtime");
+                                        var pe = q.ParamByName("killtime");
                                         pe.DbType = appSlotSettings.CESafeDateTimeDBType;
                                         pe.Value = killtime;
 
@@ -1422,13 +1422,13 @@ namespace AppCompleteGeneric
                                 // stop column. Their delete joins to the super table's stop
                                 // column, so it has to run while the super rows being removed are
                                 // still there.
-                                List<Eco.Persistence.ORMapping.ClassDefinition> allOfem = new List<Eco.Persistence.ORMapping.ClassDefinition>();
+                                List<Eco.Persistence.ORMapping.ClassDefinition> allClassDefinitions = new List<Eco.Persistence.ORMapping.ClassDefinition>();
                                 foreach (var separatesql in targetClassessimpleKeys)
-                                    allOfem.Add(separatesql);
+                                    allClassDefinitions.Add(separatesql);
                                 foreach (var separatesql in targetClasses)
-                                    allOfem.Add(separatesql);
+                                    allClassDefinitions.Add(separatesql);
 
-                                foreach (var classDefinition in allOfem)
+                                foreach (var classDefinition in allClassDefinitions)
                                 {
                                     _lastknownTruncHistoryStatus = "Working on " + classDefinition.Name;
                                     var thisTimestampToKeep = timestampsFirstDayToKeep[ratesofclean[classDefinition] ];
@@ -1443,7 +1443,7 @@ namespace AppCompleteGeneric
                                         var sqlbase = sqlDelete[classDefinition];
 
                                         q.AssignSqlText(sqlbase);
-                                        var pe = (IDataParameter)q.ParamByName("killtimeastimestamp");
+                                        var pe = q.ParamByName("killtimeastimestamp");
                                         pe.DbType = DbType.Int32;
                                         pe.Value = thisTimestampToKeep;
 
@@ -1455,7 +1455,7 @@ namespace AppCompleteGeneric
                                             AppCompleteGenericCommon.Common.CentralLogging("TruncHistory done for " + classDefinition.Name + "(" + tablename + "), deleted " + rowsAffected.ToString() + " rows, keeping " + ratesofclean[classDefinition].ToString() + " weeks");
 
                                             q.AssignSqlText(sqlUpdateto[classDefinition]);
-                                            pe = (IDataParameter) q.ParamByName("killtimeastimestamp");
+                                            pe = q.ParamByName("killtimeastimestamp");
                                             pe.DbType = DbType.Int32;
                                             // Every class has its start lifted to the same lowest
                                             // timestamp across all week settings, while each
@@ -1503,7 +1503,7 @@ namespace AppCompleteGeneric
 
                                         IExecQuery q = database.GetExecQuery();
                                         q.AssignSqlText(sql);
-                                        var pe = (IDataParameter)q.ParamByName("killtimeastimestamp");
+                                        var pe = q.ParamByName("killtimeastimestamp");
                                         pe.DbType = DbType.Int32;
                                         pe.Value = lowestTsToKeep;
                                         try

@@ -69,9 +69,9 @@ namespace AppCompleteGeneric
                         runnerspaceforcache.Active = false; runnerspaceforcache.Active = true;
                         // Objects are mapped across spaces by external id, because io belongs to
                         // the runner space and the view model must be built in the cache space.
-                        var io2 = runnerspaceforcache.ExternalIds.ObjectForId(_runnerecospace.ExternalIds.IdForObject(io));
+                        var cachedObject = runnerspaceforcache.ExternalIds.ObjectForId(_runnerecospace.ExternalIds.IdForObject(io));
 
-                        var vmc = Eco.ViewModel.Runtime.ViewModelHelper.CreateFromViewModel(_ssvm.Name, runnerspaceforcache, io2);
+                        var vmc = Eco.ViewModel.Runtime.ViewModelHelper.CreateFromViewModel(_ssvm.Name, runnerspaceforcache, cachedObject);
                         try
                         {
                             if (!string.IsNullOrEmpty(vmc.ViewModelClass.ViewModel.QueryPlanFeedback))
@@ -83,9 +83,9 @@ namespace AppCompleteGeneric
 
                             // A root object that no longer exists has its manifest head and rows
                             // removed instead of being recalculated.
-                            if (io2.AsIObject().Deleted)
+                            if (cachedObject.AsIObject().Deleted)
                             {
-                                HandleMDrivenCache_DeleteManifest(runnerspaceforcache, _ssvm.Name, io2.AsIObject());
+                                HandleMDrivenCache_DeleteManifest(runnerspaceforcache, _ssvm.Name, cachedObject.AsIObject());
                             }
                             else
                             { 
@@ -256,7 +256,7 @@ namespace AppCompleteGeneric
         public static void DeleteManifest(string viewmodelname, string rootid, string tagforlog, DatabaseIdentity dbid)
         {
             var db = CommonPMPBase.GetConfiguredSQLPMapper(dbid);
-            var tableThouch = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestHead(db);
+            var headTable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestHead(db);
             var tableInvalidatedRowid = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestRow(db);
             var cnn = db.GetDatabaseConnection(true);
             cnn.StartTransaction();
@@ -264,13 +264,13 @@ namespace AppCompleteGeneric
             try
             {
                 // Rows go before the head because the rows are found through the head's rowid.
-                execquery.AssignSqlText("delete from " + tableInvalidatedRowid + " where headid in (select rowid from " + tableThouch + " where rootid=@id and viewmodel=@viewmodel )");
+                execquery.AssignSqlText("delete from " + tableInvalidatedRowid + " where headid in (select rowid from " + headTable + " where rootid=@id and viewmodel=@viewmodel )");
 
                 LocalDoParam(execquery, "id", DbType.Int32, rootid);
                 LocalDoParam(execquery, "viewmodel", DbType.String, viewmodelname);
                 execquery.ExecSql();
 
-                execquery.AssignSqlText("delete from " + tableThouch + " where rootid=@id and viewmodel=@viewmodel ");
+                execquery.AssignSqlText("delete from " + headTable + " where rootid=@id and viewmodel=@viewmodel ");
                 LocalDoParam(execquery, "id", DbType.Int32, rootid);
                 LocalDoParam(execquery, "viewmodel", DbType.String, viewmodelname);
                 execquery.ExecSql();
@@ -316,7 +316,7 @@ namespace AppCompleteGeneric
             //now perform the update of cache-invalidation database
             var db = CommonPMPBase.GetConfiguredSQLPMapper(_dbid);
 
-            var tableThouch = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestHead(db);
+            var headTable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestHead(db);
             var tableInvalidatedRowid = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestRow(db);
 
             var cnn = db.GetDatabaseConnection(true);
@@ -326,7 +326,7 @@ namespace AppCompleteGeneric
             try
             {
 
-                query.AssignSqlText("select rowid from " + tableThouch + " where rootid=@rootid and viewmodel=@viewmodel");
+                query.AssignSqlText("select rowid from " + headTable + " where rootid=@rootid and viewmodel=@viewmodel");
                 LocalDoParam(query, "rootid", DbType.String, rootid);
                 LocalDoParam(query, "viewmodel", DbType.String, vmc.ViewModelClass.Name);
                 query.Open();
@@ -335,7 +335,7 @@ namespace AppCompleteGeneric
                 // existing head is updated.
                 if (query.Eof)
                 {
-                    execquery.AssignSqlText("insert into " + tableThouch + " (rootid,classname,viewmodel,viewmodelmetachecksum,updated,priority) " +
+                    execquery.AssignSqlText("insert into " + headTable + " (rootid,classname,viewmodel,viewmodelmetachecksum,updated,priority) " +
                                                           "values (@rootid,@classname,@viewmodel,@viewmodelmetachecksum,@updated,@priority)");
                     LocalDoParam(execquery, "rootid", DbType.String, rootid);
                     LocalDoParam(execquery, "classname", DbType.String, classname);
@@ -347,7 +347,7 @@ namespace AppCompleteGeneric
                     query.Close();
                     // This reads the identity of the insert just made on this connection, so it
                     // must run on the same connection before any other insert.
-                    query.AssignSqlText("select rowid from " + tableThouch + " where rowid=@@IDENTITY");
+                    query.AssignSqlText("select rowid from " + headTable + " where rowid=@@IDENTITY");
                     query.Open();
                     head = query.FieldByName("rowid").AsInt32;
                     query.Close();
@@ -357,7 +357,7 @@ namespace AppCompleteGeneric
                     head = query.FieldByName("rowid").AsInt32;
                     query.Close();
                     // Clearing invalidated marks the head as fresh again after recalculation.
-                    execquery.AssignSqlText("update " + tableThouch + " set rootid=@rootid,classname=@classname,viewmodel=@viewmodel,viewmodelmetachecksum=@viewmodelmetachecksum,updated=@updated,invalidated=null,priority=@priority " +
+                    execquery.AssignSqlText("update " + headTable + " set rootid=@rootid,classname=@classname,viewmodel=@viewmodel,viewmodelmetachecksum=@viewmodelmetachecksum,updated=@updated,invalidated=null,priority=@priority " +
                                                                     " where rowid=@rowid");
                     LocalDoParam(execquery, "rootid", DbType.String, rootid);
                     LocalDoParam(execquery, "classname", DbType.String, classname);
@@ -424,9 +424,9 @@ namespace AppCompleteGeneric
                                                                                                                ServerSideViewModel serversidevm,
                                                                                                                DateTime serverRestartedTime)
         {
-            string ExtraDebugInfo = "";
-            string ExtraDebugInfo2 = "";
-            string ExtraDebugInfo3 = "";
+            string extraDebugInfo = "";
+            string extraDebugInfo2 = "";
+            string extraDebugInfo3 = "";
             try
             {
                 if (serversidevm != null)
@@ -436,7 +436,7 @@ namespace AppCompleteGeneric
                         var varlistserv = varserv.CreateVariableList();
                         // Application-level variables are built and filled in the admin space
                         // first.
-                        FromTextToVars(varserv, varlistserv, serversidevm.ACApplication.Variables, ref ExtraDebugInfo3);
+                        FromTextToVars(varserv, varlistserv, serversidevm.ACApplication.Variables, ref extraDebugInfo3);
                         var vServerRestartedTime = varlistserv["vServerRestartedTime"];
                         if (vServerRestartedTime != null)
                             if (vServerRestartedTime.StaticUmlType != null)
@@ -456,8 +456,8 @@ namespace AppCompleteGeneric
 
                         var varservapp = appModelEs.GetEcoService<Eco.Services.IVariableFactoryService>();
                         var varlistapp = varserv.CreateVariableList();
-                        ExtraDebugInfo = ExtraDebugInfo + "Varstr:" + serversidevm.Variables + ",";
-                        FromTextToVars(varservapp, varlistapp, serversidevm.Variables, ref ExtraDebugInfo2);
+                        extraDebugInfo = extraDebugInfo + "Varstr:" + serversidevm.Variables + ",";
+                        FromTextToVars(varservapp, varlistapp, serversidevm.Variables, ref extraDebugInfo2);
 
                         // Values are copied by name from the admin list into the app list, so view
                         // model variables get values computed by the application PreEAL.
@@ -477,7 +477,7 @@ namespace AppCompleteGeneric
                                         }
                         }
 
-                        ExtraDebugInfo = ExtraDebugInfo + "Act:" + appModelEs.Active.ToString() + ",varlistserv:" + varlistserv.Count.ToString() + ",varlistapp:" + varlistapp.Count.ToString();
+                        extraDebugInfo = extraDebugInfo + "Act:" + appModelEs.Active.ToString() + ",varlistserv:" + varlistserv.Count.ToString() + ",varlistapp:" + varlistapp.Count.ToString();
                         // The view model PreEAL runs last, seeing the merged variables, and is not
                         // saved here.
                         if (serversidevm.PreEAL != null)
@@ -489,14 +489,14 @@ namespace AppCompleteGeneric
             }
             catch
             {
-                AppCompleteGenericCommon.Common.CentralLogging("HandleCreationOfVariablesExcutionOfPreEALEtc " + ExtraDebugInfo);
-                AppCompleteGenericCommon.Common.CentralLogging("HandleCreationOfVariablesExcutionOfPreEALEtc " + ExtraDebugInfo2);
+                AppCompleteGenericCommon.Common.CentralLogging("HandleCreationOfVariablesExcutionOfPreEALEtc " + extraDebugInfo);
+                AppCompleteGenericCommon.Common.CentralLogging("HandleCreationOfVariablesExcutionOfPreEALEtc " + extraDebugInfo2);
                 throw;
             }
             return null;
         }
 
-        private void FromTextToVars(Eco.Services.IVariableFactoryService varserv, Eco.ObjectRepresentation.IModifiableVariableList varlistserv, string variablestext, ref string ExtraDebugInfo2)
+        private void FromTextToVars(Eco.Services.IVariableFactoryService varserv, Eco.ObjectRepresentation.IModifiableVariableList varlistserv, string variablestext, ref string extraDebugInfo)
         {
             if (variablestext != null)
                 variablestext = variablestext.Trim();
@@ -505,15 +505,15 @@ namespace AppCompleteGeneric
                 // Each line holds one "name:Type" entry; the '\n' left after splitting on '\r' is
                 // stripped from the type.
                 var vars = variablestext.Split('\r');
-                ExtraDebugInfo2 = ExtraDebugInfo2 + "rows:" + vars.Count().ToString() + ",";
+                extraDebugInfo = extraDebugInfo + "rows:" + vars.Count().ToString() + ",";
                 foreach (var v in vars)
                 {
                     var v2 = v.Trim();
                     if (!string.IsNullOrEmpty(v2))
                     {
-                        ExtraDebugInfo2 = ExtraDebugInfo2 + "rowx:" + v2 + ",";
+                        extraDebugInfo = extraDebugInfo + "rowx:" + v2 + ",";
                         var parts = v2.Split(':');
-                        ExtraDebugInfo2 = ExtraDebugInfo2 + "parts:" + parts.Count().ToString() + ",";
+                        extraDebugInfo = extraDebugInfo + "parts:" + parts.Count().ToString() + ",";
                         // Lines with no colon are skipped silently; lines with more than one colon
                         // throw.
                         if (parts.Count() == 2)
@@ -526,7 +526,7 @@ namespace AppCompleteGeneric
                             if (vtype.EndsWith(";"))
                                 vtype = vtype.Replace(";", "");
 
-                            ExtraDebugInfo2 = ExtraDebugInfo2 + "vtype:" + vtype + ",";
+                            extraDebugInfo = extraDebugInfo + "vtype:" + vtype + ",";
 
                             var newvar = varserv.CreateVariable(vtype);
                             // Non-class variables start as null instead of the type's default

@@ -234,16 +234,16 @@ namespace AppCompleteGeneric
         /// <summary>
         /// Always use this (if a new singleton should be used then put it into the constructor parameter
         /// </summary>
-        /// <param name="x">If not null the new singleton is passed</param>
+        /// <param name="newSingleton">If not null the new singleton is passed</param>
         /// <returns></returns>
-        public static PeriodicActionSupervisor Singleton(PeriodicActionSupervisor x)
+        public static PeriodicActionSupervisor Singleton(PeriodicActionSupervisor newSingleton)
         {
             // Turned off on every call, before the instance is resolved.
             Eco.Handles.DisplayQueue.DisplayQueueTurnedOn = false;
 
             // An instance whose timer was never started is not accepted as the active singleton.
-            if (x!=null && x._timer==null)
-                x = null;
+            if (newSingleton!=null && newSingleton._timer==null)
+                newSingleton = null;
 
             // Stale means no Watch is running, at least one run has happened, and nothing has run
             // for more than three pulses (9000 ms at the 3000 ms pulse). A Watch still in progress
@@ -255,15 +255,15 @@ namespace AppCompleteGeneric
                     if (_PeriodicActionSupervisor != null)
                         _PeriodicActionSupervisor.MarkAsStale();
                 }
-                x = null;
+                newSingleton = null;
                 _PeriodicActionSupervisor = null;
                 // The new instance has not run yet, so it is not judged by the old one's last run.
                 _lastRun = DateTime.MinValue;
                 Common.CentralLogging("PeriodicActionSupervisor - nulled out and should (re)start");
             }
 
-            if (_PeriodicActionSupervisor == null && x != null)
-                _PeriodicActionSupervisor = x;
+            if (_PeriodicActionSupervisor == null && newSingleton != null)
+                _PeriodicActionSupervisor = newSingleton;
 
             if (_PeriodicActionSupervisor != null)
                 return _PeriodicActionSupervisor;

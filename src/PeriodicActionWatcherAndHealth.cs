@@ -193,12 +193,12 @@ namespace AppCompleteGeneric
                     if (ecoSpaceAdmin != null)
                     {
                         ecoSpaceAdmin.Refresh(); // a refreshDB call
-                        bool hderr = false;
-                        bool dt = false;
-                        Watch(DatabaseIdentity.MainDatabase, ecoSpaceAdmin, out hderr, out dt);
+                        bool hadErrors = false;
+                        bool hadModlrFileCRCErrors = false;
+                        Watch(DatabaseIdentity.MainDatabase, ecoSpaceAdmin, out hadErrors, out hadModlrFileCRCErrors);
                         // An error in the inner Watch is turned into an exception so the catch
                         // below tears down the admin space and the next lap rebuilds it.
-                        if (hderr)
+                        if (hadErrors)
                             throw new Exception("Errors in Watch so Main EcoSpace will be recreated");
                     }
                 }
@@ -313,12 +313,12 @@ namespace AppCompleteGeneric
 
                                 bool isStarted = true;
                                 bool firstForThisRun = false;
-                                List<ServerSideViewModel> luss = theSystem.ServerSideViewModels.ToList();
+                                List<ServerSideViewModel> jobs = theSystem.ServerSideViewModels.ToList();
                                 // Sorting puts the async-ticket checker first and then the models
                                 // that have gone longest without running, with never-run ones
                                 // ahead of those.
-                                luss.Sort((a, b) => CompareSSVM(a, b));
-                                foreach (ServerSideViewModel ssvm in luss)
+                                jobs.Sort((a, b) => CompareSSVM(a, b));
+                                foreach (ServerSideViewModel ssvm in jobs)
                                 {
                                     // A deleted server-side view model means the cached list is
                                     // stale; the system is shut down so Watch rebuilds the list.
@@ -1384,22 +1384,22 @@ namespace AppCompleteGeneric
 
             if (pmp != null)
             {
-                var PMPerrors = pmp.GetPSServerEncounteredExceptions;
-                if (PMPerrors.Length > 0)
+                var pmpErrors = pmp.GetPSServerEncounteredExceptions;
+                if (pmpErrors.Length > 0)
                 {
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("**************************");
                     AppCompleteGenericCommon.Common.CentralLogging("PMP Errors in " + databaseIdentity.ToString());
-                    var exept = new HashSet<string>();
-                    foreach(var e in PMPerrors)
+                    var seenExceptions = new HashSet<string>();
+                    foreach(var e in pmpErrors)
                     {
                         AppCompleteGenericCommon.Common.CentralLogging(e.When.ToLongDateString() + " "
                             + e.ExceptionTypeAndMessage);
                         AppCompleteGenericCommon.Common.CentralLogging("PMP Error operation:" + e.Operation + " PMP Error caused by:" + e.IpThatCausedProblem);
                         // Each distinct exception message prints its call stack only once per
                         // check, so repeated errors do not flood the log.
-                        if (!exept.Contains(e.ExceptionTypeAndMessage))
+                        if (!seenExceptions.Contains(e.ExceptionTypeAndMessage))
                         {
                             AppCompleteGenericCommon.Common.CentralLogging(e.ExceptionCallStack);
                             if (!string.IsNullOrEmpty(e.InnerExceptionTypeAndMessage))
@@ -1407,7 +1407,7 @@ namespace AppCompleteGeneric
                                 AppCompleteGenericCommon.Common.CentralLogging("InnerException:" + e.InnerExceptionTypeAndMessage);
                                 AppCompleteGenericCommon.Common.CentralLogging("InnerExceptionCallstack:" + e.InnerExceptionCallStack);
                             }
-                            exept.Add(e.ExceptionTypeAndMessage);
+                            seenExceptions.Add(e.ExceptionTypeAndMessage);
                         }
 
                     }

@@ -136,9 +136,7 @@ namespace AppCompleteGeneric
 
             // The uploader name comes from the Eco environment user, and the cast yields null if
             // that value is not a string.
-            string res = AppCompleteGeneric.admin.CommonServer.SubmitNewModel(modlrcontent, aDatabaseIdentity, automatedDeploy, Eco.Ocl.Support.EcoEnvironment.UserName as string, "", twoFactorUploadCode);
-
-            return res;
+            return AppCompleteGeneric.admin.CommonServer.SubmitNewModel(modlrcontent, aDatabaseIdentity, automatedDeploy, Eco.Ocl.Support.EcoEnvironment.UserName as string, "", twoFactorUploadCode);
         }
 
         /// <summary>
@@ -164,25 +162,25 @@ namespace AppCompleteGeneric
                     string folderForPreCreatedAssemblies = AppCompleteGenericCommon.Common.DirectoryForTempAss() + System.IO.Path.DirectorySeparatorChar + aCApplication.DatabaseIdentity;
                     bool isError = false;
                     System.Text.StringBuilder errStr = new System.Text.StringBuilder();
-                    ModlrExtendedModelLayer.EcoModelLayerSpace_WithDiagrams EcoModelLayerSpace = EcoSpaceGenericx.RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(modlrcontent, folderForPreCreatedAssemblies, aCApplication.ServerMode);
+                    ModlrExtendedModelLayer.EcoModelLayerSpace_WithDiagrams modelLayerSpace = EcoSpaceGenericx.RunningModelEcoSpaceBase.GetModelLayerForACApplicationVersion(modlrcontent, folderForPreCreatedAssemblies, aCApplication.ServerMode);
                     string modelIdInUse = aCApplication.CurrentVersion?.ModelId;
 
-                    Eco.Handles.DefaultEcoSpace AnEcoSpace = EcoSpaceGenericx.RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed("DUMMYCHECKSUMTOGETNEW", EcoModelLayerSpace, folderForPreCreatedAssemblies, errStr, ref isError, aCApplication.DatabaseIdentity);
+                    Eco.Handles.DefaultEcoSpace runningEcoSpace = EcoSpaceGenericx.RunningModelEcoSpaceBase.PrototypeRunGetNewRunningModelEcoSpace_Typed("DUMMYCHECKSUMTOGETNEW", modelLayerSpace, folderForPreCreatedAssemblies, errStr, ref isError, aCApplication.DatabaseIdentity);
                     // The model layer space is deactivated right after the running ecospace is
                     // built from it, and before the error check.
-                    EcoModelLayerSpace.Active = false;
+                    modelLayerSpace.Active = false;
                     if (isError)
                     {
                         return "Model has errors: " + errStr.ToString();
                     }
 
-                    var aMs = CommonPMPBase.GetConfiguredSQLPMapper(dbid);
+                    var mapper = CommonPMPBase.GetConfiguredSQLPMapper(dbid);
 
-                    var theEvolutor = aMs.GetEvolutor(AnEcoSpace.TypeSystemService);
+                    var theEvolutor = mapper.GetEvolutor(runningEcoSpace.TypeSystemService);
 
                     // The new model's type system checksum is compared with the ModelId in use to
                     // spot changes that produce no database script.
-                    var modelChecksum = AnEcoSpace.TypeSystemService.TypeSystem.CheckSum.ToString();
+                    var modelChecksum = runningEcoSpace.TypeSystemService.TypeSystem.CheckSum.ToString();
 
                     theEvolutor.CalculateScript();
                     var changeCmds = theEvolutor.GenerateDbScript();
@@ -222,7 +220,7 @@ namespace AppCompleteGeneric
                         errString.AppendLine("No DB changes detected - but checksum differs (" + modelChecksum + "<>" + modelIdInUse + ") and this indicated changes to methods, non stored associationends or derivations");
                     }
 
-                    AnEcoSpace.Dispose();
+                    runningEcoSpace.Dispose();
                     return errString.ToString();
                 }
             }
@@ -263,7 +261,7 @@ namespace AppCompleteGeneric
                     info += " - No current version";
                     return info;
                 }
-                info += " - Current Version " + aCApplication.CurrentVersion.VersionNumber + " " + aCApplication.CurrentVersion.State + " uploader:" + aCApplication.CurrentVersion.UploadedBy + " at " + aCApplication.CurrentVersion.Changetime + "\r\n" + aCApplication.CurrentVersion.CodeDressingStatus + "\r\n" + aCApplication.CurrentVersion.ServerDBCreateAndEvolveLog; ;
+                info += " - Current Version " + aCApplication.CurrentVersion.VersionNumber + " " + aCApplication.CurrentVersion.State + " uploader:" + aCApplication.CurrentVersion.UploadedBy + " at " + aCApplication.CurrentVersion.Changetime + "\r\n" + aCApplication.CurrentVersion.CodeDressingStatus + "\r\n" + aCApplication.CurrentVersion.ServerDBCreateAndEvolveLog;
                 return info;
             }
             finally
@@ -286,16 +284,16 @@ namespace AppCompleteGeneric
         }
 
         /// <summary>
-        /// The admin database bytes come back through r, and the returned string carries the info
+        /// The admin database bytes come back through adminDB, and the returned string carries the info
         /// text.
         /// </summary>
         public byte[] ExtractAdminDBCopy(out string infostr)
         {
             CheckSecurityContext();
 
-            byte[] r;
-            infostr = AppCompleteGeneric.admin.CommonServer.GetAdminDBAsByteArray(out r);
-            return r;
+            byte[] adminDB;
+            infostr = AppCompleteGeneric.admin.CommonServer.GetAdminDBAsByteArray(out adminDB);
+            return adminDB;
         }
 
         [RequestSizeLimit(2000000000)]

@@ -13,8 +13,8 @@ namespace AppCompleteGeneric
         public const string Role_AppUser = "AppUser";
         public const string Role_ServiceUser = "ServiceUser";
 
-        private static bool _ServicesRequireIdentification;
-        private static bool _AdminRequireIdentification;
+        private static bool _servicesRequireIdentification;
+        private static bool _adminRequireIdentification;
 
         /// <summary>
         /// Hands a borrowed space back to the pool that fits its type. A space with dirty objects
@@ -43,7 +43,7 @@ namespace AppCompleteGeneric
         {
             // Stays null when the application, its current version or its model file is missing or
             // empty; callers must handle a null return.
-            DefaultEcoSpace rses = null;
+            DefaultEcoSpace runningSpace = null;
             // The admin space is only used to look up the application and is always returned in
             // the finally, even when Borrow of the running model throws.
             var adminEcoSpace = AppCompleteAdminEcoSpace.Borrow(true);
@@ -64,7 +64,7 @@ namespace AppCompleteGeneric
                                     // Borrow is keyed by the current checksum, and the model bytes
                                     // are passed lazily, so they are read only if no space exists
                                     // for that checksum.
-                                    rses = EcoSpaceGenericx.RunningModelEcoSpaceBase.Borrow(
+                                    runningSpace = EcoSpaceGenericx.RunningModelEcoSpaceBase.Borrow(
                                        application.GetCurrentCheckSumstring(),
                                        () => application.CurrentVersion.ModlrFile,
                                       string.Empty,
@@ -79,14 +79,14 @@ namespace AppCompleteGeneric
                 }
                 // The admin database has no model file of its own, so it falls back to a fresh
                 // admin space.
-                if (dbid == DatabaseIdentity.admin && rses == null)
+                if (dbid == DatabaseIdentity.admin && runningSpace == null)
                 {
-                    rses = AppCompleteAdminEcoSpace.Borrow(true);
+                    runningSpace = AppCompleteAdminEcoSpace.Borrow(true);
                 }
 
-                if (rses != null)
-                    rses.Active = true;
-                return rses;
+                if (runningSpace != null)
+                    runningSpace.Active = true;
+                return runningSpace;
             }
             finally
             {
@@ -119,22 +119,22 @@ namespace AppCompleteGeneric
         /// </summary>
         public static bool AppWideSetting_ServicesRequireIdentification
         {
-            get { return _ServicesRequireIdentification; }
+            get { return _servicesRequireIdentification; }
         }
 
         public static bool AppWideSetting_AdminRequireIdentification
         {
-            get { return _AdminRequireIdentification; }
+            get { return _adminRequireIdentification; }
         }
 
-        internal static void UpdateAppWideSetting_AdminRequireIdentification(bool p)
+        internal static void UpdateAppWideSetting_AdminRequireIdentification(bool value)
         {
-            _AdminRequireIdentification = p;
+            _adminRequireIdentification = value;
         }
 
-        internal static void UpdateAppWideSetting_ServicesRequireIdentification(bool p)
+        internal static void UpdateAppWideSetting_ServicesRequireIdentification(bool value)
         {
-            _ServicesRequireIdentification = p;
+            _servicesRequireIdentification = value;
         }
     }
 }

@@ -18,19 +18,19 @@ namespace AppCompleteGeneric.Services
             try
             {
                 var dbid = Common.GetDatabaseIdFromString(databaseIdentity);
-                var ecoSpaceD = ServicesLogic.GetEcoSpaceX(dbid);
+                var ecoSpace = ServicesLogic.GetEcoSpaceX(dbid);
                 // 0 means no running model exists for this identity; it cannot be told apart from
                 // a real checksum of 0.
-                if (ecoSpaceD == null)
+                if (ecoSpace == null)
                     return 0;
                 try
                 {
-                    return ecoSpaceD.TypeSystem.CheckSum;
+                    return ecoSpace.TypeSystem.CheckSum;
                 }
                 finally
                 {
                     // Always return the borrowed space, even when reading the checksum throws.
-                    ServicesLogic.ReturnEcoSpace(ecoSpaceD);
+                    ServicesLogic.ReturnEcoSpace(ecoSpace);
                 }
             }
             catch (Exception e)
@@ -46,21 +46,21 @@ namespace AppCompleteGeneric.Services
             try
             {
                 var dbid = Common.GetDatabaseIdFromString(databaseIdentity);
-                var ecoSpaceD = ServicesLogic.GetEcoSpaceX(dbid);
-                if (ecoSpaceD == null)
+                var ecoSpace = ServicesLogic.GetEcoSpaceX(dbid);
+                if (ecoSpace == null)
                     return "";
                 try
                 {
                     // Detailed checksum data comes only from EcoTypeSystem; any other type system
                     // gives a fixed message.
-                    if (ecoSpaceD.TypeSystem is Eco.UmlRt.Impl.EcoTypeSystem)
-                        return (ecoSpaceD.TypeSystem as Eco.UmlRt.Impl.EcoTypeSystem).GetCheckSumData();
+                    if (ecoSpace.TypeSystem is Eco.UmlRt.Impl.EcoTypeSystem)
+                        return (ecoSpace.TypeSystem as Eco.UmlRt.Impl.EcoTypeSystem).GetCheckSumData();
                     else
                         return "only possible for Eco.UmlRt.Impl.EcoTypeSystem";
                 }
                 finally
                 {
-                    ServicesLogic.ReturnEcoSpace(ecoSpaceD);
+                    ServicesLogic.ReturnEcoSpace(ecoSpace);
                 }
             }
             catch (Exception e)
