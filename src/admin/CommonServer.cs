@@ -62,8 +62,8 @@ namespace AppCompleteGeneric.admin
         //used to capture modelextender interface and bridge it into modellogic streatching fro mModelLogic to here.
         static CommonServer()
         {
-            AppBridge b = new AppBridge();
-            Common.InstallAppBridge(b);
+            AppBridge appBridge = new AppBridge();
+            Common.InstallAppBridge(appBridge);
             InitCodeDressing();
 
         }
@@ -142,10 +142,10 @@ namespace AppCompleteGeneric.admin
                     // the target is set as a parent to our own running path
 
                     string fileNameToCodeDressingZip = root + Path.DirectorySeparatorChar + e.DatabaseID;
-                    using (ZipFile zip1 = ZipFile.Read(e.Modlrfile))
+                    using (ZipFile modelZip = ZipFile.Read(e.Modlrfile))
                     {
                         string pathWhereToExpandTheListOutput;
-                        string log = ModlrFileHandler.ExtractTKAssetsFromZip(zip1, fileNameToCodeDressingZip, root + Path.DirectorySeparatorChar, out pathWhereToExpandTheListOutput
+                        string log = ModlrFileHandler.ExtractTKAssetsFromZip(modelZip, fileNameToCodeDressingZip, root + Path.DirectorySeparatorChar, out pathWhereToExpandTheListOutput
                             );
 
                         //Write log to separate file in warm track - to be stable event handler can disconnect
@@ -203,14 +203,14 @@ namespace AppCompleteGeneric.admin
                     LoadEvolveScriptFromMissingOrMappingIfExisting();
 
                     string adminDBConnStr = Common.GetConnectionStringToEmbeddedDB();
-                    PersistenceMapperAdo2 persitmapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
+                    PersistenceMapperAdo2 persistenceMapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
 
                     var adminWorld = AppCompleteAdminEcoSpace.GetTypeSystemService();
                     string[] executedstatementsStringArray;
                     string res;
                     lock (adminWorld)
                     {
-                        var sqlevolutor=persitmapper.GetEvolutor(adminWorld);
+                        var sqlevolutor=persistenceMapper.GetEvolutor(adminWorld);
                         (sqlevolutor as global::Eco.Persistence.Evolutor.TBoldDataBaseEvolutor).UnSupervisedTryToRepair = true;
                         sqlevolutor.CalculateScript();
                         sqlevolutor.GenerateDbScript();
@@ -260,16 +260,16 @@ namespace AppCompleteGeneric.admin
                 lock (_objectToSerializeEvolveAdminDB)
                 {
                     string adminDBConnStr = Common.GetConnectionStringToEmbeddedDB();
-                    PersistenceMapperAdo2 persitmapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
+                    PersistenceMapperAdo2 persistenceMapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
                     var adminWorld = AppCompleteAdminEcoSpace.GetTypeSystemService();
                     lock (adminWorld)
                     {
-                        IDatabase dbconn = persitmapper.GetDatabaseConnection(false);
+                        IDatabase dbconn = persistenceMapper.GetDatabaseConnection(false);
                         try
                         {
                             try
                             {
-                                var q = dbconn.GetExecQuery() as IExecQuery;
+                                var q = dbconn.GetExecQuery();
                                 try
                                 {
                                     q.AssignSqlText("CREATE TABLE admin_CommonSuperclass (dummy int)");
@@ -288,7 +288,7 @@ namespace AppCompleteGeneric.admin
                         }
                         finally
                         {
-                            persitmapper.ReturnDatabaseConnection(dbconn);
+                            persistenceMapper.ReturnDatabaseConnection(dbconn);
                         }
                     }
                 }
@@ -307,11 +307,11 @@ namespace AppCompleteGeneric.admin
                 lock (_objectToSerializeEvolveAdminDB)
                 {
                     string adminDBConnStr = Common.GetConnectionStringToEmbeddedDB();
-                    PersistenceMapperAdo2 persitmapper=  CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
+                    PersistenceMapperAdo2 persistenceMapper=  CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
                     var adminWorld = AppCompleteAdminEcoSpace.GetTypeSystemService();
                     lock (adminWorld)
                     {
-                        persitmapper.SaveMappingInfo(adminWorld);
+                        persistenceMapper.SaveMappingInfo(adminWorld);
                     }
                     return "Updated the mapping info for admindb";
                 }
@@ -333,17 +333,17 @@ namespace AppCompleteGeneric.admin
             lock (_objectToSerializeEvolveAdminDB)
             {
                 string adminDBConnStr = Common.GetConnectionStringToEmbeddedDB();
-                PersistenceMapperAdo2 persitmapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
+                PersistenceMapperAdo2 persistenceMapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
 
                 var adminWorld = AppCompleteAdminEcoSpace.GetTypeSystemService();
                 lock (adminWorld)
                 {
-                    var dbconn = persitmapper.GetDatabaseConnection(false);
+                    var dbconn = persistenceMapper.GetDatabaseConnection(false);
                     try
                     {
                         try
                         {
-                            var q = dbconn.GetQuery() as IQuery;
+                            var q = dbconn.GetQuery();
                             try
                             {
                                 q.AssignSqlText("select * from Admin_ECO_ORMAPPING");
@@ -352,7 +352,7 @@ namespace AppCompleteGeneric.admin
                                 q.Close();
                                 if (data)
                                 {
-                                    var q2 = dbconn.GetExecQuery() as IExecQuery;
+                                    var q2 = dbconn.GetExecQuery();
                                     try
                                     {
                                         q2.AssignSqlText("delete from Admin_ECO_ORMAPPING");
@@ -363,18 +363,18 @@ namespace AppCompleteGeneric.admin
                                         dbconn.ReleaseExecQuery(q2);
                                     }
                                 }
-                                var s = System.IO.File.ReadAllText(filepath);
+                                var ormapping = System.IO.File.ReadAllText(filepath);
                                 var destName = Eco.MVC.MapPathService.MapPath("~/App_Data/Used_MissingOrMapping.xml");
                                 if (System.IO.File.Exists(destName))
                                     System.IO.File.Delete(destName);
                                 System.IO.File.Move(filepath, destName);
 
-                                var q3 = dbconn.GetExecQuery() as IExecQuery;
+                                var q3 = dbconn.GetExecQuery();
                                 try
                                 {
                                     q3.AssignSqlText("insert into Admin_ECO_ORMAPPING (id,ECO_ORMAPPING) values (0,:param)");
                                     var p = q3.ParamByName("param");
-                                    p.Value = s;
+                                    p.Value = ormapping;
                                     q3.ExecSql();
                                 }
                                 finally
@@ -395,7 +395,7 @@ namespace AppCompleteGeneric.admin
                     }
                     finally
                     {
-                        persitmapper.ReturnDatabaseConnection(dbconn);
+                        persistenceMapper.ReturnDatabaseConnection(dbconn);
                     }
                 }
             }
@@ -408,16 +408,16 @@ namespace AppCompleteGeneric.admin
                 lock (_objectToSerializeEvolveAdminDB)
                 {
                     string adminDBConnStr = Common.GetConnectionStringToEmbeddedDB();
-                    PersistenceMapperAdo2 persitmapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
+                    PersistenceMapperAdo2 persistenceMapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
                     var adminWorld = AppCompleteAdminEcoSpace.GetTypeSystemService();
                     lock (adminWorld)
                     {
-                        var dbconn = persitmapper.GetDatabaseConnection(false);
+                        var dbconn = persistenceMapper.GetDatabaseConnection(false);
                         try
                         {
                             try
                             {
-                                var q = dbconn.GetExecQuery() as IExecQuery;
+                                var q = dbconn.GetExecQuery();
                                 try
                                 {
                                     q.AssignSqlText("delete from Admin_ECO_ORMAPPING");
@@ -440,7 +440,7 @@ namespace AppCompleteGeneric.admin
                         }
                         finally
                         {
-                            persitmapper.ReturnDatabaseConnection(dbconn);
+                            persistenceMapper.ReturnDatabaseConnection(dbconn);
                         }
                     }
                 }
@@ -459,16 +459,16 @@ namespace AppCompleteGeneric.admin
                 lock (_objectToSerializeEvolveAdminDB)
                 {
                     string adminDBConnStr = Common.GetConnectionStringToEmbeddedDB();
-                    PersistenceMapperAdo2 persitmapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
+                    PersistenceMapperAdo2 persistenceMapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
                     var adminWorld = AppCompleteAdminEcoSpace.GetTypeSystemService();
                     lock (adminWorld)
                     {
-                        var dbconn = persitmapper.GetDatabaseConnection(false);
+                        var dbconn = persistenceMapper.GetDatabaseConnection(false);
                         try
                         {
                             try
                             {
-                                var q = dbconn.GetQuery() as IQuery;
+                                var q = dbconn.GetQuery();
                                 try
                                 {
                                     q.AssignSqlText("select ECO_ORMAPPING from Admin_ECO_ORMAPPING");
@@ -493,7 +493,7 @@ namespace AppCompleteGeneric.admin
                         }
                         finally
                         {
-                            persitmapper.ReturnDatabaseConnection(dbconn);
+                            persistenceMapper.ReturnDatabaseConnection(dbconn);
                         }
 
                     }
@@ -777,14 +777,14 @@ namespace AppCompleteGeneric.admin
             if (Common.GetEmbeddedDBIsVistaDBNotCompact())
             {
                 //check if we have a copy 
-                string vistdb = apppath + Path.DirectorySeparatorChar + "DatabaseVistaDB_TkStartDb.vdb6";
-                if (!File.Exists(vistdb))
+                string vistaDBStartFile = apppath + Path.DirectorySeparatorChar + "DatabaseVistaDB_TkStartDb.vdb6";
+                if (!File.Exists(vistaDBStartFile))
                     return "DatabaseVistaDB_TkStartDb.vdb6 not found, remove file UseVistaDBIfThisFileExists.xml to use Compact";
                 else
                 {
                     if (File.Exists(apppath + Path.DirectorySeparatorChar + "DatabaseVistaDB.vdb6"))
                         return "Cannot copy DatabaseVistaDB_TkStartDb.vdb6, db already in place";
-                    File.Copy(vistdb, apppath + Path.DirectorySeparatorChar + "DatabaseVistaDB.vdb6");
+                    File.Copy(vistaDBStartFile, apppath + Path.DirectorySeparatorChar + "DatabaseVistaDB.vdb6");
                     return "DatabaseVistaDB_TkStartDb.vdb6 copied";
                 }
             }
@@ -860,9 +860,9 @@ namespace AppCompleteGeneric.admin
             engine.CreateDatabase();
             engine.Dispose();
             String adminDBConnStr = Common.GetConnectionStringToEmbeddedDB();
-            PersistenceMapperAdo2 persitmapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
+            PersistenceMapperAdo2 persistenceMapper = CommonPMPBase.GetConfiguredSQLPMapper(DatabaseIdentity.EmbeddedDB);
 
-            persitmapper.CreateDatabaseSchema(AppCompleteAdminEcoSpace.GetTypeSystemService(), new DefaultCleanPsConfig(true));
+            persistenceMapper.CreateDatabaseSchema(AppCompleteAdminEcoSpace.GetTypeSystemService(), new DefaultCleanPsConfig(true));
 
             return "Admin database create done";
         }
@@ -1274,19 +1274,19 @@ namespace AppCompleteGeneric.admin
                         SampleExtractProgress("downloadedNotExtracted");
                         Common.CentralLogging("Download of SampleDB reading zip " + filename);
                     
-                        using (ZipFile zip1 = ZipFile.Read(filename))
+                        using (ZipFile modelZip = ZipFile.Read(filename))
                         {
-                            foreach (var entries in zip1.EntryFileNames)
+                            foreach (var entryName in modelZip.EntryFileNames)
                             {
                                 // problem: 
                                 // the elements here may be folder names - e.g. Samples (folder) /apan.sdf (filename) and not only Samples/apan.sdf
                                 // on the other hand - if we use ZipFile.Read(theabocvefile) => ZipFileIReadOnly.ZipEntry data are missing 
-                                if (Path.GetExtension(entries) == ".sdf")
+                                if (Path.GetExtension(entryName) == ".sdf")
                                 {
-                                    Common.CentralLogging("Download of SampleDB found .sdf " + entries);
+                                    Common.CentralLogging("Download of SampleDB found .sdf " + entryName);
                                     MemoryStream ms = new MemoryStream();
-                                    zip1[entries].DoNotThrowOnCRCError = true;
-                                    zip1[entries].Extract(ms);
+                                    modelZip[entryName].DoNotThrowOnCRCError = true;
+                                    modelZip[entryName].Extract(ms);
                                     ms.Position = 0;
                                     ms.GetBuffer();
                                     Common.CentralLogging("Download of SampleDB trying InjectAdminDB with bytelength " + ms.Length.ToString());
@@ -1298,7 +1298,7 @@ namespace AppCompleteGeneric.admin
                                     RestartMDrivenServer("Sample requires restart to apply");
                                     return;
                                 }
-                                Common.CentralLogging("Download of SampleDB skipping since it is not sdf: "+entries);
+                                Common.CentralLogging("Download of SampleDB skipping since it is not sdf: "+entryName);
                                 SampleExtractProgress("skippingNotSDF");
                             }
                         }
@@ -1339,14 +1339,14 @@ namespace AppCompleteGeneric.admin
             return InjectAdminDB(bytes);
         }
 
-        internal static MemoryStream CreateAndWriteImageToStream(string empno)
+        internal static MemoryStream CreateAndWriteImageToStream(string timingName)
         {
             WorkPoint[] mylist;
             WorkPoint[] mylistongoing;
             lock (LogUsage.Timings)
             {
-                mylist = LogUsage.Timings[empno].List;
-                mylistongoing = LogUsage.Timings[empno].ListOngoing;
+                mylist = LogUsage.Timings[timingName].List;
+                mylistongoing = LogUsage.Timings[timingName].ListOngoing;
             }
             int w = 900;
             int h = 40;

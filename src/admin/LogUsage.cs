@@ -136,13 +136,13 @@ namespace AppCompleteGeneric.admin
                 Eco.Logging.EcoListener.Singleton.OnTraceLog -= Singleton_OnTraceLog;
                 Eco.Logging.EcoListener.Singleton.OnTraceLog += Singleton_OnTraceLog;
 
-                var reporitory = (log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository(Assembly.GetEntryAssembly());
+                var repository = (log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository(Assembly.GetEntryAssembly());
 
                 log4net.Config.XmlConfigurator.Configure(
-                    (log4net.Repository.ILoggerRepository)reporitory,
+                    repository,
                     new FileInfo("AppCompleteGenericCore.config"));
 
-                foreach (var item in reporitory.Root.Appenders)
+                foreach (var item in repository.Root.Appenders)
                 {
                     if (item is log4net.Appender.FileAppender)
                     {
@@ -198,9 +198,9 @@ namespace AppCompleteGeneric.admin
         /// Call this before the first log write, because the file appenders read LogFilePath when
         /// logging is configured.
         /// </summary>
-        public static void InitLogPath(string p)
+        public static void InitLogPath(string logFilePath)
         {
-            GlobalContext.Properties["LogFilePath"] = p;
+            GlobalContext.Properties["LogFilePath"] = logFilePath;
             PersistenceTiming.TimingCreateCallback -= PersistenceTiming_TimingCallbackStart;
             PersistenceTiming.TimingCreateCallback += PersistenceTiming_TimingCallbackStart;
             PersistenceTiming.TimingCallback -= PersistenceTiming_TimingCallback;
@@ -270,13 +270,13 @@ namespace AppCompleteGeneric.admin
         /// </summary>
         public static void PeriodiclyConsolidateTransactionCounts(int classcountA0, int viewcountA0)
         {
-            List<PersistenceTiming> ul;
+            List<PersistenceTiming> pending;
             lock (_unconsolidatedTransactions)
             {
-                ul = _unconsolidatedTransactions;
+                pending = _unconsolidatedTransactions;
                 _unconsolidatedTransactions = new List<PersistenceTiming>();
             }
-            foreach (var pt in ul)
+            foreach (var pt in pending)
             {
                 // Names are matched by suffix, so "Customer_Fetch" counts as Fetch; names matching
                 // no suffix are dropped.
@@ -291,7 +291,7 @@ namespace AppCompleteGeneric.admin
                 if (pt.Name.EndsWith("_Update"))
                     AddTransactions(pt, "Update");
             }
-            ul.Clear();
+            pending.Clear();
 
             // Reports at most once per fifteen minutes, measured from the last call that completed
             // or was skipped.
@@ -342,7 +342,7 @@ namespace AppCompleteGeneric.admin
                                 if (result.Length > 2 && result[0] == '"' && result[result.Length - 1] == '"')
                                     result = result.Substring(1, result.Length - 2);
 
-                                var xd = XDocument.Parse(result);
+                                XDocument.Parse(result);
                                 _lastSuccessfullTransactionInfoCall = DateTime.Now;
                                 _lastsenttransinfo = transinfo;
                             }
@@ -359,13 +359,13 @@ namespace AppCompleteGeneric.admin
                     });
                 // The datetime and starttime attributes are added only to the URL, not to
                 // transinfo, so the unchanged-payload check ignores them.
-                var s = Common.GetPortalUrl() + "api/CheckTransactions?xml=<root " + transinfo + GetAttrib("datetime", DateTime.UtcNow.ToString("yyMMddHHmmss")) + GetAttrib("starttime", _starttime.ToString("yyMMddHHmmss")) + "/>";
+                var url = Common.GetPortalUrl() + "api/CheckTransactions?xml=<root " + transinfo + GetAttrib("datetime", DateTime.UtcNow.ToString("yyMMddHHmmss")) + GetAttrib("starttime", _starttime.ToString("yyMMddHHmmss")) + "/>";
 
                 if (transinfo != _lastsenttransinfo)
                 {
                     _currentlywaitingfortransinfo = true;
-                    Common.CentralLogging("TransactionInfo " + s);
-                    wc.DownloadStringAsync(new Uri(s));
+                    Common.CentralLogging("TransactionInfo " + url);
+                    wc.DownloadStringAsync(new Uri(url));
                 }
                 else
                     _lastSuccessfullTransactionInfoCall = DateTime.Now;
@@ -446,9 +446,9 @@ namespace AppCompleteGeneric.admin
         /// Values are not escaped; a value containing an apostrophe would break the quoted
         /// attribute.
         /// </summary>
-        private static string GetAttrib(string v1, string v2)
+        private static string GetAttrib(string name, string value)
         {
-            return v1 + "='" + v2 + "' ";
+            return name + "='" + value + "' ";
         }
 
         private static string GetTransactionsInfo()

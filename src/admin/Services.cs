@@ -69,11 +69,11 @@ namespace AppCompleteGeneric.admin
                         var q = db.GetQuery();
                         try
                         {
-                            (q as IQueryBase).AssignSqlText("select max(VersionId) as maxVersionId from MDrivenServerSynk");
+                            q.AssignSqlText("select max(VersionId) as maxVersionId from MDrivenServerSynk");
                             q.Open();
                             while (!q.Eof)
                             {
-                                var fld = (q as IDataSet).FieldByName("maxVersionId");
+                                var fld = q.FieldByName("maxVersionId");
                                 if (fld != null && fld.Value != null)
                                     maxVersionId = fld.AsInt32;
                                 q.Next();
@@ -82,7 +82,7 @@ namespace AppCompleteGeneric.admin
                         }
                         finally
                         {
-                            db.ReleaseQuery(q as IQuery);
+                            db.ReleaseQuery(q);
                         }
                     }
                     finally
@@ -157,19 +157,19 @@ namespace AppCompleteGeneric.admin
                     // Every block in the batch gets the same slaveCopyTime, taken in UTC. Time
                     // keeps the master's own value.
                     var slaveCopyTime = DateTime.UtcNow;
-                    (exec as IQueryBase).AssignSqlText("insert into MDrivenServerSynk " +
+                    exec.AssignSqlText("insert into MDrivenServerSynk " +
                         " (Time,CommitBlock,modelid,slaveCopyTime,VersionId) " +
                         " values (:time,:CommitBlock,:modelid,:slaveCopyTime,:VersionId) " +
                         " ");
                     foreach (var blk in blocks)
                     {
-                        var time_param = (exec as IParameterized).ParamByName("time");
+                        var time_param = exec.ParamByName("time");
                         time_param.DbType = appSlotSettings.CESafeDateTimeDBType;
                         time_param.Value = blk.Time;
-                        var slaveCopyTime_param = (exec as IParameterized).ParamByName("slaveCopyTime");
+                        var slaveCopyTime_param = exec.ParamByName("slaveCopyTime");
                         slaveCopyTime_param.DbType = appSlotSettings.CESafeDateTimeDBType;
                         slaveCopyTime_param.Value = slaveCopyTime;
-                        var block_param = (exec as IParameterized).ParamByName("CommitBlock");
+                        var block_param = exec.ParamByName("CommitBlock");
                         block_param.DbType = DbType.Binary;
                         // Only Changes and OldValues are copied into the serializable shell before
                         // storing.
@@ -177,10 +177,10 @@ namespace AppCompleteGeneric.admin
                         dataShell.Changes = blk.CommitBlock.Changes;
                         dataShell.OldValues = blk.CommitBlock.OldValues;
                         block_param.Value = BinarySerializer.Serialize<CommitBlockSerielizable>(dataShell);
-                        var modelid_param = (exec as IParameterized).ParamByName("modelid");
+                        var modelid_param = exec.ParamByName("modelid");
                         modelid_param.DbType = DbType.String;
                         modelid_param.Value = blk.ModelId;
-                        var version_param = (exec as IParameterized).ParamByName("VersionId");
+                        var version_param = exec.ParamByName("VersionId");
                         version_param.DbType = DbType.Int32;
                         version_param.Value = blk.VersionId;
                         exec.ExecSql();
@@ -252,12 +252,12 @@ namespace AppCompleteGeneric.admin
                         var execQ = db.GetExecQuery();
                         try
                         {
-                            (q as IQueryBase).AssignSqlText("select top 1 id,[time],CommitBlock,modelid from MDrivenServerSynk where slavemergetime is null order by [time]");
+                            q.AssignSqlText("select top 1 id,[time],CommitBlock,modelid from MDrivenServerSynk where slavemergetime is null order by [time]");
                             q.Open();
                             queryIsOpen = true;
                             if (!q.Eof)
                             {
-                                var modelid = (q as IDataSet).FieldByName("modelid").Value as string;
+                                var modelid = q.FieldByName("modelid").Value as string;
                                 // If the block was produced under a different model than the one
                                 // loaded here, merging stops before this block is applied. The
                                 // caller receives the model id it needs, and the block stays
@@ -272,13 +272,13 @@ namespace AppCompleteGeneric.admin
                                     break;
                                 }
                                 hadRows = true;
-                                var blockBytes = (q as IDataSet).FieldByName("CommitBlock").Value as byte[];
+                                var blockBytes = q.FieldByName("CommitBlock").Value as byte[];
                                 CommitBlockSerielizable dataContent = null;
                                 // A zero-length CommitBlock leaves dataContent null. Such a row is
                                 // still marked merged without any update being applied.
                                 if (blockBytes.Length != 0)
                                     dataContent = BinarySerializer.Deserialize<CommitBlockSerielizable>(blockBytes);
-                                int idFldVal = (int)(q as IDataSet).FieldByName("id").Value;
+                                int idFldVal = (int)q.FieldByName("id").Value;
                                 try
                                 {
                                     int updateLimit = 25000; //since sqlserver default max lines =  2100/objectfields
@@ -323,12 +323,12 @@ namespace AppCompleteGeneric.admin
                                     // pass, not the moment of commit.
                                     q.Close();
                                     queryIsOpen = false;
-                                    (execQ as IQueryBase).AssignSqlText("update MDrivenServerSynk set slavemergetime=:mergetime where id=:id");
-                                    var datetime_param = (execQ as IParameterized).ParamByName("mergetime");
+                                    execQ.AssignSqlText("update MDrivenServerSynk set slavemergetime=:mergetime where id=:id");
+                                    var datetime_param = execQ.ParamByName("mergetime");
                                     datetime_param.DbType = appslotSettings.CESafeDateTimeDBType;
                                     datetime_param.Value = started;
 
-                                    var id_param = (execQ as IParameterized).ParamByName("id");
+                                    var id_param = execQ.ParamByName("id");
                                     id_param.DbType = DbType.Int32;
                                     id_param.Value = idFldVal;
                                     execQ.ExecSql();
@@ -378,22 +378,22 @@ namespace AppCompleteGeneric.admin
             var q = db.GetQuery();
             try
             {
-                (q as IQueryBase).AssignSqlText("select max([time])from MDrivenServerSynk");
+                q.AssignSqlText("select max([time])from MDrivenServerSynk");
 
                 q.Open();
                 // Each of these max queries returns null when no row matches, which is why the
                 // results are cast to nullable types.
                 appslotSettings.LatestTimeSeenInSlave = (DateTime?)q[0].Value;
                 q.Close();
-                (q as IQueryBase).AssignSqlText("select max([time])from MDrivenServerSynk where not slavemergeTime is null");
+                q.AssignSqlText("select max([time])from MDrivenServerSynk where not slavemergeTime is null");
                 q.Open();
                 appslotSettings.SlaveMergedToTime = (DateTime?)q[0].Value;
                 q.Close();
-                (q as IQueryBase).AssignSqlText("select max(slavemergeTime) from MDrivenServerSynk");
+                q.AssignSqlText("select max(slavemergeTime) from MDrivenServerSynk");
                 q.Open();
                 appslotSettings.LatestTimeMergeInSlave = (DateTime?)q[0].Value;
                 q.Close();
-                (q as IQueryBase).AssignSqlText("select count(*) from MDrivenServerSynk where slavemergetime is null");
+                q.AssignSqlText("select count(*) from MDrivenServerSynk where slavemergetime is null");
                 q.Open();
                 appslotSettings.LatestCountUnmergedInSlave = (int?)q[0].Value;
                 q.Close();
@@ -461,8 +461,8 @@ namespace AppCompleteGeneric.admin
                     var q = db.GetQuery();
                     try
                     {
-                        (q as IQueryBase).AssignSqlText("SELECT count(*) FROM[MDrivenServerSynk] where [time]<:theTime ");
-                        var datetime_param = (q as IParameterized).ParamByName("theTime");
+                        q.AssignSqlText("SELECT count(*) FROM[MDrivenServerSynk] where [time]<:theTime ");
+                        var datetime_param = q.ParamByName("theTime");
                         datetime_param.DbType = appslotSettings.CESafeDateTimeDBType;
                         datetime_param.Value = checkDate;
                         q.Open();
@@ -487,8 +487,8 @@ namespace AppCompleteGeneric.admin
                     {
                         try
                         {
-                            (execQ as IQueryBase).AssignSqlText("delete from MDrivenServerSynk where id in (select top 10000 id from MDrivenServerSynk where [time] < :theTime order by [time])");
-                            var datetime_param = (execQ as IParameterized).ParamByName("theTime");
+                            execQ.AssignSqlText("delete from MDrivenServerSynk where id in (select top 10000 id from MDrivenServerSynk where [time] < :theTime order by [time])");
+                            var datetime_param = execQ.ParamByName("theTime");
                             datetime_param.DbType = appslotSettings.CESafeDateTimeDBType;
                             datetime_param.Value = checkDate;
                             execQ.ExecSql();
