@@ -40,7 +40,7 @@ namespace AppCompleteGeneric
             bool cache = _ssvm.CachedAndAutoUpdated && EcoSpaceGenericx.AppSlotSettings.GetAppSlotSettings(_dbid).CacheInvalidationEnabled;
             if (_ssvm.CachedAndAutoUpdated && !cache)
                 Common.CentralLogging(_ssvm.Name + " WARNING this is marked as CacheAndAutoupdate - but SERVER HAS NOT ENABLED CACHEINVALIDATION");
-            var rt = Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.ViewModelFromName(_ssvm.Name, _runnerecospace);
+            var viewModelDefinition = Eco.ViewModel.Runtime.ViewModelDefinitionsInApplication.ViewModelFromName(_ssvm.Name, _runnerecospace);
             var varsToCommunicate = HandleCreationOfVariablesExcutionOfPreEALEtc(_adminecoSpace, _runnerecospace, _ssvm, _theSystem.ServerRestartedTime);
             int pmresult = 0;
             var cssj = new CommonServerSideJobActions(GetTagForLogging());
@@ -52,16 +52,16 @@ namespace AppCompleteGeneric
             cssj.OnTimer += Cssj_OnTimer;
             if (cache)
             {
-                var thelist = HandleMDrivenCacheGetBatch(rt, _runnerecospace);
+                var thelist = HandleMDrivenCacheGetBatch(viewModelDefinition, _runnerecospace);
                 // Deleted objects must stay in the batch so their manifest rows can be removed
                 // further down.
                 thelist.RemoveDeletedObjects = false; //we set to false for handling deletes!
-                var ar = thelist.ToArray();
-                pmresult = ar.Count();
+                var batch = thelist.ToArray();
+                pmresult = batch.Count();
                 var runnerspaceforcache = EcoSpaceGenericx.RunningModelEcoSpaceBase.Borrow(_theSystem.LastCheckCheckSumstring, () => { return _theSystem.Modlr; }, "", Eco.MVC.MapPathService.GetDataDirectory());
                 try
                 {
-                    foreach (var io in ar)
+                    foreach (var io in batch)
                     {
                         // The shared space is cycled off and on before each object so state from
                         // the previous object's run does not leak into this one; the finally block
@@ -241,8 +241,7 @@ namespace AppCompleteGeneric
             // The checksum lets the persistence layer tell apart cache entries built from an older
             // view model definition.
             cond.ViewModelMetaChecksum = rtcreator.GetMetaChecksum(runnerecospace.GetType());
-            var thelist = runnerecospace.Persistence.GetAllWithCondition(cond);
-            return thelist;
+            return runnerecospace.Persistence.GetAllWithCondition(cond);
         }
         private void HandleMDrivenCache_DeleteManifest(Eco.Handles.DefaultEcoSpace runnerspaceforcache, string viewmodelname, Eco.ObjectRepresentation.IObject io)
         {
@@ -257,14 +256,14 @@ namespace AppCompleteGeneric
         {
             var db = CommonPMPBase.GetConfiguredSQLPMapper(dbid);
             var headTable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestHead(db);
-            var tableInvalidatedRowid = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestRow(db);
+            var rowTable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestRow(db);
             var cnn = db.GetDatabaseConnection(true);
             cnn.StartTransaction();
             var execquery = cnn.GetExecQuery();
             try
             {
                 // Rows go before the head because the rows are found through the head's rowid.
-                execquery.AssignSqlText("delete from " + tableInvalidatedRowid + " where headid in (select rowid from " + headTable + " where rootid=@id and viewmodel=@viewmodel )");
+                execquery.AssignSqlText("delete from " + rowTable + " where headid in (select rowid from " + headTable + " where rootid=@id and viewmodel=@viewmodel )");
 
                 LocalDoParam(execquery, "id", DbType.Int32, rootid);
                 LocalDoParam(execquery, "viewmodel", DbType.String, viewmodelname);
@@ -308,16 +307,16 @@ namespace AppCompleteGeneric
             int prio = 1000;
             if (vmc.AsDictionary.ContainsKey("Priority"))
             {
-                var t = vmc.AsDictionary["Priority"] as Eco.ViewModel.Runtime.VMNativeTypeAttribute;
-                if (t != null && t.Value is int)
-                    prio = (int)t.Value;
+                var priorityAttribute = vmc.AsDictionary["Priority"] as Eco.ViewModel.Runtime.VMNativeTypeAttribute;
+                if (priorityAttribute != null && priorityAttribute.Value is int)
+                    prio = (int)priorityAttribute.Value;
             }
 
             //now perform the update of cache-invalidation database
             var db = CommonPMPBase.GetConfiguredSQLPMapper(_dbid);
 
             var headTable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestHead(db);
-            var tableInvalidatedRowid = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestRow(db);
+            var rowTable = CommonPMPBaseForAppSlots.GetTable_MDrivenCache_ManifestRow(db);
 
             var cnn = db.GetDatabaseConnection(true);
             cnn.StartTransaction();
@@ -370,11 +369,11 @@ namespace AppCompleteGeneric
                 }
                 // All old rows of this head are removed before the new set is written, so the
                 // manifest holds only the latest rows.
-                execquery.AssignSqlText("delete from " + tableInvalidatedRowid + " where headid=@headid");
+                execquery.AssignSqlText("delete from " + rowTable + " where headid=@headid");
                 LocalDoParam(execquery, "headid", DbType.Int32, head);
                 execquery.ExecSql();
 
-                execquery.AssignSqlText("insert into " + tableInvalidatedRowid + " (headid,id,classname,membername) " +
+                execquery.AssignSqlText("insert into " + rowTable + " (headid,id,classname,membername) " +
                                         " values (@headid,@id,@classname,@membername)");
                 // An empty rows list leaves the head with no rows.
                 foreach (var r in rows)
