@@ -360,9 +360,10 @@ namespace AppCompleteGeneric
                             }
                             finally
                             {
-                                // The finally always signals all-is-well, returns the borrowed
-                                // running EcoSpace and saves the admin space, even when the loop
+                                // The finally always saves the admin space, signals all-is-well
+                                // and returns the borrowed running EcoSpace, even when the loop
                                 // returns early.
+                                _ecoSpace.UpdateDatabase();
                                 try
                                 {
                                     var realtimesvc = runningModelEs.GetEcoService<IRealtimeStateSubscriberService>();
@@ -374,7 +375,6 @@ namespace AppCompleteGeneric
                                     AppCompleteGenericCommon.Common.CentralLogging(e);
                                 }
                                 RunningModelEcoSpaceBase.ReturnEcoSpace(runningModelEs);
-                                _ecoSpace.UpdateDatabase();
                             }
                         }
                     }

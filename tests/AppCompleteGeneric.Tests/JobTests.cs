@@ -67,6 +67,11 @@ namespace AppCompleteGeneric.Tests
             // After the watcher has read the admin data again, the jobs are refreshed from the model screen; they go on running.
             var fixedAt = DateTime.Now;
             ServerFixture.WaitFor(() => WatchStartedSince(fixedAt), 120);
+            // The watcher's own save of its lap does not write the job's record of its run back.
+            es = AppCompleteAdminEcoSpace.Borrow(true);
+            es.Active = true;
+            Assert.True(es.Extents.AllInstances<ServerSideViewModel>().Single(j => j.Name == "AgeFixer").LastThouchedCount >= 1);
+            AppCompleteAdminEcoSpace.BorrowedReturn(es);
             var model = _server.Get(_client, "/Home/ModelInfo", out _);
             var app = Regex.Match(model, "AdminViewModel/Applications\" />\\s*<input type=\"hidden\" name=\"objectId\" value=\"([^\"]*)\"").Groups[1].Value;
             var form = "viewModelName=AdminViewModel&path=AdminViewModel%2FApplications&objectId=" + app + "&returnUrl=%2FHome%2FModelInfo&actionName=RefreshServerSideJobs";
